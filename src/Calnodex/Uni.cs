@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+using System.Management;
+using System.Net.Sockets ;
+using Calnodex.Library;
+
+namespace Calnodex
+{
+    public static  class Uni
+    {
+        public static int WinView = 1;
+        public static int TableView = 1;
+        public static int AutoCom = 1;
+
+    }
+}
