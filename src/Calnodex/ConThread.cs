@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using Calnodex;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using System.Speech.Synthesis;
 
 namespace Calnodex
 {

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows;
-using System.Speech.Synthesis;
 using System.Windows.Forms;
 using System.Net.Sockets;
 

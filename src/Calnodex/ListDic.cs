@@ -9,7 +9,6 @@ using System.Drawing.Imaging;
 
 using System.Management;
 
-using System.Speech.Synthesis;
 using Microsoft.Win32;
 
 

@@ -116,6 +116,12 @@ namespace Calnodex {
         private byte[] buffer;
         private FileMode fm = FileMode.Open;
         public int fmode;
+        /// <summary>
+        /// Names of the fmode values: 0 closed, 1 open to read, 2 open to write, 3 created.
+        /// </summary>
+        public static class FMode {
+            public const int Close = 0;
+        }
         public bool Streaming;
         /// <summary>
         /// 用来判断是否设置了自动存储的开关

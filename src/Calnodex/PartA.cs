@@ -60,7 +60,7 @@ namespace Calnodex
                 string s = P[0];
 
                 // A leading dot is dropped, then the first character picks the target: '$' sets on
-                // F.Local, '@' sets on F.UseIO, and anything else sets on F.Current, each without
+                // F.Local, '@' sets on F.UserIO, and anything else sets on F.Current, each without
                 // its prefix.
                 if (s.StartsWith("."))
                     s = s.Substring(1);
@@ -68,7 +68,7 @@ namespace Calnodex
                 if (s[0] == '$')
                     Set(F.Local, s.Substring(1), value);
                 else if (s[0] == '@')
-                    Set(F.UseIO, s.Substring(1), value);
+                    Set(F.UserIO, s.Substring(1), value);
                 else
                     Set(F.Current, s, value);
             }

@@ -2,7 +2,7 @@
  * Tests a proxy by downloading Url through Address:Port on a background thread and reports the
  * outcome through the MyJob state. Start spawns a thread that runs Run. Run builds a ProxyClient,
  * points it at the proxy and fetches the page. On success it sets Percent to 100 and Status to 4,
- * then calls Done; on any exception it stores the message in Info. Stop is meant to be called from
+ * then sets IsDone; on any exception it stores the message in Info. Stop is meant to be called from
  * another thread and aborts the request the client holds, so the blocking download ends early.
  */
 using System;
@@ -43,7 +43,6 @@ namespace Calnodex
                 this.wc.DownloadString(this.Url);
                 this.Percent = 100.0;
                 this.Status = 4;
-                this.Done();
                 this.IsDone = true;
             }
             catch (Exception ex)

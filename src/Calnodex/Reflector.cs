@@ -1,9 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Management;
-using Calnodex.Visitor;
-using Calnodex.Library;
-using Mail;
 
 namespace Calnodex
 {

@@ -104,12 +104,12 @@ namespace Calnodex
         {
             if (Parent != null)
             {
-                if (Loc.AnchorX == YAlign.Left)
+                if (Loc.AnchorX == AnchorStyleH.Left)
                 {
                     Loc.X = Parent.X;
                 }
 
-                if (Loc.AnchorY == YAlign.Top)
+                if (Loc.AnchorY == AnchorStyleV.Top)
                 {
                     Loc.Y = Parent.Y;
                 }

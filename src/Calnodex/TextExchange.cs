@@ -1,6 +1,5 @@
 using System;
 using Calnodex;
-using Calnodex.AI;
 using Calnodex.F0;
 
 namespace Calnodex {

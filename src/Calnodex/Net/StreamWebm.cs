@@ -384,9 +384,9 @@ namespace Calnodex.Net
                 for (int i = 0; i < list.Count; i++)
                 {
                     object ob = list[i];
-                    if (ob is Matroska.Cluster)
+                    if (ob is Cluster)
                     {
-                        var clu = (Matroska.Cluster)ob;
+                        var clu = (Cluster)ob;
                         if (clu.Length == -1)
                             Matroska.ModNumber(data, clu.Position + 4, clu.CalLength);
                     }

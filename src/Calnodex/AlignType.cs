@@ -1,0 +1,10 @@
+namespace Calnodex
+{
+    public enum AlignType
+    {
+        None,
+        Top,
+        Middle,
+        Bottom
+    }
+}

@@ -1,0 +1,13 @@
+namespace Calnodex
+{
+    public enum Docks
+    {
+        None,
+        Fill,
+        Top,
+        Right,
+        Bottom,
+        Left,
+        Min
+    }
+}

@@ -1,0 +1,11 @@
+namespace Calnodex
+{
+    public enum LookupType
+    {
+        Flat,
+        Choice,
+        Insert,
+        AutoComplete,
+        Code
+    }
+}

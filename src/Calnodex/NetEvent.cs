@@ -1,0 +1,4 @@
+namespace Calnodex
+{
+    public delegate void NetEvent(object sender, string data);
+}

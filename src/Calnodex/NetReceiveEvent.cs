@@ -1,0 +1,4 @@
+namespace Calnodex
+{
+    public delegate void NetReceiveEvent(ConThread sender, byte[] data);
+}

@@ -1,0 +1,4 @@
+namespace Calnodex
+{
+    public delegate void NetReceiveStreamEvent(ConThread sender, byte[] data, int start, int length, int status);
+}

@@ -1,0 +1,4 @@
+namespace Calnodex
+{
+    public delegate bool OnSetValue(Obj sender, string name, object value);
+}

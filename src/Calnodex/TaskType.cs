@@ -1,0 +1,8 @@
+namespace Calnodex
+{
+    public static class TaskType
+    {
+        public const int DeleteCtr = 0;
+        public const int DelayRun = 1;
+    }
+}

@@ -1,0 +1,11 @@
+namespace Calnodex
+{
+    public enum TextAlignType
+    {
+        None,
+        Left,
+        Center,
+        Right,
+        LT
+    }
+}

@@ -1,0 +1,34 @@
+namespace Calnodex
+{
+    public enum TikenType
+    {
+        None,
+        Token,
+        Name,
+        Number,
+        String,
+        String1,
+        Themeplate,
+        Function,
+        Tron,
+        Vuong,
+        Nhon,
+        ArrayName,
+        Comma,
+        End,
+        Space,
+        NewLine,
+        Html,
+        Syntax,
+        Expression,
+        Return,
+        Print,
+        Break,
+        Continous,
+        Var,
+        If,
+        Switch,
+        For,
+        While
+    }
+}

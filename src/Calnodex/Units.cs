@@ -1,0 +1,13 @@
+namespace Calnodex
+{
+    public enum Units
+    {
+        Auto,
+        Pixel,
+        Percent,
+        Ratio,
+        Weight,
+        Text,
+        None
+    }
+}
