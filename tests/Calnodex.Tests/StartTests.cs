@@ -4,9 +4,11 @@ using System.Windows.Forms;
 using Calnodex;
 using Xunit;
 
+// Scripts share the program's static state (F.Current, F.Local, F.Hash, F.F11): run tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Calnodex.Tests
 {
-    [Collection("Window")]
     public class StartTests
     {
         // The start: F21 opens a script file, runs it, and the window it builds takes a click.
