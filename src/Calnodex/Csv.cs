@@ -61,7 +61,7 @@ namespace Calnodex
 			ReadHead();
 			ReadBody0();
 			thread = new Thread(ThreadReadBody);
-			thread.Start();
+			if(!Done) thread.Start();
 		}
 		
 		private decimal dd;
@@ -178,7 +178,7 @@ namespace Calnodex
 			while (p < l && !(b[p] == 10 || b[p] == 13))	// for read try on \n or \r mark
 				p++;
 			
-			string line = Encoding.UTF8.GetString(b, 0, p).TrimEnd();
+			string line = Encoding.UTF8.GetString(b, 0, p).TrimEnd().TrimStart((char)0xFEFF);
 			Head.Clear();
 			if(line.IndexOf(',') == -1) {
 				if(line.IndexOf(';') >= 0) {

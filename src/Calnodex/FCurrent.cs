@@ -30,7 +30,7 @@ namespace Calnodex
         {
             // Looks the name up under CF.PathResource with a backslash separator; any status other
             // than "NotExists" counts as present.
-            Calnodex.ObjIO oio = Cache.GetFile(CF.PathResource + "\\" + name);
+            Calnodex.ObjIO oio = Cache.GetFile("Resource\\" + name);
             if (oio.ST != "NotExists")
             {
                 return true;

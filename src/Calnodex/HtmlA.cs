@@ -893,9 +893,9 @@ namespace Calnodex
                                 {
                                     value = a.GetValue("href").ToString();
                                 }
-                                else if (a.GetValue("scr") != null)
+                                else if (a.GetValue("src") != null)
                                 {
-                                    value = a.GetValue("scr").ToString();
+                                    value = a.GetValue("src").ToString();
                                 }
                             }
                             // Cells whose opening tag text contains "right" after its first

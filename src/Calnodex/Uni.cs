@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.Management;
 using System.Net.Sockets ;
-using Calnodex.Library;
 
 namespace Calnodex
 {

@@ -108,7 +108,7 @@ namespace Calnodex
             {
                 s3 = Tag.IndexOf('/');
             }
-            StartClose = F1.FindStartCloseTagHtmlIndex(Content, EndOpen + 1, Tag.ToLower());
+            StartClose = F1.FindStartCloseTagHtmlIndex(Content, EndOpen, Tag.ToLower());
             // Without a matching close the node returns -1, which also ends the parent's child
             // loop because that loop continues only while the index is positive.
             if (StartClose == -1)
@@ -127,7 +127,7 @@ namespace Calnodex
                 {
                     XmlNode node = new XmlNode(Content);
                     si2 = node.Parser(si2);
-                    if (si2 > 0)
+                    if (si2 > 0 && node.StartOpen < StartClose)
                     {
                         node.Parent = this;
                         Childs.Add(node);

@@ -82,7 +82,7 @@ namespace Calnodex.AI
                         }
                     }
                     else {
-                        if (i < Keys.Count - 2) {
+                        if (i < Keys.Count - 1) {
                             decimal k3 = Keys[i + 1];
                             decimal pK3 = (key - k2) / (k3 - k2);
                             return ShowResult(KeyFrequencyKind[k2], 1 - pK3) + ShowResult(KeyFrequencyKind[k3], pK3);

@@ -12,6 +12,12 @@ namespace Calnodex.Control
 {
     public class BindListItemField : Bind
     {
+        public BindListItemField(DataSource source, string name)
+        {
+            Source = source;
+            Name = name;
+        }
+
         /// <summary>
         /// Returns null when the index is out of range or the item is not an Obj; SetValue does
         /// nothing in those cases.
