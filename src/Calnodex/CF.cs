@@ -42,5 +42,16 @@ namespace Calnodex
             }
             return path.TrimEnd('\\', '/');
         }
+
+        /// <summary>
+        /// The address NetFuntion.GetEndPoint uses for an end point given only by its port (21013
+        /// or ":21013"): this machine by default; "" takes the first LAN address of GetLocalIP.
+        /// </summary>
+        public static string LocalIP = "127.0.0.1";
+
+        /// <summary>
+        /// The page Net.ProxyChecker fetches through a proxy to see whether it works.
+        /// </summary>
+        public static string ProxyCheckUrl = "https://www.youtube.com/watch?v=0WMdaeD7Znw";
     }
 }

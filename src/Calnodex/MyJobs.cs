@@ -2,7 +2,8 @@
  * Runs a list of jobs on a thread of its own, at most Concurrent at a time. Once a second the loop
  * starts idle jobs until the running count reaches Concurrent, removes jobs that report IsDone,
  * and stops and removes running jobs that have passed their Live milliseconds since StartAt. The
- * loop ends when the list is empty or IsRun is cleared, and OnDone is raised only through Fire.
+ * loop ends when the list is empty or IsRun is cleared. OnDone is raised (through Fire) for each job
+ * removed as done.
  */
 using System;
 using System.Collections.Generic;
@@ -53,7 +54,7 @@ namespace Calnodex
                 hc(this,job);
         }
         /// <summary>
-        /// Counts jobs with IsRun false, that is, jobs not yet started.
+        /// Counts jobs neither running nor done, that is, jobs not yet started.
         /// </summary>
         public int CountZin()
         {
@@ -61,7 +62,7 @@ namespace Calnodex
             for (int i = 0; i < Jobs.Count; i++)
             {
                 MyJob item = Jobs[i];
-                if (!item.IsRun)
+                if (!item.IsRun && !item.IsDone)
                 {
                     n++;
                 }
@@ -102,6 +103,7 @@ namespace Calnodex
                     {
                     }
                     Jobs.Remove(item);
+                    Fire(item);
                     re = true;
                     if (i > 0)
                         i--;
@@ -148,7 +150,7 @@ namespace Calnodex
             for (int i = 0; i < Jobs.Count;i++)
             {
                 MyJob item = Jobs[i];
-                if (!item.IsRun)
+                if (!item.IsRun && !item.IsDone)
                 {
                     item.Start();
                     item.StartAt = DateTime.Now;

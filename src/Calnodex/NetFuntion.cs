@@ -1,8 +1,8 @@
 /*
  * Network helpers built on System.Net.NetworkInformation: list local IPv4 addresses, report
  * adapter hardware addresses, pick the first port in a range that has no active TCP or UDP
- * listener, and build an IPEndPoint from text or a port number. GetEndPoint relies on the order
- * GetLocalIP returns: when no IP is given, it takes the first comma-separated address. Every query
+ * listener, and build an IPEndPoint from text or a port number. When no IP is given, GetEndPoint
+ * takes CF.LocalIP, or when that is "" the first comma-separated address GetLocalIP returns. Every query
  * reads live adapter or listener state, so results can change between calls.
  */
 using System;
@@ -216,11 +216,11 @@ namespace Calnodex
                     var ip = s.Substring(0, i);
                     var ps = s.Substring(i + 1);
                     var pt = int.Parse(ps);
-                    // For text such as ":21013", the address comes from the first entry of
-                    // GetLocalIP.
+                    // For text such as ":21013", the address is CF.LocalIP, or when that is "" the
+                    // first entry of GetLocalIP.
                     if (ip.Length == 0)
                     {
-                        var myIP = GetLocalIP().Split(',')[0];
+                        var myIP = CF.LocalIP.Length > 0 ? CF.LocalIP : GetLocalIP().Split(',')[0];
                         return new IPEndPoint(IPAddress.Parse(myIP), pt);
                     }
                     else
@@ -231,7 +231,7 @@ namespace Calnodex
             }
             else if (endPoint is int)
             {
-                var myIP = GetLocalIP().Split(',')[0];
+                var myIP = CF.LocalIP.Length > 0 ? CF.LocalIP : GetLocalIP().Split(',')[0];
                 return new IPEndPoint(IPAddress.Parse(myIP), (int)endPoint);
             }
             // Reached for a string with no colon, for null, or for any other type; the result is

@@ -1,6 +1,7 @@
 /*
- * Reads the system's IPv4 TCP and UDP endpoint tables through Iphlpapi and turns each native row
- * into an Obj added to an Objs collection. Each public method calls the native function twice. The
+ * Reads the system's IPv4 TCP and UDP endpoint tables through Iphlpapi's GetExtendedTcpTable and
+ * GetExtendedUdpTable (on this machine the stand-in in stubs/OpenPort.Iphlpapi.cs, the other half
+ * of this partial class) and turns each native row into an Obj added to an Objs collection. Each public method calls the native function twice. The
  * first call uses a null buffer and a zero size, so the function reports the byte count it needs.
  * The second call passes an unmanaged buffer of that size. The buffer starts with a 4-byte row
  * count, followed by fixed-size rows. The rows are read in sequence with PtrToStructure, and ports
@@ -15,14 +16,8 @@ using System.Diagnostics;
 
 namespace Calnodex
 {
-    public class OpenPort
+    public partial class OpenPort
     {
-        [DllImport("Iphlpapi.dll", EntryPoint = "GetExtendedTcpTable", ExactSpelling = true, SetLastError = true)]
-        static extern uint GetExtendedTcpTable(IntPtr pTcpTable, ref int pdwSize, [MarshalAs(UnmanagedType.Bool)] bool bOrder, uint ulAf, Tcp_Table_Class TableClass, uint Reserved);
-
-        [DllImport("iphlpapi.dll", EntryPoint = "GetExtendedUdpTable", ExactSpelling = true, CharSet = CharSet.Auto, SetLastError = true)]
-        static extern uint GetExtendedUdpTable(IntPtr pUdpTable, ref int pdwSize, bool bOrder, uint ulAf, Udp_Table_Class TableClass, Int32 Reserved);
-        
         /// <summary>
         /// The sizing call is expected to return this code, with the required byte count written
         /// into size.

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Data;
 using System.Text;
 using System.Net.Sockets;
-using System.Speech.Synthesis;
 using System.Windows.Forms;
 using System.Windows;
 using System.Management;
@@ -81,7 +80,7 @@ SenderHandle gg;
 			_UserName = user;
 			_Password = pass;
 
-			Cache.MyJobs.Add(this);
+			Register();
 		}
 
 		public void Connect()
@@ -393,11 +392,11 @@ List<byte[]> list = new List<byte[]>();
 				}
 			}
 
+			qcontent = "";
+			attachment = "";
+			ContentData.Clear();
 			for ( int i = 0; i < list.Count; i++ )
 			{
-				qcontent = "";
-				attachment = "";
-				ContentData.Clear();
 				Boundary(list[i]);
 			}
 		}

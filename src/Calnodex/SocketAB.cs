@@ -36,6 +36,8 @@ namespace Calnodex
                             B.Send(b);
                             b = ReadByte(A);
                         }
+                        B.Shutdown(SocketShutdown.Send);
+                        break;
                     }
                     Thread.Sleep(20);
                 }
@@ -71,6 +73,8 @@ namespace Calnodex
                             A.Send(b);
                             b = ReadByte(B);
                         }
+                        A.Shutdown(SocketShutdown.Send);
+                        break;
                     }
                     Thread.Sleep(20);
                 }

@@ -129,7 +129,7 @@ namespace Calnodex.Net
 
                 while (true)
                 {
-                    while (Flag == 0)
+                    while (Flag != 0)
                     {
                         Thread.Sleep(1000);
                     }

@@ -64,7 +64,6 @@ namespace Calnodex.Net
         public Boolean IsSSL = false;
         private SslStream sslStream = null;//ssl使用
         public Boolean TLS12 = false;
-        public Boolean IsDone = false;
         public Boolean IsError = false;
         public Boolean IsTimeOut = false;
         public Boolean IsChunked = false;
@@ -388,7 +387,7 @@ namespace Calnodex.Net
             }
             worker = new Thread(HandlingSSL);
             worker.Start();
-            Cache.MyJobs.Add(this);
+            Register();
             Method = "POST";
             if (message.IndexOf("File(") > 0)
             {
@@ -423,6 +422,8 @@ namespace Calnodex.Net
                         readbyte = Handler.Receive(buffer);
                         if (Handler.Connected && readbyte > 0)
                         {
+                            tryCount = 0;
+                            if (hx != null) hx(this, Bytes.SubBytes(buffer, 0, readbyte));
                             mem.Write(buffer, 0, readbyte);
                             CheckPool();
                         }
@@ -469,6 +470,8 @@ namespace Calnodex.Net
                         readbyte = sslStream.Read(buffer, 0, buffer.Length);
                         if (Handler.Connected && readbyte > 0)
                         {
+                            tryCount = 0;
+                            if (hx != null) hx(this, Bytes.SubBytes(buffer, 0, readbyte));
                             mem.Write(buffer, 0, readbyte);
                             CheckPool();
                         }
@@ -507,7 +510,7 @@ namespace Calnodex.Net
             if (Header == null)
             {
                 byte[] bes = mem.ToArray();
-                int bite = Bytes.IndexOf(bes, NetData.WebHeaderBreak);
+                int bite = Bytes.IndexOf(bes, NetData.WebHeaderBreak, 0);
                 if (bite > 0)
                 {
                     bes = Bytes.SubRightBytes(bes, NetData.WebHeaderBreak);
@@ -579,7 +582,7 @@ namespace Calnodex.Net
                 if (mem.Length == 0) return;
                 int len = 0;
                 byte[] bs = mem.ToArray();
-                int bite = Bytes.IndexOf(bs, NetData.WebLineBreak);
+                int bite = Bytes.IndexOf(bs, NetData.WebLineBreak, 0);
                 if (bite > 0)
                 {
                     byte[] clen = Bytes.SubBytes(bs, 0, bite);
@@ -600,17 +603,23 @@ namespace Calnodex.Net
                             Cut(mem, clen.Length + 2 + len + 2);
                             if (mem.Length > 3)
                             {
-                                bite = Bytes.IndexOf(mem.ToArray(), NetData.WebLineBreak);
+                                bite = Bytes.IndexOf(mem.ToArray(), NetData.WebLineBreak, 0);
                                 if (bite > 0)
                                 {
                                     clen = Bytes.SubBytes(mem.ToArray(), 0, bite);
                                     len = int.Parse(Encoding.ASCII.GetString(clen), System.Globalization.NumberStyles.HexNumber);
                                 }
                             }
+                            if (len > 0)
+                            {
+                                CheckPool();
+                                return;
+                            }
                         }
                         else return;
                     }
                 }
+                else return;
                 if(len==0)
                 {
                     if(!IsOutputFile) receiveData = memchun.ToArray();
@@ -825,8 +834,8 @@ namespace Calnodex.Net
         {
             try
             {
-                Handler.Disconnect(false);
                 IsRun = false;
+                Handler.Disconnect(false);
             }
             catch
             {

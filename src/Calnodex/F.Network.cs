@@ -1,0 +1,49 @@
+/*
+ * Helpers of F used by the network tools and their neighbours: saving received files (DumpFile),
+ * a value as text for message lists (ToValueString), unique names for new records (Unique), and
+ * PNG bytes of a bitmap (BitmapToPng).
+ */
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+
+namespace Calnodex
+{
+    public static partial class F
+    {
+        /// <summary>
+        /// Writes the bytes to the file, as DumpFileSilent does, and tells the user where.
+        /// </summary>
+        public static void DumpFile(byte[] data, string path)
+        {
+            DumpFileSilent(data, path);
+            Notify("Save file:" + path);
+        }
+
+        /// <summary>
+        /// A value written as script code (see ToViewCodeString), e.g. "ann" gives "\"ann\"".
+        /// </summary>
+        public static string ToValueString(object value)
+        {
+            return ToViewCodeString(value);
+        }
+
+        /// <summary>
+        /// A name no other call gives: 32 hex digits of a new Guid.
+        /// </summary>
+        public static string Unique()
+        {
+            return Guid.NewGuid().ToString("N");
+        }
+
+        public static byte[] BitmapToPng(Bitmap bmp)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            {
+                bmp.Save(ms, ImageFormat.Png);
+                return ms.ToArray();
+            }
+        }
+    }
+}
