@@ -48,7 +48,7 @@ namespace Calnodex
         public void AddFrame(System.Drawing.Image img, int x, int y)
         {
             gr.DrawImage(img, x, y);
-            byte[] d = BuildFrame(cr, x, y);
+            byte[] d = BuildFrame(cr, 0, 0);
             this.io.AppendByte(d, 0, d.Length);
             FrameKeyCount++;
         } 
