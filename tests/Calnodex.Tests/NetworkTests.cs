@@ -275,7 +275,7 @@ namespace Calnodex.Tests
         }
 
         // An RTSP-style server that answers each request after a pause, noting for each request
-        // whether the previous one had been answered when it arrived.
+        // whether nothing more had come before its answer went out.
         private static List<string> ServeRtsp(TcpListener listener, int count, List<bool> inOrder)
         {
             List<string> got = new List<string>();
@@ -283,18 +283,15 @@ namespace Calnodex.Tests
             {
                 NetworkStream s = c.GetStream();
                 s.ReadTimeout = 8000;
-                bool answered = true;
                 for (int i = 0; i < count; i++)
                 {
                     string req = ReadHead(s);
                     got.Add(req);
-                    inOrder.Add(answered);
-                    answered = false;
                     Thread.Sleep(300);
+                    inOrder.Add(c.Available == 0);
                     string cseq = req.Substring(req.IndexOf("CSeq: ") + 6).Split('\r')[0];
                     byte[] reply = Encoding.ASCII.GetBytes("RTSP/1.0 200 OK\r\nCSeq: " + cseq + "\r\n\r\n");
                     s.Write(reply, 0, reply.Length);
-                    answered = true;
                 }
                 Thread.Sleep(300);
             }
@@ -377,7 +374,6 @@ namespace Calnodex.Tests
                 CF.POPPort = int.Parse(server.StandardOutput.ReadLine().Split(' ')[1]);
                 pop = new PopClient(CF.POPHost, CF.POPPort, false, "bob", "secret");
                 Assert.Contains(pop, Cache.MyJobs);
-                pop.IsRun = true;
                 pop.Connect();
                 Objs mails = pop.Fetch();
                 Assert.Equal(2, mails.Count);
