@@ -337,41 +337,73 @@ namespace Calnodex.Tests
             }
         }
 
-        private static string StubFile(string name)
+        private static void Run(string file, string args)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (dir != null && !File.Exists(Path.Combine(dir, "stubs", name)))
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
             {
-                dir = Path.GetDirectoryName(dir.TrimEnd('/', '\\'));
+                p.WaitForExit(10000);
             }
-            return Path.Combine(dir, "stubs", name);
+        }
+
+        // Debian's POP3 server (dovecot-pop3d) in the foreground on a loopback port, serving the
+        // maildir dir/mail to the user bob with the password secret.
+        private static Process StartDovecot(string dir, int port)
+        {
+            File.WriteAllText(Path.Combine(dir, "users"), "bob:{PLAIN}secret\n");
+            File.WriteAllText(Path.Combine(dir, "dovecot.conf"),
+                "protocols = pop3\nlisten = 127.0.0.1\nbase_dir = " + dir + "/run\nstate_dir = " + dir + "/state\n"
+                + "ssl = no\ndisable_plaintext_auth = no\nfirst_valid_uid = 1\nlog_path = " + dir + "/log\n"
+                + "default_internal_user = dovecot\ndefault_login_user = dovenull\n"
+                + "passdb {\n  driver = passwd-file\n  args = " + dir + "/users\n}\n"
+                + "userdb {\n  driver = static\n  args = uid=dovecot gid=dovecot home=" + dir + "\n}\n"
+                + "mail_location = maildir:" + dir + "/mail\n"
+                + "service pop3-login {\n  inet_listener pop3 {\n    port = " + port + "\n  }\n  inet_listener pop3s {\n    port = 0\n  }\n}\n");
+            Run("chmod", "-R a+rwx \"" + dir + "\"");
+            Run("chown", "-R dovecot:dovecot \"" + dir + "/mail\"");
+            Process server = Process.Start(new ProcessStartInfo("/usr/sbin/dovecot", "-F -c \"" + dir + "/dovecot.conf\"") { UseShellExecute = false });
+            WaitFor(() =>
+            {
+                try
+                {
+                    using (TcpClient c = new TcpClient("127.0.0.1", port))
+                    {
+                        return true;
+                    }
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            }, 10000);
+            return server;
         }
 
         [Fact]
         public void PopClientListsMailAndSavesEveryAttachmentOfAMessage()
         {
             string dir = Path.Combine(Path.GetTempPath(), "pop-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "1.eml"),
+            string mail = Path.Combine(dir, "mail");
+            Directory.CreateDirectory(Path.Combine(mail, "cur"));
+            Directory.CreateDirectory(Path.Combine(mail, "tmp"));
+            Directory.CreateDirectory(Path.Combine(mail, "new"));
+            File.WriteAllText(Path.Combine(mail, "new", "1.eml"),
                 "Received: from a; Mon, 1 Jun 2026 10:00:00 -0700 (PDT)\r\nFrom: Ann <ann@example.org>\r\nTo: bob@example.org\r\nSubject: =?utf-8?b?SMOgIE7hu5lp?=\r\n\r\nPlain note\r\n.\r\n");
-            File.WriteAllText(Path.Combine(dir, "2.eml"),
+            File.WriteAllText(Path.Combine(mail, "new", "2.eml"),
                 "From: Cy <cy@example.org>\r\nTo: bob@example.org\r\nSubject: Files\r\nContent-Type: multipart/mixed; boundary=\"XX\"\r\n\r\n"
                 + "--XX\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: 7bit\r\n\r\nSee files\r\n"
                 + "--XX\r\nContent-Type: text/plain; name=\"a.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("first")) + "\r\n"
                 + "--XX\r\nContent-Type: text/plain; name=\"b.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("second")) + "\r\n"
                 + "--XX--\r\n");
-            ProcessStartInfo psi = new ProcessStartInfo("python3", "\"" + StubFile("pop3_server.py") + "\" --dir \"" + dir + "\" --port 0 --user bob --password secret");
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
-            Process server = Process.Start(psi);
+            long size1 = new FileInfo(Path.Combine(mail, "new", "1.eml")).Length;
             string oldHost = CF.POPHost;
             int oldPort = CF.POPPort;
             string oldCwd = Environment.CurrentDirectory;
+            CF.POPHost = "127.0.0.1";
+            CF.POPPort = FreePort();
+            Process server = StartDovecot(dir, CF.POPPort);
             PopClient pop = null;
             try
             {
-                CF.POPHost = "127.0.0.1";
-                CF.POPPort = int.Parse(server.StandardOutput.ReadLine().Split(' ')[1]);
                 pop = new PopClient(CF.POPHost, CF.POPPort, false, "bob", "secret");
                 Assert.Contains(pop, Cache.MyJobs);
                 pop.Connect();
@@ -380,7 +412,7 @@ namespace Calnodex.Tests
                 Assert.Equal("Hà Nội", mails[0].GetValue("Subject"));
                 Assert.Equal("Ann <ann@example.org>", mails[0].GetValue("From"));
                 Assert.Equal("bob@example.org", mails[0].GetValue("To"));
-                Assert.Equal(new FileInfo(Path.Combine(dir, "1.eml")).Length, Convert.ToInt64(mails[0].GetValue("Size")));
+                Assert.Equal(size1, Convert.ToInt64(mails[0].GetValue("Size")));
                 Assert.Equal(new DateTime(2026, 6, 1, 17, 0, 0), mails[0].GetValue("Date"));
                 Assert.Equal("Files", mails[1].GetValue("Subject"));
                 Assert.Equal(DateTime.MinValue, mails[1].GetValue("Date"));
@@ -396,13 +428,12 @@ namespace Calnodex.Tests
                 Environment.CurrentDirectory = oldCwd;
                 if (pop != null)
                 {
-                    pop.Stop();
                     pop.UnRegister();
                 }
                 CF.POPHost = oldHost;
                 CF.POPPort = oldPort;
                 server.Kill();
-                server.WaitForExit(3000);
+                server.WaitForExit(5000);
                 Directory.Delete(dir, true);
             }
         }
