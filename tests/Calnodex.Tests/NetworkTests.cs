@@ -329,6 +329,7 @@ namespace Calnodex.Tests
                 }
                 server.Join(10000);
                 service.Stop();
+                service.UnRegister();
                 listener.Stop();
                 Assert.Equal(2, got.Count);
                 Assert.StartsWith("OPTIONS rtsp://127.0.0.1/a RTSP/1.0\r\nCSeq: 1\r\n", got[0]);
