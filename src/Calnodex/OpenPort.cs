@@ -1,8 +1,9 @@
 /*
  * Reads the system's IPv4 TCP and UDP endpoint tables through Iphlpapi's GetExtendedTcpTable and
  * GetExtendedUdpTable (on this machine the stand-in in stubs/OpenPort.Iphlpapi.cs, the other half
- * of this partial class) and turns each native row into an Obj added to an Objs collection. Each public method calls the native function twice. The
- * first call uses a null buffer and a zero size, so the function reports the byte count it needs.
+ * of this partial class) and turns each native row into an Obj added to an Objs collection. Each
+ * public method calls the native function twice. The first call uses a null buffer and a zero
+ * size, so the function reports the byte count it needs.
  * The second call passes an unmanaged buffer of that size. The buffer starts with a 4-byte row
  * count, followed by fixed-size rows. The rows are read in sequence with PtrToStructure, and ports
  * are converted from network byte order by Revert. Null is returned when either native call does
