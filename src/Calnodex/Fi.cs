@@ -1083,9 +1083,9 @@ namespace Calnodex
                             Console.WriteLine("arrow func");
                             Tiken fun = new Tiken();
                             fun.Type = TikenType.Function;
-                            fun.Param = ls[0].Param;
+                            fun.Param = ls[0].Text;
                             fun.ParamC = RemoveComma(ToTiken(fun.Param));
-                            fun.Body = ls[1].Body;
+                            fun.Body = ls.Count == 3 && ls[2].Type == TikenType.Nhon ? ls[2].Text : "return " + ti.Text.Substring(ti.Text.IndexOf("=>") + 2);
                             fun.BodyC = Parser(fun.Body.Trim());
                             return fun;
                         }
@@ -1603,7 +1603,7 @@ namespace Calnodex
                 //Tàm gán cho value để cho hàm trả về giá trị nào đó!
                 if (i + 1 < list.Count)
                 {
-                    tmp.Value = list[i + 1].Value;
+                    tmp.Value = GetValue(curr, list[i + 1]);
                     list.RemoveAt(i + 1);
                 }
                 return;
@@ -1625,7 +1625,7 @@ namespace Calnodex
                 {
                     ki.Value = FS.Not(GetValue(curr, list[i]));
                     list.RemoveAt(i);
-                    list.Add(ki);
+                    list.Insert(i, ki);
                 }
                 return;
             }
@@ -3242,7 +3242,7 @@ namespace Calnodex
             if (ti.Param.Length > 0)
             {
                 List<Tiken> cmd = Parser(ti.Param)[0];
-
+                ti.BodyC = Parser(ti.Body.Trim());
                 object o = Run(cmd, curr);
                 while (o != null && o.Equals(true))
                 {
@@ -3433,7 +3433,7 @@ namespace Calnodex
                     o.InheritGet = true;
                     if (curr is Obj)
                     {
-                        o.Parent = (Obj)curr;
+                        o.Inherit = o.Parent = (Obj)curr;
                     }
                     if (obj is Objs)
                     {
@@ -3627,7 +3627,7 @@ namespace Calnodex
             }
             object obj = RunAllReturn(Clone(fn.BodyC), curr);
             curr1.InheritGet = false;
-            curr1.Parent = null;
+            curr1.Inherit = null;
             if (obj is Tiken)
             {
                 Tiken tr = (Tiken)obj;
