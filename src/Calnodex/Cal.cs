@@ -1383,15 +1383,15 @@ namespace Calnodex
                 object[] oos = GetEndCom(os,i);
                 if (oos.Length > 1)
                 {
-                    i += oos.Length - 1;
+                    i = EndCom(os, i);
                     Runment r = new Runment(oos);
                     os1.Add(r);
                 }else
                 {
-                    if (oos[0].ToString() != "\n")
+                    if (oos.Length == 1)
                     
                         os1.Add(oos[0]);
-                    
+                    i = EndCom(os, i);
                 }
             }
             return os1.ToArray();
@@ -1623,6 +1623,7 @@ namespace Calnodex
                             {
                                 case "\n" :
                                     os.Add(new Calnodex.F0.MathSymbol("\n"));
+                                    preCommand = null;
                                     break;
                                 case "true":
                                     os.Add(true); break;
@@ -1976,7 +1977,7 @@ namespace Calnodex
                 List<object> os = new List<object>();
                 for (int i = index; i <= end; i++)
                 {
-                    if (list[i] != netien)
+                    if (!(list[i] is F0.MathSymbol) || list[i].ToString() != netien.ToString())
                     {
                         os.Add(list[i]);
                     }

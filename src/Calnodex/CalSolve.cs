@@ -1079,13 +1079,13 @@ namespace Calnodex
                         var pS = (PartA)p;
                         var key = pS.ToString();
                         // One scope Obj is shared by every iteration and overwritten under the
-                        // loop name each pass. Its Parent is the current Obj when F.Current is
+                        // loop name each pass. Its Inherit and Parent are the current Obj when F.Current is
                         // one, and InheritGet is set on it.
                         var ss = new Obj("function");
                         ss.InheritGet = true;
                         if(F.Current != null && F.Current is Obj)
                         {
-                            ss.Parent = (Obj)F.Current;
+                            ss.Inherit = ss.Parent = (Obj)F.Current;
                         }
                         // The collection phase is wrapped alone in an array so Cal.RunM evaluates
                         // just that phase against the outer context.

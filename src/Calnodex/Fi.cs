@@ -902,6 +902,7 @@ namespace Calnodex
                 case "-=":
                 case "*=":
                 case "/=":
+                case "%=":
                     //Xử ly cuối cùng
                     return 1;
                 default:
@@ -1691,6 +1692,15 @@ namespace Calnodex
                         break;
                     case "*":
                         val = FS.Multify(GetValue(curr, w), GetValue(curr, ww));
+                        list.Remove(w);
+                        list.Remove(tmp);
+                        list.Remove(ww);
+                        ki.Value = val;
+                        list.Insert(i - 1, ki);
+                        break;
+                    case "&":
+                    case "|":
+                        val = tmp.Text == "&" ? FS.BitAnd(GetValue(curr, w), GetValue(curr, ww)) : FS.BitOr(GetValue(curr, w), GetValue(curr, ww));
                         list.Remove(w);
                         list.Remove(tmp);
                         list.Remove(ww);

@@ -24,11 +24,11 @@ namespace Calnodex
         public object Invoke(object o, object[] para)
         {
             Obj oo = new Obj("function");
-            // With InheritGet set and Parent set to F.Current (when that is an Obj), lookups can
+            // With InheritGet set and Inherit (and Parent) set to F.Current (when that is an Obj), lookups can
             // reach the caller's scope.
             oo.InheritGet = true;
             if (F.Current != null && F.Current is Obj)
-                oo.Parent = (Obj)F.Current;
+                oo.Inherit = oo.Parent = (Obj)F.Current;
             if (para.Length > 0)
             {
                 int i = 0;
