@@ -2214,6 +2214,7 @@ namespace Calnodex
                     return ((Expression)r).Eval(null);
                 }else
                 {
+                    if (r is Runment) return CalPhase(((Runment)r).Cmd);
                     return r;
                 }
             }
@@ -3914,10 +3915,10 @@ namespace Calnodex
                 {
                     if (o.Equals(Syntax.Break))
                     {
-                        return o;
+                        break;
                     }else if (o.Equals(Syntax.Return))
                     {
-                        return o;
+                        break;
                     }
                 }
             }
@@ -3996,7 +3997,7 @@ namespace Calnodex
 					if (symbol.ToString() == "±")
 					{
 						i++;
-						values.Push(FS.Negative(op[i]));
+						values.Push(FS.Negative(op[i] is PartA ? ((PartA)op[i]).GetValue() : op[i]));
 					}
 					else
 					{
