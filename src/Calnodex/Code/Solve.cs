@@ -1576,7 +1576,7 @@ namespace Calnodex.Code
                         {
                             Block cb = b.Childs[0];
                             Solve sub = new Solve();
-                            sub.DoChild(cb.Childs[0]);
+                            sub.DoChild(cb);
 
                             object bo = sub.Output;
                             if (bo != null)
