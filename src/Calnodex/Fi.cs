@@ -501,13 +501,13 @@ namespace Calnodex
                             {
                                 ti.Param = list[f].Text.Trim();
                                 i = f;
-                                if (i > list.Count) continue;
+                                if (i + 1 >= list.Count) continue;
                                 if(list[i+1].Type==TikenType.Space || list[i + 1].Type == TikenType.NewLine)
                                 {
                                     i++;
                                 }
                                 //handling next if
-                                if (i > list.Count) continue;
+                                if (i + 1 >= list.Count) continue;
                                 i++;
                                 ti.Parts = new List<Tiken>();
                                 ti.Parts.Add(list[i]);
@@ -532,7 +532,7 @@ namespace Calnodex
                                             {
                                                 i++;
                                             }
-                                            if (i > list.Count) continue;
+                                            if (i >= list.Count) continue;
                                             ti.Parts.Add(list[i]);
                                         }
                                     }
@@ -613,7 +613,7 @@ namespace Calnodex
             {
                 i++;
             }
-            if (i > list.Count) return -1;
+            if (i >= list.Count) return -1;
             if (list[i].Type == ty)
             {
                 if (ty == TikenType.Syntax && list[i].Text == te)
@@ -629,13 +629,13 @@ namespace Calnodex
         }
         static int SyntaxNextB(List<Tiken> list, int i, TikenType ty)
         {
-            if (i > list.Count) return -1;
+            if (i >= list.Count) return -1;
             //Xác định tiếp theo
             if (list[i].Type == TikenType.Space || list[i].Type == TikenType.NewLine)
             {
                 i++;
             }
-            if (i > list.Count) return -1;
+            if (i >= list.Count) return -1;
             if (list[i].Type == ty)
             {                
                 return i;
