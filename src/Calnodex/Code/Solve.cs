@@ -58,7 +58,7 @@ namespace Calnodex.Code
                     {
                         string s = b.ToString();
 
-                        if (s == ":" || s == "::" || s == ":=")
+                        if (s == ":" || s == "::")
                         {
                             i++;
                             run.Add(new Token(b.ToString()));
@@ -2345,7 +2345,7 @@ namespace Calnodex.Code
 
             CSharpCodeProvider cp = new CSharpCodeProvider();
             CompilerParameters para = new CompilerParameters();
-            para.ReferencedAssemblies.Add(Application.ExecutablePath);
+            para.ReferencedAssemblies.Add(typeof(Solve).Assembly.Location);
             para.GenerateInMemory = true;
             para.GenerateExecutable = false;
 
