@@ -3229,7 +3229,7 @@ namespace Calnodex
                         }
                         else
                         {
-                            GetValue(curr, ti.Parts[1]);
+                            return GetValue(curr, ti.Parts[1]);
                         }
                     }
                 }
@@ -3241,7 +3241,7 @@ namespace Calnodex
                     }
                     else
                     {
-                        GetValue(curr, ti.Parts[0]);
+                        return GetValue(curr, ti.Parts[0]);
                     }
                 }
             }
@@ -3290,7 +3290,7 @@ namespace Calnodex
                 }
             }
             //Excute return here!
-            List<List<Tiken>> valuec = Break(value);
+            List<List<Tiken>> valuec = value == null ? new List<List<Tiken>>() : Break(value);
             foreach (List<Tiken> list in valuec)
             {
                 object item = Run(list, curr);

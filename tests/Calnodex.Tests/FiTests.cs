@@ -59,6 +59,8 @@ namespace Calnodex.Tests
             Obj o = new Obj("ctx");
             Assert.Equal("big", Run("x=5\nif(x>3){y=\"big\"}else{y=\"small\"}\ny", o));
             Assert.Equal("small", Run("x=1\nif(x>3){y=\"big\"}else{y=\"small\"}\ny", o));
+            Assert.Equal("mid", Run("x=2\nif(x>3){\"big\"}else if(x>1){\"mid\"}", o));
+            Assert.Equal(7, Run("x=2\nif(x>1) 7", o));
         }
 
         [Fact]
@@ -86,6 +88,7 @@ namespace Calnodex.Tests
             string sw = "\nswitch(x){case 1: r=\"one\" break case 2: r=\"two\" break default: r=\"many\" break}\nr";
             Assert.Equal("two", Run("x=2" + sw, o));
             Assert.Equal("many", Run("x=7" + sw, o));
+            Assert.Null(Run("x=5\nswitch(x){case 1: r=\"one\" break}", o));
         }
 
         [Fact]

@@ -729,6 +729,35 @@ namespace Calnodex.Code
 
                 #endregion
 
+                #region += -= *= /= & | << >>
+
+                case "+=":
+                    child = SetValue(run[i - 1], FS.Add(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "-=":
+                    child = SetValue(run[i - 1], FS.Subtract(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "*=":
+                    child = SetValue(run[i - 1], FS.Multify(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "/=":
+                    child = SetValue(run[i - 1], FS.Division(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "&":
+                    child = FS.BitAnd(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+                case "|":
+                    child = FS.BitOr(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+                case "<<":
+                    child = FS.LeftShift(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+                case ">>":
+                    child = FS.RightShift(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+
+                #endregion
+
                 default:
                     break;
             }
