@@ -137,6 +137,24 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void BackslashPathReadsAFileOfTheProgramFolder()
+        {
+            string name = "cal" + Guid.NewGuid().ToString("N") + ".txt";
+            string file = System.IO.Path.Combine(CF.Path.Replace('\\', System.IO.Path.DirectorySeparatorChar), name);
+            System.IO.File.WriteAllText(file, "hello file");
+            try
+            {
+                object io = Cal.Run("f = \\" + name + "\nf", new Obj("ctx"));
+                Assert.IsType<ObjIO>(io);
+                Assert.Equal("hello file", ((ObjIO)io).Text());
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void FormulaFieldsEvalAndCastNumber()
         {
             Obj o = new Obj("ctx");
