@@ -2054,6 +2054,7 @@ namespace Calnodex
                                 }
                             }
                         }
+                        if (list.Contains(tmp)) list.Clear();
                         break;
                     default:
                         break;

@@ -61,6 +61,7 @@ namespace Calnodex.Tests
             Assert.Equal("small", Run("x=1\nif(x>3){y=\"big\"}else{y=\"small\"}\ny", o));
             Assert.Equal("mid", Run("x=2\nif(x>3){\"big\"}else if(x>1){\"mid\"}", o));
             Assert.Equal(7, Run("x=2\nif(x>1) 7", o));
+            Assert.Equal("n", Run("x=0\n(x>0)?\"p\":\"n\"", o));
         }
 
         [Fact]
@@ -194,7 +195,7 @@ namespace Calnodex.Tests
         public void ScriptWithSyntaxErrorEndsWithoutHanging()
         {
             Obj o = new Obj("ctx");
-            foreach (string bad in new string[] { "f(a){", "\"abc", "a=(1+", "if(", "x=[1,2" })
+            foreach (string bad in new string[] { "f(a){", "\"abc", "a=(1+", "if(", "x=[1,2", "(1)?2", "x>0?1:2" })
             {
                 System.Threading.Tasks.Task<object> t = System.Threading.Tasks.Task.Run(() => Run(bad, o));
                 Assert.True(t.Wait(5000), bad);
