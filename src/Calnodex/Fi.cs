@@ -2972,7 +2972,7 @@ namespace Calnodex
                         
                         if (ti.Type == TikenType.Expression)
                         {
-                            string s = Run(ti.Childs, o).ToString();
+                            string s = Convert.ToString(Run(ti.Childs, o));
                             if (s.IndexOf("${") >= 0)
                             {
                                 s = Template(s, o);

@@ -202,6 +202,7 @@ namespace Calnodex.Tests
             Obj o = new Obj("ctx");
             Assert.Null(Cal.Run("nosuch", o));
             Assert.Equal(1, Cal.Run("nosuch + 1", o));
+            Assert.Equal("Error:if", Cal.Run("if (x", o));
             foreach (string bad in new string[] { "a = (1 +", "if (", "x = [1, 2", "f = { p0", "\"abc" })
             {
                 System.Threading.Tasks.Task<object> t = System.Threading.Tasks.Task.Run(() => Cal.Run(bad, o));

@@ -140,7 +140,7 @@ namespace Calnodex.Tests
             Assert.Equal("Hi Ann!", Run("t=`Hi ${name}!`\nt(this)", o));
             Assert.Equal("Hi Bo", Run("<b>Hi ${n}</b>\nb({n=\"Bo\"})", o));
             Objs list = F.TextToObjs("a: n=\"x\"\nb: n=\"y\"");
-            Assert.Equal("[x][y]", Fi.TemplateList("[${n}]", list));
+            Assert.Equal("[x][y]", Fi.TemplateList("[${n}${nosuch}]", list));
         }
 
         [Fact]
