@@ -117,6 +117,9 @@ namespace Calnodex.Tests
             Block b = new Block("price*num");
             b.ParserChild();
             Assert.Equal(32, items.SumCu(b));
+            LObj objs = items.GetKinds("{v=3}");
+            Assert.Equal(3, objs.Count);
+            Assert.All(objs, k => Assert.Equal(3, ((Obj)k).GetValue("v")));
         }
 
         [Fact]

@@ -1367,6 +1367,7 @@ namespace Calnodex.Code
                         Solve s1 = new Solve();
                         b.Type = BlockType.None;
                         s1.DoChild(b);
+                        b.Type = BlockType.Brace;
                         Print();
 
                         F.Current = cp;
