@@ -203,6 +203,24 @@ namespace Calnodex.Tests
             Assert.Null(Run("f(a){", o));
         }
 
+        // The example script opened as the program opens it: its window shows the computed values.
+        [Fact]
+        public void ExampleScriptShowsItsValuesInTheWindow()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            string file = Path.GetFullPath(Path.Combine(dir, "..", "..", "..", "..", "..", "examples", "script.t"));
+            using (F21 form = new F21(file))
+            {
+                Objs labels = (Objs)Run("$$(\"tag==\\\"label\\\"\")", new Obj("ctx"));
+                string shown = "";
+                foreach (Obj l in labels)
+                {
+                    shown += l.GetValue("text") + "|";
+                }
+                Assert.Equal("Sum of squares of 1..4: 30|5 factorial: 120|The sum is: big|Template: Hello Calnodex!|", shown);
+            }
+        }
+
         [Fact]
         public void DollarSelectorsFindElementsOfTheMainWindow()
         {
