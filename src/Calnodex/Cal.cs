@@ -1383,15 +1383,15 @@ namespace Calnodex
                 object[] oos = GetEndCom(os,i);
                 if (oos.Length > 1)
                 {
-                    i += oos.Length - 1;
+                    i = EndCom(os, i);
                     Runment r = new Runment(oos);
                     os1.Add(r);
                 }else
                 {
-                    if (oos[0].ToString() != "\n")
+                    if (oos.Length == 1)
                     
                         os1.Add(oos[0]);
-                    
+                    i = EndCom(os, i);
                 }
             }
             return os1.ToArray();
@@ -1623,6 +1623,7 @@ namespace Calnodex
                             {
                                 case "\n" :
                                     os.Add(new Calnodex.F0.MathSymbol("\n"));
+                                    preCommand = null;
                                     break;
                                 case "true":
                                     os.Add(true); break;
@@ -1976,7 +1977,7 @@ namespace Calnodex
                 List<object> os = new List<object>();
                 for (int i = index; i <= end; i++)
                 {
-                    if (list[i] != netien)
+                    if (!(list[i] is F0.MathSymbol) || list[i].ToString() != netien.ToString())
                     {
                         os.Add(list[i]);
                     }
@@ -2213,6 +2214,7 @@ namespace Calnodex
                     return ((Expression)r).Eval(null);
                 }else
                 {
+                    if (r is Runment) return CalPhase(((Runment)r).Cmd);
                     return r;
                 }
             }
@@ -3913,10 +3915,10 @@ namespace Calnodex
                 {
                     if (o.Equals(Syntax.Break))
                     {
-                        return o;
+                        break;
                     }else if (o.Equals(Syntax.Return))
                     {
-                        return o;
+                        break;
                     }
                 }
             }
@@ -3995,7 +3997,7 @@ namespace Calnodex
 					if (symbol.ToString() == "±")
 					{
 						i++;
-						values.Push(FS.Negative(op[i]));
+						values.Push(FS.Negative(op[i] is PartA ? ((PartA)op[i]).GetValue() : op[i]));
 					}
 					else
 					{

@@ -501,13 +501,13 @@ namespace Calnodex
                             {
                                 ti.Param = list[f].Text.Trim();
                                 i = f;
-                                if (i > list.Count) continue;
+                                if (i + 1 >= list.Count) continue;
                                 if(list[i+1].Type==TikenType.Space || list[i + 1].Type == TikenType.NewLine)
                                 {
                                     i++;
                                 }
                                 //handling next if
-                                if (i > list.Count) continue;
+                                if (i + 1 >= list.Count) continue;
                                 i++;
                                 ti.Parts = new List<Tiken>();
                                 ti.Parts.Add(list[i]);
@@ -532,7 +532,7 @@ namespace Calnodex
                                             {
                                                 i++;
                                             }
-                                            if (i > list.Count) continue;
+                                            if (i >= list.Count) continue;
                                             ti.Parts.Add(list[i]);
                                         }
                                     }
@@ -613,7 +613,7 @@ namespace Calnodex
             {
                 i++;
             }
-            if (i > list.Count) return -1;
+            if (i >= list.Count) return -1;
             if (list[i].Type == ty)
             {
                 if (ty == TikenType.Syntax && list[i].Text == te)
@@ -629,13 +629,13 @@ namespace Calnodex
         }
         static int SyntaxNextB(List<Tiken> list, int i, TikenType ty)
         {
-            if (i > list.Count) return -1;
+            if (i >= list.Count) return -1;
             //Xác định tiếp theo
             if (list[i].Type == TikenType.Space || list[i].Type == TikenType.NewLine)
             {
                 i++;
             }
-            if (i > list.Count) return -1;
+            if (i >= list.Count) return -1;
             if (list[i].Type == ty)
             {                
                 return i;
@@ -902,6 +902,7 @@ namespace Calnodex
                 case "-=":
                 case "*=":
                 case "/=":
+                case "%=":
                     //Xử ly cuối cùng
                     return 1;
                 default:
@@ -1083,9 +1084,9 @@ namespace Calnodex
                             Console.WriteLine("arrow func");
                             Tiken fun = new Tiken();
                             fun.Type = TikenType.Function;
-                            fun.Param = ls[0].Param;
+                            fun.Param = ls[0].Text;
                             fun.ParamC = RemoveComma(ToTiken(fun.Param));
-                            fun.Body = ls[1].Body;
+                            fun.Body = ls.Count == 3 && ls[2].Type == TikenType.Nhon ? ls[2].Text : "return " + ti.Text.Substring(ti.Text.IndexOf("=>") + 2);
                             fun.BodyC = Parser(fun.Body.Trim());
                             return fun;
                         }
@@ -1603,7 +1604,7 @@ namespace Calnodex
                 //Tàm gán cho value để cho hàm trả về giá trị nào đó!
                 if (i + 1 < list.Count)
                 {
-                    tmp.Value = list[i + 1].Value;
+                    tmp.Value = GetValue(curr, list[i + 1]);
                     list.RemoveAt(i + 1);
                 }
                 return;
@@ -1625,7 +1626,7 @@ namespace Calnodex
                 {
                     ki.Value = FS.Not(GetValue(curr, list[i]));
                     list.RemoveAt(i);
-                    list.Add(ki);
+                    list.Insert(i, ki);
                 }
                 return;
             }
@@ -1691,6 +1692,15 @@ namespace Calnodex
                         break;
                     case "*":
                         val = FS.Multify(GetValue(curr, w), GetValue(curr, ww));
+                        list.Remove(w);
+                        list.Remove(tmp);
+                        list.Remove(ww);
+                        ki.Value = val;
+                        list.Insert(i - 1, ki);
+                        break;
+                    case "&":
+                    case "|":
+                        val = tmp.Text == "&" ? FS.BitAnd(GetValue(curr, w), GetValue(curr, ww)) : FS.BitOr(GetValue(curr, w), GetValue(curr, ww));
                         list.Remove(w);
                         list.Remove(tmp);
                         list.Remove(ww);
@@ -2044,6 +2054,7 @@ namespace Calnodex
                                 }
                             }
                         }
+                        if (list.Contains(tmp)) list.Clear();
                         break;
                     default:
                         break;
@@ -2961,7 +2972,7 @@ namespace Calnodex
                         
                         if (ti.Type == TikenType.Expression)
                         {
-                            string s = Run(ti.Childs, o).ToString();
+                            string s = Convert.ToString(Run(ti.Childs, o));
                             if (s.IndexOf("${") >= 0)
                             {
                                 s = Template(s, o);
@@ -3219,7 +3230,7 @@ namespace Calnodex
                         }
                         else
                         {
-                            GetValue(curr, ti.Parts[1]);
+                            return GetValue(curr, ti.Parts[1]);
                         }
                     }
                 }
@@ -3231,7 +3242,7 @@ namespace Calnodex
                     }
                     else
                     {
-                        GetValue(curr, ti.Parts[0]);
+                        return GetValue(curr, ti.Parts[0]);
                     }
                 }
             }
@@ -3242,7 +3253,7 @@ namespace Calnodex
             if (ti.Param.Length > 0)
             {
                 List<Tiken> cmd = Parser(ti.Param)[0];
-
+                ti.BodyC = Parser(ti.Body.Trim());
                 object o = Run(cmd, curr);
                 while (o != null && o.Equals(true))
                 {
@@ -3280,7 +3291,7 @@ namespace Calnodex
                 }
             }
             //Excute return here!
-            List<List<Tiken>> valuec = Break(value);
+            List<List<Tiken>> valuec = value == null ? new List<List<Tiken>>() : Break(value);
             foreach (List<Tiken> list in valuec)
             {
                 object item = Run(list, curr);
@@ -3433,7 +3444,7 @@ namespace Calnodex
                     o.InheritGet = true;
                     if (curr is Obj)
                     {
-                        o.Parent = (Obj)curr;
+                        o.Inherit = o.Parent = (Obj)curr;
                     }
                     if (obj is Objs)
                     {
@@ -3627,7 +3638,7 @@ namespace Calnodex
             }
             object obj = RunAllReturn(Clone(fn.BodyC), curr);
             curr1.InheritGet = false;
-            curr1.Parent = null;
+            curr1.Inherit = null;
             if (obj is Tiken)
             {
                 Tiken tr = (Tiken)obj;

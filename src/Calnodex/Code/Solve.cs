@@ -58,7 +58,7 @@ namespace Calnodex.Code
                     {
                         string s = b.ToString();
 
-                        if (s == ":" || s == "::" || s == ":=")
+                        if (s == ":" || s == "::")
                         {
                             i++;
                             run.Add(new Token(b.ToString()));
@@ -729,6 +729,35 @@ namespace Calnodex.Code
 
                 #endregion
 
+                #region += -= *= /= & | << >>
+
+                case "+=":
+                    child = SetValue(run[i - 1], FS.Add(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "-=":
+                    child = SetValue(run[i - 1], FS.Subtract(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "*=":
+                    child = SetValue(run[i - 1], FS.Multify(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "/=":
+                    child = SetValue(run[i - 1], FS.Division(GetValue(run[i - 1]), GetValue(run[i + 1])));
+                    break;
+                case "&":
+                    child = FS.BitAnd(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+                case "|":
+                    child = FS.BitOr(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+                case "<<":
+                    child = FS.LeftShift(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+                case ">>":
+                    child = FS.RightShift(GetValue(run[i - 1]), GetValue(run[i + 1]));
+                    break;
+
+                #endregion
+
                 default:
                     break;
             }
@@ -1338,6 +1367,7 @@ namespace Calnodex.Code
                         Solve s1 = new Solve();
                         b.Type = BlockType.None;
                         s1.DoChild(b);
+                        b.Type = BlockType.Brace;
                         Print();
 
                         F.Current = cp;
@@ -1576,7 +1606,7 @@ namespace Calnodex.Code
                         {
                             Block cb = b.Childs[0];
                             Solve sub = new Solve();
-                            sub.DoChild(cb.Childs[0]);
+                            sub.DoChild(cb);
 
                             object bo = sub.Output;
                             if (bo != null)
@@ -2345,7 +2375,7 @@ namespace Calnodex.Code
 
             CSharpCodeProvider cp = new CSharpCodeProvider();
             CompilerParameters para = new CompilerParameters();
-            para.ReferencedAssemblies.Add(Application.ExecutablePath);
+            para.ReferencedAssemblies.Add(typeof(Solve).Assembly.Location);
             para.GenerateInMemory = true;
             para.GenerateExecutable = false;
 
