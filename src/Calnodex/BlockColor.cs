@@ -308,7 +308,8 @@ namespace Calnodex
             IntPtr iptr = bd.Scan0;
             int oi = bd.Stride * h;
            
-            System.Runtime.InteropServices.Marshal.Copy(map, 0, iptr, map.Length);
+            for (int y = 0; y < h; y++)
+                System.Runtime.InteropServices.Marshal.Copy(map, y * w * byteOfColor, iptr + y * bd.Stride, w * byteOfColor);
             bt.UnlockBits(bd);
             return bt;
 

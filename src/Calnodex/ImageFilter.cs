@@ -72,6 +72,13 @@ namespace Calnodex
         {
 
             Affer = (System.Drawing.Bitmap)Before.Clone();
+            for (int y = 0; y < Affer.Height; y++)
+                for (int x = 0; x < Affer.Width; x++)
+                {
+                    System.Drawing.Color p = Affer.GetPixel(x, y);
+                    int v = (p.R * 299 + p.G * 587 + p.B * 114) / 1000;
+                    Affer.SetPixel(x, y, System.Drawing.Color.FromArgb(p.A, v, v, v));
+                }
         }
     }
 

@@ -23,7 +23,7 @@ namespace Calnodex
                         System.Drawing.Color p = bmp.GetPixel(Col, Row);
                         if (!IsSkin(p))
                         {
-                            bmp.SetPixel(Col, Row, p);
+                            bmp.SetPixel(Col, Row, Color.Black);
                         }
                     }
             }

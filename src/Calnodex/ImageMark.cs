@@ -28,7 +28,7 @@ BitmapData bmpData = bmp.LockBits(new Rectangle(0,0,bmp.Width,bmp.Height),ImageL
 int pixStep = (Image.GetPixelFormatSize(bmp.PixelFormat))/8;
 
 Height = bmpData.Height;
-Width = bmpData.Width * pixStep;
+Width = bmpData.Width;
 byte* pt = (byte*)(void*)bmpData.Scan0;
 Mark = new bool[ Height * Width ];
 int k = 0;
@@ -41,7 +41,7 @@ if ( pixStep == 3 )
 	{
 		byte *row = (byte *)((nint)pt + (nint)y * (nint)bmpData.Stride);
 		int x = 0;
-		for ( int i = 0; i < Width; i+=pixStep )
+		for ( int i = 0; i < Width * pixStep; i+=pixStep )
 		{
 			byte blue  = row[i];
 			byte green = row[i+1];
@@ -60,7 +60,7 @@ if ( pixStep == 4 )
 	{
 		byte *row = (byte *)((nint)pt + (nint)y * (nint)bmpData.Stride);
 		int x = 0;
-		for ( int i = 0; i < Width; i+=pixStep )
+		for ( int i = 0; i < Width * pixStep; i+=pixStep )
 		{
 			byte blue  = row[i];
 			byte green = row[i+1];
@@ -114,7 +114,7 @@ if ( y < 0 ) y = 0;
 if ( width > Width ) width = Width;
 if ( height > Height ) height = Height;
 
-for ( int i = x; i < width; i++ )
+for ( int i = y; i < height; i++ )
 {
 for ( int j = x; j < width; j++ )
 {
@@ -130,7 +130,7 @@ if ( y < 0 ) y = 0;
 if ( width > Width ) width = Width;
 if ( height > Height ) height = Height;
 
-for ( int i = x; i < width; i++ )
+for ( int i = y; i < height; i++ )
 {
 for ( int j = x; j < width; j++ )
 {

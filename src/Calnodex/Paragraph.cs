@@ -11,7 +11,7 @@ namespace Calnodex
         {
             int num1 = 0;
             List<PointerM> pointerMList = new List<PointerM>();
-            for (int index = 1; index < content.Length; ++index)
+            for (int index = 0; index < content.Length; ++index)
             {
                 switch (content[index])
                 {
@@ -24,7 +24,7 @@ namespace Calnodex
                     default:
                         continue;
                 }
-                if (index - 1 - num1 > 0)
+                if (index - num1 > 0)
                 {
                     PointerM pointerM = new PointerM(num1, index - num1);
                     pointerMList.Add(pointerM);

@@ -603,7 +603,7 @@ namespace Calnodex
 
         public SvgObj GetById(string id)
         {
-            if (_Id.ToLower() == id)
+            if (_Id.ToLower() == id.ToLower())
             {
                 return this;
             }
@@ -620,7 +620,7 @@ namespace Calnodex
 
         public SvgObj GetByName(string name)
         {
-            if (_Name.ToLower() == name)
+            if (_Name.ToLower() == name.ToLower())
             {
                 return this;
             }

@@ -129,7 +129,7 @@ namespace Calnodex.Chart
         public void CalAB(float height)
         {
             MaxMin();
-            float C = m10(Max);
+            float C = height / m10(Max);
             float B = m10(Min);
             A.Clear();
             for (int i = 0; i < Keys.Count; i++)

@@ -31,6 +31,11 @@ namespace Calnodex.Draw
     public static DrawObj hover1;
     public static DrawContainerObj ca;
     public static Font DefaultFont = new Font("Arial", 14);
+    /// <summary>
+    /// Folder address of DrawDemo's two web images, from CALNODEX_DEMO_IMAGES, else a web server
+    /// on this machine; when nothing answers there the images stay blank.
+    /// </summary>
+    public static string DemoImages = Environment.GetEnvironmentVariable("CALNODEX_DEMO_IMAGES") ?? "http://127.0.0.1:8093/webp/gallery/";
 
     public static void Draw(Graphics g, DrawObj obj)//形状撑满
     {
@@ -138,9 +143,9 @@ namespace Calnodex.Draw
 
         //文件
         ca = new DrawContainerObj(0, 0, 430, 400, Color.Yellow);
-        DrawImageObj i1 = new DrawImageObj(0, 0, 80, "https://www.gstatic.com/webp/gallery/5.jpg");
+        DrawImageObj i1 = new DrawImageObj(0, 0, 80, DemoImages + "5.jpg");
 
-        DrawImageObj i2 = new DrawImageObj(0, 0, 14, "https://www.gstatic.com/webp/gallery/1.jpg");
+        DrawImageObj i2 = new DrawImageObj(0, 0, 14, DemoImages + "1.jpg");
 
         DrawTextObj tx = new DrawTextObj(0, 100, "Hello World", Color.Cornsilk, 60);
         DrawTextBoxObj tx1 = new DrawTextBoxObj(F.Random(100), F.Random(30), 400, 50 + F.Random(30), F.Random().ToString() + "\r\n" + F.Random(88888).ToString(), Color.Red);
@@ -163,6 +168,7 @@ namespace Calnodex.Draw
         r.Add(tx2);
         r.Thick = 3;
         r.SetRound(30);
+        cha.Add(r);
         cha.Add(pointer);
       }
       k++;
