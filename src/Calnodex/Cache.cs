@@ -371,7 +371,7 @@ namespace Calnodex
             string fileName = F.ToFileNameUnique(path);
             if (!Images.ContainsKey(fileName) && path.StartsWith("http"))
             {
-                string filename = CF.PathTemp + "\\" + fileName;
+                string filename = F.DataLocalPath(CF.PathTemp + "\\" + fileName);
                 if (File.Exists(filename))
                 {
                     Images.Add(fileName, Image.FromFile(filename));
@@ -634,7 +634,7 @@ namespace Calnodex
             try
             {
 
-                string file = CF.PathTemp + "\\" + Path;
+                string file = F.DataLocalPath(CF.PathTemp + "\\" + Path);
     
                 using (var ms = new MemoryStream(e.Result))
                 {

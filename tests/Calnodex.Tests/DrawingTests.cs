@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Calnodex;
 using Calnodex.Chart;
 using Calnodex.Draw;
@@ -144,6 +146,44 @@ namespace Calnodex.Tests
             {
                 DrawOn.DemoImages = old;
                 DrawOn.cha = null;
+            }
+        }
+
+        // Job 1: an image shape with a web address gets a blank image at once; Cache fetches the
+        // image from this machine into its Temp folder, and the next shape of that address shows it.
+        [Fact]
+        public void WebImageComesThroughCacheForLaterShapes()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            MemoryStream png = new MemoryStream();
+            new Bitmap(30, 20).Save(png, ImageFormat.Png);
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            server.BeginGetContext(r =>
+            {
+                HttpListenerContext c = server.EndGetContext(r);
+                c.Response.OutputStream.Write(png.ToArray(), 0, (int)png.Length);
+                c.Response.Close();
+            }, null);
+            string url = "http://127.0.0.1:" + port + "/pic.png";
+            string file = Path.Combine(CF.Path, "Temp", F.ToFileNameUnique(url));
+            try
+            {
+                Assert.Equal(1, new DrawImageObj(0, 0, 50, 50, url).img.Width);
+                for (int i = 0; i < 100 && !File.Exists(file); i++)
+                    System.Threading.Thread.Sleep(50);
+                System.Threading.Thread.Sleep(200);
+                Assert.Equal(30, new DrawImageObj(0, 0, 100, url).Width);
+            }
+            finally
+            {
+                server.Close();
+                Cache.Images.Remove(F.ToFileNameUnique(url));
+                File.Delete(file);
             }
         }
 
