@@ -59,7 +59,7 @@ namespace Calnodex
         float _CharSpace = 0;
         bool _WrapText = false;
 
-        float _Track = 0;
+        float _Track = float.NaN;
 
         public SolidBrush TextBrush;
         public SolidBrush BackColor;

@@ -200,6 +200,8 @@ namespace Calnodex.Tests
             SvgObj tri = new SvgObj(root);
             root.Childs.Add(tri);
             tri.Parser("Tag='path' D='M 0 0 L 40 0 L 0 40 Z' Left=100 Top=50 Fill='#00ff00'");
+            SvgObj line = new SvgObj();
+            line.Parser("Tag='line' X1=20 Y1=95 X2=90 Y2=95 Stroke='black' StrokeWidth=3");
             root.X = 10;
             root.UpdateLoc();
             Assert.Equal(30, box.X);
@@ -210,12 +212,14 @@ namespace Calnodex.Tests
             {
                 g.Clear(Color.White);
                 F1.Draw1.DrawSvg(g, root);
+                F1.Draw1.DrawSvg(g, line);
             }
             Assert.True(IsColor(bmp, 15, 5, Color.Red));
             Assert.True(IsColor(bmp, 50, 25, Color.Blue));
             Assert.True(IsColor(bmp, 115, 55, Color.Lime));
             Assert.True(IsColor(bmp, 145, 85, Color.Red));
             Assert.True(IsColor(bmp, 5, 5, Color.White));
+            Assert.True(IsColor(bmp, 50, 95, Color.Black));
 
             Assert.Same(box, root.GetById("Box"));
             Assert.Same(box, root.GetByName("first"));
