@@ -21,14 +21,6 @@ namespace Calnodex
             Notify("Save file:" + path);
         }
 
-        /// <summary>
-        /// A value written as script code (see ToViewCodeString), e.g. "ann" gives "\"ann\"".
-        /// </summary>
-        public static string ToValueString(object value)
-        {
-            return ToViewCodeString(value);
-        }
-
         public static byte[] BitmapToPng(Bitmap bmp)
         {
             using (MemoryStream ms = new MemoryStream())

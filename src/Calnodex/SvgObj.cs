@@ -59,7 +59,7 @@ namespace Calnodex
         float _CharSpace = 0;
         bool _WrapText = false;
 
-        float _Track = 0;
+        float _Track = float.NaN;
 
         public SolidBrush TextBrush;
         public SolidBrush BackColor;
@@ -603,7 +603,7 @@ namespace Calnodex
 
         public SvgObj GetById(string id)
         {
-            if (_Id.ToLower() == id)
+            if (_Id.ToLower() == id.ToLower())
             {
                 return this;
             }
@@ -620,7 +620,7 @@ namespace Calnodex
 
         public SvgObj GetByName(string name)
         {
-            if (_Name.ToLower() == name)
+            if (_Name.ToLower() == name.ToLower())
             {
                 return this;
             }
