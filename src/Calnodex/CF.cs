@@ -30,6 +30,23 @@ namespace Calnodex
             get { return Path + "\\Temp"; }
         }
 
+        /// <summary>
+        /// Path\Mail: while SMTPHost is empty, F.SendAttachMail writes each mail here as an
+        /// .eml file instead of sending it.
+        /// </summary>
+        public static string PathMail
+        {
+            get { return Path + "\\Mail"; }
+        }
+
+        /// <summary>
+        /// The SMTP server F.SendAttachMail sends through (empty: write to PathMail), its port and
+        /// the sender address.
+        /// </summary>
+        public static string SMTPHost = "";
+        public static int SMTPPort = 25;
+        public static string MailFrom = "calnodex@localhost";
+
         public static string POPHost = "localhost";
         public static int POPPort = 995;
 

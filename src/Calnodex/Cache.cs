@@ -130,7 +130,8 @@ namespace Calnodex
         public static string ToFullFileName(string filename)
         {
             #region 完全路径
-            if (filename.StartsWith("\\\\"))
+            // On Linux a full path may come as "/x/y" or, after the '/' to '\\' swap, as "\\x\\y".
+            if (filename.StartsWith("\\\\") || filename.StartsWith("/") || (Path.DirectorySeparatorChar == '/' && filename.StartsWith("\\") && Directory.Exists(Path.GetDirectoryName(filename.Replace('\\', '/')))))
             {
                 return filename;
             }

@@ -1,6 +1,7 @@
 /*
  * The start: "Calnodex.exe [file]" opens the main window F21, which runs the given script or
- * markup file in its document (a blank document without one).
+ * markup file in its document (a blank document without one). "Calnodex.exe -web PORT" runs the
+ * web server (WebBase) on that port instead, serving the program's folder, until stopped.
  */
 using System;
 using System.Windows.Forms;
@@ -12,6 +13,13 @@ namespace Calnodex
         [STAThread]
         static void Main(string[] args)
         {
+            if (args.Length > 1 && args[0] == "-web")
+            {
+                // "-web PORT": the web server on CF.Path with the user table user.sellanex.
+                F.UserIO = Cache.GetFile("user.sellanex");
+                new WebBase(int.Parse(args[1]));
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             string file = args.Length > 0 ? args[0] : "";

@@ -1,6 +1,5 @@
 using System;
 using Calnodex.F0;
-using Calnodex.Extent;
 using System.Security.Cryptography;
 
 namespace Calnodex {

@@ -748,13 +748,17 @@ namespace Calnodex
                         StringBuilder sbf = new StringBuilder();
                         try
                         {
-                            MethodInfo mts = request.App.GetType().GetMethod(function);
+                            MethodInfo mts = function == "Handle" ? null : request.App.GetType().GetMethod(function);
                             if (mts == null)
                             {
                                 mts = typeof(WebFunc).GetMethod(function);
                                 if (mts != null)
                                 {
                                     sbf.Append(mts.Invoke(this, new object[] { this, sender, request }));
+                                }
+                                else
+                                {
+                                    sbf.Append("Not exit function " + function);
                                 }
                             }
                             else if (mts != null)
@@ -794,11 +798,13 @@ namespace Calnodex
                             else
                             {
                                 sbh.Append("Not exit handle "+handle);
+                                sender.Send(NetData.MessageOnWeb(sbh.ToString(), "404", "text"));
                             }
                         }
                         catch (Exception ex)
                         {
                             sbh.Append(ex.Message);
+                            sender.Send(NetData.MessageOnWeb(sbh.ToString(), "404", "text"));
                         }
                         return;
                     case "app":
@@ -1287,7 +1293,7 @@ namespace Calnodex
                     F.UserIO.ReLoad();
                 }
                 Objs users = F.UserIO.Data;
-                if (!users.ContainValue("username", mode))
+                if (!users.Key.ContainsKey(mode))
                 {
                     F.UserIO.OpenAndWrite();
 
@@ -1322,7 +1328,7 @@ namespace Calnodex
                     string ppass = (string)F.IfNull(request.User.GetValue("password"), "");
                     if (ppass.Length > 0)
                     {
-                        string p = WP.PasswordHash(request.User.ID, oldpassword, "");
+                        string p = WP.PasswordHash((string)request.User.GetValue("username"), oldpassword, "");
                         if (!WP.ComparePassword(ppass, p))
                         {
                             request.RunScript = "notify('Old Password incorrect')";
@@ -1330,7 +1336,7 @@ namespace Calnodex
                             return "";
                         }
                     }
-                    request.User.SetValue("password", WP.SavePassword(WP.PasswordHash(request.User.ID, password, "")));
+                    request.User.SetValue("password", WP.SavePassword(WP.PasswordHash((string)request.User.GetValue("username"), password, "")));
                     F.UserIO.Save();
                     request.RunScript = "notify('Change password successful')";
                 }
@@ -1554,7 +1560,7 @@ namespace Calnodex
         }
         string CheckAccess(ConThread sender, Webmo request, string path)
         {
-            FileInfo fi = new FileInfo(path);
+            FileInfo fi = new FileInfo(path.Replace('\\', System.IO.Path.DirectorySeparatorChar));
             string aPath = fi.Directory.FullName;
             if (File.Exists(aPath+"//access.txt"))
             {
@@ -3092,7 +3098,7 @@ namespace Calnodex
                             {
                                 MethodInfo mte = typeof(AppGet).GetMethod(list1.Content);
                                 MySession s =new MySession();
-                                s.Load(null, request);
+                                s.Load(this, request);
                                 if (mte != null)
                                 {
                                     sb.Append(mte.Invoke(null, new object[] { sender, s }));
@@ -3107,9 +3113,11 @@ namespace Calnodex
                             try
                             {
                                 MethodInfo mte = typeof(AppHandle).GetMethod(list1.Content);
+                                MySession s = new MySession();
+                                s.Load(this, request);
                                 if (mte != null)
                                 {
-                                    mte.Invoke(null, new object[] { sender, request });
+                                    mte.Invoke(null, new object[] { sender, s });
                                 }
                             }
                             catch (Exception ex)
@@ -3121,9 +3129,11 @@ namespace Calnodex
                             try
                             {
                                 MethodInfo mte = typeof(AppHandle).GetMethod(list1.Content);
+                                MySession s = new MySession();
+                                s.Load(this, request);
                                 if (mte != null)
                                 {
-                                    sb.Append(mte.Invoke(null, new object[] { sender, request }));
+                                    sb.Append(mte.Invoke(null, new object[] { sender, s }));
                                 }
                             }
                             catch (Exception ex)

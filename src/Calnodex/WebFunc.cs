@@ -177,7 +177,7 @@ namespace Calnodex
             var child = F.IfNull(request.Get["child"], "").ToString() == "true";
             var path = F.IfNull(request.Get["path"], request.Url).ToString();
             request.ContentType = "text/json";
-            return AppJSON.GetFiles(Path.Combine(server.Path, path), "", filter, sort, child, exts, when);
+            return AppJSON.GetFiles(server.Path, path, filter, sort, child, exts, when);
         }
 
         public static string Folders(WebBase server, ConThread sender, Webmo request)
@@ -189,7 +189,7 @@ namespace Calnodex
             var child = F.IfNull(request.Get["child"], "").ToString() == "true";
             request.ContentType = "text/json";
             var path = F.IfNull(request.Get["path"], request.Url).ToString();
-            return AppJSON.GetFolders(Path.Combine(server.Path, path), "", filter, sort, child);
+            return AppJSON.GetFolders(server.Path, path, filter, sort, child);
         }
 
         public static string QR(WebBase server, ConThread sender, Webmo request)
@@ -485,7 +485,7 @@ namespace Calnodex
                             }
                             if (between > 0)
                             {
-                                data = data.Bottom(between);
+                                data = data.Top(between);
                             }
                             if (bottom > 0)
                             {

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text ;
 using System.Net;
 using System.Net.Sockets ;
-using Calnodex.Library;
 
 namespace Calnodex
 {

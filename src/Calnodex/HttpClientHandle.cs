@@ -1,0 +1,4 @@
+namespace Calnodex
+{
+    public delegate void HttpClientHandle(HttpClient sender, byte[] data);
+}

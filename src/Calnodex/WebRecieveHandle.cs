@@ -1,0 +1,4 @@
+namespace Calnodex
+{
+    public delegate void WebRecieveHandle(ConThread sender, Webmo request);
+}
