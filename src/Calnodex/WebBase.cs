@@ -841,6 +841,7 @@ namespace Calnodex
             }
             #endregion
             string respondePath = Path + "\\" + url;
+            request.Url = url;
             if (i > 0)
             {
                 string http = url.Substring(0, i);
