@@ -1,0 +1,291 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Calnodex;
+using Xunit;
+
+namespace Calnodex.Tests
+{
+    // A real WebBase on a free loopback port serving a temp folder, with a temp user table.
+    public class WebServerFixture : IDisposable
+    {
+        public WebBase Server;
+        public string Root;
+        public string Url;
+        public string Key;
+        ObjIO oldUsers;
+
+        public WebServerFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "web-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(Root, "sub"));
+            Directory.CreateDirectory(Path.Combine(Root, "Resource"));
+            File.WriteAllText(Path.Combine(Root, "a.txt"), "hello world");
+            File.WriteAllText(Path.Combine(Root, "i.svg"), "<svg width=\"4\"></svg>");
+            File.WriteAllText(Path.Combine(Root, "items.csv"), "id,name,price\n1,apple,3\n2,pear,5\n3,plum,7\n");
+            File.WriteAllText(Path.Combine(Root, "c.csv"), "id,name,price\n1,apple,3\n2,pear,5\n3,plum,7\n");
+            File.WriteAllText(Path.Combine(Root, "sub", "index.html"), "<p>index</p>");
+            File.WriteAllText(Path.Combine(Root, "sub", "y.txt"), "y");
+            File.WriteAllText(Path.Combine(Root, "sub", "x.sec"), "secret");
+            File.WriteAllText(Path.Combine(Root, "sub", "access.txt"), "*.sec deny\n");
+            File.WriteAllText(Path.Combine(Root, "Resource", "t.html"), "<b>{t#1+2}</b>");
+            File.WriteAllText(Path.Combine(Root, "Resource", "router.txt"), "home==>a.txt\n");
+            using (Bitmap b = new Bitmap(8, 6))
+            {
+                using (Graphics g = Graphics.FromImage(b))
+                {
+                    g.Clear(Color.Red);
+                }
+                b.Save(Path.Combine(Root, "p.png"), System.Drawing.Imaging.ImageFormat.Png);
+            }
+            oldUsers = F.UserIO;
+            F.UserIO = Cache.GetFile(Path.Combine(Root, "users.sellanex"));
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Server = new WebBase(port);
+            Server.Path = Root;
+            Server.PathWeb = Path.Combine(Root, "Resource");
+            Url = "http://127.0.0.1:" + port + "/";
+            System.Threading.Thread.Sleep(300);
+            Key = WebTests.Call(this, "POST", "func/Register", "username=ann&password=pw1", null).Body;
+            WebTests.Call(this, "GET", "func/Router", null, null);
+        }
+
+        public void Dispose()
+        {
+            Server.Server.Stop();
+            F.UserIO = oldUsers;
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    public class WebTests : IClassFixture<WebServerFixture>
+    {
+        WebServerFixture web;
+
+        public WebTests(WebServerFixture fixture)
+        {
+            web = fixture;
+        }
+
+        public class Reply
+        {
+            public int Status;
+            public WebHeaderCollection Headers;
+            public byte[] Data;
+            public string Body { get { return Encoding.UTF8.GetString(Data); } }
+        }
+
+        public static Reply Call(WebServerFixture web, string method, string url, string body, string key, int[] range = null)
+        {
+            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(web.Url + url);
+            r.Method = method;
+            r.KeepAlive = false;
+            r.AllowAutoRedirect = false;
+            r.Timeout = 10000;
+            if (key != null)
+            {
+                r.Headers.Add("Cookie", "session=" + key);
+            }
+            if (range != null)
+            {
+                r.AddRange(range[0], range[1]);
+            }
+            if (method == "PROPFIND")
+            {
+                r.Headers.Add("Depth", "1");
+            }
+            if (body != null)
+            {
+                byte[] b = Encoding.UTF8.GetBytes(body);
+                r.ContentType = "application/x-www-form-urlencoded";
+                r.ContentLength = b.Length;
+                using (Stream s = r.GetRequestStream())
+                {
+                    s.Write(b, 0, b.Length);
+                }
+            }
+            HttpWebResponse resp;
+            try
+            {
+                resp = (HttpWebResponse)r.GetResponse();
+            }
+            catch (WebException e)
+            {
+                resp = (HttpWebResponse)e.Response;
+            }
+            using (resp)
+            using (MemoryStream ms = new MemoryStream())
+            {
+                resp.GetResponseStream().CopyTo(ms);
+                return new Reply { Status = (int)resp.StatusCode, Headers = resp.Headers, Data = ms.ToArray() };
+            }
+        }
+
+        Reply Get(string url, string key = null)
+        {
+            return Call(web, "GET", url, null, key);
+        }
+
+        // Job 1: a file with its type, a byte range, raw and download; a routed name.
+        [Fact]
+        public void FileRepliesWithTypeRangeRawAndDownload()
+        {
+            Reply r = Get("a.txt");
+            Assert.Equal(200, r.Status);
+            Assert.StartsWith("text/plain", r.Headers["Content-Type"]);
+            Assert.Equal("hello world", r.Body);
+            r = Call(web, "GET", "a.txt", null, null, new int[] { 6, 10 });
+            Assert.Equal(206, r.Status);
+            Assert.Equal("world", r.Body);
+            Assert.Equal("hello world", Get("a.txt?mode=raw").Body);
+            Assert.Contains("attachment", Get("a.txt?download=1").Headers["Content-Disposition"]);
+            Assert.Equal("hello world", Get("home").Body);
+        }
+
+        // The rules a file reply rests on: missing file, access.txt deny, a range past the end.
+        [Fact]
+        public void MissingDeniedAndRangePastEndAreRefused()
+        {
+            Assert.Equal(404, Get("nothing.txt").Status);
+            Assert.Equal(404, Get("sub/x.sec").Status);
+            Assert.Equal("y", Get("sub/y.txt").Body);
+            Assert.Equal(416, Call(web, "GET", "a.txt", null, null, new int[] { 50, 60 }).Status);
+        }
+
+        // Job 1: thumbnails, image filters on a png query, svg with a colour.
+        [Fact]
+        public void ImagesThumbFilterAndSvgColor()
+        {
+            Reply r = Get("thump/p.png");
+            Assert.Equal("image/png", r.Headers["Content-Type"]);
+            Assert.NotNull(Image.FromStream(new MemoryStream(r.Data)));
+            using (Bitmap b = new Bitmap(new MemoryStream(Get("p.png?hue=120").Data)))
+            {
+                Color c = b.GetPixel(2, 2);
+                Assert.True(c.G > 200 && c.R < 50, c.ToString());
+            }
+            Assert.Contains("color=\"blue\"", Get("i.svg?color=blue").Body);
+        }
+
+        // Job 2: index.html, listings, /func/Files and /func/Folders, and AppJSON's root check.
+        [Fact]
+        public void FolderIndexListingsAndInsideRootCheck()
+        {
+            Assert.Equal("<p>index</p>", Get("sub").Body);
+            Assert.Contains("\"name\":\"a.txt\"", Get("?mode=file").Body);
+            Assert.Contains("\"name\":\"sub\"", Get("?mode=folder").Body);
+            string files = Get("func/Files?path=sub&ext=txt").Body;
+            Assert.Contains("y.txt", files);
+            Assert.DoesNotContain("x.sec", files);
+            Assert.Contains("\"name\":\"sub\"", Get("func/Folders?path=").Body);
+            Assert.Equal("", Get("func/Files?path=../..").Body);
+        }
+
+        // Job 3: functions by name, user.js, OPTIONS and PROPFIND; Handle and unknown names.
+        [Fact]
+        public void FunctionsUserJsOptionsPropfind()
+        {
+            Reply qr = Get("func/QR?content=hello");
+            Assert.Equal("image/png", qr.Headers["Content-Type"]);
+            Assert.Contains("home==>a.txt", Get("func/Router").Body);
+            Assert.Contains("\"name\":\"ann\"", Get("func/GetOnlines", web.Key).Body);
+            Assert.Contains("guest:true", Get("user.js").Body);
+            Assert.Contains("sellanex.username='ann'", Get("user.js", web.Key).Body);
+            Assert.Contains("PROPFIND", Call(web, "OPTIONS", "", null, null).Headers["Allow"]);
+            Reply p = Call(web, "PROPFIND", "sub", null, null);
+            Assert.Equal(207, p.Status);
+            Assert.Contains("y.txt", p.Body);
+            Assert.Equal("Not exit function Handle", Get("func/Handle").Body);
+            Assert.Equal(404, Get("handle/Nope").Status);
+        }
+
+        // Job 4: a template with an expression, view= on a data file, data-file modes, directives.
+        [Fact]
+        public void TemplatesViewsModesAndDirectives()
+        {
+            Assert.Equal("<b>3</b>", Get("app/t.html").Body);
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "v.html"), "{mode#csv}");
+            Assert.StartsWith("id,name,price", Get("c.csv?view=v", web.Key).Body);
+            Assert.Contains("\"name\":\"pear\"", Get("c.csv?mode=json", web.Key).Body);
+            Assert.Contains("<td>plum</td>", Get("c.csv?mode=table", web.Key).Body);
+            Assert.Contains("\"datasets\":[{\"label\":\"price\",\"data\":[3,5,7]}]", Get("c.csv?mode=chartdata&label=name&value=price", web.Key).Body);
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "d.html"), "{include#t.html}|{run#1+1}|{get#FolderLink}|{handle#BuildContent}|{authen#}in");
+            string d = Call(web, "POST", "app/d.html", "content=xx", web.Key).Body;
+            Assert.Equal("<b>3</b>|2|<a href=\"/\">Home</a>&nbsp;/&nbsp;<a href=\"/app\" >app</a>&nbsp;/&nbsp;<a href=\"/app/d.html\" >d.html</a>|notify:{\"content\":\"xx\"}|in", d);
+            Assert.Equal(302, Get("app/d.html").Status);
+        }
+
+        // Job 5: REST over a data file behind login: list, paging, one id, POST, PUT, DELETE.
+        [Fact]
+        public void RestOverDataFile()
+        {
+            Assert.Equal(401, Get("restful/items.csv").Status);
+            Assert.Contains("apple", Get("restful/items.csv?_top=1", web.Key).Body);
+            Assert.Contains("plum", Get("restful/items.csv?_bottom=1", web.Key).Body);
+            Assert.DoesNotContain("apple", Get("restful/items.csv?_bottom=1", web.Key).Body);
+            Assert.Contains("\"pear\"", Get("restful/items.csv/2", web.Key).Body);
+            Assert.Equal(404, Get("restful/items.csv/99", web.Key).Status);
+            Reply post = Call(web, "POST", "restful/items.csv", "{\"name\":\"fig\",\"price\":9}", web.Key);
+            Assert.Equal(201, post.Status);
+            Assert.Contains("\"price\":6", Call(web, "PUT", "restful/items.csv/2", "{\"price\":6}", web.Key).Body);
+            Assert.Equal(200, Call(web, "DELETE", "restful/items.csv/1", null, web.Key).Status);
+            string all = Get("restful/items.csv", web.Key).Body;
+            Assert.Contains("fig", all);
+            Assert.DoesNotContain("apple", all);
+        }
+
+        // Job 6: accounts: a wrong password is refused, a changed password logs in.
+        [Fact]
+        public void AccountsLoginChangePasswordGuestLogout()
+        {
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "login.html"), "{app#Login}");
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "pw.html"), "{app#ChangePassword}");
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "reg.html"), "{app#Register}");
+            Assert.Contains("successful", Call(web, "POST", "app/reg.html", "username=bob@x.org&password=b1", null).Body);
+            Assert.Contains("exits", Call(web, "POST", "app/reg.html", "username=bob@y.org&password=b2", null).Body);
+            Assert.Contains("invalid", Call(web, "POST", "app/login.html", "username=bob@x.org&password=bad", null).Body);
+            string key = Get("func/CheckUserAndPassword?username=bob@x.org&password=b1").Body;
+            Assert.True(key.Length > 0);
+            Assert.Contains("incorrect", Call(web, "POST", "app/pw.html", "oldpassword=zz&password=b3&password1=b3", key).Body);
+            Assert.Contains("successful", Call(web, "POST", "app/pw.html", "oldpassword=b1&password=b3&password1=b3", key).Body);
+            Assert.Equal("", Get("func/CheckUserAndPassword?username=bob@x.org&password=b1").Body);
+            Assert.Contains("session=" + key, Call(web, "POST", "app/login.html", "username=bob@x.org&password=b3", null).Body);
+            Call(web, "POST", "func/ChangeProfile", "email=b@x.org&avatar=b.png", key);
+            Assert.Equal("b.png", F.UserIO.Data.GetMatch("username", "bob@x.org").GetValue("avatar"));
+            Assert.Contains("setCookie('session'", Call(web, "POST", "app/login.html", "username=cy&guest=1", null).Body);
+            Assert.Contains("/login", Get("handle/Logout", key).Body);
+        }
+
+        // Job 7: file commands, refused for guests.
+        [Fact]
+        public void FileCommands()
+        {
+            string u = "&url=" + Uri.EscapeDataString(web.Url);
+            Assert.Contains("Not Allow", Call(web, "POST", "func/HandleFile", "cmd=newfolder&folder=nf" + u, null).Body);
+            Call(web, "POST", "func/HandleFile", "cmd=newfolder&folder=nf" + u, web.Key);
+            Call(web, "POST", "func/HandleFile", "cmd=newfile&filename=n.txt" + u, web.Key);
+            Call(web, "POST", "func/HandleFile", "cmd=rename&list=n.txt&rename=m.txt", web.Key);
+            Call(web, "POST", "func/HandleFile", "cmd=move&list=m.txt&folder=nf", web.Key);
+            Call(web, "POST", "func/HandleFile", "cmd=backup&list=nf/m.txt", web.Key);
+            Call(web, "POST", "func/HandleFile", "cmd=postnote&list=a.txt&content=hi", web.Key);
+            Call(web, "POST", "func/HandleFile", "cmd=posttask&content=do", web.Key);
+            Assert.True(File.Exists(Path.Combine(web.Root, "nf", "Backup", "m.txt")));
+            Assert.Contains("Deleted", Call(web, "POST", "func/HandleFile", "cmd=delete&list=nf/m.txt", web.Key).Body);
+            Assert.False(File.Exists(Path.Combine(web.Root, "nf", "m.txt")));
+            Assert.EndsWith("ann:hi", File.ReadAllText(Path.Combine(web.Root, "a.txt.txt")));
+            Assert.Contains("ann:do [DOING]", File.ReadAllText(Path.Combine(web.Root, "Task.txt")));
+        }
+    }
+}
