@@ -224,12 +224,12 @@ namespace Calnodex
 						
 						for(int j = 0; j < fs.Count; j++){
 							
-							var fi = Cache.GetFile(fs[j].Name);
+							var fi = Cache.GetFile(fs[j].FullName);
 							
 							if(fi.IsContainsBytes(cb, 0)){
 								result1.Add(fs[j]);
 							}
-							Cache.CloseFile(fs[j].Name);
+							Cache.CloseFile(fs[j].FullName);
 							
 						}
 						

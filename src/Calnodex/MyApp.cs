@@ -52,8 +52,9 @@ namespace Calnodex
                                 string rr = session.Request.Url.Length > 0 ? "?r=" + session.Request.Url : "";
                                 sender.Send(NetData.MessageRedirectWeb("/login" + rr));
                                 sender.Handler.Disconnect(false);
+                                return "";
                             }
-                            return "";
+                            continue;
                         case "source":
                             if (b.Content == "null")
                             {

@@ -2618,7 +2618,7 @@ namespace Calnodex
                         request.ContentType = "csv";
                         return (F.ToCSV(rs, ","));
                     case "js":
-                        request.ContentType = "javacript";
+                        request.ContentType = "text/javascript";
                         if (request.Get["name"] == null)
                         {
                             return (F.ToObjsJs("obj", rs));

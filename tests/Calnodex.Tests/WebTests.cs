@@ -225,6 +225,33 @@ namespace Calnodex.Tests
             string d = Call(web, "POST", "app/d.html", "content=xx", web.Key).Body;
             Assert.Equal("<b>3</b>|2|<a href=\"/\">Home</a>&nbsp;/&nbsp;<a href=\"/app\" >app</a>&nbsp;/&nbsp;<a href=\"/app/d.html\" >d.html</a>|notify:{\"content\":\"xx\"}|in", d);
             Assert.Equal(302, Get("app/d.html").Status);
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "{get#Files}");
+            Assert.Equal("a.txt", Get("?ct=hello-content").Body);
+        }
+
+        // Job 4: MyApp runs its own template pieces for a MySession; a role the session holds
+        // lets the page through.
+        [Fact]
+        public void MyAppRunsPiecesWithRole()
+        {
+            Webmo request = new Webmo();
+            request.Url = "x";
+            request.Headers = new string[] { "GET /x HTTP/1.1", "Cookie: session=k1" };
+            MySession ss = new MySession();
+            ss.Load(web.Server, request);
+            WebEvent ev = new WebEvent();
+            ev.Roles.Add("admin");
+            Session.SessionPool["k1"] = ev;
+            MyApp app = new MyApp();
+            app.Build("<i>{role#admin}{t#1+2}{get#FolderLink}</i>");
+            try
+            {
+                Assert.Equal("<i>3<a href=\"/\">Home</a>&nbsp;/&nbsp;<a href=\"/x\" >x</a></i>", app.GetContent(null, ss));
+            }
+            finally
+            {
+                Session.SessionPool.Remove("k1");
+            }
         }
 
         // Job 5: REST over a data file behind login: list, paging, one id, POST, PUT, DELETE.
