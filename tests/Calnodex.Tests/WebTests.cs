@@ -33,6 +33,7 @@ namespace Calnodex.Tests
             File.WriteAllText(Path.Combine(Root, "sub", "access.txt"), "*.sec deny\n");
             File.WriteAllText(Path.Combine(Root, "Resource", "t.html"), "<b>{t#1+2}</b>");
             File.WriteAllText(Path.Combine(Root, "Resource", "router.txt"), "home==>a.txt\n");
+            File.WriteAllText(Path.Combine(Root, "Resource", "message.html"), "{t#Content}");
             using (Bitmap b = new Bitmap(8, 6))
             {
                 using (Graphics g = Graphics.FromImage(b))
@@ -158,8 +159,10 @@ namespace Calnodex.Tests
         [Fact]
         public void MissingDeniedAndRangePastEndAreRefused()
         {
-            Assert.Equal(404, Get("nothing.txt").Status);
-            Assert.Equal(404, Get("sub/x.sec").Status);
+            Reply r = Get("nothing.txt");
+            Assert.Equal(404, r.Status);
+            Assert.Equal("url not found", r.Body);
+            Assert.Equal("Access deny", Get("sub/x.sec").Body);
             Assert.Equal("y", Get("sub/y.txt").Body);
             Assert.Equal(416, Call(web, "GET", "a.txt", null, null, new int[] { 50, 60 }).Status);
         }
