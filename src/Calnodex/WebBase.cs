@@ -2396,6 +2396,7 @@ namespace Calnodex
                 case "soundlist":
                     return SoundList(sender, request);
                 case "note":
+                    CheckSession(sender, request);
                     string q = System.IO.Path.Combine(Path, request.Url)+"\\Note.txt";
                     return WebFunc.UpdateNote(request, q);
                 case "m3u":

@@ -26,6 +26,7 @@ namespace Calnodex.Tests
             File.WriteAllText(Path.Combine(Root, "a.txt"), "hello world");
             File.WriteAllText(Path.Combine(Root, "i.svg"), "<svg width=\"4\"></svg>");
             File.WriteAllText(Path.Combine(Root, "items.csv"), "id,name,price\n1,apple,3\n2,pear,5\n3,plum,7\n");
+            File.WriteAllText(Path.Combine(Root, "d.sellanex"), "1: name=\"a\"\n");
             File.WriteAllText(Path.Combine(Root, "c.csv"), "id,name,price\n1,apple,3\n2,pear,5\n3,plum,7\n");
             File.WriteAllText(Path.Combine(Root, "sub", "index.html"), "<p>index</p>");
             File.WriteAllText(Path.Combine(Root, "sub", "y.txt"), "y");
@@ -194,6 +195,8 @@ namespace Calnodex.Tests
             Assert.DoesNotContain("x.sec", files);
             Assert.Contains("\"name\":\"sub\"", Get("func/Folders?path=").Body);
             Assert.Equal("", Get("func/Files?path=../..").Body);
+            Assert.Equal("ok", Get("sub?mode=note", web.Key).Body);
+            Assert.True(File.Exists(Path.Combine(web.Root, "sub", "Note.txt")));
         }
 
         // Job 3: functions by name, user.js, OPTIONS and PROPFIND; Handle and unknown names.
@@ -224,6 +227,8 @@ namespace Calnodex.Tests
             Assert.Contains("\"name\":\"pear\"", Get("c.csv?mode=json", web.Key).Body);
             Assert.Contains("<td>plum</td>", Get("c.csv?mode=table", web.Key).Body);
             Assert.Contains("\"datasets\":[{\"label\":\"price\",\"data\":[3,5,7]}]", Get("c.csv?mode=chartdata&label=name&value=price", web.Key).Body);
+            Assert.Equal("Inserted 7", Call(web, "POST", "d.sellanex?mode=form&cmd=insert", "name=z&key=7", web.Key).Body);
+            Assert.Contains("\"createby\":\"ann\"", Get("d.sellanex?mode=form&key=7", web.Key).Body);
             File.WriteAllText(Path.Combine(web.Root, "Resource", "d.html"), "{include#t.html}|{run#1+1}|{get#FolderLink}|{handle#BuildContent}|{authen#}in");
             string d = Call(web, "POST", "app/d.html", "content=xx", web.Key).Body;
             Assert.Equal("<b>3</b>|2|<a href=\"/\">Home</a>&nbsp;/&nbsp;<a href=\"/app\" >app</a>&nbsp;/&nbsp;<a href=\"/app/d.html\" >d.html</a>|notify:{\"content\":\"xx\"}|in", d);
