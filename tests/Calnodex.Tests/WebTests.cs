@@ -206,6 +206,9 @@ namespace Calnodex.Tests
             Reply qr = Get("func/QR?content=hello");
             Assert.Equal("image/png", qr.Headers["Content-Type"]);
             Assert.Contains("home==>a.txt", Get("func/Router").Body);
+            Assert.Equal("6", Call(web, "POST", "func/Query", "q=2*3", null).Body);
+            Assert.Contains("ToJSON\n", Get("func/QuerySuggest?q=ToJS").Body);
+            Assert.Equal("{\"id\":" + web.Server.Server.ID + ",\"info\":\"\",\"status\":1}", Get("func/JobId?id=" + web.Server.Server.ID).Body);
             Assert.Contains("\"name\":\"ann\"", Get("func/GetOnlines", web.Key).Body);
             Assert.Contains("guest:true", Get("user.js").Body);
             Assert.Contains("sellanex.username='ann'", Get("user.js", web.Key).Body);
