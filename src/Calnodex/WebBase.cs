@@ -1630,7 +1630,7 @@ namespace Calnodex
                                     }
                                     foreach (string ss in users)
                                     {
-                                        if (CheckNamePartten(request.User.ID, ss.Trim()))
+                                        if (request.User != null && CheckNamePartten(request.User.ID, ss.Trim()))
                                         {
                                             return "ok";
                                         }
@@ -1646,7 +1646,7 @@ namespace Calnodex
                                     }
                                     foreach (string ss in users)
                                     {
-                                        if (CheckNamePartten(request.User.ID, ss.Trim()))
+                                        if (request.User != null && CheckNamePartten(request.User.ID, ss.Trim()))
                                         {
                                             return "deny";
                                         }

@@ -31,7 +31,11 @@ namespace Calnodex.Tests
             File.WriteAllText(Path.Combine(Root, "sub", "index.html"), "<p>index</p>");
             File.WriteAllText(Path.Combine(Root, "sub", "y.txt"), "y");
             File.WriteAllText(Path.Combine(Root, "sub", "x.sec"), "secret");
-            File.WriteAllText(Path.Combine(Root, "sub", "access.txt"), "*.sec deny\n");
+            File.WriteAllText(Path.Combine(Root, "sub", "access.txt"), "*.sec deny\n*.a authen\n*.u denyuser bob\n*.w allowuser ann\n*.w deny\n");
+            foreach (string n in new string[] { "f.a", "f.u", "f.w" })
+            {
+                File.WriteAllText(Path.Combine(Root, "sub", n), n);
+            }
             File.WriteAllText(Path.Combine(Root, "Resource", "t.html"), "<b>{t#1+2}</b>");
             File.WriteAllText(Path.Combine(Root, "Resource", "router.txt"), "home==>a.txt\n");
             File.WriteAllText(Path.Combine(Root, "Resource", "message.html"), "{t#Content}");
@@ -165,6 +169,11 @@ namespace Calnodex.Tests
             Assert.Equal("url not found", r.Body);
             Assert.Equal("Access deny", Get("sub/x.sec").Body);
             Assert.Equal("y", Get("sub/y.txt").Body);
+            Assert.Equal("Access authen", Get("sub/f.a").Body);
+            Assert.Equal("f.a", Get("sub/f.a", web.Key).Body);
+            Assert.Equal("f.u", Get("sub/f.u").Body);
+            Assert.Equal("Access deny", Get("sub/f.w").Body);
+            Assert.Equal("f.w", Get("sub/f.w", web.Key).Body);
             Assert.Equal(416, Call(web, "GET", "a.txt", null, null, new int[] { 50, 60 }).Status);
         }
 
@@ -229,6 +238,8 @@ namespace Calnodex.Tests
             Assert.StartsWith("id,name,price", Get("c.csv?view=v", web.Key).Body);
             Assert.Contains("\"name\":\"pear\"", Get("c.csv?mode=json", web.Key).Body);
             Assert.Contains("<td>plum</td>", Get("c.csv?mode=table", web.Key).Body);
+            Assert.Equal("application/vnd.ms-excel", Get("c.csv?mode=excel", web.Key).Headers["Content-Type"]);
+            Assert.Contains("{\"name\":\"pear\",\"3\":null,\"5\":5,\"7\":null}", Get("c.csv?mode=pivotdata&row=name&col=price&value=price", web.Key).Body);
             Assert.Contains("\"datasets\":[{\"label\":\"price\",\"data\":[3,5,7]}]", Get("c.csv?mode=chartdata&label=name&value=price", web.Key).Body);
             Assert.Equal("Inserted 7", Call(web, "POST", "d.sellanex?mode=form&cmd=insert", "name=z&key=7", web.Key).Body);
             Assert.Contains("\"createby\":\"ann\"", Get("d.sellanex?mode=form&key=7", web.Key).Body);
