@@ -1,12 +1,7 @@
 /*
- * Helpers of F used by the network tools and their neighbours: saving received files (DumpFile),
- * a value as text for message lists (ToValueString), unique names for new records (Unique), and
- * PNG bytes of a bitmap (BitmapToPng).
+ * Helpers of F used by the network tools and their neighbours: saving received files (DumpFile).
  */
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
 
 namespace Calnodex
 {
@@ -19,15 +14,6 @@ namespace Calnodex
         {
             DumpFileSilent(data, path);
             Notify("Save file:" + path);
-        }
-
-        public static byte[] BitmapToPng(Bitmap bmp)
-        {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                bmp.Save(ms, ImageFormat.Png);
-                return ms.ToArray();
-            }
         }
     }
 }

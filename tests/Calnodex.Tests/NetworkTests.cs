@@ -495,7 +495,7 @@ namespace Calnodex.Tests
             Assert.Same(scope, F.Current);
             Assert.Equal(2, q.CheckLast());
             Assert.Equal("bob", q.Messages[1].From);
-            Assert.StartsWith("1: From=\"bob\" Content=\"yo\" Last=", q.GetFrom(1));
+            Assert.StartsWith("1: From=bob Content=yo Last=", q.GetFrom(1));
 
             MessagesAppend m = new MessagesAppend();
             m.Code = "k";
