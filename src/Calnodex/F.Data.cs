@@ -1887,45 +1887,7 @@ namespace Calnodex
 
         static void DataJsonString(StringBuilder sb, string s)
         {
-            sb.Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"':
-                        sb.Append("\\\"");
-                        break;
-                    case '\\':
-                        sb.Append("\\\\");
-                        break;
-                    case '\n':
-                        sb.Append("\\n");
-                        break;
-                    case '\r':
-                        sb.Append("\\r");
-                        break;
-                    case '\t':
-                        sb.Append("\\t");
-                        break;
-                    case '\b':
-                        sb.Append("\\b");
-                        break;
-                    case '\f':
-                        sb.Append("\\f");
-                        break;
-                    default:
-                        if (c < ' ' || c == '\u2028' || c == '\u2029')
-                        {
-                            sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        }
-                        else
-                        {
-                            sb.Append(c);
-                        }
-                        break;
-                }
-            }
-            sb.Append('"');
+            sb.Append('"').Append(Encode(s)).Append('"');
         }
 
         static void DataJsonLine(StringBuilder sb, bool pretty, int level)
