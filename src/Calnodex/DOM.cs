@@ -96,13 +96,13 @@ namespace Calnodex
                     {
                         if (Tag.Length > 0)
                         {
-                            _Html = "<" + Tag + Head + "/>";
+                            _Html = "<" + Tag + " " + Head + "/>";
                         }
                     }
                     else 
                     {
                         _Body = BodyText();
-                        _Html = "<" + Tag + Head + ">" + _Body + "</" + Tag + ">";
+                        _Html = "<" + Tag + " " + Head + ">" + _Body + "</" + Tag + ">";
                     
                     
                     }
@@ -890,7 +890,7 @@ namespace Calnodex
 
             }
             _Body = BodyText();
-            Html = "<" + Head + ">" + _Body + "</" + Tag + ">";
+            Html = "<" + Tag + " " + Head + ">" + _Body + "</" + Tag + ">";
         }
 
         public void InsertAfter(DOM d, string content)
@@ -907,7 +907,7 @@ namespace Calnodex
 
             }
             _Body = BodyText();
-            Html = "<" + Head + ">" + _Body + "</" + Tag + ">";
+            Html = "<" + Tag + " " + Head + ">" + _Body + "</" + Tag + ">";
         }
 
 

@@ -120,7 +120,7 @@ namespace Calnodex
 
         public Bitmap Capture(string filename)
         {
-            Bitmap map = new Bitmap((int)drRoot.Width, (int)drRoot.Width);
+            Bitmap map = new Bitmap((int)drRoot.Width, (int)drRoot.Height);
             Graphics g = Graphics.FromImage(map);
             g.FillRectangle(new SolidBrush(Color.White), new Rectangle(0, 0, map.Width, map.Height));
             drRoot.DrawMode(g);
@@ -893,6 +893,7 @@ namespace Calnodex
 
         public void Show(Object html, object obj)
         {
+            F.Hash = Ctrs;
             if (html is Tiken)
             {
                 tem = (List<Tiken>)((Tiken)html).Value;
@@ -907,7 +908,6 @@ namespace Calnodex
                 drRoot.Target = obj;
                 HTML = html.ToString();
             }
-            F.Hash = Ctrs;
         }
         public void Render()
         {
@@ -1152,7 +1152,7 @@ namespace Calnodex
         }
         public void Win3(string title, string content)
         {
-            string o_s = ss.Replace("{title}", title).Replace("{content}", "<tabox padding=8 dock='fill' round=0>" + content + "</txbox>");
+            string o_s = ss.Replace("{title}", title).Replace("{content}", "<tabox padding=8 dock='fill' round=0>" + content + "</tabox>");
             dom.Append(o_s);
         }
         public void Win1(string title, string content)

@@ -179,7 +179,7 @@ namespace Calnodex
         PaddingScrollV = 0;
         Body.ScrollH = 0;
         
-        BtnV.XX = 0;
+        BtnH.XX = 0;
       }
       else
       {

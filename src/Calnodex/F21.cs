@@ -34,7 +34,7 @@ namespace Calnodex
         public F21(string file)
         {
             F.F11 = this;
-            CF.Path = Application.StartupPath;
+            CF.Path = Path.GetDirectoryName(new Uri(typeof(F21).Assembly.CodeBase).LocalPath);
             Cache.Theme = LoadTheme(Path.Combine(CF.PathResource.Replace('\\', Path.DirectorySeparatorChar), "theme.txt"));
 
             Text = file.Length > 0 ? Path.GetFileName(file) + " - Calnodex" : "Calnodex";
