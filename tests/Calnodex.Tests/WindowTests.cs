@@ -111,5 +111,114 @@ namespace Calnodex.Tests
                 Assert.Equal("Ann is 7", Id("t").GetValue("text"));
             }
         }
+        static DOM Find(DOM root, string text)
+        {
+            foreach (Obj o in root.Childs)
+            {
+                DOM d = o as DOM;
+                if (d == null)
+                    continue;
+                if (text.Equals(d.GetValue("text")))
+                    return d;
+                DOM found = Find(d, text);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void MouseHandlersAndMenuRunWithCtr()
+        {
+            using (F21 form = Open("<box id='m' left=10 top=10 width=120 height=40 fill='#eeeeee' onmousedown='ctr.text=`down`' onmouseup='#l.text=`up`' menu='One:#l.text=\"one\";Two:#l.text=\"two\"'/><label id='l' left=10 top=100>none</label>"))
+            {
+                form.Doc._OnMouseDown(form, At(Id("m")));
+                Assert.Equal("down", Id("m").GetValue("text"));
+                form.Doc._OnMouseUp(form, At(Id("m")));
+                form.Doc._OnMouseDown(form, At(Id("m"), MouseButtons.Right));
+                form.Doc._OnMouseUp(form, At(Id("m"), MouseButtons.Right));
+                Paint(form);
+                DOM two = Find(form.Doc.dom, "Two");
+                Assert.NotNull(two);
+                Click(form, two);
+                Assert.Equal("two", Id("l").GetValue("text"));
+                Assert.Null(Find(form.Doc.dom, "Two"));
+            }
+        }
+
+        [Fact]
+        public void DragMovesAndResizes()
+        {
+            using (F21 form = Open("<box id='d' left=10 top=10 width=100 height=100 fill='red' drag='move'><box id='h' right=0 bottom=0 width=10 height=10 fill='blue' drag='.resize'/></box>"))
+            {
+                MouseEventArgs down = At(Id("d"));
+                form.Doc._OnMouseDown(form, down);
+                form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.Left, 0, down.X + 30, down.Y + 20, 0));
+                form.Doc._OnMouseUp(form, new MouseEventArgs(MouseButtons.Left, 1, down.X + 30, down.Y + 20, 0));
+                Paint(form);
+                Assert.Equal(40f, Id("d").Draw.X);
+                Assert.Equal(30f, Id("d").Draw.Y);
+                down = At(Id("h"));
+                form.Doc._OnMouseDown(form, down);
+                form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.Left, 0, down.X + 50, down.Y + 10, 0));
+                form.Doc._OnMouseUp(form, new MouseEventArgs(MouseButtons.Left, 1, down.X + 50, down.Y + 10, 0));
+                Bitmap bmp = Paint(form);
+                Assert.Equal(150f, Id("d").Draw.Width);
+                Assert.Equal(110f, Id("d").Draw.Height);
+                Assert.True(Same(bmp.GetPixel(185, 135), "#0000ff"));
+            }
+        }
+
+        [Fact]
+        public void WheelScrollsTheHoveredBox()
+        {
+            using (F21 form = Open("<box id='s' left=10 top=10 width=100 height=100 scroll='y' isclip=true fill='white'><box id='in' left=0 top=0 width=100 height=500 fill='green'/></box>"))
+            {
+                form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, 500, 500, 0));
+                form.Doc._OnMouseMove(form, At(Id("s")));
+                form.Doc._OnMouseWheel(form, new MouseEventArgs(MouseButtons.None, 0, 60, 60, -120));
+                Paint(form);
+                Assert.Equal(6f, Id("s").Draw.ScrollV);
+                Assert.Equal(4f, Id("in").Draw.Y);
+            }
+        }
+
+        [Fact]
+        public void KeysMoveFocusAndRunKeyHandlers()
+        {
+            using (F21 form = Open("<txbox id='a' left=10 top=10 onenter='#l.text=`enter`' onctrls='#l.text=`saved`'/><txbox id='b' left=10 top=60 onfocus='#l.text=`focus b`'/><label id='l' left=10 top=120>none</label>"))
+            {
+                Assert.True(Id("a").Draw.IsFocus);
+                Key(form, Keys.Tab);
+                Assert.True(Id("b").Draw.IsFocus);
+                Assert.False(Id("a").Draw.IsFocus);
+                Assert.Equal("focus b", Id("l").GetValue("text"));
+                form.Doc._OnKeyDown(form, new KeyEventArgs(Keys.Tab | Keys.Shift));
+                Assert.True(Id("a").Draw.IsFocus);
+                Key(form, Keys.Enter);
+                Assert.Equal("enter", Id("l").GetValue("text"));
+                Key(form, Keys.S | Keys.Control);
+                Assert.Equal("saved", Id("l").GetValue("text"));
+            }
+        }
+
+        [Fact]
+        public void F11TogglesFullScreenAndF12TheDeveloperView()
+        {
+            using (F21 form = Open("<label id='l' left=10 top=10>hello</label>"))
+            {
+                Key(form, Keys.F11);
+                Assert.True(form.FullScreen);
+                Key(form, Keys.F11);
+                Assert.False(form.FullScreen);
+                int before = form.Doc.dom.Childs.Count;
+                Key(form, Keys.F12);
+                Assert.Equal(before + 1, form.Doc.dom.Childs.Count);
+                Paint(form);
+                Assert.NotNull(Find(form.Doc.dom, "Developer"));
+                Key(form, Keys.F12);
+                Assert.Equal(before, form.Doc.dom.Childs.Count);
+            }
+        }
     }
 }
