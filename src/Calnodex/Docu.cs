@@ -905,6 +905,7 @@ namespace Calnodex
             }
             else
             {
+                Target = obj;
                 drRoot.Target = obj;
                 HTML = html.ToString();
             }

@@ -220,5 +220,67 @@ namespace Calnodex.Tests
                 Assert.Equal(before, form.Doc.dom.Childs.Count);
             }
         }
+        // Dark pixels inside the element: text, not just a caret.
+        static bool HasInk(Bitmap bmp, DOM d)
+        {
+            DrObj r = d.Draw;
+            int n = 0;
+            for (int x = (int)r.X + 2; x < (int)(r.X + r.Width) - 2; x++)
+            {
+                for (int y = (int)r.Y + 2; y < (int)(r.Y + r.Height) - 2; y++)
+                {
+                    Color c = bmp.GetPixel(x, y);
+                    if (c.R < 100 && c.G < 100 && c.B < 100)
+                        n++;
+                }
+            }
+            return n > 40;
+        }
+
+        [Fact]
+        public void EditTypesSelectsCopiesPastesAndUndoes()
+        {
+            using (F21 form = Open("<txbox id='t' left=10 top=10 width=300 onchange='#l.text=ctr.text'/><label id='l' left=10 top=60>none</label>"))
+            {
+                Assert.False(HasInk(Paint(form), Id("t")));
+                Type(form, "hello world");
+                Assert.Equal("hello world", Id("t").GetValue("text"));
+                Assert.Equal("hello world", Id("l").GetValue("text"));
+                Assert.True(HasInk(Paint(form), Id("t")));
+                for (int i = 0; i < 5; i++)
+                    form.Doc._OnKeyDown(form, new KeyEventArgs(Keys.Left | Keys.Shift));
+                Key(form, Keys.C | Keys.Control);
+                Assert.Equal("world", Clipboard.GetText());
+                Key(form, Keys.End);
+                Key(form, Keys.V | Keys.Control);
+                Assert.Equal("hello worldworld", Id("t").GetValue("text"));
+                Key(form, Keys.Z | Keys.Control);
+                Assert.Equal("hello world", Id("t").GetValue("text"));
+                Key(form, Keys.A | Keys.Control);
+                Key(form, Keys.Back);
+                Assert.Equal("", Id("t").GetValue("text"));
+            }
+        }
+
+        [Fact]
+        public void LookupListsMatchesAndInsertsTheChosenOne()
+        {
+            Obj data = new Obj();
+            data.SetValue("words", new System.Collections.Generic.List<string> { "apple", "banana", "apricot" });
+            using (F21 form = new F21(""))
+            {
+                form.Doc.Show("<txbox id='t' left=10 top=10 width=300 edit='text' lookup=words lookupmode='insert'/>", data);
+                Paint(form);
+                Type(form, "ap");
+                Paint(form);
+                Assert.Null(Find(form.Doc.dom, "banana"));
+                DOM apricot = Find(form.Doc.dom, "apricot");
+                Assert.NotNull(apricot);
+                Click(form, apricot);
+                Assert.Equal("apricot", Id("t").GetValue("text"));
+                Assert.Equal(LookupType.Insert, Id("t").Draw.sedit.LookupMode);
+                Assert.Null(Find(form.Doc.dom, "apple"));
+            }
+        }
     }
 }
