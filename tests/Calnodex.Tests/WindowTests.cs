@@ -35,13 +35,22 @@ namespace Calnodex.Tests
             return (DOM)F.Hash.Dic[id];
         }
 
-        static MouseEventArgs At(DOM d, MouseButtons button = MouseButtons.Left, int delta = 0)
+        static MouseEventArgs At(DOM d, MouseButtons button = MouseButtons.Left)
         {
-            DrObj r = d.Draw;
+            return At(d.Draw, button);
+        }
+
+        static MouseEventArgs At(DrObj r, MouseButtons button = MouseButtons.Left, int delta = 0)
+        {
             return new MouseEventArgs(button, 1, (int)(r.X + r.Width / 2), (int)(r.Y + r.Height / 2), delta);
         }
 
-        static void Click(F21 form, DOM d, MouseButtons button = MouseButtons.Left)
+        static void Click(F21 form, DOM d)
+        {
+            Click(form, d.Draw);
+        }
+
+        static void Click(F21 form, DrObj d, MouseButtons button = MouseButtons.Left)
         {
             form.Doc._OnMouseDown(form, At(d, button));
             form.Doc._OnMouseUp(form, At(d, button));
@@ -111,16 +120,21 @@ namespace Calnodex.Tests
                 Assert.Equal("Ann is 7", Id("t").GetValue("text"));
             }
         }
-        static DOM Find(DOM root, string text)
+        // The element showing text, searched through the drawn tree (grid cells have no place in the DOM).
+        static DrObj Find(F21 form, string text)
         {
-            foreach (Obj o in root.Childs)
+            return Find(form.Doc.dom.Draw, text);
+        }
+
+        static DrObj Find(DrObj root, string text)
+        {
+            if (root == null)
+                return null;
+            if (text == root.Text && root.IsVisible)
+                return root;
+            foreach (DrObj child in root.Childs)
             {
-                DOM d = o as DOM;
-                if (d == null)
-                    continue;
-                if (text.Equals(d.GetValue("text")))
-                    return d;
-                DOM found = Find(d, text);
+                DrObj found = Find(child, text);
                 if (found != null)
                     return found;
             }
@@ -138,11 +152,11 @@ namespace Calnodex.Tests
                 form.Doc._OnMouseDown(form, At(Id("m"), MouseButtons.Right));
                 form.Doc._OnMouseUp(form, At(Id("m"), MouseButtons.Right));
                 Paint(form);
-                DOM two = Find(form.Doc.dom, "Two");
+                DrObj two = Find(form, "Two");
                 Assert.NotNull(two);
                 Click(form, two);
                 Assert.Equal("two", Id("l").GetValue("text"));
-                Assert.Null(Find(form.Doc.dom, "Two"));
+                Assert.Null(Find(form, "Two"));
             }
         }
 
@@ -215,15 +229,14 @@ namespace Calnodex.Tests
                 Key(form, Keys.F12);
                 Assert.Equal(before + 1, form.Doc.dom.Childs.Count);
                 Paint(form);
-                Assert.NotNull(Find(form.Doc.dom, "Developer"));
+                Assert.NotNull(Find(form, "Developer"));
                 Key(form, Keys.F12);
                 Assert.Equal(before, form.Doc.dom.Childs.Count);
             }
         }
         // Dark pixels inside the element: text, not just a caret.
-        static bool HasInk(Bitmap bmp, DOM d)
+        static bool HasInk(Bitmap bmp, DrObj r)
         {
-            DrObj r = d.Draw;
             int n = 0;
             for (int x = (int)r.X + 2; x < (int)(r.X + r.Width) - 2; x++)
             {
@@ -242,11 +255,11 @@ namespace Calnodex.Tests
         {
             using (F21 form = Open("<txbox id='t' left=10 top=10 width=300 onchange='#l.text=ctr.text'/><label id='l' left=10 top=60>none</label>"))
             {
-                Assert.False(HasInk(Paint(form), Id("t")));
+                Assert.False(HasInk(Paint(form), Id("t").Draw));
                 Type(form, "hello world");
                 Assert.Equal("hello world", Id("t").GetValue("text"));
                 Assert.Equal("hello world", Id("l").GetValue("text"));
-                Assert.True(HasInk(Paint(form), Id("t")));
+                Assert.True(HasInk(Paint(form), Id("t").Draw));
                 for (int i = 0; i < 5; i++)
                     form.Doc._OnKeyDown(form, new KeyEventArgs(Keys.Left | Keys.Shift));
                 Key(form, Keys.C | Keys.Control);
@@ -273,13 +286,108 @@ namespace Calnodex.Tests
                 Paint(form);
                 Type(form, "ap");
                 Paint(form);
-                Assert.Null(Find(form.Doc.dom, "banana"));
-                DOM apricot = Find(form.Doc.dom, "apricot");
+                Assert.Null(Find(form, "banana"));
+                DrObj apricot = Find(form, "apricot");
                 Assert.NotNull(apricot);
                 Click(form, apricot);
                 Assert.Equal("apricot", Id("t").GetValue("text"));
                 Assert.Equal(LookupType.Insert, Id("t").Draw.sedit.LookupMode);
-                Assert.Null(Find(form.Doc.dom, "apple"));
+                Assert.Null(Find(form, "apple"));
+            }
+        }
+        [Fact]
+        public void ContainerScrollsByWheelAndThumbDrag()
+        {
+            using (F21 form = Open("<box id='c' left=0 top=0 width=200 height=100 container=true mousewheel='scroll'><box id='in' left=0 top=0 width=150 height=400 fill='green'/></box>"))
+            {
+                Paint(form);
+                DrCon con = (DrCon)Id("c").Draw.Parent;
+                Assert.True(con.BarV.IsVisible);
+                Assert.False(con.BarH.IsVisible);
+                form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, 500, 500, 0));
+                form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, 50, 50, 0));
+                form.Doc._OnMouseWheel(form, new MouseEventArgs(MouseButtons.None, 0, 50, 50, -120));
+                Paint(form);
+                Assert.True(con.Body.ScrollV > 0);
+                Assert.Equal(-con.Body.ScrollV, Id("in").Draw.Y);
+                // the thumb drawn at the right edge, dragged to the end of its track
+                Bitmap bmp = Paint(form);
+                Assert.True(Same(bmp.GetPixel(195, 5), "#d3d3d3"));
+                MouseEventArgs down = new MouseEventArgs(MouseButtons.Left, 1, 195, (int)(con.BtnV.Y + 2), 0);
+                form.Doc._OnMouseDown(form, down);
+                form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.Left, 0, 195, down.Y + 200, 0));
+                form.Doc._OnMouseUp(form, new MouseEventArgs(MouseButtons.Left, 1, 195, down.Y + 200, 0));
+                Paint(form);
+                Assert.Equal(con.Body.ScrollVMax, con.Body.ScrollV);
+            }
+        }
+
+        static Obj Row(string name, int qty)
+        {
+            Obj o = new Obj();
+            o.SetValue("name", name);
+            o.SetValue("qty", qty);
+            return o;
+        }
+
+        static F21 Grid()
+        {
+            Objs rows = new Objs();
+            rows.Add(Row("Bob", 2));
+            rows.Add(Row("Ann", 5));
+            rows.Add(Row("Cid", 1));
+            Obj data = new Obj();
+            data.SetValue("rows", rows);
+            F21 form = new F21("");
+            form.Doc.Show("<table id='g' left=0 top=0 width=600 height=300 table=rows/>", data);
+            Paint(form);
+            Paint(form);
+            return form;
+        }
+
+        [Fact]
+        public void GridShowsRowsAndSortsFromTheHeaderMenu()
+        {
+            using (F21 form = Grid())
+            {
+                Bitmap bmp = Paint(form);
+                DrObj bob = Find(form, "Bob"), ann = Find(form, "Ann");
+                Assert.True(bob.Y < ann.Y);
+                Assert.True(HasInk(bmp, bob));
+                DrObj header = Find(form, "name");
+                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
+                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Paint(form);
+                Click(form, Find(form, "DES"));
+                Paint(form);
+                DrObj cid = Find(form, "Cid");
+                bob = Find(form, "Bob");
+                ann = Find(form, "Ann");
+                Assert.True(cid.Y < bob.Y && bob.Y < ann.Y);
+            }
+        }
+
+        [Fact]
+        public void GridFiltersSumsCopiesAndQueries()
+        {
+            using (F21 form = Grid())
+            {
+                DOM g = Id("g");
+                g.Fire("filter", "name;B");
+                Paint(form);
+                Assert.NotNull(Find(form, "Bob"));
+                Assert.Null(Find(form, "Ann"));
+                g.Fire("filter", "name;");
+                g.Fire("sum", "qty");
+                Paint(form);
+                Assert.NotNull(Find(form, "qty Sum = 8"));
+                g.Fire("copy", "No");
+                Assert.Contains("Ann\t5", Clipboard.GetText());
+                g.Fire("showquery", "No");
+                Paint(form);
+                g.Fire("query", "name");
+                Paint(form);
+                Assert.NotNull(Find(form, "Query"));
             }
         }
     }
