@@ -976,7 +976,11 @@ namespace Calnodex
 						Dock = SetDock((value.ToString()));
 						break;
 					case DName.full:
+						bool wasFull = IsFull;
 						IsFull = GetB(value);
+						// the window chrome's maximise button sets full: the window fills its parent or comes back
+						if (IsFull != wasFull && dom != null && dom.Draw == this)
+							dom.Tougle("fill");
 						break;
 					case DName.left:
 						IsLeft = true;

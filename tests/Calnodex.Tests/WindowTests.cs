@@ -390,5 +390,101 @@ namespace Calnodex.Tests
                 Assert.NotNull(Find(form, "Query"));
             }
         }
+        [Fact]
+        public void ScriptOverlaysAndWindowChrome()
+        {
+            using (F21 form = Open("<label left=10 top=10>base</label>"))
+            {
+                Fi.RunAll("Notify(\"saved\") Message(\"hello there\") Window(\"Win\", '<label id=\"wl\" left=5 top=5>inside</label>')", new Obj());
+                Paint(form);
+                Assert.NotNull(Find(form, "saved"));
+                Assert.NotNull(Find(form, "hello there"));
+                DOM win = (DOM)form.Doc.dom.GetByTag("win1")[0];
+                Assert.Equal(500f, win.Draw.Width);
+                Assert.True(Id("wl").Draw.X > win.Draw.X);
+                // maximise fills the window, a second click brings the size back
+                Click(form, (DOM)win.GetByTag("full")[0]);
+                Paint(form);
+                Assert.Equal(1000f, win.Draw.Width);
+                Click(form, (DOM)win.GetByTag("full")[0]);
+                Paint(form);
+                Assert.Equal(500f, win.Draw.Width);
+                Click(form, (DOM)win.GetByTag("close")[0]);
+                Paint(form);
+                Assert.Equal(0, form.Doc.dom.GetByTag("win1").Count);
+                Assert.Null(Find(form, "inside"));
+            }
+        }
+
+        [Fact]
+        public void TickRemovesExpiredElementsRunsDelayedScriptsAndAnimates()
+        {
+            using (F21 form = Open("<box id='gone' left=10 top=10 width=50 height=50 fill='red' exist=30/><box id='a' left=0 top=100 width=50 height=50 fill='blue' animation={left=200 duration=40}/><label id='l' left=10 top=200>none</label>"))
+            {
+                form.Doc.Tasks.Add(new Task { Type = TaskType.DelayRun, Command = "#l.text=`later`", When = DateTime.Now.AddMilliseconds(30) });
+                form.Doc._Tick(form, EventArgs.Empty);
+                Assert.NotNull(Find(form, "none"));
+                Assert.True(form.Doc.dom.Childs.Contains(Id("gone")));
+                System.Threading.Thread.Sleep(80);
+                form.Doc._Tick(form, EventArgs.Empty);
+                Bitmap bmp = Paint(form);
+                Assert.False(form.Doc.dom.Childs.Contains(Id("gone")));
+                Assert.True(Same(bmp.GetPixel(30, 30), "#ffffff"));
+                Assert.Equal("later", Id("l").GetValue("text"));
+                Assert.Equal(200f, Id("a").Draw.X);
+                Assert.True(Same(bmp.GetPixel(225, 125), "#0000ff"));
+                Assert.Empty(form.Doc.Animations);
+            }
+        }
+
+        [Fact]
+        public void CaptureSavesTheWholeDocument()
+        {
+            using (F21 form = Open("<box left=0 top=650 width=1000 height=50 fill='#ff0000'/>"))
+            {
+                string file = Path.Combine(Path.GetTempPath(), "capture-" + Guid.NewGuid().ToString("N") + ".png");
+                try
+                {
+                    form.Doc.Capture(file).Dispose();
+                    using (Bitmap saved = new Bitmap(file))
+                    {
+                        Assert.Equal(1000, saved.Width);
+                        Assert.Equal(700, saved.Height);
+                        Assert.True(Same(saved.GetPixel(500, 680), "#ff0000"));
+                        Assert.True(Same(saved.GetPixel(500, 100), "#ffffff"));
+                    }
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+
+        [Fact]
+        public void VideoElementShowsItsFirstFrame()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "video-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "clip.mp4");
+            try
+            {
+                System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ffmpeg", "-nostdin -v error -f lavfi -i color=c=0x00ff00:s=64x48:d=1 -pix_fmt yuv420p \"" + file + "\"") { UseShellExecute = false });
+                p.WaitForExit();
+                Obj data = new Obj();
+                data.SetValue("clip", file);
+                using (F21 form = new F21(""))
+                {
+                    form.Doc.Show("<box id='v' left=10 top=10 width=64 height=48 video=clip/>", data);
+                    Bitmap bmp = Paint(form);
+                    Color c = bmp.GetPixel(42, 34);
+                    Assert.True(c.G > 200 && c.R < 60 && c.B < 60, c.ToString());
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
