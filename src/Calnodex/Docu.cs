@@ -311,6 +311,7 @@ namespace Calnodex
                     Refresh();
                     break;
                 case Keys.Enter:
+                    if (drCurrent == null) break;
                     bool b = true;
                     if (drCurrent.dom != null && drCurrent.dom.GetValue("onclick") != null) {
                         Command(drCurrent.dom.GetValue("onclick"), drCurrent, e);
@@ -325,6 +326,7 @@ namespace Calnodex
                     }
                     break;
                 case Keys.Space:
+                    if (drCurrent == null) break;
                     if (drCurrent.IsTougle)
                     {
                         drCurrent.Tougle();
@@ -332,6 +334,7 @@ namespace Calnodex
                     }
                     break;
                 case Keys.Escape:
+                    if (drCurrent == null) break;
                     if (drCurrent.Host != null)
                     {
                         drCurrent.Host.dom.Delete();

@@ -419,13 +419,13 @@ namespace Calnodex.Tests
         [Fact]
         public void TickRemovesExpiredElementsRunsDelayedScriptsAndAnimates()
         {
-            using (F21 form = Open("<box id='gone' left=10 top=10 width=50 height=50 fill='red' exist=30/><box id='a' left=0 top=100 width=50 height=50 fill='blue' animation={left=200 duration=40}/><label id='l' left=10 top=200>none</label>"))
+            using (F21 form = Open("<box id='gone' left=10 top=10 width=50 height=50 fill='red' exist=300/><box id='a' left=0 top=100 width=50 height=50 fill='blue' animation={left=200 duration=300}/><label id='l' left=10 top=200>none</label>"))
             {
-                form.Doc.Tasks.Add(new Task { Type = TaskType.DelayRun, Command = "#l.text=`later`", When = DateTime.Now.AddMilliseconds(30) });
+                form.Doc.Tasks.Add(new Task { Type = TaskType.DelayRun, Command = "#l.text=`later`", When = DateTime.Now.AddMilliseconds(300) });
                 form.Doc._Tick(form, EventArgs.Empty);
                 Assert.NotNull(Find(form, "none"));
                 Assert.True(form.Doc.dom.Childs.Contains(Id("gone")));
-                System.Threading.Thread.Sleep(80);
+                System.Threading.Thread.Sleep(450);
                 form.Doc._Tick(form, EventArgs.Empty);
                 Bitmap bmp = Paint(form);
                 Assert.False(form.Doc.dom.Childs.Contains(Id("gone")));
@@ -484,6 +484,33 @@ namespace Calnodex.Tests
             finally
             {
                 Directory.Delete(dir, true);
+            }
+        }
+        [Fact]
+        public void ChangedElementsSerialiseBackToMarkup()
+        {
+            using (F21 form = Open("<box id='p' left=5 top=5 width=200 height=80><label id='x'>one</label><label id='y'>two</label></box>"))
+            {
+                Id("x").Swap(Id("y"));
+                string html = Id("p").Html;
+                DOM copy = new DOM();
+                copy.Html = html;
+                copy.ParserNoRun();
+                Assert.Equal("box", copy.Tag);
+                Assert.Equal("label", ((DOM)copy.Childs[0]).Tag);
+                Assert.Contains(">two</label>", ((DOM)copy.Childs[0]).Html);
+            }
+        }
+
+        [Fact]
+        public void KeysWithNothingFocusedDoNothing()
+        {
+            using (F21 form = Open("<label id='l' left=10 top=10>only text</label>"))
+            {
+                Key(form, Keys.Enter);
+                Key(form, Keys.Space);
+                Key(form, Keys.Escape);
+                Assert.True(HasInk(Paint(form), Id("l").Draw));
             }
         }
     }
