@@ -731,7 +731,7 @@ namespace Calnodex
                             var fi=new FileInfo(filei);
                             if(fi.Extension==".sellanex" || fi.Extension == ".csv" || fi.Extension == ".json")
                             {
-                                var objfile=Cache.GetFile(fi.FullName);
+                                var objfile=Cache.GetFile(F21.CachePath(fi.FullName));
                                 table.AddRange(objfile.Data);
                                 rowless+=objfile.Data.Count;
                             }

@@ -97,7 +97,7 @@ namespace Calnodex
         /// Cache.GetFile puts CF.Path in front of any name that is not a Windows drive path, so a
         /// file elsewhere is named by its path from CF.Path ("..\..\tmp\demo.fi").
         /// </summary>
-        static string CachePath(string file)
+        internal static string CachePath(string file)
         {
             string full = Path.GetFullPath(file);
             if ((full.Length > 2 && full[1] == ':') || full.StartsWith("\\\\"))
