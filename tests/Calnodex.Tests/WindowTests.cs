@@ -475,10 +475,17 @@ namespace Calnodex.Tests
                 data.SetValue("clip", file);
                 using (F21 form = new F21(""))
                 {
-                    form.Doc.Show("<box id='v' left=10 top=10 width=64 height=48 video=clip/>", data);
+                    form.Doc.Show("<box id='v' left=10 top=10 width=64 height=48 video=clip onclick='ctr.Play()'/>", data);
                     Bitmap bmp = Paint(form);
                     Color c = bmp.GetPixel(42, 34);
                     Assert.True(c.G > 200 && c.R < 60 && c.B < 60, c.ToString());
+                    // a click starts the player over the element, a resize moves it, Stop ends it
+                    Click(form, Id("v"));
+                    System.Diagnostics.Process player = (System.Diagnostics.Process)Id("v").PP;
+                    Id("v").SetValue("width", 80);
+                    Paint(form);
+                    Id("v").Stop();
+                    Assert.True(player.WaitForExit(5000));
                 }
             }
             finally
