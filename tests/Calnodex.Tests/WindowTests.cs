@@ -520,5 +520,23 @@ namespace Calnodex.Tests
                 Assert.True(HasInk(Paint(form), Id("l").Draw));
             }
         }
+        [Fact]
+        public void GradientImageAndTextSizes()
+        {
+            using (F21 form = Open("<box id='g' left=0 top=0 width=200 height=40 fill='0,#ff0000 0,#0000ff 1'/><box id='i' left=0 top=50 width=40 height=40 img='close.png'/><label id='s' left=0 top=100 fontsize=8>Small</label><label id='b' left=0 top=150 fontsize=24 color='#ff0000'>Big</label>"))
+            {
+                Bitmap bmp = Paint(form);
+                Color left = bmp.GetPixel(5, 20), right = bmp.GetPixel(195, 20);
+                Assert.True(left.R > 200 && left.B < 60, left.ToString());
+                Assert.True(right.B > 200 && right.R < 60, right.ToString());
+                Assert.True(HasInk(bmp, Id("i").Draw));
+                Assert.True(Id("b").Draw.Height > Id("s").Draw.Height + 10);
+                bool red = false;
+                for (int x = 0; x < 60; x++)
+                    for (int y = 150; y < 185; y++)
+                        red |= Same(bmp.GetPixel(x, y), "#ff0000");
+                Assert.True(red);
+            }
+        }
     }
 }
