@@ -413,6 +413,11 @@ namespace Calnodex.Tests
                 Paint(form);
                 Assert.Equal(0, form.Doc.dom.GetByTag("win1").Count);
                 Assert.Null(Find(form, "inside"));
+                form.Doc.Win3("Note", "plain words");
+                Paint(form);
+                Assert.Equal(1, form.Doc.dom.GetByTag("tabox").Count);
+                Assert.NotNull(Find(form, "Note"));
+                Assert.NotNull(Find(form, "plain words"));
             }
         }
 
