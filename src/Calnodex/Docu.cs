@@ -120,7 +120,7 @@ namespace Calnodex
 
         public Bitmap Capture(string filename)
         {
-            Bitmap map = new Bitmap((int)drRoot.Width, (int)drRoot.Width);
+            Bitmap map = new Bitmap((int)drRoot.Width, (int)drRoot.Height);
             Graphics g = Graphics.FromImage(map);
             g.FillRectangle(new SolidBrush(Color.White), new Rectangle(0, 0, map.Width, map.Height));
             drRoot.DrawMode(g);
@@ -311,6 +311,7 @@ namespace Calnodex
                     Refresh();
                     break;
                 case Keys.Enter:
+                    if (drCurrent == null) break;
                     bool b = true;
                     if (drCurrent.dom != null && drCurrent.dom.GetValue("onclick") != null) {
                         Command(drCurrent.dom.GetValue("onclick"), drCurrent, e);
@@ -325,6 +326,7 @@ namespace Calnodex
                     }
                     break;
                 case Keys.Space:
+                    if (drCurrent == null) break;
                     if (drCurrent.IsTougle)
                     {
                         drCurrent.Tougle();
@@ -332,6 +334,7 @@ namespace Calnodex
                     }
                     break;
                 case Keys.Escape:
+                    if (drCurrent == null) break;
                     if (drCurrent.Host != null)
                     {
                         drCurrent.Host.dom.Delete();
@@ -893,6 +896,7 @@ namespace Calnodex
 
         public void Show(Object html, object obj)
         {
+            F.Hash = Ctrs;
             if (html is Tiken)
             {
                 tem = (List<Tiken>)((Tiken)html).Value;
@@ -904,10 +908,10 @@ namespace Calnodex
             }
             else
             {
+                Target = obj;
                 drRoot.Target = obj;
                 HTML = html.ToString();
             }
-            F.Hash = Ctrs;
         }
         public void Render()
         {
@@ -1152,7 +1156,7 @@ namespace Calnodex
         }
         public void Win3(string title, string content)
         {
-            string o_s = ss.Replace("{title}", title).Replace("{content}", "<tabox padding=8 dock='fill' round=0>" + content + "</txbox>");
+            string o_s = ss.Replace("{title}", title).Replace("{content}", "<tabox padding=8 dock='fill' round=0>" + content + "</tabox>");
             dom.Append(o_s);
         }
         public void Win1(string title, string content)

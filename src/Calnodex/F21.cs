@@ -34,7 +34,7 @@ namespace Calnodex
         public F21(string file)
         {
             F.F11 = this;
-            CF.Path = Application.StartupPath;
+            CF.Path = Path.GetDirectoryName(new Uri(typeof(F21).Assembly.CodeBase).LocalPath);
             Cache.Theme = LoadTheme(Path.Combine(CF.PathResource.Replace('\\', Path.DirectorySeparatorChar), "theme.txt"));
 
             Text = file.Length > 0 ? Path.GetFileName(file) + " - Calnodex" : "Calnodex";
@@ -97,7 +97,7 @@ namespace Calnodex
         /// Cache.GetFile puts CF.Path in front of any name that is not a Windows drive path, so a
         /// file elsewhere is named by its path from CF.Path ("..\..\tmp\demo.fi").
         /// </summary>
-        static string CachePath(string file)
+        internal static string CachePath(string file)
         {
             string full = Path.GetFullPath(file);
             if ((full.Length > 2 && full[1] == ':') || full.StartsWith("\\\\"))
