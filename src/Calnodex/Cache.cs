@@ -118,7 +118,7 @@ namespace Calnodex
                     {
                         if ((!pair.Value.Streaming) &&pair.Value.fmode!=ObjIO.FMode.Close && pair.Value.Last != DateTime.MinValue)
                         {
-                            if ((DateTime.Now - pair.Value.Last).Seconds > 6)
+                            if ((DateTime.Now - pair.Value.Last).TotalSeconds > 6)
                             {
                                 Console.WriteLine("Close " + pair.Value.ID);
                                 pair.Value.Close();

@@ -63,9 +63,9 @@ namespace Calnodex
                             continue;
                         }
                         //For making a variable from an option name
-                        if (tmp.Type == TikenType.Name && tmp.Text == "_")
+                        if (tmp.Type == TikenType.Name && (tmp.Text == "_" || tmp.Text == "\\"))
                         {
-                            tmp.Text = content.Substring(i + 1, k - 1 - i);
+                            tmp.Text = tmp.Text.TrimStart('_') + content.Substring(i + 1, k - 1 - i);
                             i = k;
                         }
                         else
@@ -970,6 +970,10 @@ namespace Calnodex
                         {
                             text = text.Substring(1);
                             return curr.GetValue(text);
+                        }
+                        else if (ki == '\\')
+                        {
+                            return Cache.GetFile(text.Substring(1));
                         }
                         else if (ki == '$')
                         {

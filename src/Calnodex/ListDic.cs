@@ -42,7 +42,7 @@ namespace Calnodex
             {
                 if (value == null)
                 {
-                    Keys.Remove(key);
+                    Keys.RemoveAll(k => Dic.Comparer.Equals(k, key));
                     Dic.Remove(key);
 
                 }
@@ -105,7 +105,7 @@ namespace Calnodex
         {
             if (Dic.ContainsKey(key))
             {
-                Keys.Remove(key);
+                Keys.RemoveAll(k => Dic.Comparer.Equals(k, key));
                 Dic.Remove(key);
                 return true;
             }

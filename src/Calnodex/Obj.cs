@@ -182,6 +182,7 @@ namespace Calnodex
                         break;
                     default:
                         Field.SetValue(name, value);
+                        if (_ChangeMode == 0) _ChangeMode = 2;
                         break;
                 }
             }

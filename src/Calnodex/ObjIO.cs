@@ -354,6 +354,7 @@ namespace Calnodex {
             _Data.Source = this;
             _Data.Key.Source = _Data;
             string buff = Text();
+            scanChar = 0; scanByte = buffer.Length - Encoding.UTF8.GetByteCount(buff);//Map holds byte offsets: the BOM and multi-byte chars count
             int start = 0;
             int i = 0;
             int lastEnter = -1;//上一行的回车符号位置，开始值为-1
@@ -428,12 +429,14 @@ namespace Calnodex {
             return lines.ToArray();
         }
 
+        private int scanChar, scanByte;
         private void Add(string content, int start, int length) {
             string line = content.Substring(start, length);
             int index = line.IndexOf(':');
+            scanByte += Encoding.UTF8.GetByteCount(content.Substring(scanChar, start - scanChar)); scanChar = start;
             if (index > 0) {
                 string id = line.Substring(0, index);
-                PointerM pointer = new PointerM(start, length);
+                PointerM pointer = new PointerM(scanByte, Encoding.UTF8.GetByteCount(line));
                 if (Map.ContainsKey(id)) {
                     Map.Remove(id);
                 }
@@ -464,8 +467,10 @@ namespace Calnodex {
                                 obj.Parent = to;
                                 to.Childs.Add(obj);
                             } else {//如果缩进回来
-                                obj.Parent = r;
-                                r.Childs.Add(obj);
+                                Obj to = parent.Parent;
+                                while (to._Level >= obj._Level) { to = to.Parent; }
+                                obj.Parent = to;
+                                to.Childs.Add(obj);
                             }
                             Fi.RunAll(ty.Substring(index + 1), obj);
                             parent = obj;
@@ -595,8 +600,8 @@ namespace Calnodex {
         /// </summary>
         /// <param name="data"></param>
         public void SetAllByte(byte[] data, bool scan) {
-            if (_Status != "Write") {
-                OpenAndWrite();
+            if (_Status != "Write" && !OpenAndWrite()) {
+                OpenCreate();
             }
 
             fs.Seek(0, SeekOrigin.Begin);
@@ -671,7 +676,8 @@ namespace Calnodex {
             }
         }
         private void Update(string id, string content) {
-
+            content = Encoding.ASCII.GetString(ToBytes(content));//lengths below count the written bytes
+            if (!File.Exists(FileName)) { OpenCreate(); Close(); }
             if (!OpenAndWrite()) {
                 return;
             }
@@ -778,7 +784,7 @@ namespace Calnodex {
         private byte[] ToBytes(string content) {
             bool needTranslate = false;
             for (int i = 0; i < content.Length; i++) {
-                if (content[i] > 255) {
+                if (content[i] > 127) {
                     needTranslate = true;
                     break;
                 }
@@ -786,7 +792,7 @@ namespace Calnodex {
             if (needTranslate) {
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < content.Length; i++) {
-                    if (content[i] > 128 || content[i] < 14) {
+                    if (content[i] > 127) {
                         int c = content[i];
                         sb.Append("\\u" + c.ToString("X").PadLeft(4, '0'));
                     } else {

@@ -21,7 +21,7 @@ namespace Calnodex
                   // The lookup runs only when MyKey is empty or "Key"; any other MyKey gives null.
                   if (MyKey == "" || MyKey == "Key")
                   {
-                    MyObj = MyObjIO.Data.Key[o.ToString()];
+                    MyObj = MyObjIO.Data.Key.ContainsKey(o.ToString()) ? MyObjIO.Data.Key[o.ToString()] : null;
                     if (MyObj != null)
                     {
                         return MyObj.GetValue(name);

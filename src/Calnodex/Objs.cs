@@ -121,7 +121,7 @@ namespace Calnodex
                 d.Source = this;
                 d.UpdateDicKey(name);
                 this.FKey.Add(name, d);
-                return d[value.ToString()];
+                return d.ContainsKey(value.ToString()) ? d[value.ToString()] : null;
             }
             else
             {
