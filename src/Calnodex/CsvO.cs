@@ -39,7 +39,7 @@ namespace Calnodex
 		private void HeadLine(string line) {
 			Head.AddRange(line.Split(Sep));
 			for(int i = 0; i < Head.Count; i++) {
-				Head[i] = Head[i].Replace(' ','_');
+				Head[i] = Head[i].TrimStart('\uFEFF').Replace(' ','_');
 			}
 			Data.Names = Head;
 			DataType.Clear();

@@ -288,6 +288,7 @@ namespace Calnodex {
                 _LastModify = fi.LastWriteTime;
                 fmode = 2;
             }
+            Cache.FilePools.Remove(FileName);//the pooled bytes are old once the file is written
             Last = DateTime.Now;
             return true;
         }
