@@ -1278,7 +1278,7 @@ namespace Calnodex
                                 v = cv.ToString().Trim();
                                 int kj = v.IndexOf('.');
                                 int dh = v.IndexOf(',');
-                                if (dh >= 0)
+                                if (dh >= 0 && !(kj > 0 && dh > kj))
                                 {
                                     if (statusLabel == 0)
                                         statusLabel = 1;
