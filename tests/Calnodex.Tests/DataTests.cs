@@ -69,22 +69,25 @@ namespace Calnodex.Tests
             Assert.Equal("Chi", io.Data.Key["p3"].GetValue("name"));
         }
 
-        // Offsets in the Map are bytes: a BOM and multi-byte text before a record don't shift rewrites,
-        // and non-ASCII written as \uXXXX keeps the record's line break.
+        // Offsets in the Map are bytes: a BOM and multi-byte text before a record don't shift rewrites.
+        // Non-ASCII is written as \uXXXX, keeping line breaks and TABs, and a rewrite fits in place
+        // only if its escaped text does.
         [Fact]
         public void RecordRewriteAfterBomAndNonAsciiText()
         {
-            File.WriteAllBytes(Path.Combine(dir, "b.sellanex"), Encoding.UTF8.GetBytes("\uFEFFp1: name=\"Bé\"\r\np2: name=\"Cy\"\r\np3: name=\"Di\"\r\n"));
+            File.WriteAllBytes(Path.Combine(dir, "b.sellanex"), Encoding.UTF8.GetBytes("\uFEFFp1: name=\"Bé\"\r\np2: name=\"Cy\"\r\n\tc: n=1\r\np3: name=\"Diiiii\"\r\np4: name=\"Fo\"\r\n"));
             ObjIO io = Cache.GetFile("b.sellanex");
             io.Data.Key["p2"].SetValue("name", "Hà Nội");
-            io.Data.Key["p3"].SetValue("name", "Em");
+            io.Data.Key["p3"].SetValue("name", "Ẻm");
             io.Save();
 
             io = Reopen("b.sellanex");
-            Assert.Equal(3, io.Data.Count);
+            Assert.Equal(4, io.Data.Count);
             Assert.Equal("Bé", io.Data.Key["p1"].GetValue("name"));
             Assert.Equal("Hà Nội", io.Data.Key["p2"].GetValue("name"));
-            Assert.Equal("Em", io.Data.Key["p3"].GetValue("name"));
+            Assert.Equal(1, io.Data.Key["p2"].Childs[0].GetValue("n"));
+            Assert.Equal("Ẻm", io.Data.Key["p3"].GetValue("name"));
+            Assert.Equal("Fo", io.Data.Key["p4"].GetValue("name"));
         }
 
         // Record rules: an escaped line break stays in its field, a child line after a deeper one
