@@ -210,7 +210,7 @@ namespace Calnodex
             string fullName = path.IndexOf(':') == -1 ? CF.Path + "\\" + path : path;
             if (path.StartsWith("data:image/"))
             {
-                string mpath = path.Substring(0, 100);
+                string mpath = path.Substring(0, Math.Min(100, path.Length));
                 if (Images.ContainsKey(mpath))
                 {
                     return Images[mpath];
@@ -219,6 +219,7 @@ namespace Calnodex
                 {
                     var ax = Convert.FromBase64String(path.Substring(path.IndexOf(',') + 1));
                     UpdateImage(mpath, ax);
+                    path = mpath;
                 }
             }
 

@@ -66,6 +66,7 @@ namespace Calnodex
 			for(int i = 0; i < content.Length;i++) {
 				char c = content[i];
 				if(c == '"') {
+					if(b && i > 0 && content[i - 1] == '"') sb.Append(c);	// "" inside quotes is one quote
 					b = !b;
 				} else {
 					if( b && c == Sep) {

@@ -134,21 +134,25 @@ namespace Calnodex.Tests
             Assert.Equal("bye:tam biet", d[1].ToString());
         }
 
-        // CSV: BOM-free header names, typed columns (Auto), quoted separators; Save writes F.ToCSV.
+        // CSV: BOM-free header names, typed columns (Auto), quoted separators and quotes; Save writes
+        // F.ToCSV.
         [Fact]
         public void CsvFileLoadsTypedAndSavesBack()
         {
-            File.WriteAllBytes(Path.Combine(dir, "c.csv"), Encoding.UTF8.GetBytes("\uFEFFname,age,joined,note\r\nAnn,30,2020/01/31,\"a, b\"\r\nBob,41,2021/12/01,x\r\n"));
+            File.WriteAllBytes(Path.Combine(dir, "c.csv"), Encoding.UTF8.GetBytes("\uFEFFname,age,joined,note\r\nAnn,30,2020/01/31,\"a, b\"\r\nBob,41,2021/12/01,\"say \"\"hi\"\"\"\r\n"));
             ObjIO io = Cache.GetFile("c.csv");
             Obj ann = io.Data[0];
             Assert.Equal("Ann", ann.GetValue("name"));
             Assert.Equal(30, ann.GetValue("age"));
             Assert.Equal(new DateTime(2020, 1, 31), ann.GetValue("joined"));
             Assert.Equal("a, b", ann.GetValue("note"));
+            Assert.Equal("say \"hi\"", io.Data[1].GetValue("note"));
 
             ann.SetValue("age", 31);
             io.Save();
-            Assert.Equal(31, Reopen("c.csv").Data[0].GetValue("age"));
+            Objs back = Reopen("c.csv").Data;
+            Assert.Equal(31, back[0].GetValue("age"));
+            Assert.Equal("say \"hi\"", back[1].GetValue("note"));
         }
 
         [Fact]
@@ -165,7 +169,7 @@ namespace Calnodex.Tests
         }
 
         // Cache: one ObjIO a path, file bytes pooled until the file is written, a blank bitmap for a
-        // missing image, idle files closed by CloseTimeOut.
+        // missing image, a data: image on first use, idle files closed by CloseTimeOut.
         [Fact]
         public void CacheSharesFilesPoolsBytesAndClosesIdleFiles()
         {
@@ -180,6 +184,11 @@ namespace Calnodex.Tests
 
             Image img = Cache.GetImage("none-" + Guid.NewGuid().ToString("N") + ".png");
             Assert.Equal(new Size(1, 1), img.Size);
+            using (MemoryStream png = new MemoryStream())
+            {
+                new Bitmap(2, 3).Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                Assert.Equal(new Size(2, 3), Cache.GetImage("data:image/png;base64," + Convert.ToBase64String(png.ToArray())).Size);
+            }
 
             io.Open();
             io.Last = DateTime.Now.AddMinutes(-1);
