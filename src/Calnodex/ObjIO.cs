@@ -355,7 +355,7 @@ namespace Calnodex {
             _Data.Source = this;
             _Data.Key.Source = _Data;
             string buff = Text();
-            scanChar = 0; scanByte = buffer.Length - Encoding.UTF8.GetByteCount(buff);//Map holds byte offsets: the BOM and multi-byte chars count
+            scanChar = 0; scanByte = buffer == null ? 0 : buffer.Length - Encoding.UTF8.GetByteCount(buff);//Map holds byte offsets: the BOM and multi-byte chars count
             int start = 0;
             int i = 0;
             int lastEnter = -1;//上一行的回车符号位置，开始值为-1
