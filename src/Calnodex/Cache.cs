@@ -118,7 +118,7 @@ namespace Calnodex
                     {
                         if ((!pair.Value.Streaming) &&pair.Value.fmode!=ObjIO.FMode.Close && pair.Value.Last != DateTime.MinValue)
                         {
-                            if ((DateTime.Now - pair.Value.Last).Seconds > 6)
+                            if ((DateTime.Now - pair.Value.Last).TotalSeconds > 6)
                             {
                                 Console.WriteLine("Close " + pair.Value.ID);
                                 pair.Value.Close();
@@ -211,7 +211,7 @@ namespace Calnodex
             string fullName = path.IndexOf(':') == -1 ? CF.Path + "\\" + path : path;
             if (path.StartsWith("data:image/"))
             {
-                string mpath = path.Substring(0, 100);
+                string mpath = path.Substring(0, Math.Min(100, path.Length));
                 if (Images.ContainsKey(mpath))
                 {
                     return Images[mpath];
@@ -220,6 +220,7 @@ namespace Calnodex
                 {
                     var ax = Convert.FromBase64String(path.Substring(path.IndexOf(',') + 1));
                     UpdateImage(mpath, ax);
+                    path = mpath;
                 }
             }
 

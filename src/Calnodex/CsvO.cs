@@ -39,7 +39,7 @@ namespace Calnodex
 		private void HeadLine(string line) {
 			Head.AddRange(line.Split(Sep));
 			for(int i = 0; i < Head.Count; i++) {
-				Head[i] = Head[i].Replace(' ','_');
+				Head[i] = Head[i].TrimStart('\uFEFF').Replace(' ','_');
 			}
 			Data.Names = Head;
 			DataType.Clear();
@@ -66,6 +66,7 @@ namespace Calnodex
 			for(int i = 0; i < content.Length;i++) {
 				char c = content[i];
 				if(c == '"') {
+					if(b && i > 0 && content[i - 1] == '"') sb.Append(c);	// "" inside quotes is one quote
 					b = !b;
 				} else {
 					if( b && c == Sep) {

@@ -121,7 +121,7 @@ namespace Calnodex
                 d.Source = this;
                 d.UpdateDicKey(name);
                 this.FKey.Add(name, d);
-                return d[value.ToString()];
+                return d.ContainsKey(value.ToString()) ? d[value.ToString()] : null;
             }
             else
             {
@@ -1278,7 +1278,7 @@ namespace Calnodex
                                 v = cv.ToString().Trim();
                                 int kj = v.IndexOf('.');
                                 int dh = v.IndexOf(',');
-                                if (dh >= 0)
+                                if (dh >= 0 && !(kj > 0 && dh > kj))
                                 {
                                     if (statusLabel == 0)
                                         statusLabel = 1;
