@@ -1883,61 +1883,6 @@ namespace Calnodex
 
         #endregion
 
-        #region HTML tables
-
-        /// <summary>
-        /// The list as an HTML table: a header row of its field names, then one row a record,
-        /// each value HTML-encoded. attributes is written into the table tag as given.
-        /// </summary>
-        public static string ToHtmlTable(Objs list, string attributes)
-        {
-            return DataHtmlTable(list, attributes, false);
-        }
-
-        /// <summary>
-        /// As ToHtmlTable, with each record's ID in a first column "ID".
-        /// </summary>
-        public static string ToHtmlTableWithKey(Objs list, string attributes)
-        {
-            return DataHtmlTable(list, attributes, true);
-        }
-
-        static string DataHtmlTable(Objs list, string attributes, bool key)
-        {
-            StringBuilder sb = new StringBuilder();
-            sb.Append("<table").Append(attributes == null ? "" : attributes).Append(">\r\n<tr>");
-            List<string> names = list == null ? new List<string>() : list.GetNames();
-            if (key)
-            {
-                sb.Append("<th>ID</th>");
-            }
-            foreach (string name in names)
-            {
-                sb.Append("<th>").Append(HtmlEncode(name)).Append("</th>");
-            }
-            sb.Append("</tr>\r\n");
-            if (list != null)
-            {
-                foreach (Obj o in list)
-                {
-                    sb.Append("<tr>");
-                    if (key)
-                    {
-                        sb.Append("<td>").Append(HtmlEncode(o.ID == null ? "" : o.ID)).Append("</td>");
-                    }
-                    foreach (string name in names)
-                    {
-                        sb.Append("<td>").Append(HtmlEncode(DataPlainText(o.GetValue(name)))).Append("</td>");
-                    }
-                    sb.Append("</tr>\r\n");
-                }
-            }
-            sb.Append("</table>");
-            return sb.ToString();
-        }
-
-        #endregion
-
         #region JSON
 
         static void DataJsonString(StringBuilder sb, string s)

@@ -86,7 +86,7 @@ namespace Calnodex.Tests
             Assert.Equal("[{\"name\":\"A, \\\"B\\\"\",\"n\":1},{\"name\":\"<C>\",\"n\":2}]", F.ToJSONList(d));
             string html = F.ToHtmlTableWithKey(d, " class=\"datatable\"");
             Assert.StartsWith("<table class=\"datatable\">", html);
-            Assert.Contains("<tr><th>ID</th><th>name</th><th>n</th></tr>", html);
+            Assert.Contains("<tr><th>key</th><th>name</th><th>n</th></tr>", html);
             Assert.Contains("<tr><td>k2</td><td>&lt;C&gt;</td><td>2</td></tr>", html);
         }
 
