@@ -368,6 +368,22 @@ namespace Calnodex
             return value.ToString();
         }
 
+        /// <summary>
+        /// Every match of the pattern in the text, one Obj a match in text order, with the matched
+        /// text under Content.
+        /// </summary>
+        public static Objs MatchRegex(string text, string pattern)
+        {
+            Objs list = new Objs();
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text, pattern))
+            {
+                Obj o = new Obj("item" + list.Count.ToString().PadLeft(5, '0'));
+                o.SetValue("Content", m.Value);
+                list.Add(o);
+            }
+            return list;
+        }
+
         #endregion
 
         #region Numbers

@@ -606,7 +606,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
         }
         private SqlCommand BuildSqlCommand(string command)
         {
-            Objs macths = F.MatchRegex(command, "@[a-z,A-Z,0-9]+");
+            Objs macths = F.MatchRegex(command, "@[a-zA-Z0-9]+");
             SqlCommand cm = new SqlCommand(command);
             string value;
             SqlParameter para;
@@ -615,7 +615,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
                 value = (string)o.GetValue("Content");
                 if (value.Length > 0)
                 {
-                    para = new SqlParameter(value, GetDataValue(value.Substring(1)));
+                    para = new SqlParameter(value, GetDataValue(F.Local.GetValue(value.Substring(1))));
                     cm.Parameters.Add(para);
                 }
             }
