@@ -636,13 +636,14 @@ class Session:
             if len(toks) >= 3 and toks[1].is_word("NOCOUNT"):
                 self.nocount = toks[2].is_word("ON")
             return None, None, None
-        sql = self.translator.translate(toks)
-        log("sqlite:", sql)
         try:
+            sql = self.translator.translate(toks)
+            log("sqlite:", sql)
             cur = self.conn.execute(sql, params)
             if cur.description is None:
                 return None, None, cur.rowcount
-            columns = [d[0] for d in cur.description]
+            # an expression without an alias has no column name in SQL Server
+            columns = ["" if "(" in d[0] else d[0] for d in cur.description]
             return columns, cur.fetchall(), None
         except sqlite3.Error as e:
             msg = str(e)
@@ -1039,7 +1040,9 @@ class Handler(socketserver.BaseRequestHandler):
             old_db = self.session.database
             try:
                 columns, rows, count = self.session.execute(toks, params)
-            except SqlError as e:
+            except Exception as e:
+                if not isinstance(e, SqlError):
+                    e = SqlError(50000, "%s: %s" % (type(e).__name__, e))
                 log("error", e.number, e.message)
                 out += message(TK_ERROR, e.number, e.message, e.severity, e.state)
                 out += done(token, DONE_ERROR | (DONE_MORE if in_proc else 0))

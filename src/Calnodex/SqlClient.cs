@@ -413,6 +413,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
             catch (Exception ex)
             {
                 _Status = ex.Message;
+                con.Close();
             }
             return list;
         }
@@ -525,6 +526,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
             catch (Exception ex)
             {
                 _Status = ex.Message;
+                con.Close();
             }
             return list;
         }
@@ -601,6 +603,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
             catch (Exception ex)
             {
                 _Status = ex.Message;
+                con.Close();
             }
             return list;
         }

@@ -236,6 +236,9 @@ namespace Calnodex.Tests
             SqlClient e = db.Client("shop");
             Assert.Equal(-1, e.CountRow("Nope"));
             Assert.StartsWith("Invalid object name 'Nope'.", e.Status);
+            Assert.Empty(e.AllRow("Nope", "x"));
+            Assert.StartsWith("Invalid object name 'Nope'.", e.Status);
+            Assert.Equal(3, e.CountRow("Customer"));
             Exception ex = Assert.Throws<Exception>(() => new SqlClient().AllTable());
             Assert.Equal("Not Database", ex.Message);
         }
