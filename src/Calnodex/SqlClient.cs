@@ -413,6 +413,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
             catch (Exception ex)
             {
                 _Status = ex.Message;
+                con.Close();
             }
             return list;
         }
@@ -525,6 +526,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
             catch (Exception ex)
             {
                 _Status = ex.Message;
+                con.Close();
             }
             return list;
         }
@@ -601,12 +603,13 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
             catch (Exception ex)
             {
                 _Status = ex.Message;
+                con.Close();
             }
             return list;
         }
         private SqlCommand BuildSqlCommand(string command)
         {
-            Objs macths = F.MatchRegex(command, "@[a-z,A-Z,0-9]+");
+            Objs macths = F.MatchRegex(command, "@[a-zA-Z0-9]+");
             SqlCommand cm = new SqlCommand(command);
             string value;
             SqlParameter para;
@@ -615,7 +618,7 @@ Where C.TABLE_NAME = '" + (table ?? "").Replace("'", "''") + "'";
                 value = (string)o.GetValue("Content");
                 if (value.Length > 0)
                 {
-                    para = new SqlParameter(value, GetDataValue(value.Substring(1)));
+                    para = new SqlParameter(value, GetDataValue(F.Local.GetValue(value.Substring(1))));
                     cm.Parameters.Add(para);
                 }
             }
