@@ -5,7 +5,8 @@
  * the environment setting CALNODEX_SOUND_OUT names a file, the WAV is copied to that file instead of
  * being played, for a machine without a sound device. A system alias plays <alias>.wav from the
  * folder named by CALNODEX_SOUND_DIR (default: the "sounds" folder beside the program), and nothing
- * when there is no such file. This stand-in opens no wave device, so the close calls know no handle.
+ * when there is no such file. waveInOpen hands the microphone stand-in (stubs/WaveIn.cs) a device
+ * handle, which waveInClose takes back; no wave-out device is opened, so waveOutClose knows no handle.
  */
 using System;
 using System.Diagnostics;
@@ -112,12 +113,35 @@ namespace Calnodex.Audio
             }
         }
 
+        static readonly System.Collections.Generic.HashSet<IntPtr> OpenWaveIn = new System.Collections.Generic.HashSet<IntPtr>();
+        static int LastWaveIn = 0;
+
         /// <summary>
-        /// Closes a wave input device handle. No device is opened by this stand-in, so every
-        /// handle is unknown to it.
+        /// Opens the wave input device (the stand-in microphone) and returns its handle.
+        /// </summary>
+        internal static WaveInSafeHandle waveInOpen(int deviceId)
+        {
+            lock (OpenWaveIn)
+            {
+                LastWaveIn++;
+                IntPtr h = new IntPtr(LastWaveIn);
+                OpenWaveIn.Add(h);
+                return new WaveInSafeHandle(h);
+            }
+        }
+
+        /// <summary>
+        /// Closes a wave input device handle given by waveInOpen; any other handle is unknown.
         /// </summary>
         public static MMSYSERROR waveInClose(SafeHandle hwi)
         {
+            lock (OpenWaveIn)
+            {
+                if (OpenWaveIn.Remove(hwi.DangerousGetHandle()))
+                {
+                    return MMSYSERROR.MMSYSERR_NOERROR;
+                }
+            }
             return MMSYSERROR.MMSYSERR_INVALHANDLE;
         }
 

@@ -1,7 +1,10 @@
 /*
  * F's media members: a still frame of a video and a video player (Debian's ffmpeg and ffplay),
  * MP3 playback (decoded by the NLayer package, played through Audio.NativeMethods.PlaySound like a
- * WAV file), and text translation through the web service named by the translate setting.
+ * WAV file), and text translation through the web service named by the translate setting. For the
+ * voice parts: FLAC encoding (Debian's flac), speech recognition, text to speech and article
+ * summaries through the services named by the CALNODEX_SPEECH_URL, CALNODEX_TTS_URL and
+ * CALNODEX_WIKI_URL settings (this machine by default), Vietnamese accent removal and number words.
  */
 namespace Calnodex
 {
@@ -190,6 +193,226 @@ namespace Calnodex
                 }
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// The number words read aloud for the digits: the index of a word is its digit.
+        /// </summary>
+        public static string[] _Chuso = new string[] { "không", "một", "hai", "ba", "bốn", "năm", "sáu", "bảy", "tám", "chín" };
+
+        /// <summary>
+        /// Vietnamese text without its accents: "Hà Nội" gives "Ha Noi", "đường" gives "duong".
+        /// </summary>
+        public static string RemoveAccentsVN(string text)
+        {
+            if (text == null)
+            {
+                return null;
+            }
+            string d = text.Normalize(System.Text.NormalizationForm.FormD);
+            System.Text.StringBuilder sb = new System.Text.StringBuilder(d.Length);
+            for (int i = 0; i < d.Length; i++)
+            {
+                char c = d[i];
+                if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.NonSpacingMark)
+                {
+                    continue;
+                }
+                if (c == 'đ')
+                {
+                    c = 'd';
+                }
+                else if (c == 'Đ')
+                {
+                    c = 'D';
+                }
+                sb.Append(c);
+            }
+            return sb.ToString().Normalize(System.Text.NormalizationForm.FormC);
+        }
+
+        // Address of the speech recognizer (the speech-api/v2 recognize call), read from
+        // CALNODEX_SPEECH_URL at each call, else this machine.
+        internal static string MediaSpeechUrl
+        {
+            get { return MediaSetting("CALNODEX_SPEECH_URL", "http://127.0.0.1:8092/speech-api/v2/recognize"); }
+        }
+
+        /// <summary>
+        /// Encodes a WAV file into a FLAC file of the same name with the extension .flac, with
+        /// Debian's flac encoder; a failure is written to the console.
+        /// </summary>
+        public static void FLAC(string wavPath)
+        {
+            string wav = MediaLocalPath(wavPath);
+            string flac = System.IO.Path.ChangeExtension(wav, ".flac");
+            System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo("flac", "-f -s -o " + MediaQuote(flac) + " " + MediaQuote(wav));
+            info.UseShellExecute = false;
+            info.CreateNoWindow = true;
+            try
+            {
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(info))
+                {
+                    p.WaitForExit();
+                    if (p.ExitCode != 0)
+                    {
+                        System.Console.WriteLine("FLAC " + wavPath + ": flac exited with " + p.ExitCode);
+                    }
+                }
+            }
+            catch (System.ComponentModel.Win32Exception e)
+            {
+                // flac is not installed.
+                System.Console.WriteLine("FLAC " + wavPath + ": " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Sends a FLAC recording to the speech recognizer (Vietnamese) and returns the text it
+        /// heard best, or "" when it heard nothing or could not be reached. The reply is one JSON
+        /// object a line; the first result with an alternative gives the transcript.
+        /// </summary>
+        public static object GoogleRecognize(string flacPath)
+        {
+            try
+            {
+                byte[] audio = System.IO.File.ReadAllBytes(MediaLocalPath(flacPath));
+                // The sample rate stands in the FLAC STREAMINFO block: 20 bits from byte 18.
+                int rate = 8000;
+                if (audio.Length > 21 && audio[0] == 'f' && audio[1] == 'L' && audio[2] == 'a' && audio[3] == 'C')
+                {
+                    rate = (audio[18] << 12) | (audio[19] << 4) | (audio[20] >> 4);
+                }
+                string reply;
+                using (System.Net.WebClient wc = new System.Net.WebClient())
+                {
+                    wc.Encoding = System.Text.Encoding.UTF8;
+                    wc.Headers[System.Net.HttpRequestHeader.ContentType] = "audio/x-flac; rate=" + rate;
+                    reply = System.Text.Encoding.UTF8.GetString(wc.UploadData(MediaSpeechUrl + "?output=json&lang=vi-VN", "POST", audio));
+                }
+                foreach (string line in reply.Split('\n'))
+                {
+                    if (line.Trim().Length == 0)
+                    {
+                        continue;
+                    }
+                    int at = 0;
+                    System.Collections.Generic.Dictionary<string, object> root = MediaJsonValue(line, ref at) as System.Collections.Generic.Dictionary<string, object>;
+                    object results;
+                    if (root == null || !root.TryGetValue("result", out results) || !(results is System.Collections.Generic.List<object>))
+                    {
+                        continue;
+                    }
+                    foreach (object result in (System.Collections.Generic.List<object>)results)
+                    {
+                        System.Collections.Generic.Dictionary<string, object> r = result as System.Collections.Generic.Dictionary<string, object>;
+                        object alts;
+                        if (r != null && r.TryGetValue("alternative", out alts) && alts is System.Collections.Generic.List<object>)
+                        {
+                            foreach (object alt in (System.Collections.Generic.List<object>)alts)
+                            {
+                                System.Collections.Generic.Dictionary<string, object> a = alt as System.Collections.Generic.Dictionary<string, object>;
+                                object text;
+                                if (a != null && a.TryGetValue("transcript", out text) && text is string)
+                                {
+                                    return text;
+                                }
+                            }
+                        }
+                    }
+                }
+                return "";
+            }
+            catch (System.Exception e)
+            {
+                if (!(e is System.Net.WebException || e is System.IO.IOException || e is System.FormatException))
+                {
+                    throw;
+                }
+                System.Console.WriteLine("GoogleRecognize " + flacPath + ": " + e.Message);
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// Speech of a text in a language ("vi", "en", "en-US", ...) as MP3 bytes, from the
+        /// text-to-speech service named by CALNODEX_TTS_URL (else this machine).
+        /// </summary>
+        static byte[] MediaSpeak(string text, string lang)
+        {
+            string url = MediaSetting("CALNODEX_TTS_URL", "http://127.0.0.1:8092/translate_tts")
+                + "?ie=UTF-8&client=tw-ob&tl=" + System.Uri.EscapeDataString(lang) + "&q=" + System.Uri.EscapeDataString(text);
+            using (System.Net.WebClient wc = new System.Net.WebClient())
+            {
+                return wc.DownloadData(url);
+            }
+        }
+
+        /// <summary>
+        /// Vietnamese speech of the text as MP3 bytes.
+        /// </summary>
+        public static byte[] GoogleVoiceBytes(string text)
+        {
+            return MediaSpeak(text, "vi");
+        }
+
+        /// <summary>
+        /// English speech of the text as MP3 bytes.
+        /// </summary>
+        public static byte[] GoogleVoiceBytesEn(string text)
+        {
+            return MediaSpeak(text, "en");
+        }
+
+        /// <summary>
+        /// Speaks the text in the language: its MP3 goes to a temp file played by PlayMp3File.
+        /// </summary>
+        public static void GoogleVoice(string text, string lang)
+        {
+            byte[] mp3 = MediaSpeak(text, lang);
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "calnodex-voice.mp3");
+            lock (MediaLock)
+            {
+                System.IO.File.WriteAllBytes(file, mp3);
+            }
+            PlayMp3File(file);
+        }
+
+        /// <summary>
+        /// The summary of an encyclopedia article in a language ("vi", "en"), from the service named
+        /// by CALNODEX_WIKI_URL (else this machine), asked as {url}/{lang}/page/summary/{title}; "404"
+        /// when there is no such article.
+        /// </summary>
+        public static string Wiki(string title, string lang)
+        {
+            string url = MediaSetting("CALNODEX_WIKI_URL", "http://127.0.0.1:8093/api/rest_v1").TrimEnd('/')
+                + "/" + System.Uri.EscapeDataString(lang) + "/page/summary/" + System.Uri.EscapeDataString(title.Trim().Replace(' ', '_'));
+            string reply;
+            try
+            {
+                using (System.Net.WebClient wc = new System.Net.WebClient())
+                {
+                    wc.Encoding = System.Text.Encoding.UTF8;
+                    reply = wc.DownloadString(url);
+                }
+            }
+            catch (System.Net.WebException e)
+            {
+                System.Net.HttpWebResponse r = e.Response as System.Net.HttpWebResponse;
+                if (r != null && r.StatusCode == System.Net.HttpStatusCode.NotFound)
+                {
+                    return "404";
+                }
+                throw;
+            }
+            int at = 0;
+            System.Collections.Generic.Dictionary<string, object> page = MediaJsonValue(reply, ref at) as System.Collections.Generic.Dictionary<string, object>;
+            object extract;
+            if (page != null && page.TryGetValue("extract", out extract) && extract is string && ((string)extract).Length > 0)
+            {
+                return (string)extract;
+            }
+            return "404";
         }
 
         static string MediaSetting(string name, string fallback)

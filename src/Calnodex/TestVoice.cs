@@ -1,5 +1,6 @@
 /*
- * Uploads an audio file to an online speech recognizer and prints the reply to the console. Test
+ * Uploads an audio file to the speech recognizer named by the setting CALNODEX_SPEECH_URL
+ * (F.MediaSpeechUrl) and prints the reply to the console. Test
  * streams the file into a chunked POST set up by ConfigureRequest. It then sets the certificate
  * callback and TLS versions, reads the response, decompresses it with GZip and prints it. Any
  * failure while getting or reading the response is printed as its message.
@@ -7,7 +8,6 @@
 using System;
 using System.Windows.Forms;
 using System.IO;
-using System.Speech.Synthesis;
 using System.Net.Security;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -21,7 +21,7 @@ namespace Calnodex
         {
             using (FileStream fileStream = new FileStream(@filename, FileMode.Open))
             {
-                string url = "https://www.google.com/speech-api/v2/recognize?output=json&lang=en-us&key=YOUR_API_KEY&client=chromium&maxresults=6&pfilter=2";
+                string url = F.MediaSpeechUrl + "?output=json&lang=en-us&key=YOUR_API_KEY&client=chromium&maxresults=6&pfilter=2";
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@url);
                 ConfigureRequest(request);
 
@@ -29,6 +29,8 @@ namespace Calnodex
                 // SendChunked the length need not be known in advance.
                 Stream requestStream = request.GetRequestStream();
                 CopyStream(fileStream, requestStream);
+                // Closing sends the last, empty chunk; Mono's GetResponse would wait for it.
+                requestStream.Close();
                 try
                 {
                     ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);

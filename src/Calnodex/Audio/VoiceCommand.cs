@@ -7,11 +7,8 @@ using Calnodex;
 
 using Calnodex.Code;
 using Calnodex.F0;
-using Calnodex.F1;
 
 using System.Windows.Forms;
-using System.Speech.Recognition;
-using System.Speech.Synthesis;
 
 
 namespace Calnodex.Audio
@@ -95,7 +92,7 @@ namespace Calnodex.Audio
                         string data = cmdRes.ToString();
                         if (data.Contains("{t#")) 
                         {
-                            List<Bstring> lss = F1.F1.ToBstring(data);
+                            List<Bstring> lss = F1.ToBstring(data);
                             StringBuilder sb = new StringBuilder();
                             foreach (Bstring ba in lss)
                             {
@@ -186,6 +183,7 @@ namespace Calnodex.Audio
                             Obj j = new Obj((io.Data.Count + 1).ToString());
                             j.SetValue("q", Question);
                             j.SetValue("a",ans);
+                            j.ChangeMode = 1;
                             io.Data.Add(j);
                             io.Save();
                         }

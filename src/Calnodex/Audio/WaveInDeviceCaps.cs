@@ -3,7 +3,6 @@
  * validation and no behaviour of its own.
  */
 using System.Media;
-using System.Speech.Synthesis;
 using System.Windows.Forms;  
 
 namespace Calnodex.Audio
