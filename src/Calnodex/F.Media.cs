@@ -1,16 +1,12 @@
 /*
  * F's media members: a still frame of a video and a video player (Debian's ffmpeg and ffplay),
  * MP3 playback (decoded by the NLayer package, played through Audio.NativeMethods.PlaySound like a
- * WAV file), and text translation through the web service named by the translate setting.
+ * WAV file), and text translation through the web service named by CF.TranslateUrl.
  */
 namespace Calnodex
 {
     public static partial class F
     {
-        // Address of the translation service, read from CALNODEX_TRANSLATE_URL, else this machine's
-        // stand-in (stubs/translate_server.py). To move to CF.TranslateUrl once CF holds settings.
-        static string MediaTranslateUrl = MediaSetting("CALNODEX_TRANSLATE_URL", "http://127.0.0.1:8091/translate_a/single");
-
         // How long ffmpeg may take to hand over one frame, in milliseconds.
         static int MediaFrameTimeout = 20000;
 
@@ -167,7 +163,7 @@ namespace Calnodex
             {
                 wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                reply = wc.UploadString(MediaTranslateUrl, "POST", query);
+                reply = wc.UploadString(CF.TranslateUrl, "POST", query);
             }
             int at = 0;
             object root = MediaJsonValue(reply, ref at);
@@ -190,16 +186,6 @@ namespace Calnodex
                 }
             }
             return sb.ToString();
-        }
-
-        static string MediaSetting(string name, string fallback)
-        {
-            string value = System.Environment.GetEnvironmentVariable(name);
-            if (string.IsNullOrEmpty(value))
-            {
-                return fallback;
-            }
-            return value;
         }
 
         // Joins with this system's separator a file name written with '\' (addresses are left alone).

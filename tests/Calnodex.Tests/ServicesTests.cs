@@ -1,0 +1,262 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Calnodex;
+using Xunit;
+
+namespace Calnodex.Tests
+{
+    // The built-ins that reach outside programs and services, each against its Debian program or
+    // the stand-in server of stubs/ started on a free loopback port.
+    public class ServicesTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "services-" + Guid.NewGuid().ToString("N"));
+        private Process stub;
+
+        public ServicesTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            if (stub != null)
+            {
+                stub.Kill();
+                stub.WaitForExit();
+                stub.Dispose();
+            }
+            Directory.Delete(dir, true);
+        }
+
+        private static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        // Starts python3 stubs/<script> --port P <args> and waits until it listens; gives P.
+        private int StartStub(string script, string args)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/', '\\'));
+            }
+            int port = FreePort();
+            stub = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(root, "stubs", script) + "\" --port " + port + " " + args) { UseShellExecute = false });
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                    {
+                        return port;
+                    }
+                }
+                catch (SocketException)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException(script + " did not start");
+        }
+
+        // The data grid's translate column turns Japanese into Vietnamese through the service.
+        [Fact]
+        public void TranslateGoesThroughTheService()
+        {
+            string old = CF.TranslateUrl;
+            CF.TranslateUrl = "http://127.0.0.1:" + StartStub("translate_server.py", "") + "/translate_a/single";
+            try
+            {
+                Assert.Equal("xin chào", F.GoogleTranlate("こんにちは", "ja", "vi"));
+            }
+            finally
+            {
+                CF.TranslateUrl = old;
+            }
+        }
+
+        // A voice command's answer: spoken (GoogleVoice plays it), recorded, made FLAC and heard back.
+        [Fact]
+        public void SpokenTextIsHeardBackByRecognition()
+        {
+            string oldVoice = CF.VoiceUrl;
+            string oldRecognize = CF.RecognizeUrl;
+            string wav = Path.Combine(dir, "Record.wav");
+            try
+            {
+                CF.VoiceUrl = "http://127.0.0.1:" + StartStub("tts_server.py", "") + "/translate_tts";
+                Environment.SetEnvironmentVariable("CALNODEX_SOUND_OUT", wav);
+                F.GoogleVoice("hai nhân ba bằng mấy", "vi");
+                stub.Kill();
+                stub.WaitForExit();
+                CF.RecognizeUrl = "http://127.0.0.1:" + StartStub("recognize_server.py", "") + "/speech-api/v2/recognize";
+                string flac = F.FLAC(wav);
+                Assert.Equal(Path.Combine(dir, "Record.flac"), flac);
+                Assert.Equal("hai nhân ba bằng mấy", F.GoogleRecognize(flac));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CALNODEX_SOUND_OUT", null);
+                CF.VoiceUrl = oldVoice;
+                CF.RecognizeUrl = oldRecognize;
+            }
+        }
+
+        // A recording with no voice in it gives no text.
+        [Fact]
+        public void SilenceIsHeardAsNothing()
+        {
+            string old = CF.RecognizeUrl;
+            CF.RecognizeUrl = "http://127.0.0.1:" + StartStub("recognize_server.py", "") + "/speech-api/v2/recognize";
+            try
+            {
+                string wav = Path.Combine(dir, "quiet.wav");
+                using (BinaryWriter w = new BinaryWriter(File.Create(wav)))
+                {
+                    w.Write(Encoding.ASCII.GetBytes("RIFF"));
+                    w.Write(36 + 16000);
+                    w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                    w.Write(16);
+                    w.Write((short)1);
+                    w.Write((short)1);
+                    w.Write(8000);
+                    w.Write(16000);
+                    w.Write((short)2);
+                    w.Write((short)16);
+                    w.Write(Encoding.ASCII.GetBytes("data"));
+                    w.Write(16000);
+                    w.Write(new byte[16000]);
+                }
+                Assert.Equal("", F.GoogleRecognize(F.FLAC(wav)));
+            }
+            finally
+            {
+                CF.RecognizeUrl = old;
+            }
+        }
+
+        // Voice answers are MP3 in the language asked; a longer text speaks longer.
+        [Fact]
+        public void VoiceBytesAreMp3OfTheText()
+        {
+            string old = CF.VoiceUrl;
+            CF.VoiceUrl = "http://127.0.0.1:" + StartStub("tts_server.py", "") + "/translate_tts";
+            try
+            {
+                double shortVi = Mp3Seconds(F.GoogleVoiceBytes("mèo"));
+                double longVi = Mp3Seconds(F.GoogleVoiceBytes("một cộng hai bằng ba, hai nhân ba bằng sáu"));
+                Assert.True(shortVi > 0.1 && longVi > shortVi * 2);
+                Assert.True(Mp3Seconds(F.GoogleVoiceBytesEn("open the door")) > 0.3);
+            }
+            finally
+            {
+                CF.VoiceUrl = old;
+            }
+        }
+
+        private static double Mp3Seconds(byte[] mp3)
+        {
+            using (NLayer.MpegFile f = new NLayer.MpegFile(new MemoryStream(mp3)))
+            {
+                float[] buffer = new float[4096];
+                long samples = 0;
+                int read;
+                while ((read = f.ReadSamples(buffer, 0, buffer.Length)) > 0)
+                {
+                    samples += read;
+                }
+                return (double)samples / f.Channels / f.SampleRate;
+            }
+        }
+
+        // "X là gì": the encyclopedia's first paragraph on X, or "404" when it has no page.
+        [Fact]
+        public void WikiGivesFirstParagraphOr404()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "vi"));
+            File.WriteAllText(Path.Combine(dir, "vi", "Hà_Nội.txt"), "Hà Nội là thủ đô\ncủa Việt Nam.\n\nMore.", Encoding.UTF8);
+            string old = CF.WikiUrl;
+            CF.WikiUrl = "http://127.0.0.1:" + StartStub("wiki_server.py", "--pages \"" + dir + "\"") + "/{lang}/api/rest_v1/page/summary/";
+            try
+            {
+                Assert.Equal("Hà Nội là thủ đô của Việt Nam.", F.Wiki("hà nội ", "vi"));
+                Assert.Equal("404", F.Wiki("hà nội", "en"));
+            }
+            finally
+            {
+                CF.WikiUrl = old;
+            }
+        }
+
+        // The web server's attach-mail command: the files reach the SMTP server as attachments.
+        [Fact]
+        public void AttachMailReachesSmtpServer()
+        {
+            string mail = Path.Combine(dir, "mail");
+            string a = Path.Combine(dir, "a.txt");
+            string b = Path.Combine(dir, "b.txt");
+            File.WriteAllText(a, "first file");
+            File.WriteAllText(b, "second file");
+            string oldHost = CF.SMTPHost;
+            int oldPort = CF.SMTPPort;
+            CF.SMTPHost = "127.0.0.1";
+            CF.SMTPPort = StartStub("smtp_server.py", "--dir \"" + mail + "\"");
+            try
+            {
+                F.SendAttachMail("ann@example.org", a + "," + b, false);
+                string eml = File.ReadAllText(Path.Combine(mail, "1.eml"));
+                Assert.StartsWith("X-Envelope-To: ann@example.org", eml);
+                Assert.Contains("name=a.txt", eml);
+                Assert.Contains("name=b.txt", eml);
+                Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("second file")), eml);
+            }
+            finally
+            {
+                CF.SMTPHost = oldHost;
+                CF.SMTPPort = oldPort;
+            }
+        }
+
+        // The download command saves each address under its last path part and reports a failure.
+        [Fact]
+        public void DownLoadSavesEachAddressAndReportsFailures()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "vi"));
+            File.WriteAllText(Path.Combine(dir, "vi", "Mèo.txt"), "Mèo là mèo.", Encoding.UTF8);
+            string page = "http://127.0.0.1:" + StartStub("wiki_server.py", "--pages \"" + dir + "\"") + "/vi/api/rest_v1/page/summary/";
+            string got = F.DownLoad(page + "M%C3%A8o\n" + page + "Ch%C3%B3", dir);
+            string[] lines = got.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.StartsWith("Downloaded ", lines[0]);
+            Assert.Contains("Mèo là mèo.", File.ReadAllText(Path.Combine(dir, "Mèo")));
+            Assert.StartsWith(page + "Ch%C3%B3: ", lines[1]);
+            Assert.Contains("404", lines[1]);
+        }
+
+        // A video tag's still: ffmpeg's first frame; no frame from a file that is not a video.
+        [Fact]
+        public void GetFrameTakesVideoFrame()
+        {
+            string video = Path.Combine(dir, "red.avi");
+            using (Process p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i color=red:s=32x24:d=1 -c:v mjpeg \"" + video + "\"") { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+            }
+            Bitmap frame = (Bitmap)F.GetFrame(video, 2);
+            Assert.Equal(32, frame.Width);
+            Color c = frame.GetPixel(16, 12);
+            Assert.True(c.R > 200 && c.G < 50 && c.B < 50);
+            File.WriteAllText(Path.Combine(dir, "not.avi"), "text");
+            Assert.Null(F.GetFrame(Path.Combine(dir, "not.avi"), 1));
+        }
+    }
+}
