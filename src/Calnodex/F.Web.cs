@@ -16,6 +16,8 @@ using System.Net;
 using System.Net.Mail;
 using System.Text;
 using System.Text.RegularExpressions;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Calnodex
 {
@@ -268,25 +270,22 @@ namespace Calnodex
         #region Mail merge
 
         /// <summary>
-        /// The merge fields of a .docx file («name» or MERGEFIELD name), one a line.
+        /// The merge fields of a .docx file (MERGEFIELD name, or «name» typed as text), one a line.
         /// </summary>
         public static string DocxMerger(string path)
         {
             List<string> names = new List<string>();
-            foreach (Match m in WebMergeField.Matches(WebDocxText(path)))
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(path, false))
             {
-                string n = m.Groups[1].Value.Length > 0 ? m.Groups[1].Value : m.Groups[2].Value;
-                if (!names.Contains(n))
-                {
-                    names.Add(n);
-                }
+                WebDocxMerge(doc.MainDocumentPart.Document.Body, null, names);
             }
             return string.Join("\r\n", names.ToArray());
         }
 
         /// <summary>
         /// Writes a copy of the .docx into the sub folder (beside the file) named by the record's
-        /// ID, each merge field replaced by the record's value; gives a link to the copy.
+        /// ID, each merge field replaced by the record's value as plain text; gives a link to the
+        /// copy. The document is read and written with the DocumentFormat.OpenXml package.
         /// </summary>
         public static string DocxMerger(string path, string folder, Obj record)
         {
@@ -295,41 +294,145 @@ namespace Calnodex
             Directory.CreateDirectory(dir);
             string output = System.IO.Path.Combine(dir, record.ID + fi.Extension);
             File.Copy(path, output, true);
-            using (ZipArchive zip = ZipFile.Open(output, ZipArchiveMode.Update))
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(output, true))
             {
-                ZipArchiveEntry entry = zip.GetEntry("word/document.xml");
-                string xml;
-                using (StreamReader r = new StreamReader(entry.Open()))
-                {
-                    xml = r.ReadToEnd();
-                }
-                xml = WebMergeField.Replace(xml, delegate(Match m)
-                {
-                    string n = m.Groups[1].Value.Length > 0 ? m.Groups[1].Value : m.Groups[2].Value;
-                    object v = record.GetValue(n);
-                    return HtmlEncode(v == null ? "" : ToViewString(v));
-                });
-                entry.Delete();
-                ZipArchiveEntry ne = zip.CreateEntry("word/document.xml");
-                using (StreamWriter w = new StreamWriter(ne.Open(), new UTF8Encoding(false)))
-                {
-                    w.Write(xml);
-                }
+                WebDocxMerge(doc.MainDocumentPart.Document.Body, record, new List<string>());
+                doc.MainDocumentPart.Document.Save();
             }
             return "<a href=\"" + folder + "/" + Uri.EscapeDataString(record.ID + fi.Extension) + "\">" + record.ID + fi.Extension + "</a>";
         }
 
-        static readonly Regex WebMergeField = new Regex("\u00AB(\\w+)\u00BB|MERGEFIELD\\s+(\\w+)");
+        static readonly Regex WebMergeInstruction = new Regex("^\\s*MERGEFIELD\\s+(?:\"([^\"]+)\"|([^\\s\\\\]+))", RegexOptions.IgnoreCase);
+        static readonly Regex WebMergeText = new Regex("\u00AB(\\w+)\u00BB");
 
-        static string WebDocxText(string path)
+        // Lists the merge fields of the body into names; with a record, also puts the record's value
+        // in place of each field: simple fields, complex fields (begin, instruction, separate,
+        // result, end runs) and «name» typed as text.
+        static void WebDocxMerge(W.Body body, Obj record, List<string> names)
         {
-            using (ZipArchive zip = ZipFile.OpenRead(path))
+            foreach (W.SimpleField sf in new List<W.SimpleField>(body.Descendants<W.SimpleField>()))
             {
-                using (StreamReader r = new StreamReader(zip.GetEntry("word/document.xml").Open()))
+                string name = WebMergeName(sf.Instruction == null ? "" : sf.Instruction.Value, names);
+                if (name != null && record != null)
                 {
-                    return r.ReadToEnd();
+                    sf.InsertBeforeSelf(WebMergeRun(sf.GetFirstChild<W.Run>(), record, name));
+                    sf.Remove();
                 }
             }
+            List<W.Run> runs = new List<W.Run>(body.Descendants<W.Run>());
+            int i = 0;
+            while (i < runs.Count)
+            {
+                W.FieldChar begin = runs[i].GetFirstChild<W.FieldChar>();
+                if (begin == null || begin.FieldCharType == null || begin.FieldCharType.Value != W.FieldCharValues.Begin)
+                {
+                    i++;
+                    continue;
+                }
+                // The runs of this field up to its end, the instruction and the first result run.
+                StringBuilder instruction = new StringBuilder();
+                W.Run firstResult = null;
+                bool inResult = false;
+                int depth = 0;
+                int end = i;
+                for (; end < runs.Count; end++)
+                {
+                    W.FieldChar fc = runs[end].GetFirstChild<W.FieldChar>();
+                    if (fc != null && fc.FieldCharType != null)
+                    {
+                        if (fc.FieldCharType.Value == W.FieldCharValues.Begin)
+                        {
+                            depth++;
+                        }
+                        else if (fc.FieldCharType.Value == W.FieldCharValues.End)
+                        {
+                            depth--;
+                            if (depth == 0)
+                            {
+                                break;
+                            }
+                        }
+                        else if (depth == 1)
+                        {
+                            inResult = true;
+                        }
+                    }
+                    else if (depth == 1 && !inResult)
+                    {
+                        foreach (W.FieldCode code in runs[end].Elements<W.FieldCode>())
+                        {
+                            instruction.Append(code.Text);
+                        }
+                    }
+                    else if (depth == 1 && firstResult == null)
+                    {
+                        firstResult = runs[end];
+                    }
+                }
+                string name = WebMergeName(instruction.ToString(), names);
+                if (name != null && record != null && end < runs.Count)
+                {
+                    runs[i].InsertBeforeSelf(WebMergeRun(firstResult, record, name));
+                    for (int k = i; k <= end; k++)
+                    {
+                        runs[k].Remove();
+                    }
+                }
+                i = end + 1;
+            }
+            foreach (W.Text t in body.Descendants<W.Text>())
+            {
+                string text = t.Text;
+                foreach (Match m in WebMergeText.Matches(text))
+                {
+                    if (!names.Contains(m.Groups[1].Value))
+                    {
+                        names.Add(m.Groups[1].Value);
+                    }
+                }
+                if (record != null && WebMergeText.IsMatch(text))
+                {
+                    t.Text = WebMergeText.Replace(text, delegate(Match m)
+                    {
+                        return WebMergeValue(record, m.Groups[1].Value);
+                    });
+                    t.Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve;
+                }
+            }
+        }
+
+        // The field name of a MERGEFIELD instruction, added to names; null for another field.
+        static string WebMergeName(string instruction, List<string> names)
+        {
+            Match m = WebMergeInstruction.Match(instruction);
+            if (!m.Success)
+            {
+                return null;
+            }
+            string name = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+            if (!names.Contains(name))
+            {
+                names.Add(name);
+            }
+            return name;
+        }
+
+        // A run holding the record's value, formatted like the field's shown result (if any).
+        static W.Run WebMergeRun(W.Run shown, Obj record, string name)
+        {
+            W.Run run = new W.Run();
+            if (shown != null && shown.RunProperties != null)
+            {
+                run.Append(shown.RunProperties.CloneNode(true));
+            }
+            run.Append(new W.Text(WebMergeValue(record, name)) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve });
+            return run;
+        }
+
+        static string WebMergeValue(Obj record, string name)
+        {
+            object v = record.GetValue(name);
+            return v == null ? "" : ToViewString(v);
         }
 
         #endregion

@@ -6,6 +6,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Calnodex;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace Calnodex.Tests
@@ -240,6 +242,42 @@ namespace Calnodex.Tests
             Assert.Contains("Mèo là mèo.", File.ReadAllText(Path.Combine(dir, "Mèo")));
             Assert.StartsWith(page + "Ch%C3%B3: ", lines[1]);
             Assert.Contains("404", lines[1]);
+        }
+
+        // The mail-merge command: the fields of a .docx (simple, complex, typed «name») are listed,
+        // then a copy holds the record's values in their place, in the field result's format.
+        [Fact]
+        public void DocxMergerFillsEachKindOfField()
+        {
+            string docx = Path.Combine(dir, "letter.docx");
+            using (WordprocessingDocument doc = WordprocessingDocument.Create(docx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                W.Paragraph para = new W.Paragraph(
+                    new W.Run(new W.Text("Dear ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }),
+                    new W.SimpleField(new W.Run(new W.Text("\u00ABName\u00BB"))) { Instruction = " MERGEFIELD Name \\* MERGEFORMAT " },
+                    new W.Run(new W.Text(" of ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }),
+                    new W.Run(new W.FieldChar() { FieldCharType = W.FieldCharValues.Begin }),
+                    new W.Run(new W.FieldCode(" MERGEFIELD ")),
+                    new W.Run(new W.FieldCode("City ")),
+                    new W.Run(new W.FieldChar() { FieldCharType = W.FieldCharValues.Separate }),
+                    new W.Run(new W.RunProperties(new W.Bold()), new W.Text("\u00ABCity\u00BB")),
+                    new W.Run(new W.FieldChar() { FieldCharType = W.FieldCharValues.End }),
+                    new W.Run(new W.Text(", \u00ABNote\u00BB") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }));
+                doc.AddMainDocumentPart().Document = new W.Document(new W.Body(para));
+            }
+            Assert.Equal("Name\r\nCity\r\nNote", F.DocxMerger(docx));
+            Obj record = new Obj("r1");
+            record.SetValue("Name", "Ann");
+            record.SetValue("City", "Hanoi");
+            record.SetValue("Note", "hi");
+            Assert.Contains("mergered/r1.docx", F.DocxMerger(docx, "mergered", record));
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(Path.Combine(dir, "mergered", "r1.docx"), false))
+            {
+                W.Body body = doc.MainDocumentPart.Document.Body;
+                Assert.Equal("Dear Ann of Hanoi, hi", body.InnerText);
+                Assert.Single(body.Descendants<W.Bold>());
+                Assert.Empty(body.Descendants<W.FieldChar>());
+            }
         }
 
         // A video tag's still: ffmpeg's first frame; no frame from a file that is not a video.
