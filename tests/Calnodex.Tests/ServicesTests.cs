@@ -200,32 +200,31 @@ namespace Calnodex.Tests
             }
         }
 
-        // The web server's attach-mail command: the files reach the SMTP server as attachments.
+        // The web server's attach-mail command: the chosen files reach the SMTP server as attachments.
         [Fact]
         public void AttachMailReachesSmtpServer()
         {
             string mail = Path.Combine(dir, "mail");
-            string a = Path.Combine(dir, "a.txt");
-            string b = Path.Combine(dir, "b.txt");
-            File.WriteAllText(a, "first file");
-            File.WriteAllText(b, "second file");
             string oldHost = CF.SMTPHost;
             int oldPort = CF.SMTPPort;
             CF.SMTPHost = "127.0.0.1";
             CF.SMTPPort = StartStub("smtp_server.py", "--dir \"" + mail + "\"");
-            try
+            using (WebServerFixture web = new WebServerFixture())
             {
-                F.SendAttachMail("ann@example.org", a + "," + b, false);
-                string eml = File.ReadAllText(Path.Combine(mail, "1.eml"));
-                Assert.StartsWith("X-Envelope-To: ann@example.org", eml);
-                Assert.Contains("name=a.txt", eml);
-                Assert.Contains("name=b.txt", eml);
-                Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("second file")), eml);
-            }
-            finally
-            {
-                CF.SMTPHost = oldHost;
-                CF.SMTPPort = oldPort;
+                try
+                {
+                    string reply = WebTests.Call(web, "POST", "func/HandleFile", "cmd=sendattach&list=a.txt,d.sellanex,none.txt&to=ann@example.org", web.Key).Body;
+                    Assert.Equal("Sending email to ann@example.org \na.txt,d.sellanex", reply);
+                    string eml = File.ReadAllText(Path.Combine(mail, "1.eml"));
+                    Assert.StartsWith("X-Envelope-To: ann@example.org", eml);
+                    Assert.Contains("name=d.sellanex", eml);
+                    Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("hello world")), eml);
+                }
+                finally
+                {
+                    CF.SMTPHost = oldHost;
+                    CF.SMTPPort = oldPort;
+                }
             }
         }
 
@@ -280,19 +279,29 @@ namespace Calnodex.Tests
             }
         }
 
-        // A video tag's still: ffmpeg's first frame; no frame from a file that is not a video.
+        // A video tag: its still is ffmpeg's frame, Play starts the player where the tag stands and
+        // Stop ends it; a file that is not a video gives no frame.
         [Fact]
-        public void GetFrameTakesVideoFrame()
+        public void VideoTagShowsFrameAndPlays()
         {
             string video = Path.Combine(dir, "red.avi");
-            using (Process p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i color=red:s=32x24:d=1 -c:v mjpeg \"" + video + "\"") { UseShellExecute = false }))
+            using (Process p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i color=red:s=32x24:d=5 -c:v mjpeg \"" + video + "\"") { UseShellExecute = false }))
             {
                 p.WaitForExit();
             }
-            Bitmap frame = (Bitmap)F.GetFrame(video, 2);
-            Assert.Equal(32, frame.Width);
-            Color c = frame.GetPixel(16, 12);
-            Assert.True(c.R > 200 && c.G < 50 && c.B < 50);
+            string file = Path.Combine(dir, "v.t");
+            File.WriteAllText(file, "Window(\"V\", '<img id=\"v\" left=10 top=10 width=32 height=24 video=\"" + video + "\" />')");
+            using (F21 form = new F21(file))
+            {
+                DOM v = (DOM)F.Hash.Dic["v"];
+                Color c = ((Bitmap)v.Draw.Img).GetPixel(16, 12);
+                Assert.True(c.R > 200 && c.G < 50 && c.B < 50);
+                v.Play();
+                Process player = (Process)v.PP;
+                Assert.False(player.WaitForExit(500));
+                v.Stop();
+                Assert.True(player.WaitForExit(5000));
+            }
             File.WriteAllText(Path.Combine(dir, "not.avi"), "text");
             Assert.Null(F.GetFrame(Path.Combine(dir, "not.avi"), 1));
         }
