@@ -71,15 +71,30 @@ namespace Calnodex.Tests
             throw new TimeoutException(script + " did not start");
         }
 
-        // The data grid's translate column turns Japanese into Vietnamese through the service.
+        // The data grid's translate column turns each Japanese value into Vietnamese through the service.
         [Fact]
-        public void TranslateGoesThroughTheService()
+        public void GridTranslateColumnGoesThroughTheService()
         {
             string old = CF.TranslateUrl;
             CF.TranslateUrl = "http://127.0.0.1:" + StartStub("translate_server.py", "") + "/translate_a/single";
             try
             {
-                Assert.Equal("xin chào", F.GoogleTranlate("こんにちは", "ja", "vi"));
+                Objs rows = new Objs();
+                foreach (string word in new string[] { "こんにちは", "", "ありがとう 猫" })
+                {
+                    Obj o = new Obj();
+                    o.SetValue("word", word);
+                    rows.Add(o);
+                }
+                using (F21 form = new F21(""))
+                {
+                    F.ShowTable("Words", rows);
+                    DOM grid = (DOM)((DOM)F.F11.Doc.dom.Childs[F.F11.Doc.dom.Childs.Count - 1]).GetByTag("table")[0];
+                    grid.Draw.OnEvent("tran", null, "word;");
+                }
+                Assert.Equal("xin chào", rows[0].GetValue("word"));
+                Assert.Equal("", rows[1].GetValue("word"));
+                Assert.Equal("cảm ơn mèo", rows[2].GetValue("word"));
             }
             finally
             {
