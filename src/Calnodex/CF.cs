@@ -3,6 +3,9 @@
  * relative file names are resolved against it (Cache.ToFullFileName). PathResource, the folder
  * of the shipped resources, and PathTemp, the folder of downloaded images, follow Path. POPHost
  * and POPPort are the defaults of a new PopClient and point at a POP3 server on this machine.
+ * The addresses of the online services (TranslateUrl, VoiceUrl, RecognizeUrl, WikiUrl) and the
+ * SMTP server point at the stand-ins in stubs/ on this machine unless a CALNODEX_* environment
+ * setting names another.
  */
 namespace Calnodex
 {

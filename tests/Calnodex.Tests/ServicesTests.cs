@@ -243,19 +243,23 @@ namespace Calnodex.Tests
             }
         }
 
-        // The download command saves each address under its last path part and reports a failure.
+        // The web server's download command saves each address into the folder under its last path
+        // part and reports a failure.
         [Fact]
-        public void DownLoadSavesEachAddressAndReportsFailures()
+        public void DownloadCommandSavesEachAddressAndReportsFailures()
         {
             Directory.CreateDirectory(Path.Combine(dir, "vi"));
-            File.WriteAllText(Path.Combine(dir, "vi", "Mèo.txt"), "Mèo là mèo.", Encoding.UTF8);
+            File.WriteAllText(Path.Combine(dir, "vi", "Cat.txt"), "Mèo là mèo.", Encoding.UTF8);
             string page = "http://127.0.0.1:" + StartStub("wiki_server.py", "--pages \"" + dir + "\"") + "/vi/api/rest_v1/page/summary/";
-            string got = F.DownLoad(page + "M%C3%A8o\n" + page + "Ch%C3%B3", dir);
-            string[] lines = got.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.StartsWith("Downloaded ", lines[0]);
-            Assert.Contains("Mèo là mèo.", File.ReadAllText(Path.Combine(dir, "Mèo")));
-            Assert.StartsWith(page + "Ch%C3%B3: ", lines[1]);
-            Assert.Contains("404", lines[1]);
+            using (WebServerFixture web = new WebServerFixture())
+            {
+                string reply = WebTests.Call(web, "POST", "sub?mode=download", "content=" + Uri.EscapeDataString(page + "Cat\n" + page + "Dog"), web.Key).Body;
+                string[] lines = reply.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal("Downloaded Cat", lines[0]);
+                Assert.Contains("Mèo là mèo.", File.ReadAllText(Path.Combine(web.Root, "sub", "Cat")));
+                Assert.StartsWith(page + "Dog: ", lines[1]);
+                Assert.Contains("404", lines[1]);
+            }
         }
 
         // The mail-merge command: the fields of a .docx (simple, complex, typed «name») are listed,
