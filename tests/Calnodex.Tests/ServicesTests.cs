@@ -116,6 +116,8 @@ namespace Calnodex.Tests
                 F.GoogleVoice("hai nhân ba bằng mấy", "vi");
                 stub.Kill();
                 stub.WaitForExit();
+                stub.Dispose();
+                stub = null;
                 CF.RecognizeUrl = "http://127.0.0.1:" + StartStub("recognize_server.py", "") + "/speech-api/v2/recognize";
                 string flac = F.FLAC(wav);
                 Assert.Equal(Path.Combine(dir, "Record.flac"), flac);
