@@ -1,6 +1,5 @@
 /*
- * Uploads an audio file to the speech recognizer named by the setting CALNODEX_SPEECH_URL
- * (F.MediaSpeechUrl) and prints the reply to the console. Test
+ * Uploads an audio file to an online speech recognizer and prints the reply to the console. Test
  * streams the file into a chunked POST set up by ConfigureRequest. It then sets the certificate
  * callback and TLS versions, reads the response, decompresses it with GZip and prints it. Any
  * failure while getting or reading the response is printed as its message.
@@ -21,7 +20,7 @@ namespace Calnodex
         {
             using (FileStream fileStream = new FileStream(@filename, FileMode.Open))
             {
-                string url = F.MediaSpeechUrl + "?output=json&lang=en-us&key=YOUR_API_KEY&client=chromium&maxresults=6&pfilter=2";
+                string url = CF.RecognizeUrl + "?output=json&lang=en-us&key=YOUR_API_KEY&client=chromium&maxresults=6&pfilter=2";
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@url);
                 ConfigureRequest(request);
 

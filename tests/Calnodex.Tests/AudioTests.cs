@@ -145,7 +145,8 @@ namespace Calnodex.Tests
             }))
             {
                 Environment.SetEnvironmentVariable("CALNODEX_MIC_WAV", Path.Combine(dir, "mic.wav"));
-                Environment.SetEnvironmentVariable("CALNODEX_SPEECH_URL", server.Url + "speech-api/v2/recognize");
+                string recognizeUrl = CF.RecognizeUrl;
+                CF.RecognizeUrl = server.Url + "speech-api/v2/recognize";
                 string cwd = Environment.CurrentDirectory;
                 Environment.CurrentDirectory = dir;
                 try
@@ -166,7 +167,7 @@ namespace Calnodex.Tests
                 {
                     Environment.CurrentDirectory = cwd;
                     Environment.SetEnvironmentVariable("CALNODEX_MIC_WAV", null);
-                    Environment.SetEnvironmentVariable("CALNODEX_SPEECH_URL", null);
+                    CF.RecognizeUrl = recognizeUrl;
                 }
             }
             flacSent = received;
@@ -272,7 +273,8 @@ namespace Calnodex.Tests
                 return Encoding.UTF8.GetBytes(q["tl"] + ":" + q["q"]);
             }))
             {
-                Environment.SetEnvironmentVariable("CALNODEX_TTS_URL", tts.Url + "translate_tts");
+                string voiceUrl = CF.VoiceUrl;
+                CF.VoiceUrl = tts.Url + "translate_tts";
                 try
                 {
                     VoiceCommand vc = new VoiceCommand();
@@ -290,7 +292,7 @@ namespace Calnodex.Tests
                 }
                 finally
                 {
-                    Environment.SetEnvironmentVariable("CALNODEX_TTS_URL", null);
+                    CF.VoiceUrl = voiceUrl;
                     CF.Path = path;
                     Cache.FileIO.Clear();
                 }
@@ -317,7 +319,8 @@ namespace Calnodex.Tests
                 return ms.ToArray();
             }))
             {
-                Environment.SetEnvironmentVariable("CALNODEX_SPEECH_URL", server.Url + "speech-api/v2/recognize");
+                string recognizeUrl = CF.RecognizeUrl;
+                CF.RecognizeUrl = server.Url + "speech-api/v2/recognize";
                 TextWriter old = Console.Out;
                 StringWriter sw = new StringWriter();
                 Console.SetOut(sw);
@@ -328,7 +331,7 @@ namespace Calnodex.Tests
                 finally
                 {
                     Console.SetOut(old);
-                    Environment.SetEnvironmentVariable("CALNODEX_SPEECH_URL", null);
+                    CF.RecognizeUrl = recognizeUrl;
                 }
                 Assert.Contains("{\"got\":70000,\"chunked\":true,\"type\":\"audio/x-flac; rate=24000\"}", sw.ToString());
             }
