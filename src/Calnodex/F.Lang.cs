@@ -320,52 +320,11 @@ namespace Calnodex
         }
 
         /// <summary>
-        /// The value written as script code that gives it back: null, true/false, numbers,
-        /// quoted and escaped strings, Date(y,M,d) or DateTime(y,M,d,H,m,s), and fonts and colors
-        /// as quoted text.
+        /// The value written as script code that gives it back, as record files store it.
         /// </summary>
         public static string ToViewCodeString(object value)
         {
-            if (value == null)
-            {
-                return "null";
-            }
-            if (value is string)
-            {
-                return "\"" + Encode((string)value) + "\"";
-            }
-            if (value is bool)
-            {
-                return (bool)value ? "true" : "false";
-            }
-            if (value is DateTime)
-            {
-                DateTime d = (DateTime)value;
-                if (d.TimeOfDay.Ticks == 0)
-                {
-                    return "Date(" + d.ToString("yyyy,M,d", CultureInfo.InvariantCulture) + ")";
-                }
-                return "DateTime(" + d.ToString("yyyy,M,d,H,m,s", CultureInfo.InvariantCulture) + ")";
-            }
-            if (value is Font)
-            {
-                Font f = (Font)value;
-                string size = f.Size.ToString(CultureInfo.InvariantCulture);
-                if (f.Style == FontStyle.Regular)
-                {
-                    return "\"" + f.Name + "," + size + "\"";
-                }
-                return "\"" + f.Name + "," + size + "," + f.Style + "\"";
-            }
-            if (value is Color)
-            {
-                return "\"" + ColorTranslator.ToHtml((Color)value) + "\"";
-            }
-            if (value is IFormattable)
-            {
-                return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
-            }
-            return value.ToString();
+            return ToSaveString(value);
         }
 
         /// <summary>
