@@ -430,7 +430,7 @@ namespace Calnodex
 
                                             if (n2 > 0)
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 1);
+                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4 - 2, 1);
                                                 Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 3);                                                
                                                 isf = false;
                                                 m = n2;
@@ -575,7 +575,7 @@ namespace Calnodex
                                             PostPara = PostPara + "filename=" + fn + "&";
                                             if (n2 > 0)
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 1);
+                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4 - 2, 1);
                                                 Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 3);                                                
                                                 isf = false;
                                                 m = n2;

@@ -329,7 +329,7 @@ namespace Calnodex
         }
         private void ReceiveStream(ConThread sender, byte[] data, int start, int length, int status)
         {
-            if (status == 1)
+            if (status == 1 && sender.Mode != 13)
             {
                 string[] headers = sender.Header;
 
@@ -382,7 +382,7 @@ namespace Calnodex
                                     {
                                         filename = System.IO.Path.Combine(wm.Post["path"], filename);
                                         sender.Name1 = new FileInfo(filename).Name;
-                                        filename = F.NextFileName(filename);
+                                        filename = F.NextFileName(Path + "\\" + filename).Substring(Path.Length + 1);
                                     }
                                 }
                                 else if(url.Length>0)
@@ -396,7 +396,7 @@ namespace Calnodex
                                     return;
                                 }
                                 sender.Request = wm;
-                                sender.fio = Cache.GetFile(filename);
+                                sender.fio = Cache.GetFile(Path + "\\" + filename);
                                 sender.fio.OpenCreate();
                                 sender.fio.Streaming = true;
                                 sender.IsKeepAlive = true;
@@ -437,7 +437,7 @@ namespace Calnodex
                                     sender.Handler.Disconnect(true);
                                     return;
                                 }
-                                sender.fio = Cache.GetFile(filename);
+                                sender.fio = Cache.GetFile(Path + "\\" + filename);
                                 sender.fio.OpenCreate();
                                 sender.IsKeepAlive = true;
                                 sender.fio.Streaming = true;
@@ -446,10 +446,44 @@ namespace Calnodex
                             }
                     }
                 }
-                return;
+                else
+                {
+                    // Any other multipart post: its file parts become the request's Childs.
+                    sender.Mode = 13;
+                    sender.Request = wm;
+                    wm.Childs = new List<Webmo>();
+                    if (url.IndexOf('?') >= 0)
+                    {
+                        wm.UrlParamRaw = url.Substring(url.IndexOf('?') + 1);
+                        wm.Url = url.Substring(0, url.IndexOf('?'));
+                    }
+                }
+                if (sender.Mode != 13)
+                {
+                    return;
+                }
             }
             switch (sender.Mode)
             {
+                case 13:
+                    if (status == 1)
+                    {
+                        Webmo child = new Webmo();
+                        child.Headers = new string[] { "Content-Disposition: form-data; name=\"file\"; filename=\"" + F.SubStringRight(sender.PostPara.TrimEnd('&'), "filename=") + "\"" };
+                        child.Data = new byte[0];
+                        sender.Request.Childs.Add(child);
+                    }
+                    if (status == 1 || status == 2)
+                    {
+                        Webmo child = sender.Request.Childs[sender.Request.Childs.Count - 1];
+                        child.Data = Bytes.AddBytes(child.Data, Bytes.SubBytes(data, start, length));
+                    }
+                    if (status == 4)
+                    {
+                        sender.Mode = 0;
+                        Handle(sender, sender.Request);
+                    }
+                    break;
                 case 11:
                     switch (status)
                     {

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Calnodex;
+using Xunit;
+
+namespace Calnodex.Tests
+{
+    // Uploads, WebSocket, events, live streams and HTTPS through a real WebBase on a loopback port.
+    public class WebStreamTests : IClassFixture<WebServerFixture>
+    {
+        WebServerFixture web;
+
+        public WebStreamTests(WebServerFixture fixture)
+        {
+            web = fixture;
+        }
+
+        int Port
+        {
+            get { return new Uri(web.Url).Port; }
+        }
+
+        // Sends raw bytes and reads the reply until the server closes or goes quiet.
+        string Raw(byte[] request)
+        {
+            using (TcpClient c = new TcpClient("127.0.0.1", Port))
+            {
+                NetworkStream s = c.GetStream();
+                s.Write(request, 0, request.Length);
+                return ReadQuiet(s, 1500);
+            }
+        }
+
+        static string ReadQuiet(NetworkStream s, int quiet)
+        {
+            MemoryStream ms = new MemoryStream();
+            byte[] b = new byte[8192];
+            s.ReadTimeout = quiet;
+            try
+            {
+                for (int i = 0; i < 1000; i++)
+                {
+                    int n = s.Read(b, 0, b.Length);
+                    if (n <= 0)
+                    {
+                        break;
+                    }
+                    ms.Write(b, 0, n);
+                }
+            }
+            catch (IOException)
+            {
+            }
+            return Encoding.UTF8.GetString(ms.ToArray());
+        }
+
+        byte[] Multipart(string url, string fields, string file, string content)
+        {
+            StringBuilder body = new StringBuilder();
+            foreach (string kv in fields.Split('&'))
+            {
+                string[] p = kv.Split('=');
+                body.Append("--XyZ\r\nContent-Disposition: form-data; name=\"" + p[0] + "\"\r\n\r\n" + p[1] + "\r\n");
+            }
+            body.Append("--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + file + "\"\r\nContent-Type: application/octet-stream\r\n\r\n" + content + "\r\n--XyZ--\r\n");
+            byte[] b = Encoding.UTF8.GetBytes(body.ToString());
+            string head = "POST /" + url + " HTTP/1.1\r\nHost: 127.0.0.1\r\nCookie: session=" + web.Key + "\r\nContent-Type: multipart/form-data; boundary=XyZ\r\nContent-Length: " + b.Length + "\r\n\r\n";
+            byte[] h = Encoding.ASCII.GetBytes(head);
+            byte[] all = new byte[h.Length + b.Length];
+            h.CopyTo(all, 0);
+            b.CopyTo(all, h.Length);
+            return all;
+        }
+
+        // Job 1: a multipart upload lands in the url's folder under the server's root; mode=stream
+        // prefixes the user's name.
+        [Fact]
+        public void MultipartUploadAndStream()
+        {
+            string r = Raw(Multipart("sub", "mode=upload", "up.txt", "file body"));
+            Assert.Contains("Uploaded up.txt", r);
+            Assert.Equal("file body", File.ReadAllText(Path.Combine(web.Root, "sub", "up.txt")));
+            Assert.Contains("Uploaded", Raw(Multipart("", "mode=upload&path=sub", "up.txt", "second")));
+            Assert.Equal("second", File.ReadAllText(Path.Combine(web.Root, "sub", "up (1).txt")));
+            Assert.Contains("200 OK", Raw(Multipart("", "mode=stream&path=sub", "s.bin", "streamed")));
+            Assert.Equal("streamed", File.ReadAllText(Path.Combine(web.Root, "sub", "ann-s.bin")));
+            Assert.Contains("not allow", Raw(Multipart("", "mode=upload&path=../x", "e.txt", "e")));
+            // Without an upload mode the file parts reach WebFunc.Upload as the request's Childs.
+            Assert.Contains("Upload w.txt;", Raw(Multipart("sub?mode=upload", "a=b", "w.txt", "whole")));
+            Assert.Equal("whole", File.ReadAllText(Path.Combine(web.Root, "sub", "w.txt")));
+        }
+
+        // Job 1: WebFunc's SaveFile and AppendFile on an existing file, PostImage from a data URL.
+        [Fact]
+        public void SaveAppendAndPostImage()
+        {
+            File.WriteAllText(Path.Combine(web.Root, "e.txt"), "old");
+            Assert.Equal("Save e.txt OK", WebTests.Call(web, "POST", "e.txt?mode=update", "content=new", web.Key).Body);
+            WebTests.Call(web, "POST", "e.txt?mode=append", "content=more", web.Key);
+            Assert.StartsWith("new\r\nmore", File.ReadAllText(Path.Combine(web.Root, "e.txt")));
+            Assert.Equal("url not found", WebTests.Call(web, "POST", "nofile.txt?mode=update", "content=x", web.Key).Body);
+            string png = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(web.Root, "p.png")));
+            string saved = WebTests.Call(web, "POST", "func/PostImage", "data=" + Uri.EscapeDataString(png), web.Key).Body;
+            Assert.EndsWith(".png", saved);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(web.Root, "p.png")), File.ReadAllBytes(saved.Replace('\\', '/')));
+        }
+    }
+}
