@@ -312,7 +312,10 @@ namespace Calnodex
                 }
                 wm.Data = data;
             }
-            sender.Request = wm;
+            if (!sender.IsWebSocket)
+            {
+                sender.Request = wm;
+            }
             try
             {
                 if (sender.IsWebSocket)

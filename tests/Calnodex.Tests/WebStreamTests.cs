@@ -108,5 +108,103 @@ namespace Calnodex.Tests
             Assert.EndsWith(".png", saved);
             Assert.Equal(File.ReadAllBytes(Path.Combine(web.Root, "p.png")), File.ReadAllBytes(saved.Replace('\\', '/')));
         }
+
+        NetworkStream WsOpen(TcpClient c)
+        {
+            NetworkStream s = c.GetStream();
+            byte[] h = Encoding.ASCII.GetBytes("GET /ws HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
+            s.Write(h, 0, h.Length);
+            StringBuilder sb = new StringBuilder();
+            s.ReadTimeout = 3000;
+            while (!sb.ToString().EndsWith("\r\n\r\n"))
+            {
+                sb.Append((char)s.ReadByte());
+            }
+            Assert.Contains("101 Switching Protocols", sb.ToString());
+            Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", sb.ToString());
+            return s;
+        }
+
+        static void WsSend(NetworkStream s, int opcode, string text)
+        {
+            byte[] p = Encoding.UTF8.GetBytes(text);
+            byte[] mask = new byte[] { 1, 2, 3, 4 };
+            MemoryStream f = new MemoryStream();
+            f.WriteByte((byte)(0x80 | opcode));
+            f.WriteByte((byte)(0x80 | p.Length));
+            f.Write(mask, 0, 4);
+            for (int i = 0; i < p.Length; i++)
+            {
+                f.WriteByte((byte)(p[i] ^ mask[i % 4]));
+            }
+            s.Write(f.ToArray(), 0, (int)f.Length);
+            Thread.Sleep(150);
+        }
+
+        // One server frame as "opcode:payload", or null when none comes in time.
+        static string WsRead(NetworkStream s)
+        {
+            s.ReadTimeout = 1500;
+            try
+            {
+                int b0 = s.ReadByte();
+                if (b0 < 0)
+                {
+                    return null;
+                }
+                int len = s.ReadByte() & 0x7f;
+                if (len == 126)
+                {
+                    len = (s.ReadByte() << 8) | s.ReadByte();
+                }
+                byte[] p = new byte[len];
+                int got = 0;
+                while (got < len)
+                {
+                    got += s.Read(p, got, len - got);
+                }
+                return (b0 & 0xf) + ":" + Encoding.UTF8.GetString(p);
+            }
+            catch (IOException)
+            {
+                return null;
+            }
+        }
+
+        // Job 2: the handshake, #session=, echo, relay to a user, a room and the channel, ping and
+        // close; the login made by #session= holds over the frames after it.
+        [Fact]
+        public void WebSocketSessionRelayPingClose()
+        {
+            using (TcpClient ca = new TcpClient("127.0.0.1", Port))
+            using (TcpClient cb = new TcpClient("127.0.0.1", Port))
+            {
+                NetworkStream a = WsOpen(ca);
+                NetworkStream b = WsOpen(cb);
+                WsSend(a, 1, "#session=" + web.Key);
+                Assert.StartsWith("1:#{\"user\":\"ann\",\"id\":\"sellanex", WsRead(a));
+                WsSend(b, 1, "#session=" + web.Key);
+                WsRead(b);
+                WsSend(a, 1, "plain");
+                Assert.Equal("1:plain", WsRead(a));
+                WsSend(a, 1, "#room=r1");
+                WsSend(b, 1, "#room=r2");
+                WsSend(a, 1, "{\"room\":\"r2\",\"m\":2}");
+                Assert.Contains("\"from\":\"ann\"", WsRead(b));
+                Assert.Null(WsRead(a));
+                WsSend(b, 1, "{\"to\":\"ann\",\"m\":3}");
+                Assert.Contains("\"m\":3", WsRead(a));
+                Assert.Contains("\"m\":3", WsRead(b));
+                WsSend(b, 1, "#channel=c2");
+                WsSend(a, 1, "{\"m\":4}");
+                Assert.Equal("1:{\"m\":4}", WsRead(a));
+                Assert.Null(WsRead(b));
+                WsSend(a, 9, "pi");
+                Assert.Equal("10:pi", WsRead(a));
+                WsSend(a, 8, "\u0003");
+                Assert.Null(WsRead(a));
+                Assert.False(web.Server.Server.ConnectionWS.Count > 1);
+            }
+        }
     }
 }
