@@ -150,7 +150,7 @@ namespace Calnodex
         public static string RunScript(ConThread sender, MySession ss, string content)
         {
             string html = Calnodex.F.ReadResource("jsrun").ToString();
-            html = html.Replace("{Content}", "<script>" + content + "</script>");
+            html = html.Replace("{t#Content}", "<script>" + content + "</script>");
             sender.Send(NetData.MessageOnWeb(html, "200", "text/html"));
 
 

@@ -16,6 +16,11 @@ namespace Calnodex
         {
             _WebData = root;
             _Request = request;
+            string c = request.Cookie["session"];
+            if (c != null && Session.SessionPool.ContainsKey(c))
+            {
+                Event = Session.SessionPool[c];
+            }
         }
         public string Script = "";
     }

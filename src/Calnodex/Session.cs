@@ -169,7 +169,7 @@ namespace Calnodex
 					if (UserNameToSession.ContainsKey(username))
 					{
 						string pastkey = UserNameToSession[username];
-						if (SessionPool.ContainsKey(pastkey))
+						if (pastkey != ok && SessionPool.ContainsKey(pastkey))
 						{
 							SessionPool[pastkey].Fire("");
 							SessionPool.Remove(pastkey);
@@ -227,7 +227,7 @@ namespace Calnodex
 					if (UserNameToSession.ContainsKey(username))
 					{
 						string pastkey = UserNameToSession[username];
-						if (SessionPool.ContainsKey(pastkey))
+						if (pastkey != ok && SessionPool.ContainsKey(pastkey))
 						{
 							SessionPool[pastkey].Fire("");
 							SessionPool.Remove(pastkey);

@@ -3580,6 +3580,10 @@ namespace Calnodex
             {
                 HandleEventApp(from, to, url, content);
             }
+            else
+            {
+                FireEventBK(from, to, url, content);
+            }
             return "";
         }
         private void ListenEvent(ConThread sender, Webmo request)

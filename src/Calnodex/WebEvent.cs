@@ -37,7 +37,7 @@ namespace Calnodex {
             sb.Append(Name + ":" + Track + NetData.EventPack);
             CheckDeadMessage();
             if (track < Track) {
-                for (int i = track; i < ChangeLog.Count; i++) {
+                for (int i = track < 0 ? 0 : track; i < ChangeLog.Count; i++) {
                     string s = ChangeLog[i];
                     if (s.Length > 0) {
                         sb.Append(s + NetData.EventPack);

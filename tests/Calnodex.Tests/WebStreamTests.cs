@@ -206,5 +206,47 @@ namespace Calnodex.Tests
                 Assert.False(web.Server.Server.ConnectionWS.Count > 1);
             }
         }
+
+        // Job 3: /handle/HandleEvent: a POST fire reaches a waiting long-poll and the queue;
+        // url=chat appends to the chat file; no session gets "logout".
+        [Fact]
+        public void EventLongPollFireAndChat()
+        {
+            WebTests.Call(web, "GET", "handle/HandleEvent", null, web.Key);
+            string got = null;
+            Thread t = new Thread(delegate () { got = WebTests.Call(web, "GET", "handle/HandleEvent", null, web.Key).Body; });
+            t.Start();
+            Thread.Sleep(400);
+            Assert.Equal("ok", WebTests.Call(web, "POST", "handle/HandleEvent", "to=&content=hi", web.Key).Body);
+            Assert.True(t.Join(5000));
+            Assert.Equal("ann:hi\u001E", got);
+            WebTests.Call(web, "POST", "handle/HandleEvent", "to=-&s=me&content=all", web.Key);
+            Assert.Equal("-me:all\u001E", WebTests.Call(web, "GET", "handle/HandleEvent", null, web.Key).Body);
+            WebTests.Call(web, "POST", "handle/HandleEvent", "to=bob&url=chat&content=yo", web.Key);
+            Assert.EndsWith("ann:yo\r\n", File.ReadAllText(Path.Combine(web.Root, "Chat", "ann-bob.txt")));
+        }
+
+        // Job 3: the AppHandle layer through template tags: a login into the Session pool, a fire
+        // and the event log read from track -1, a chat session, and the jsrun page.
+        [Fact]
+        public void AppHandleLoginFireEventChat()
+        {
+            foreach (string n in new string[] { "HandleRegister", "HandleLogin", "HandleFire", "HandleEvent", "SendChat" })
+            {
+                File.WriteAllText(Path.Combine(web.Root, "Resource", n + ".html"), "{void#" + n + "}");
+            }
+            WebTests.Call(web, "POST", "app/HandleRegister.html", "username=dan&password=d1", null);
+            string page = WebTests.Call(web, "POST", "app/HandleLogin.html", "username=dan&password=d1", null).Body;
+            Assert.Contains("<script>setCookie('session','", page);
+            string k = page.Substring(page.IndexOf("session','") + 10);
+            k = k.Substring(0, k.IndexOf('\''));
+            Assert.True(Session.SessionPool.ContainsKey(k));
+            // A void tag's method sends its own reply ahead of the page.
+            Assert.StartsWith("OKHTTP/1.1", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
+            Assert.StartsWith(":1\u001Eping\u001EHTTP", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
+            Assert.StartsWith("OKHTTP", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
+            string ev = WebTests.Call(web, "GET", "app/HandleEvent.html?t=1", null, k).Body;
+            Assert.Contains("listen:{\"name\":\"chat.dan\"", ev);
+        }
     }
 }
