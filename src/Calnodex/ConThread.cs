@@ -889,7 +889,7 @@ namespace Calnodex
 
         void Cut(MemoryStream m, int start)
         {
-            if (start < m.Length)
+            if (start <= m.Length)
             {
                 byte[] b = Bytes.SubBytes(m.ToArray(), start);
                 m.Position = 0;

@@ -476,10 +476,11 @@ namespace Calnodex
                         child.Data = new byte[0];
                         sender.Request.Childs.Add(child);
                     }
-                    if (status == 1 || status == 2)
+                    if (status == 1 || status == 2 || status == 3)
                     {
+                        // Like ParserDataBoundary's parts, a part's Data ends with its CRLF.
                         Webmo child = sender.Request.Childs[sender.Request.Childs.Count - 1];
-                        child.Data = Bytes.AddBytes(child.Data, Bytes.SubBytes(data, start, length));
+                        child.Data = Bytes.AddBytes(child.Data, status == 3 ? NetData.WebLineBreak : Bytes.SubBytes(data, start, length));
                     }
                     if (status == 4)
                     {
@@ -2131,8 +2132,9 @@ namespace Calnodex
                 {
                     key = "Sellanex";
                 }
-                ObjIO io = Cache.GetFile(key+".avi");
+                ObjIO io = Cache.GetFile(Path + "\\" + key + ".avi");
                 io.AppendByte(request.Data, 0, request.Data.Length);
+                Cache.ResPool.Add(request.Data);
             }
             return "OK";
         }
@@ -2201,7 +2203,7 @@ namespace Calnodex
                 {
                     string key = request.User.ID;
                     na = key + "_" + DateTime.Now.ToString("yy-MM-dd_hh-mm-ss") + ".webm";
-                    F.DumpFileSilent(Cache.Webms[key].DumpCheck(), na);
+                    F.DumpFileSilent(Cache.Webms[key].DumpCheck(), Path + "\\" + na);
                     FireEvent(request.User.ID, "*", "", "#save " + request.Url);
                 }
                 Cache.Webms.Remove(request.User.ID);

@@ -152,7 +152,7 @@ namespace Calnodex
                             var path = folder + "\\" + name;
                             if (IsInsideFolder(folder, path))
                             {
-                                F.DumpFileSilent(my.Data, path);
+                                F.DumpFileSilent(Bytes.SubBytes(my.Data, 0, my.Data.Length - 2), path);
                                 content += name + ";";
                             }
                             else

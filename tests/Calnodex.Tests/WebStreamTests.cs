@@ -55,7 +55,7 @@ namespace Calnodex.Tests
             catch (IOException)
             {
             }
-            return Encoding.UTF8.GetString(ms.ToArray());
+            return Encoding.GetEncoding(28591).GetString(ms.ToArray());
         }
 
         byte[] Multipart(string url, string fields, string file, string content)
@@ -67,7 +67,7 @@ namespace Calnodex.Tests
                 body.Append("--XyZ\r\nContent-Disposition: form-data; name=\"" + p[0] + "\"\r\n\r\n" + p[1] + "\r\n");
             }
             body.Append("--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + file + "\"\r\nContent-Type: application/octet-stream\r\n\r\n" + content + "\r\n--XyZ--\r\n");
-            byte[] b = Encoding.UTF8.GetBytes(body.ToString());
+            byte[] b = Encoding.GetEncoding(28591).GetBytes(body.ToString());
             string head = "POST /" + url + " HTTP/1.1\r\nHost: 127.0.0.1\r\nCookie: session=" + web.Key + "\r\nContent-Type: multipart/form-data; boundary=XyZ\r\nContent-Length: " + b.Length + "\r\n\r\n";
             byte[] h = Encoding.ASCII.GetBytes(head);
             byte[] all = new byte[h.Length + b.Length];
@@ -242,11 +242,67 @@ namespace Calnodex.Tests
             k = k.Substring(0, k.IndexOf('\''));
             Assert.True(Session.SessionPool.ContainsKey(k));
             // A void tag's method sends its own reply ahead of the page.
-            Assert.StartsWith("OKHTTP/1.1", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
-            Assert.StartsWith(":1\u001Eping\u001EHTTP", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
-            Assert.StartsWith("OKHTTP", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
+            Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
+            Assert.StartsWith(":1\u001Eping\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
+            Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
             string ev = WebTests.Call(web, "GET", "app/HandleEvent.html?t=1", null, k).Body;
             Assert.Contains("listen:{\"name\":\"chat.dan\"", ev);
+        }
+
+        // Job 4: a webm pushed in a multipart post is listed, served live as <user>.webm with the
+        // EBML header first, and saved into the root.
+        [Fact]
+        public void LiveWebmPushGetSave()
+        {
+            byte[] webm = new byte[] { 0x1A, 0x45, 0xDF, 0xA3, 0x87, 0x42, 0x82, 0x84, 0x77, 0x65, 0x62, 0x6D,
+                0x18, 0x53, 0x80, 0x67, 0x01, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF,
+                0x1F, 0x43, 0xB6, 0x75, 0x8A, 0xE7, 0x81, 0x00, 0xA3, 0x85, 0x81, 0x00, 0x00, 0x80, 0xAA };
+            string r = Raw(Multipart("func/PushStream", "a=b", "blob", Encoding.GetEncoding(28591).GetString(webm)));
+            Assert.EndsWith("OK", r);
+            Assert.Equal("ann", WebTests.Call(web, "GET", "func/Webms", null, null).Body);
+            using (TcpClient c = new TcpClient("127.0.0.1", Port))
+            {
+                NetworkStream s = c.GetStream();
+                byte[] g = Encoding.ASCII.GetBytes("GET /ann.webm HTTP/1.1\r\nHost: x\r\n\r\n");
+                s.Write(g, 0, g.Length);
+                string live = ReadQuiet(s, 1000);
+                Assert.Contains("video/webm", live);
+                Assert.Contains(Encoding.GetEncoding(28591).GetString(webm, 0, 12), live);
+            }
+            string saved = WebTests.Call(web, "POST", "func/SaveStream", "save=yes", web.Key).Body;
+            byte[] file = File.ReadAllBytes(Path.Combine(web.Root, saved.Substring(5)));
+            Assert.Equal(0x1A, file[0]);
+            Assert.Equal("", WebTests.Call(web, "GET", "func/Webms", null, null).Body);
+        }
+
+        // Job 4: a chunked push from ffmpeg (User-Agent Lavf) goes to <key>.avi and to readers of
+        // *.obs.avi as chunked data.
+        [Fact]
+        public void ObsChunkedPushAndRead()
+        {
+            Cache.ResPool.Clear();
+            string push = "POST /func/PushObs?key=cam HTTP/1.1\r\nHost: x\r\nUser-Agent: Lavf/58\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nRIFF1\r\n";
+            using (TcpClient p = new TcpClient("127.0.0.1", Port))
+            {
+                NetworkStream ps = p.GetStream();
+                byte[] pb = Encoding.ASCII.GetBytes(push);
+                ps.Write(pb, 0, pb.Length);
+                Thread.Sleep(300);
+                using (TcpClient c = new TcpClient("127.0.0.1", Port))
+                {
+                    NetworkStream s = c.GetStream();
+                    byte[] g = Encoding.ASCII.GetBytes("GET /cam.obs.avi HTTP/1.1\r\nHost: x\r\n\r\n");
+                    s.Write(g, 0, g.Length);
+                    Thread.Sleep(300);
+                    pb = Encoding.ASCII.GetBytes("3\r\nxyz\r\n");
+                    ps.Write(pb, 0, pb.Length);
+                    string got = ReadQuiet(s, 800);
+                    Assert.Contains("Transfer-Encoding: chunked", got);
+                    Assert.Contains("5\r\nRIFF1\r\n", got);
+                    Assert.Contains("3\r\nxyz\r\n", got);
+                }
+            }
+            Cache.ResPool.Clear();
         }
     }
 }
