@@ -236,6 +236,7 @@ namespace Calnodex
             Guest = server.Guest;
             Tickets = server.Tickets;
             _RootServer = server;
+            _Server = server;
             Server.OnReceive += new NetReceiveEvent(ReceiveData);
             Server.OnReceiveStream += new NetReceiveStreamEvent(ReceiveStream);
             Server.OnStop += new NetEvent(OnStop);

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Calnodex;
@@ -303,6 +305,68 @@ namespace Calnodex.Tests
                 }
             }
             Cache.ResPool.Clear();
+        }
+
+        // Job 5: a second WebBase with a self-signed certificate shares the first's root and
+        // sessions; its user.js names both ports.
+        [Fact]
+        public void HttpsServerSharesRootAndSessions()
+        {
+            string pfx = Path.Combine(web.Root, "c.pfx");
+            string mk = "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 1 -keyout k.pem -out c.pem && openssl pkcs12 -export -in c.pem -inkey k.pem -out c.pfx -passout pass:p -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
+            System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo("sh", "-c \"openssl " + mk + "\"");
+            si.WorkingDirectory = web.Root;
+            si.UseShellExecute = false;
+            si.RedirectStandardError = true;
+            using (System.Diagnostics.Process pr = System.Diagnostics.Process.Start(si))
+            {
+                pr.StandardError.ReadToEnd();
+                pr.WaitForExit(20000);
+            }
+            X509Certificate2 cert = new X509Certificate2(pfx, "p");
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            WebBase s = new WebBase(port, web.Server);
+            s.SetupCertificate(cert);
+            try
+            {
+                Thread.Sleep(300);
+                Assert.Contains("hello world", Https(port, "a.txt", null));
+                string js = Https(port, "user.js", web.Key);
+                Assert.Contains("portSSL : " + port + ", port : " + Port, js);
+                Assert.Contains("sellanex.username='ann'", js);
+            }
+            finally
+            {
+                s.Stop();
+            }
+        }
+
+        static string Https(int port, string url, string key)
+        {
+            using (TcpClient c = new TcpClient("127.0.0.1", port))
+            using (SslStream ssl = new SslStream(c.GetStream(), false, delegate { return true; }))
+            {
+                ssl.AuthenticateAsClient("127.0.0.1");
+                byte[] g = Encoding.ASCII.GetBytes("GET /" + url + " HTTP/1.1\r\nHost: x\r\n" + (key == null ? "" : "Cookie: session=" + key + "\r\n") + "\r\n");
+                ssl.Write(g, 0, g.Length);
+                ssl.ReadTimeout = 1000;
+                MemoryStream ms = new MemoryStream();
+                byte[] b = new byte[4096];
+                try
+                {
+                    for (int n = ssl.Read(b, 0, b.Length); n > 0; n = ssl.Read(b, 0, b.Length))
+                    {
+                        ms.Write(b, 0, n);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                return Encoding.UTF8.GetString(ms.ToArray());
+            }
         }
     }
 }
