@@ -368,5 +368,53 @@ namespace Calnodex.Tests
                 return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
+
+        // Job 6: the bare front end parses each request into a Webmo and raises OnReceive.
+        [Fact]
+        public void WebHandleRaisesOnReceive()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            WebHandle h = new WebHandle(port);
+            h.OnReceive += delegate (ConThread sender, Webmo m)
+            {
+                sender.Send(NetData.MessageOnWeb(m.Method + " " + m.Url + " " + m.Get["q"] + m.Post["a"], "200", "text"));
+            };
+            try
+            {
+                Thread.Sleep(300);
+                using (WebClient w = new WebClient())
+                {
+                    Assert.Equal("GET x/y.txt 1", w.DownloadString("http://127.0.0.1:" + port + "/x/y.txt?q=1"));
+                    w.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+                    Assert.Equal("POST f 2", w.UploadString("http://127.0.0.1:" + port + "/f?q=", "a=2"));
+                }
+            }
+            finally
+            {
+                h.Service.Stop();
+            }
+        }
+
+        // Job 6: WebRoom keeps each user once, logs chat one line a message and holds the status.
+        [Fact]
+        public void WebRoomUsersChatStatus()
+        {
+            WebRoom room = new WebRoom();
+            room.Add("a");
+            room.Add("b");
+            room.Add("a");
+            room.Remove("x");
+            Assert.Equal("a,b", room.UserList);
+            room.Remove("a");
+            Assert.Equal("b", room.UserList);
+            room.Chat("b", "hi");
+            room.Chat("b", "yo");
+            Assert.Equal("b:hi\r\nb:yo\r\n", room.Log);
+            room.ChangeStatus("b", "away");
+            Assert.Equal("away", room.Status);
+        }
     }
 }
