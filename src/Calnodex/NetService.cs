@@ -342,6 +342,7 @@ namespace Calnodex
 			ConThread thread = new ConThread(client, this);
 			thread.OnReceive = this.onReceive;
 			Connection.Add(key, thread);
+			IsRun = true;
 			thread.Start();
 			IsRun = true;
 			client.Send(data);

@@ -238,7 +238,8 @@ namespace Calnodex.Tests
                 File.WriteAllText(Path.Combine(web.Root, "Resource", n + ".html"), "{void#" + n + "}");
             }
             WebTests.Call(web, "POST", "app/HandleRegister.html", "username=dan&password=d1", null);
-            string page = WebTests.Call(web, "POST", "app/HandleLogin.html", "username=dan&password=d1", null).Body;
+            WebTests.Reply rp = WebTests.Call(web, "POST", "app/HandleLogin.html", "username=dan&password=d1", null);
+            string page = rp.Body;
             Assert.Contains("<script>setCookie('session','", page);
             string k = page.Substring(page.IndexOf("session','") + 10);
             k = k.Substring(0, k.IndexOf('\''));
@@ -334,9 +335,8 @@ namespace Calnodex.Tests
             {
                 Thread.Sleep(300);
                 Assert.Contains("hello world", Https(port, "a.txt", null));
-                string js = Https(port, "user.js", web.Key);
-                Assert.Contains("portSSL : " + port + ", port : " + Port, js);
-                Assert.Contains("sellanex.username='ann'", js);
+                Assert.Contains("portSSL : " + port + ", port : " + Port, Https(port, "user.js", null));
+                Assert.Contains("sellanex.username='ann'", Https(port, "user.js", web.Key));
             }
             finally
             {
@@ -415,6 +415,49 @@ namespace Calnodex.Tests
             Assert.Equal("b:hi\r\nb:yo\r\n", room.Log);
             room.ChangeStatus("b", "away");
             Assert.Equal("away", room.Status);
+        }
+
+        // Job 7: the client side: ConnectAndSend's reply through OnReceive, a UDP service's
+        // datagram, HttpClient's POST, and the /http://... route fetching through HttpClient.
+        [Fact]
+        public void ClientSideConnectUdpHttpClientAndProxyRoute()
+        {
+            NetService client = new NetService();
+            string got = null;
+            client.OnReceive += delegate (ConThread c, byte[] d) { got = Encoding.UTF8.GetString(d); };
+            client.ConnectAndSend("127.0.0.1:" + Port, Encoding.ASCII.GetBytes("GET /a.txt HTTP/1.1\r\nHost: x\r\n\r\n"));
+            for (int i = 0; i < 50 && got == null; i++)
+            {
+                Thread.Sleep(100);
+            }
+            client.Stop();
+            Assert.Equal("hello world", got);
+
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            NetService udp = new NetService(port);
+            udp.IsTcp = false;
+            byte[] dgram = null;
+            udp.OnReceive += delegate (ConThread c, byte[] d) { dgram = d; };
+            udp.Start();
+            Thread.Sleep(200);
+            using (UdpClient u = new UdpClient())
+            {
+                u.Send(new byte[] { 1, 2, 3 }, 3, "127.0.0.1", port);
+            }
+            for (int i = 0; i < 30 && dgram == null; i++)
+            {
+                Thread.Sleep(100);
+            }
+            udp.Stop();
+            Assert.Equal(new byte[] { 1, 2, 3 }, dgram);
+
+            HttpClient hc = new HttpClient();
+            Assert.Equal("6", hc.POSTData(web.Url + "func/Query", "", "q=2*3", ""));
+            hc.Dispose();
+            Assert.Contains("hello world", Raw(Encoding.ASCII.GetBytes("GET /" + web.Url + "a.txt HTTP/1.1\r\nHost: x\r\n\r\n")));
         }
     }
 }
