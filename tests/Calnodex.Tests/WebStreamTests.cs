@@ -233,23 +233,32 @@ namespace Calnodex.Tests
         [Fact]
         public void AppHandleLoginFireEventChat()
         {
-            foreach (string n in new string[] { "HandleRegister", "HandleLogin", "HandleFire", "HandleEvent", "SendChat" })
+            // The jsrun page is a resource of the program's folder.
+            string oldPath = CF.Path;
+            CF.Path = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
+            try
             {
-                File.WriteAllText(Path.Combine(web.Root, "Resource", n + ".html"), "{void#" + n + "}");
+                foreach (string n in new string[] { "HandleRegister", "HandleLogin", "HandleFire", "HandleEvent", "SendChat" })
+                {
+                    File.WriteAllText(Path.Combine(web.Root, "Resource", n + ".html"), "{void#" + n + "}");
+                }
+                WebTests.Call(web, "POST", "app/HandleRegister.html", "username=dan&password=d1", null);
+                string page = WebTests.Call(web, "POST", "app/HandleLogin.html", "username=dan&password=d1", null).Body;
+                Assert.Contains("<script>setCookie('session','", page);
+                string k = page.Substring(page.IndexOf("session','") + 10);
+                k = k.Substring(0, k.IndexOf('\''));
+                Assert.True(Session.SessionPool.ContainsKey(k));
+                // A void tag's method sends its own reply ahead of the page.
+                Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
+                Assert.StartsWith(":1\u001Eping\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
+                Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
+                string ev = WebTests.Call(web, "GET", "app/HandleEvent.html?t=1", null, k).Body;
+                Assert.Contains("listen:{\"name\":\"chat.dan\"", ev);
             }
-            WebTests.Call(web, "POST", "app/HandleRegister.html", "username=dan&password=d1", null);
-            WebTests.Reply rp = WebTests.Call(web, "POST", "app/HandleLogin.html", "username=dan&password=d1", null);
-            string page = rp.Body;
-            Assert.Contains("<script>setCookie('session','", page);
-            string k = page.Substring(page.IndexOf("session','") + 10);
-            k = k.Substring(0, k.IndexOf('\''));
-            Assert.True(Session.SessionPool.ContainsKey(k));
-            // A void tag's method sends its own reply ahead of the page.
-            Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
-            Assert.StartsWith(":1\u001Eping\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
-            Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
-            string ev = WebTests.Call(web, "GET", "app/HandleEvent.html?t=1", null, k).Body;
-            Assert.Contains("listen:{\"name\":\"chat.dan\"", ev);
+            finally
+            {
+                CF.Path = oldPath;
+            }
         }
 
         // Job 4: a webm pushed in a multipart post is listed, served live as <user>.webm with the
