@@ -238,7 +238,7 @@ namespace Calnodex.Tests
             CF.Path = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
             try
             {
-                foreach (string n in new string[] { "HandleRegister", "HandleLogin", "HandleFire", "HandleEvent", "SendChat" })
+                foreach (string n in new string[] { "HandleRegister", "HandleLogin", "HandleFire", "HandleEvent", "SendChat", "Listen", "Chat" })
                 {
                     File.WriteAllText(Path.Combine(web.Root, "Resource", n + ".html"), "{void#" + n + "}");
                 }
@@ -252,8 +252,16 @@ namespace Calnodex.Tests
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
                 Assert.StartsWith(":1\u001Eping\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
+                // Listen and Chat go to a shared Action that the session follows.
+                Action act = new Action();
+                act.Listeners.Add(Session.SessionPool[k]);
+                Session.SessionPool[k].ShareAction["room"] = act;
+                WebTests.Call(web, "POST", "app/Listen.html", "key=room^2&content=s1", k);
+                WebTests.Call(web, "POST", "app/Chat.html", "key=room&content=hello", k);
+                Assert.Equal("s1", act.Content);
                 string ev = WebTests.Call(web, "GET", "app/HandleEvent.html?t=1", null, k).Body;
                 Assert.Contains("listen:{\"name\":\"chat.dan\"", ev);
+                Assert.Contains("\u001Eupdate:s1\u001Echat:{\"from\":\"dan\", \"content\":\"hello\"}\u001E", ev);
             }
             finally
             {
