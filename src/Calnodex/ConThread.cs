@@ -718,7 +718,7 @@ namespace Calnodex
 
             if (IsWebSocket)
             {
-                string datacode = Regex.Match(s, "Sec-WebSocket-Key: (.*)").Groups[1].Value.Trim(); //lets use regex for just a little bit
+                string datacode = Regex.Match(s, "Sec-WebSocket-Key: (.*)", RegexOptions.IgnoreCase).Groups[1].Value.Trim(); //lets use regex for just a little bit
                 string protocol = datacode + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"; //RFC Magic :O
                 byte[] Hash = F.SHA1byte(Encoding.UTF8.GetBytes(protocol)); //produce another hash
                 string secret = F.ToBase64(Hash);
@@ -868,7 +868,7 @@ namespace Calnodex
             {
                 foreach (String s in headers)
                 {
-                    if (s.IndexOf("Content-Length") >= 0)
+                    if (s.IndexOf("Content-Length", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         ContentLength = Int64.Parse(s.Substring(s.IndexOf(':') + 1).Trim());
                         continue;
@@ -878,7 +878,7 @@ namespace Calnodex
                         IsChunked = true;
                         continue;
                     }
-                    if (s.IndexOf("Sec-WebSocket-Key") >= 0)
+                    if (s.IndexOf("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         IsWebSocket = true;
                         continue;
@@ -904,7 +904,7 @@ namespace Calnodex
             {
                 foreach (String s in headers)
                 {
-                    if (s.IndexOf("Content-Length") >= 0)
+                    if (s.IndexOf("Content-Length", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         return Int64.Parse(s.Substring(s.IndexOf(':') + 1).Trim());
                     }
@@ -983,7 +983,7 @@ namespace Calnodex
         {
             foreach (String s in headers)
             {
-                if (s.IndexOf("Sec-WebSocket-Key") >= 0)
+                if (s.IndexOf("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }

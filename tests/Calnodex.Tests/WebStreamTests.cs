@@ -104,6 +104,8 @@ namespace Calnodex.Tests
             Assert.Equal("Save e.txt OK", WebTests.Call(web, "POST", "e.txt?mode=update", "content=new", web.Key).Body);
             WebTests.Call(web, "POST", "e.txt?mode=append", "content=more", web.Key);
             Assert.StartsWith("new\r\nmore", File.ReadAllText(Path.Combine(web.Root, "e.txt")));
+            // Header names are matched whatever their case.
+            Assert.EndsWith("Save e.txt OK", Raw(Encoding.ASCII.GetBytes("POST /e.txt?mode=update HTTP/1.1\r\nhost: x\r\ncookie: session=" + web.Key + "\r\ncontent-length: 9\r\n\r\ncontent=l")));
             Assert.Equal("url not found", WebTests.Call(web, "POST", "nofile.txt?mode=update", "content=x", web.Key).Body);
             string png = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(web.Root, "p.png")));
             string saved = WebTests.Call(web, "POST", "func/PostImage", "data=" + Uri.EscapeDataString(png), web.Key).Body;
