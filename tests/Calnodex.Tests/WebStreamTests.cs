@@ -356,6 +356,8 @@ namespace Calnodex.Tests
                 Assert.Contains("hello world", Https(port, "a.txt", null));
                 Assert.Contains("portSSL : " + port + ", port : " + Port, Https(port, "user.js", null));
                 Assert.Contains("sellanex.username='ann'", Https(port, "user.js", web.Key));
+                Assert.Contains("Uploaded", Https(port, null, null, Multipart("sub", "mode=upload", "ssl.txt", "over tls")));
+                Assert.Equal("over tls", File.ReadAllText(Path.Combine(web.Root, "sub", "ssl.txt")));
             }
             finally
             {
@@ -363,13 +365,13 @@ namespace Calnodex.Tests
             }
         }
 
-        static string Https(int port, string url, string key)
+        static string Https(int port, string url, string key, byte[] request = null)
         {
             using (TcpClient c = new TcpClient("127.0.0.1", port))
             using (SslStream ssl = new SslStream(c.GetStream(), false, delegate { return true; }))
             {
                 ssl.AuthenticateAsClient("127.0.0.1");
-                byte[] g = Encoding.ASCII.GetBytes("GET /" + url + " HTTP/1.1\r\nHost: x\r\n" + (key == null ? "" : "Cookie: session=" + key + "\r\n") + "\r\n");
+                byte[] g = url == null ? request : Encoding.ASCII.GetBytes("GET /" + url + " HTTP/1.1\r\nHost: x\r\n" + (key == null ? "" : "Cookie: session=" + key + "\r\n") + "\r\n");
                 ssl.Write(g, 0, g.Length);
                 ssl.ReadTimeout = 1000;
                 MemoryStream ms = new MemoryStream();
