@@ -430,7 +430,7 @@ namespace Calnodex
 
                                             if (n2 > 0)
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 1);
+                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4 - 2, 1);
                                                 Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 3);                                                
                                                 isf = false;
                                                 m = n2;
@@ -575,7 +575,7 @@ namespace Calnodex
                                             PostPara = PostPara + "filename=" + fn + "&";
                                             if (n2 > 0)
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 1);
+                                                Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4 - 2, 1);
                                                 Parent.RecieveStream(this, buffer, nm + 4, n2 - nm - 4, 3);                                                
                                                 isf = false;
                                                 m = n2;
@@ -718,7 +718,7 @@ namespace Calnodex
 
             if (IsWebSocket)
             {
-                string datacode = Regex.Match(s, "Sec-WebSocket-Key: (.*)").Groups[1].Value.Trim(); //lets use regex for just a little bit
+                string datacode = Regex.Match(s, "Sec-WebSocket-Key: (.*)", RegexOptions.IgnoreCase).Groups[1].Value.Trim(); //lets use regex for just a little bit
                 string protocol = datacode + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"; //RFC Magic :O
                 byte[] Hash = F.SHA1byte(Encoding.UTF8.GetBytes(protocol)); //produce another hash
                 string secret = F.ToBase64(Hash);
@@ -868,7 +868,7 @@ namespace Calnodex
             {
                 foreach (String s in headers)
                 {
-                    if (s.IndexOf("Content-Length") >= 0)
+                    if (s.IndexOf("Content-Length", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         ContentLength = Int64.Parse(s.Substring(s.IndexOf(':') + 1).Trim());
                         continue;
@@ -878,7 +878,7 @@ namespace Calnodex
                         IsChunked = true;
                         continue;
                     }
-                    if (s.IndexOf("Sec-WebSocket-Key") >= 0)
+                    if (s.IndexOf("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         IsWebSocket = true;
                         continue;
@@ -889,7 +889,7 @@ namespace Calnodex
 
         void Cut(MemoryStream m, int start)
         {
-            if (start < m.Length)
+            if (start <= m.Length)
             {
                 byte[] b = Bytes.SubBytes(m.ToArray(), start);
                 m.Position = 0;
@@ -904,7 +904,7 @@ namespace Calnodex
             {
                 foreach (String s in headers)
                 {
-                    if (s.IndexOf("Content-Length") >= 0)
+                    if (s.IndexOf("Content-Length", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         return Int64.Parse(s.Substring(s.IndexOf(':') + 1).Trim());
                     }
@@ -983,7 +983,7 @@ namespace Calnodex
         {
             foreach (String s in headers)
             {
-                if (s.IndexOf("Sec-WebSocket-Key") >= 0)
+                if (s.IndexOf("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }

@@ -236,6 +236,7 @@ namespace Calnodex
             Guest = server.Guest;
             Tickets = server.Tickets;
             _RootServer = server;
+            _Server = server;
             Server.OnReceive += new NetReceiveEvent(ReceiveData);
             Server.OnReceiveStream += new NetReceiveStreamEvent(ReceiveStream);
             Server.OnStop += new NetEvent(OnStop);
@@ -312,7 +313,10 @@ namespace Calnodex
                 }
                 wm.Data = data;
             }
-            sender.Request = wm;
+            if (!sender.IsWebSocket)
+            {
+                sender.Request = wm;
+            }
             try
             {
                 if (sender.IsWebSocket)
@@ -329,7 +333,7 @@ namespace Calnodex
         }
         private void ReceiveStream(ConThread sender, byte[] data, int start, int length, int status)
         {
-            if (status == 1)
+            if (status == 1 && sender.Mode != 13)
             {
                 string[] headers = sender.Header;
 
@@ -382,7 +386,7 @@ namespace Calnodex
                                     {
                                         filename = System.IO.Path.Combine(wm.Post["path"], filename);
                                         sender.Name1 = new FileInfo(filename).Name;
-                                        filename = F.NextFileName(filename);
+                                        filename = F.NextFileName(Path + "\\" + filename).Substring(Path.Length + 1);
                                     }
                                 }
                                 else if(url.Length>0)
@@ -396,7 +400,7 @@ namespace Calnodex
                                     return;
                                 }
                                 sender.Request = wm;
-                                sender.fio = Cache.GetFile(filename);
+                                sender.fio = Cache.GetFile(Path + "\\" + filename);
                                 sender.fio.OpenCreate();
                                 sender.fio.Streaming = true;
                                 sender.IsKeepAlive = true;
@@ -437,7 +441,7 @@ namespace Calnodex
                                     sender.Handler.Disconnect(true);
                                     return;
                                 }
-                                sender.fio = Cache.GetFile(filename);
+                                sender.fio = Cache.GetFile(Path + "\\" + filename);
                                 sender.fio.OpenCreate();
                                 sender.IsKeepAlive = true;
                                 sender.fio.Streaming = true;
@@ -446,10 +450,45 @@ namespace Calnodex
                             }
                     }
                 }
-                return;
+                else
+                {
+                    // Any other multipart post: its file parts become the request's Childs.
+                    sender.Mode = 13;
+                    sender.Request = wm;
+                    wm.Childs = new List<Webmo>();
+                    if (url.IndexOf('?') >= 0)
+                    {
+                        wm.UrlParamRaw = url.Substring(url.IndexOf('?') + 1);
+                        wm.Url = url.Substring(0, url.IndexOf('?'));
+                    }
+                }
+                if (sender.Mode != 13)
+                {
+                    return;
+                }
             }
             switch (sender.Mode)
             {
+                case 13:
+                    if (status == 1)
+                    {
+                        Webmo child = new Webmo();
+                        child.Headers = new string[] { "Content-Disposition: form-data; name=\"file\"; filename=\"" + F.SubStringRight(sender.PostPara.TrimEnd('&'), "filename=") + "\"" };
+                        child.Data = new byte[0];
+                        sender.Request.Childs.Add(child);
+                    }
+                    if (status == 1 || status == 2 || status == 3)
+                    {
+                        // Like ParserDataBoundary's parts, a part's Data ends with its CRLF.
+                        Webmo child = sender.Request.Childs[sender.Request.Childs.Count - 1];
+                        child.Data = Bytes.AddBytes(child.Data, status == 3 ? NetData.WebLineBreak : Bytes.SubBytes(data, start, length));
+                    }
+                    if (status == 4)
+                    {
+                        sender.Mode = 0;
+                        Handle(sender, sender.Request);
+                    }
+                    break;
                 case 11:
                     switch (status)
                     {
@@ -2094,8 +2133,9 @@ namespace Calnodex
                 {
                     key = "Sellanex";
                 }
-                ObjIO io = Cache.GetFile(key+".avi");
+                ObjIO io = Cache.GetFile(Path + "\\" + key + ".avi");
                 io.AppendByte(request.Data, 0, request.Data.Length);
+                Cache.ResPool.Add(request.Data);
             }
             return "OK";
         }
@@ -2164,7 +2204,7 @@ namespace Calnodex
                 {
                     string key = request.User.ID;
                     na = key + "_" + DateTime.Now.ToString("yy-MM-dd_hh-mm-ss") + ".webm";
-                    F.DumpFileSilent(Cache.Webms[key].DumpCheck(), na);
+                    F.DumpFileSilent(Cache.Webms[key].DumpCheck(), Path + "\\" + na);
                     FireEvent(request.User.ID, "*", "", "#save " + request.Url);
                 }
                 Cache.Webms.Remove(request.User.ID);
@@ -3542,6 +3582,10 @@ namespace Calnodex
             if (url.Length > 0)
             {
                 HandleEventApp(from, to, url, content);
+            }
+            else
+            {
+                FireEventBK(from, to, url, content);
             }
             return "";
         }
