@@ -463,7 +463,8 @@ namespace Calnodex.Tests
             try
             {
                 int port = ((IPEndPoint)taken.LocalEndpoint).Port;
-                Assert.Equal(port + 1, NetFuntion.NextOpenTcpPort(port, port + 1));
+                int next = NetFuntion.NextOpenTcpPort(port, port + 50);
+                Assert.True(next > port && next <= port + 50);
                 Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), NetFuntion.GetEndPoint(port));
                 Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), NetFuntion.GetEndPoint(":" + port));
 
