@@ -13,10 +13,11 @@ namespace Calnodex
         [STAThread]
         static void Main(string[] args)
         {
+            // The user table (scripts' "@", the web server's accounts).
+            F.UserIO = Cache.GetFile("user.sellanex");
             if (args.Length > 1 && args[0] == "-web")
             {
-                // "-web PORT": the web server on CF.Path with the user table user.sellanex.
-                F.UserIO = Cache.GetFile("user.sellanex");
+                // "-web PORT": the web server on CF.Path.
                 new WebBase(int.Parse(args[1]));
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
