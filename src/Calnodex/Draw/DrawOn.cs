@@ -35,7 +35,7 @@ namespace Calnodex.Draw
     /// Folder address of DrawDemo's two web images, from CALNODEX_DEMO_IMAGES, else a web server
     /// on this machine; when nothing answers there the images stay blank.
     /// </summary>
-    public static string DemoImages = Environment.GetEnvironmentVariable("CALNODEX_DEMO_IMAGES") ?? "http://127.0.0.1:8093/webp/gallery/";
+    public static string DemoImages = Environment.GetEnvironmentVariable("CALNODEX_DEMO_IMAGES") ?? "http://127.0.0.1:8095/webp/gallery/";
 
     public static void Draw(Graphics g, DrawObj obj)//形状撑满
     {
