@@ -197,9 +197,9 @@ namespace Calnodex
         // Joins with this system's separator a file name written with '\' (addresses are left alone).
         static string MediaLocalPath(string name)
         {
-            if (System.IO.Path.DirectorySeparatorChar == '/' && name.IndexOf("://") < 0)
+            if (name.IndexOf("://") < 0)
             {
-                return name.Replace('\\', '/');
+                return DataLocalPath(name);
             }
             return name;
         }
