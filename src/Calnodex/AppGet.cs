@@ -18,7 +18,7 @@ namespace Calnodex
 			if(url.Length > 0)
 				url += "\\";
 			
-			string path = ss.Root.Path + "\\" + url + "note.txt";
+			string path = ss.Root.Path + "\\" + url + "Note.txt";
 			
 			if(File.Exists(path))
 			{

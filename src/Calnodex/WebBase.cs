@@ -1154,8 +1154,8 @@ namespace Calnodex
                                 key = user.GetValue("session").ToString();
                                 string script = "document.cookie=\"session=" + key + "; expires=" + GMT(DateTime.Today.AddDays(365))+"; path=/\"; document.location.href=\"/\";";
                                 request.RunScript = script;
-                                FireEvent(username, "-", "", "#notify " + username + " login");
-                                FireEvent(username, "*", "", "#onlines ");
+                                FireEvent(user.ID, "-", "", "#notify " + username + " login");
+                                FireEvent(user.ID, "*", "", "#onlines ");
                                 FireWebSocket(sender, username, "-", "notify", username + " login");
                                 FireWebSocket(sender, user.ID, "-", "onlines", "");
                             }
@@ -1503,7 +1503,7 @@ namespace Calnodex
                             case "svg":
                                 if (request.Get["color"]!= null)
                                 {
-                                    sender.Send(NetData.MessageOnWeb(Cache.GetFile(Path + "\\" + request.Url).Text().Insert(4, " color=\"" + request.Get["color"] + "\" "), "200", request.ContentType));
+                                    sender.Send(NetData.MessageOnWeb(Cache.GetFile(Path + "\\" + request.Url).Text().Insert(4, " color=\"" + request.Get["color"] + "\" "), "200", NetData.ContentType(respondePath)));
                                     return;
                                 }
                                 break;
@@ -2253,7 +2253,7 @@ namespace Calnodex
         }
         public string ImageList(ConThread sender, Webmo request)
         {
-            string url = request.Url;
+            string url = request.Url.TrimEnd('/');
             string path = url;
             path = System.IO.Path.Combine(Path, path);
             string prefix = "";
@@ -2269,7 +2269,7 @@ namespace Calnodex
                 {
                     if (F.IsImageExtention(file.Name))
                     {
-                        string s = UrlDecode(url) + Uri.EscapeDataString(file.Name);
+                        string s = UrlDecode(url) + (url.Length > 0 ? "/" : "") + Uri.EscapeDataString(file.Name);
                         string href = "";
                         if (file.Directory.ToString() != prefix)
                         {
@@ -2293,7 +2293,7 @@ namespace Calnodex
         }
         public string SoundList(ConThread sender, Webmo request)
         {
-            string url = request.Url;
+            string url = request.Url.TrimEnd('/');
             string path = url;
             path = System.IO.Path.Combine(Path, path);
             string prefix = "";
@@ -2309,7 +2309,7 @@ namespace Calnodex
                 {
                     if (file.Name.EndsWith(".mp3") || file.Name.EndsWith(".wav"))
                     {
-                        string s = UrlDecode(url) + Uri.EscapeDataString(file.Name);
+                        string s = UrlDecode(url) + (url.Length > 0 ? "/" : "") + Uri.EscapeDataString(file.Name);
                         string href = "";
                         if (file.Directory.ToString() != prefix)
                         {
@@ -2447,12 +2447,8 @@ namespace Calnodex
                     bool iscf = ((string)F.IfNull(request.Get["child"], "")) == "true";
 
                     string host = "http://" + Server.LocalPoint.ToString().Replace(":443", "");
-                    if (request.Url.Length > 0)
-                    {
-                        host += "/" + request.Url;
-                    }
                     request.ContentType = "application/mpegurl";
-                    return AppJSON.GetFileM3us(System.IO.Path.Combine(Path, request.Url), "" , ftype, orby, iscf, exten, when, host);
+                    return AppJSON.GetFileM3us(Path, request.Url, ftype, orby, iscf, exten, when, host);
             }
             return "";
         }
@@ -3780,7 +3776,7 @@ namespace Calnodex
                     {
                         parent = "/" + request.Url + "/";
                 }
-                    string xml = ResponseInfoFolder(parent, d1.LastWriteTime, d1.CreationTime, d1.Name);
+                    string xml = ResponseInfoFolder(request.Url, d1.LastWriteTime, d1.CreationTime, d1.Name);
                     bf = c + xml + d;
                 }
             }
@@ -3792,7 +3788,7 @@ namespace Calnodex
                 {
                     parent = "/" + request.Url + "/";
                 }
-                string xml = ResponseInfoFile(parent + d2.Name, d2.LastWriteTime, (int)d2.Length, d2.CreationTime, d2.Name) + "\r\n";
+                string xml = ResponseInfoFile("/" + request.Url, d2.LastWriteTime, (int)d2.Length, d2.CreationTime, d2.Name) + "\r\n";
                 bf = c + xml + d;
             }
             else

@@ -336,5 +336,72 @@ namespace Calnodex.Tests
             Assert.EndsWith("ann:hi", File.ReadAllText(Path.Combine(web.Root, "a.txt.txt")));
             Assert.Contains("ann:do [DOING]", File.ReadAllText(Path.Combine(web.Root, "Task.txt")));
         }
+
+        // Issue 18.1: a user named by an e-mail address logs in without an exception in the page.
+        [Fact]
+        public void EmailUserLogsInCleanly()
+        {
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "login.html"), "{app#Login}");
+            Call(web, "POST", "func/Register", "username=maria@example.org&password=m1", null);
+            string page = Call(web, "POST", "app/login.html", "username=maria@example.org&password=m1", null).Body;
+            Assert.StartsWith("<script>document.cookie=", page);
+        }
+
+        // Issue 18.2: a note written with ?mode=note shows in the folder view's {get#Note}.
+        [Fact]
+        public void FolderNoteIsReadBack()
+        {
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "{get#Note}");
+            Call(web, "POST", "sub?mode=note", "content=buy milk", web.Key);
+            Assert.Contains("ann:buy milk", Get("sub?v=1").Body);
+        }
+
+        // Issue 18.3: ?mode=m3u lists nothing beside the root.
+        [Fact]
+        public void M3uKeepsInsideRoot()
+        {
+            string outside = web.Root + "-out";
+            Directory.CreateDirectory(outside);
+            File.WriteAllText(Path.Combine(outside, "o.mp3"), "o");
+            string list = Get("%2e%2e%2f" + Path.GetFileName(outside) + "/?mode=m3u").Body;
+            Directory.Delete(outside, true);
+            Assert.DoesNotContain("o.mp3", list);
+        }
+
+        // Issue 18.4: imagelist and soundlist give the files' addresses, also for a folder asked
+        // with its trailing slash.
+        [Fact]
+        public void ImageAndSoundListAddressesFetchTheFiles()
+        {
+            Directory.CreateDirectory(Path.Combine(web.Root, "gal"));
+            File.Copy(Path.Combine(web.Root, "p.png"), Path.Combine(web.Root, "gal", "q.png"));
+            File.WriteAllText(Path.Combine(web.Root, "gal", "s.mp3"), "s");
+            Assert.Equal("gal/q.png", Get("gal/?mode=imagelist").Body);
+            Assert.Equal("gal/s.mp3", Get("gal/?mode=soundlist").Body);
+        }
+
+        // Issue 18.5: PROPFIND with Depth 0 names the folder or file itself.
+        [Fact]
+        public void PropfindDepthZeroHrefs()
+        {
+            foreach (string u in new string[] { "sub", "sub/y.txt" })
+            {
+                HttpWebRequest r = (HttpWebRequest)WebRequest.Create(web.Url + u);
+                r.Method = "PROPFIND";
+                r.Headers.Add("Depth", "0");
+                using (WebResponse resp = r.GetResponse())
+                {
+                    Assert.Contains("<d:href>/" + u + "</d:href>", new StreamReader(resp.GetResponseStream()).ReadToEnd());
+                }
+            }
+        }
+
+        // Issue 18.6: an SVG with a colour keeps the SVG type.
+        [Fact]
+        public void SvgWithColorIsSvg()
+        {
+            Assert.Equal("image/svg+xml", Get("i.svg?color=green").Headers["Content-Type"]);
+        }
+
     }
 }
