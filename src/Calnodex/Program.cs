@@ -13,8 +13,9 @@ namespace Calnodex
         [STAThread]
         static void Main(string[] args)
         {
-            // The user table (scripts' "@", the web server's accounts).
-            F.UserIO = Cache.GetFile("user.sellanex");
+            // The user table (scripts' "@", the web server's accounts), in the user's application
+            // data folder: the web server serves the program's folder by default.
+            F.UserIO = Cache.GetFile(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Calnodex", "user.sellanex"));
             if (args.Length > 1 && args[0] == "-web")
             {
                 // "-web PORT": the web server on CF.Path.

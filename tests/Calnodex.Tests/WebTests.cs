@@ -403,5 +403,46 @@ namespace Calnodex.Tests
             Assert.Equal("image/svg+xml", Get("i.svg?color=green").Headers["Content-Type"]);
         }
 
+        // Issue 18.7: the -web start keeps its user table out of the folder it serves.
+        [Fact]
+        public void WebStartDoesNotServeUserTable()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            System.Diagnostics.ProcessStartInfo p = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Calnodex.exe") + "\" -web " + port);
+            p.UseShellExecute = false;
+            p.EnvironmentVariables["XDG_CONFIG_HOME"] = web.Root;
+            string old = web.Url;
+            web.Url = "http://127.0.0.1:" + port + "/";
+            using (System.Diagnostics.Process proc = System.Diagnostics.Process.Start(p))
+            {
+                try
+                {
+                    bool up = false;
+                    for (int i = 0; i < 100 && !up; i++)
+                    {
+                        try
+                        {
+                            new TcpClient("127.0.0.1", port).Close();
+                            up = true;
+                        }
+                        catch (SocketException)
+                        {
+                            System.Threading.Thread.Sleep(100);
+                        }
+                    }
+                    Call(web, "POST", "func/Register", "username=zed&password=z1", null);
+                    Assert.True(File.Exists(Path.Combine(web.Root, "Calnodex", "user.sellanex")));
+                    Assert.Equal(404, Get("user.sellanex?mode=json").Status);
+                }
+                finally
+                {
+                    web.Url = old;
+                    proc.Kill();
+                }
+            }
+        }
     }
 }
