@@ -1426,6 +1426,7 @@ namespace Calnodex
 						{
 							IsTextWithColor = true;
 							TextStyle.TextBrush = new SolidBrush(F.ToColor("black"));
+							TextStyle.ColorsMap = DrawEx.FormatColor(Text);
 						}
 						else
 							TextStyle.TextBrush = new SolidBrush(F.ToColor(value));

@@ -526,6 +526,24 @@ namespace Calnodex.Tests
             }
         }
         [Fact]
+        public void CodeColourPaintsKeywordsNumbersAndComments()
+        {
+            using (F21 form = Open("<txbox id='t' left=12 top=12 width=420 height=60 text=\"if (n > 10) s = 'txt' + -3 // done\" color='code' />"))
+            {
+                Bitmap bmp = Paint(form);
+                DrObj r = Id("t").Draw;
+                foreach (string hex in new string[] { "#1B65D2", "#008000", "#ff0000", "#2CBB93" })
+                {
+                    bool found = false;
+                    for (int x = (int)r.X; x < (int)(r.X + r.Width); x++)
+                        for (int y = (int)r.Y; y < (int)(r.Y + r.Height); y++)
+                            found |= Same(bmp.GetPixel(x, y), hex);
+                    Assert.True(found, hex);
+                }
+            }
+        }
+
+        [Fact]
         public void GradientImageAndTextSizes()
         {
             using (F21 form = Open("<box id='g' left=0 top=0 width=200 height=40 fill='0,#ff0000 0,#0000ff 1'/><box id='i' left=0 top=50 width=40 height=40 img='close.png'/><label id='s' left=0 top=100 fontsize=8>Small</label><label id='b' left=0 top=150 fontsize=24 color='#ff0000'>Big</label>"))
