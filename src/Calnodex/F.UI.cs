@@ -211,12 +211,10 @@ namespace Calnodex
             if (OtherThread())
                 return (DOM)F11.Invoke(new Func<string, string, DOM>(Window), title, markup);
             Docu doc = F11.Doc;
-            int before = doc.dom.Childs.Count;
             doc.Win0(title, markup ?? "");
             F11.Invalidate();
-            if (doc.dom.Childs.Count > before)
-                return (DOM)doc.dom.Childs[doc.dom.Childs.Count - 1];
-            return null;
+            // Win0 appends the window last; opening it may delete another element (a menu).
+            return (DOM)doc.dom.Childs[doc.dom.Childs.Count - 1];
         }
 
         // A window holding a data grid of table.

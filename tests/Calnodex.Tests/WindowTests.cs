@@ -391,6 +391,23 @@ namespace Calnodex.Tests
             }
         }
         [Fact]
+        public void GridQueryFromTheHeaderMenuOpensItsWindow()
+        {
+            using (F21 form = Grid())
+            {
+                DrObj header = Find(form, "No");
+                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
+                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Paint(form);
+                Click(form, Find(form, "Query"));
+                Paint(form);
+                DOM win = (DOM)form.Doc.dom.GetByTag("win1")[0];
+                Assert.Equal(600f, win.Draw.Width);
+                Assert.Null(Find(form, "Export"));
+            }
+        }
+
+        [Fact]
         public void ScriptOverlaysAndWindowChrome()
         {
             using (F21 form = Open("<label left=10 top=10>base</label>"))
