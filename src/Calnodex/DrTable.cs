@@ -281,7 +281,6 @@ namespace Calnodex
             }
             if(Columns==null) return;
             if(Columns.Count==0) return;
-            if(table.Count==0) return;
             float left=0;
             float top=nstart*LineHeight;
             int icell=0;
@@ -791,7 +790,7 @@ namespace Calnodex
             bool changeCells=false;
             Content.VitualHeight=table.Count*LineHeight;
             ArrangeColumnHead();
-            int dcstart=Math.Min(table.Count-1,(int)Math.Floor((Content.ScrollV/LineHeight)));
+            int dcstart=Math.Max(0,Math.Min(table.Count-1,(int)Math.Floor((Content.ScrollV/LineHeight))));
             int tablerowcount=(int)Math.Ceiling((Content.Height+LineHeight/2f)/LineHeight);
                 if(dcstart!=Start||(oldheight>0&&oldheight!=Height||oldRowCount!=table.Count)||(Content.Height>0&&(TableRowCount!=tablerowcount)))
                 {

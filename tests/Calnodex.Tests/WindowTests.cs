@@ -408,6 +408,33 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void GridFilterBoxTakesTypingAndFiltersOnEnter()
+        {
+            using (F21 form = Grid())
+            {
+                DrObj header = Find(form, "name");
+                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
+                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Paint(form);
+                Click(form, Find(form, "Filter"));
+                Paint(form);
+                Type(form, "n");
+                Paint(form);
+                Assert.NotNull(Find(form, "n"));
+                Key(form, Keys.Enter);
+                Paint(form);
+                Assert.NotNull(Find(form, "Ann"));
+                Assert.Null(Find(form, "Bob"));
+                Assert.NotNull(Find(form, "Count=1"));
+                // a filter no row matches leaves no rows
+                Id("g").Fire("filter", "name;x");
+                Paint(form);
+                Assert.Null(Find(form, "Ann"));
+                Assert.NotNull(Find(form, "Count=0"));
+            }
+        }
+
+        [Fact]
         public void ScriptOverlaysAndWindowChrome()
         {
             using (F21 form = Open("<label left=10 top=10>base</label>"))
