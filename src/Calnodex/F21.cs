@@ -5,7 +5,8 @@
  * reads: F.F11, CF.Path (the program's folder, where the window images live), the tag defaults
  * Cache.Theme (theme.txt in CF.PathResource) and the id table F.Hash. Given a file, it opens it
  * through Cache.GetFile as io and runs it as a script, whose Window/Message/… calls fill the
- * window; Cache runs it again when the file changes on disk, which the timer checks once a
+ * window, or shows it as the document when it is markup (no .t script, begins with '<'); Cache
+ * runs a .t script again when the file changes on disk, which the timer checks once a
  * second. Without a file the document is blank. F11 toggles full screen, F12 the developer
  * view (the script or markup and the element tree in a window).
  */
@@ -72,7 +73,8 @@ namespace Calnodex
             _Timer.Start();
         }
 
-        // Runs the script file in the document; Cache's change handler runs it again on edits.
+        // Runs the script file in the document, or shows a markup file (one that is no .t script and
+        // begins with '<'); Cache's change handler runs a .t script again on edits.
         void Open(string file)
         {
             io = Cache.GetFile(CachePath(file));
@@ -83,7 +85,10 @@ namespace Calnodex
             }
             try
             {
-                Fi.RunAll(io.Text(), io.Value);
+                if (!F.IsSellanexLangExtention(file) && io.Text().TrimStart().StartsWith("<"))
+                    Doc.Show(io.Text(), io.Value);
+                else
+                    Fi.RunAll(io.Text(), io.Value);
             }
             catch (Exception ex)
             {

@@ -588,6 +588,22 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void StartShowsAMarkupFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "markup-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(file, "<box left=12 top=12 width=80 height=40 fill=\"#3366ff\"/>");
+            try
+            {
+                using (F21 form = new F21(file))
+                    Assert.True(Same(Paint(form).GetPixel(50, 30), "#3366ff"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void GradientImageAndTextSizes()
         {
             using (F21 form = Open("<box id='g' left=0 top=0 width=200 height=40 fill='0,#ff0000 0,#0000ff 1'/><box id='i' left=0 top=50 width=40 height=40 img='close.png'/><label id='s' left=0 top=100 fontsize=8>Small</label><label id='b' left=0 top=150 fontsize=24 color='#ff0000'>Big</label>"))
