@@ -391,6 +391,50 @@ namespace Calnodex.Tests
             }
         }
         [Fact]
+        public void GridQueryFromTheHeaderMenuOpensItsWindow()
+        {
+            using (F21 form = Grid())
+            {
+                DrObj header = Find(form, "No");
+                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
+                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Paint(form);
+                Click(form, Find(form, "Query"));
+                Paint(form);
+                DOM win = (DOM)form.Doc.dom.GetByTag("win1")[0];
+                Assert.Equal(600f, win.Draw.Width);
+                Assert.Null(Find(form, "Export"));
+            }
+        }
+
+        [Fact]
+        public void GridFilterBoxTakesTypingAndFiltersOnEnter()
+        {
+            using (F21 form = Grid())
+            {
+                DrObj header = Find(form, "name");
+                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
+                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Paint(form);
+                Click(form, Find(form, "Filter"));
+                Paint(form);
+                Type(form, "n");
+                Paint(form);
+                Assert.NotNull(Find(form, "n"));
+                Key(form, Keys.Enter);
+                Paint(form);
+                Assert.NotNull(Find(form, "Ann"));
+                Assert.Null(Find(form, "Bob"));
+                Assert.NotNull(Find(form, "Count=1"));
+                // a filter no row matches leaves no rows
+                Id("g").Fire("filter", "name;x");
+                Paint(form);
+                Assert.Null(Find(form, "Ann"));
+                Assert.NotNull(Find(form, "Count=0"));
+            }
+        }
+
+        [Fact]
         public void ScriptOverlaysAndWindowChrome()
         {
             using (F21 form = Open("<label left=10 top=10>base</label>"))
@@ -525,6 +569,40 @@ namespace Calnodex.Tests
                 Assert.True(HasInk(Paint(form), Id("l").Draw));
             }
         }
+        [Fact]
+        public void CodeColourPaintsKeywordsNumbersAndComments()
+        {
+            using (F21 form = Open("<txbox id='t' left=12 top=12 width=420 height=60 text=\"if (n > 10) s = 'txt' + -3 // done\" color='code' />"))
+            {
+                Bitmap bmp = Paint(form);
+                DrObj r = Id("t").Draw;
+                foreach (string hex in new string[] { "#1B65D2", "#008000", "#ff0000", "#2CBB93" })
+                {
+                    bool found = false;
+                    for (int x = (int)r.X; x < (int)(r.X + r.Width); x++)
+                        for (int y = (int)r.Y; y < (int)(r.Y + r.Height); y++)
+                            found |= Same(bmp.GetPixel(x, y), hex);
+                    Assert.True(found, hex);
+                }
+            }
+        }
+
+        [Fact]
+        public void StartShowsAMarkupFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "markup-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(file, "<box left=12 top=12 width=80 height=40 fill=\"#3366ff\"/>");
+            try
+            {
+                using (F21 form = new F21(file))
+                    Assert.True(Same(Paint(form).GetPixel(50, 30), "#3366ff"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         [Fact]
         public void GradientImageAndTextSizes()
         {
