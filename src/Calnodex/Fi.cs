@@ -701,6 +701,7 @@ namespace Calnodex
                                 listoput.Add(tmp);
                             }
                             tmp.Add(te);
+                            f = 1;
                             continue;
                         }
                         else if (te.Text == "++" || te.Text == "--")
@@ -1479,6 +1480,7 @@ namespace Calnodex
                                 }
                                 fr = fr.Inherit;
                             }
+                            cur.SetValue(name, v);
                         }
                     }
                     else
@@ -3304,7 +3306,7 @@ namespace Calnodex
                     Tiken list1 = (Tiken)item;
                     if (list1.Type1 == TikenType.Return || list1.Type1 == TikenType.Break)
                     {
-                        object o = list1.Value;
+                        object o = list1.Type1 == TikenType.Return ? list1 : list1.Value;
                         return o;
                     }
                 }
@@ -3357,11 +3359,12 @@ namespace Calnodex
                             }
                             ti = list[i];
                         }
-                        while (i < list.Count && list[i].Type1 != TikenType.Break && list[i].Type1 != TikenType.Return)
+                        while (i < list.Count && list[i].Type1 != TikenType.Break && (list[i].Type != TikenType.Syntax || (list[i].Text != "case" && list[i].Text != "default")))
                         {
                             kk.Add(list[i]);
                             i++;
                         }
+                        i--;
                     }
                     if (ti.Type == TikenType.Syntax && ti.Text == "default")
                     {
@@ -3380,7 +3383,7 @@ namespace Calnodex
                         {
                             return null;
                         }
-                        while (i + 1 < list.Count && list[i].Type1 != TikenType.Break && list[i].Type1 != TikenType.Return)
+                        while (i + 1 < list.Count && list[i].Type1 != TikenType.Break)
                         {
                             i++;
                             kk.Add(list[i]);

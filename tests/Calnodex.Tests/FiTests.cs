@@ -45,6 +45,17 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void UserFunctionWithSeveralStatementsReturnsItsValue()
+        {
+            Obj o = new Obj("ctx");
+            Assert.Equal(8, Run("two(k){s=k*2; return s}\ntwo(4)", o));
+            Assert.Equal(10, Run("three(k){\nq=k*5\nreturn q\n}\nthree(2)", o));
+            Assert.Equal(9, Run("four(k){var s=k*2; return s+1}\nfour(4)", o));
+            Assert.Equal("two", Run("pick(k){switch(k){case 1: return \"one\" case 2: return \"two\" default: return \"other\"}}\npick(2)", o));
+            Assert.Equal("other", Run("pick(5)", o));
+        }
+
+        [Fact]
         public void LambdasBareAndInParentheses()
         {
             Obj o = new Obj("ctx");
