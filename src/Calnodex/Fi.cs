@@ -1448,7 +1448,11 @@ namespace Calnodex
                 else if (ki == '@')
                 {
                     name = name.Substring(1);
-                    F.Local.SetValue(name, v);
+                    if (v is Obj)
+                    {
+                        ((Obj)v).ID = name;
+                        F.UserIO.Data.UpdateKey((Obj)v);
+                    }
                     return v;
                 }
                 else if (ki == '#')

@@ -143,6 +143,21 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void AtNameIsSetAndReadInTheUserTable()
+        {
+            ObjIO oldUser = F.UserIO;
+            try
+            {
+                F.UserIO = new ObjIO("user");
+                Assert.Equal(7, Run("@bob={age=7}\n@bob.age", new Obj("ctx")));
+            }
+            finally
+            {
+                F.UserIO = oldUser;
+            }
+        }
+
+        [Fact]
         public void TemplatesFillInExpressions()
         {
             Obj o = new Obj("ctx");
