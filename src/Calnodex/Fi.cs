@@ -2795,7 +2795,7 @@ namespace Calnodex
             }
             else
             {
-                if(paras.Length>1)
+                if(paras.Length>0 && paras[0]!=null)
                 {
                     Type t2=paras[0].GetType();
                     for(int i=0;i<list.Count;i++)

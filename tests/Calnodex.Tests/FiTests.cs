@@ -198,6 +198,15 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void ValueMethodWithOneArgumentOverloadsIsFound()
+        {
+            Obj o = new Obj("ctx");
+            Run("[a: pay=12]\n[b: pay=3]\nd=this.Childs", o);
+            Assert.Equal(true, Run("d.Exists(\"pay>10\")", o));
+            Assert.Equal("b", Run("d.Sort(\"pay\")[0].ID", o));
+        }
+
+        [Fact]
         public void FormulaFieldIsComputedByGetValue()
         {
             Obj o = new Obj("ctx");
