@@ -863,7 +863,6 @@ namespace Calnodex
                 case "*":
                 case "/":
                 case "%":
-                case "?":
                 case "?.":
                 case "^":
                     return 14;
@@ -894,6 +893,7 @@ namespace Calnodex
                 case "&&":
                     return 6;
                 case "||":
+                case "?":
                     return 5;
                 case ":":
                 case "::":
@@ -2033,9 +2033,9 @@ namespace Calnodex
                         }
                         break;
                     case "?":
-                        if (i > 0 && list[i - 1].Type == TikenType.Tron)
+                        if (i > 0)
                         {
-                            object o= Run(ToTiken(list[i - 1].Text),curr);
+                            object o= GetValue(curr, w);
                             int kk = i + 1;
                             while (kk < list.Count && !(list[kk].Type == TikenType.Token && list[kk].Text == ":"))
                             {

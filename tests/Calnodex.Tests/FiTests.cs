@@ -76,6 +76,13 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void ConditionalWithoutBracketsGivesItsValue()
+        {
+            Obj o = new Obj("ctx");
+            Assert.Equal("yes", Run("u = 5>3 ? \"yes\" : \"no\"\nu", o));
+        }
+
+        [Fact]
         public void ForInLoopSeesAndSetsOuterVariables()
         {
             Obj o = new Obj("ctx");
