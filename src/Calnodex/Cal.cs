@@ -3294,6 +3294,9 @@ namespace Calnodex
                                     }else if (i > 0 && o is Obj)
                                     {
                                         o = ((Obj)o).GetChild(s);
+                                    }else if (i == 0)
+                                    {
+                                        o = F._Var.GetValue(s);
                                     }
                                 }else
                                 {

@@ -60,7 +60,7 @@ namespace Calnodex
                 string s = P[0];
 
                 // A leading dot is dropped, then the first character picks the target: '$' sets on
-                // F.Local, '@' sets on F.UserIO, and anything else sets on F.Current, each without
+                // F.Local, '@' sets on F.UserIO, '#' on F._Var, and anything else sets on F.Current, each without
                 // its prefix.
                 if (s.StartsWith("."))
                     s = s.Substring(1);
@@ -69,6 +69,8 @@ namespace Calnodex
                     Set(F.Local, s.Substring(1), value);
                 else if (s[0] == '@')
                     Set(F.UserIO, s.Substring(1), value);
+                else if (s[0] == '#')
+                    Set(F._Var, s.Substring(1), value);
                 else
                     Set(F.Current, s, value);
             }

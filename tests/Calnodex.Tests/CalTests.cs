@@ -110,6 +110,19 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void HashNameIsSetAndReadUnderTheSameName()
+        {
+            try
+            {
+                Assert.Equal(9, Cal.Run("#hv = 8\n#hv + 1", new Obj("ctx")));
+            }
+            finally
+            {
+                F._Var.Dic.Remove("hv");
+            }
+        }
+
+        [Fact]
         public void ContextColonSelectsOrCreatesObjInCurrentIO()
         {
             Obj o = new Obj("ctx");
