@@ -1001,6 +1001,10 @@ namespace Calnodex
                             {
                                 return F.UserIO.Data.Key[text];
                             }
+                            if (F.Local.ContainsKey(text))
+                            {
+                                return F.Local.Dic[text];
+                            }
                             return null;
                         }
                         else if (ki == '#')
@@ -1448,11 +1452,7 @@ namespace Calnodex
                 else if (ki == '@')
                 {
                     name = name.Substring(1);
-                    if (v is Obj)
-                    {
-                        ((Obj)v).ID = name;
-                        F.UserIO.Data.UpdateKey((Obj)v);
-                    }
+                    F.Local.SetValue(name, v);
                     return v;
                 }
                 else if (ki == '#')

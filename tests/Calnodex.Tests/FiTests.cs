@@ -150,16 +150,17 @@ namespace Calnodex.Tests
         }
 
         [Fact]
-        public void AtNameIsSetAndReadInTheUserTable()
+        public void AtNameIsReadUnderTheNameItWasSet()
         {
             ObjIO oldUser = F.UserIO;
             try
             {
                 F.UserIO = new ObjIO("user");
-                Assert.Equal(7, Run("@bob={age=7}\n@bob.age", new Obj("ctx")));
+                Assert.Equal(5, Run("@newkey=5\n@newkey", new Obj("ctx")));
             }
             finally
             {
+                F.Local.Dic.Remove("newkey");
                 F.UserIO = oldUser;
             }
         }
