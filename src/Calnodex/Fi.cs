@@ -701,6 +701,7 @@ namespace Calnodex
                                 listoput.Add(tmp);
                             }
                             tmp.Add(te);
+                            f = 1;
                             continue;
                         }
                         else if (te.Text == "++" || te.Text == "--")
@@ -862,7 +863,6 @@ namespace Calnodex
                 case "*":
                 case "/":
                 case "%":
-                case "?":
                 case "?.":
                 case "^":
                     return 14;
@@ -893,6 +893,7 @@ namespace Calnodex
                 case "&&":
                     return 6;
                 case "||":
+                case "?":
                     return 5;
                 case ":":
                 case "::":
@@ -999,6 +1000,10 @@ namespace Calnodex
                             if (F.UserIO.Data.Key.ContainsKey(text))
                             {
                                 return F.UserIO.Data.Key[text];
+                            }
+                            if (F.Local.ContainsKey(text))
+                            {
+                                return F.Local.Dic[text];
                             }
                             return null;
                         }
@@ -1479,6 +1484,7 @@ namespace Calnodex
                                 }
                                 fr = fr.Inherit;
                             }
+                            cur.SetValue(name, v);
                         }
                     }
                     else
@@ -2027,9 +2033,9 @@ namespace Calnodex
                         }
                         break;
                     case "?":
-                        if (i > 0 && list[i - 1].Type == TikenType.Tron)
+                        if (i > 0)
                         {
-                            object o= Run(ToTiken(list[i - 1].Text),curr);
+                            object o= GetValue(curr, w);
                             int kk = i + 1;
                             while (kk < list.Count && !(list[kk].Type == TikenType.Token && list[kk].Text == ":"))
                             {
@@ -2789,7 +2795,7 @@ namespace Calnodex
             }
             else
             {
-                if(paras.Length>1)
+                if(paras.Length>0 && paras[0]!=null)
                 {
                     Type t2=paras[0].GetType();
                     for(int i=0;i<list.Count;i++)
@@ -3304,7 +3310,7 @@ namespace Calnodex
                     Tiken list1 = (Tiken)item;
                     if (list1.Type1 == TikenType.Return || list1.Type1 == TikenType.Break)
                     {
-                        object o = list1.Value;
+                        object o = list1.Type1 == TikenType.Return ? list1 : list1.Value;
                         return o;
                     }
                 }
@@ -3357,11 +3363,12 @@ namespace Calnodex
                             }
                             ti = list[i];
                         }
-                        while (i < list.Count && list[i].Type1 != TikenType.Break && list[i].Type1 != TikenType.Return)
+                        while (i < list.Count && list[i].Type1 != TikenType.Break && (list[i].Type != TikenType.Syntax || (list[i].Text != "case" && list[i].Text != "default")))
                         {
                             kk.Add(list[i]);
                             i++;
                         }
+                        i--;
                     }
                     if (ti.Type == TikenType.Syntax && ti.Text == "default")
                     {
@@ -3380,7 +3387,7 @@ namespace Calnodex
                         {
                             return null;
                         }
-                        while (i + 1 < list.Count && list[i].Type1 != TikenType.Break && list[i].Type1 != TikenType.Return)
+                        while (i + 1 < list.Count && list[i].Type1 != TikenType.Break)
                         {
                             i++;
                             kk.Add(list[i]);

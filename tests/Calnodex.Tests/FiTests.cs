@@ -45,6 +45,17 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void UserFunctionWithSeveralStatementsReturnsItsValue()
+        {
+            Obj o = new Obj("ctx");
+            Assert.Equal(8, Run("two(k){s=k*2; return s}\ntwo(4)", o));
+            Assert.Equal(10, Run("three(k){\nq=k*5\nreturn q\n}\nthree(2)", o));
+            Assert.Equal(9, Run("four(k){var s=k*2; return s+1}\nfour(4)", o));
+            Assert.Equal("two", Run("pick(k){switch(k){case 1: return \"one\" case 2: return \"two\" default: return \"other\"}}\npick(2)", o));
+            Assert.Equal("other", Run("pick(5)", o));
+        }
+
+        [Fact]
         public void LambdasBareAndInParentheses()
         {
             Obj o = new Obj("ctx");
@@ -62,6 +73,13 @@ namespace Calnodex.Tests
             Assert.Equal("mid", Run("x=2\nif(x>3){\"big\"}else if(x>1){\"mid\"}", o));
             Assert.Equal(7, Run("x=2\nif(x>1) 7", o));
             Assert.Equal("n", Run("x=0\n(x>0)?\"p\":\"n\"", o));
+        }
+
+        [Fact]
+        public void ConditionalWithoutBracketsGivesItsValue()
+        {
+            Obj o = new Obj("ctx");
+            Assert.Equal("yes", Run("u = 5>3 ? \"yes\" : \"no\"\nu", o));
         }
 
         [Fact]
@@ -132,6 +150,22 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void AtNameIsReadUnderTheNameItWasSet()
+        {
+            ObjIO oldUser = F.UserIO;
+            try
+            {
+                F.UserIO = new ObjIO("user");
+                Assert.Equal(5, Run("@newkey=5\n@newkey", new Obj("ctx")));
+            }
+            finally
+            {
+                F.Local.Dic.Remove("newkey");
+                F.UserIO = oldUser;
+            }
+        }
+
+        [Fact]
         public void TemplatesFillInExpressions()
         {
             Obj o = new Obj("ctx");
@@ -169,6 +203,15 @@ namespace Calnodex.Tests
             Assert.Equal(43, Run("ToInt(\"42\")+1", o));
             Assert.Equal("ABC", Run("\"abc\".ToUpper()", o));
             Assert.Equal(3, Run("\"abc\".Length", o));
+        }
+
+        [Fact]
+        public void ValueMethodWithOneArgumentOverloadsIsFound()
+        {
+            Obj o = new Obj("ctx");
+            Run("[a: pay=12]\n[b: pay=3]\nd=this.Childs", o);
+            Assert.Equal(true, Run("d.Exists(\"pay>10\")", o));
+            Assert.Equal("b", Run("d.Sort(\"pay\")[0].ID", o));
         }
 
         [Fact]
