@@ -359,6 +359,7 @@ namespace Calnodex
                         long len = mem.Length;
                         string fn = "";
                         bool nea = false;
+                        int keep = 0;
                         long fin = ContentIndex + ContentLength;
                         if (fin == len)
                             nea = true;
@@ -373,16 +374,20 @@ namespace Calnodex
                             else
                             {
                                 m = 0;
-                                readbyte = sslStream.Read(buffer, 0, buffer.Length);
-                                len += readbyte;
+                                // The tail not handled yet (a boundary may begin in it) leads the next read.
+                                Array.Copy(buffer, readbyte - keep, buffer, 0, keep);
+                                readbyte = keep + sslStream.Read(buffer, keep, buffer.Length - keep);
+                                len += readbyte - keep;
+                                keep = 0;
                             }
+                            Array.Clear(buffer, readbyte, buffer.Length - readbyte);
 
                             nea = false;
                             m = Bytes.IndexOf(buffer, boubyte, m);
                             if (m >= 0)
                             {                                
                                 Console.WriteLine("koi");
-                                while (m + boubyte.Length < readbyte)
+                                while (m + boubyte.Length <= readbyte)
                                 {
                                     int nm = Bytes.IndexOf(buffer, NetData.WebHeaderBreak, m + boubyte.Length);
 
@@ -392,15 +397,9 @@ namespace Calnodex
                                         {
                                             if (isf)
                                             {
-                                                if (fin == len)
-                                                {                                                    
-                                                    Parent.RecieveStream(this, buffer, 0, m - 2, 2);                                                    
-                                                }
-                                                else
-                                                {
-                                                    Parent.RecieveStream(this, buffer, 0, m, 2);                                                    
-                                                }
+                                                Parent.RecieveStream(this, buffer, 0, m - 2, 2);
                                             }
+                                            keep = readbyte - m;
                                         }
                                         m = readbyte;
                                         break;
@@ -420,7 +419,7 @@ namespace Calnodex
                                                 {
                                                     if (isf)
                                                     {
-                                                        Parent.RecieveStream(this, buffer, 0, m, 2);                                                        
+                                                        Parent.RecieveStream(this, buffer, 0, m - 2, 2);                                                        
                                                     }
                                                 }
                                                 isf = false;
@@ -437,7 +436,8 @@ namespace Calnodex
                                             }
                                             else
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4, 1);                                                
+                                                keep = Math.Min(boubyte.Length + 2, readbyte - nm - 4);
+                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4 - keep, 1);
                                                 isf = true;
                                                 m = readbyte;
                                             }
@@ -465,9 +465,10 @@ namespace Calnodex
                             }
                             else
                             {
+                                keep = Math.Min(boubyte.Length + 2, readbyte);
                                 if (isf)
                                 {                                    
-                                    Parent.RecieveStream(this, buffer, 0, readbyte, 2);                                    
+                                    Parent.RecieveStream(this, buffer, 0, readbyte - keep, 2);
                                 }
                             }
 
@@ -507,6 +508,7 @@ namespace Calnodex
                         long len = mem.Length;
                         string fn = "";
                         bool nea = false;
+                        int keep = 0;
                         long fin = ContentIndex + ContentLength;
                         if (fin == len)
                             nea = true;
@@ -521,15 +523,19 @@ namespace Calnodex
                             else
                             {
                                 m = 0;
-                                readbyte = Handler.Receive(buffer);
-                                len += readbyte;
+                                // The tail not handled yet (a boundary may begin in it) leads the next read.
+                                Array.Copy(buffer, readbyte - keep, buffer, 0, keep);
+                                readbyte = keep + Handler.Receive(buffer, keep, buffer.Length - keep, SocketFlags.None);
+                                len += readbyte - keep;
+                                keep = 0;
                             }
+                            Array.Clear(buffer, readbyte, buffer.Length - readbyte);
 
                             nea = false;
                             m = Bytes.IndexOf1(buffer, boubyte, m);
                             if (m >= 0)
                             {
-                                while (m + boubyte.Length < readbyte)
+                                while (m + boubyte.Length <= readbyte)
                                 {
                                     int nm = Bytes.IndexOf(buffer, NetData.WebHeaderBreak, m + boubyte.Length);
 
@@ -539,15 +545,9 @@ namespace Calnodex
                                         {
                                             if (isf)
                                             {
-                                                if (fin == len)
-                                                {
-                                                    Parent.RecieveStream(this, buffer, 0, m - 2, 2);
-                                                }
-                                                else
-                                                {
-                                                    Parent.RecieveStream(this, buffer, 0, m, 2);
-                                                }
+                                                Parent.RecieveStream(this, buffer, 0, m - 2, 2);
                                             }
+                                            keep = readbyte - m;
                                         }
                                         m = readbyte;
                                         break;
@@ -566,7 +566,7 @@ namespace Calnodex
                                                 {
                                                     if (isf)
                                                     {
-                                                        Parent.RecieveStream(this, buffer, 0, m, 2);                                                        
+                                                        Parent.RecieveStream(this, buffer, 0, m - 2, 2);                                                        
                                                     }
                                                 }
                                                 isf = false;
@@ -582,7 +582,8 @@ namespace Calnodex
                                             }
                                             else
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4, 1);                                                
+                                                keep = Math.Min(boubyte.Length + 2, readbyte - nm - 4);
+                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4 - keep, 1);
                                                 isf = true;
                                                 m = readbyte;
                                             }
@@ -610,9 +611,10 @@ namespace Calnodex
                             }
                             else
                             {
+                                keep = Math.Min(boubyte.Length + 2, readbyte);
                                 if (isf)
                                 {                                    
-                                    Parent.RecieveStream(this, buffer, 0, readbyte, 2);                                    
+                                    Parent.RecieveStream(this, buffer, 0, readbyte - keep, 2);
                                 }
                             }
 

@@ -96,6 +96,30 @@ namespace Calnodex.Tests
             Assert.Equal("whole", File.ReadAllText(Path.Combine(web.Root, "sub", "w.txt")));
         }
 
+        // Issue 19 case 1: a file whose closing boundary straddles the first 4096-byte read, or whose
+        // CRLF before it ends that read or is split by it, arrives byte for byte, by mode=upload and
+        // by WebFunc.Upload.
+        [Fact]
+        public void UploadAcrossReadsArrivesIntact()
+        {
+            foreach (string url in new string[] { "sub", "sub?mode=upload" })
+            {
+                string fields = url == "sub" ? "mode=upload" : "a=b";
+                // The file's bytes begin 11 bytes ("\r\n--XyZ--\r\n") before the end of an empty one.
+                int start = Multipart(url, fields, "n.bin", "").Length - 11;
+                foreach (int end in new int[] { 4091, 4094, 4095 })
+                {
+                    StringBuilder c = new StringBuilder();
+                    for (int i = start; i < end; i++)
+                    {
+                        c.Append((char)(i * 7 % 256));
+                    }
+                    Raw(Multipart(url, fields, "n.bin", c.ToString()));
+                    Assert.Equal(Encoding.GetEncoding(28591).GetBytes(c.ToString()), File.ReadAllBytes(Path.Combine(web.Root, "sub", "n.bin")));
+                }
+            }
+        }
+
         // Job 1: WebFunc's SaveFile and AppendFile on an existing file, PostImage from a data URL.
         [Fact]
         public void SaveAppendAndPostImage()
