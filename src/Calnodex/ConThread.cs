@@ -137,6 +137,7 @@ namespace Calnodex
 
         byte[] WebSocketReader(byte[] data)
         {
+            if (data.Length < 6) return new byte[0];
             byte opcode = (byte)(data[0]);
             bool fin = ((data[1] & 0x80) != 0);
             int mode = (byte)(data[0] & 0xF);
@@ -158,10 +159,11 @@ namespace Calnodex
             if (msglen == 0)
             {
                 Console.WriteLine("msglen == 0");
+                Cut(mem, offset + 4);
             }
             else if (fin)
             {
-                if (data.Length < msglen && Mode != 8)
+                if (data.Length < offset + 4 + msglen && Mode != 8)
                 {
                     if (sslStream != null)
                     {
@@ -170,7 +172,7 @@ namespace Calnodex
                         {
                             n = sslStream.Read(buffer, 0, buffer.Length);
                             mem.Write(buffer, 0, n);
-                        } while (mem.Length <= msglen && n != 0);
+                        } while (mem.Length < offset + 4 + msglen && n != 0);
                         data = mem.ToArray();
                     }
                     else
@@ -184,8 +186,7 @@ namespace Calnodex
 
                 for (int i = 0; i < msglen; ++i)
                     decoded[i] = (byte)(data[offset + i] ^ masks[i % 4]);
-                mem.Position = 0;
-                mem.SetLength(0);
+                Cut(mem, offset + msglen);
                 return decoded;                
             }
             else
@@ -795,8 +796,11 @@ namespace Calnodex
 
         bool CheckWebSocket()
         {
-            if (mem.Length > 0)
+            // Each whole frame in mem in turn; a partial one stays for the next read.
+            long left = 0;
+            while (mem.Length > 0 && mem.Length != left)
             {
+                left = mem.Length;
                 receiveData = mem.ToArray();
                 receiveData = WebSocketReader(receiveData);
                 if (receiveData.Length > 0)
@@ -858,7 +862,6 @@ namespace Calnodex
                     {
                         Parent.Recieve(this, receiveData);
                     }
-                    return true;
                 }
             }
             return true;

@@ -153,7 +153,7 @@ namespace Calnodex.Tests
             return s;
         }
 
-        static void WsSend(NetworkStream s, int opcode, string text)
+        static void WsSend(Stream s, int opcode, string text)
         {
             byte[] p = Encoding.UTF8.GetBytes(text);
             byte[] mask = new byte[] { 1, 2, 3, 4 };
@@ -232,6 +232,27 @@ namespace Calnodex.Tests
                 WsSend(a, 8, "\u0003");
                 Assert.Null(WsRead(a));
                 Assert.False(web.Server.Server.ConnectionWS.Count > 1);
+            }
+        }
+
+        // Issue 19 case 2: frames that arrive in one read are each handled (echoed); a partial one
+        // waits for the rest in the next read.
+        [Fact]
+        public void WebSocketFramesInOneRead()
+        {
+            using (TcpClient c = new TcpClient("127.0.0.1", Port))
+            {
+                NetworkStream s = WsOpen(c);
+                MemoryStream f = new MemoryStream();
+                WsSend(f, 1, "one");
+                WsSend(f, 1, "two");
+                WsSend(f, 1, "three");
+                s.Write(f.ToArray(), 0, (int)f.Length - 3);
+                Thread.Sleep(150);
+                s.Write(f.ToArray(), (int)f.Length - 3, 3);
+                Assert.Equal("1:one", WsRead(s));
+                Assert.Equal("1:two", WsRead(s));
+                Assert.Equal("1:three", WsRead(s));
             }
         }
 
