@@ -26,6 +26,36 @@ namespace Calnodex
         /// </summary>
         public List<WebEvent> Listeners = new List<WebEvent>();
 
+        /// <summary>
+        /// Joins we to the action shared under key: the one we or another pooled session already
+        /// holds, else a new one, which we then holds in its ShareAction.
+        /// </summary>
+        public static void Join(WebEvent we, string key)
+        {
+            if (we.ShareAction.ContainsKey(key))
+            {
+                return;
+            }
+            Action a = null;
+            foreach (WebEvent e in Session.SessionPool.Values)
+            {
+                if (a == null && e.ShareAction.ContainsKey(key))
+                {
+                    a = e.ShareAction[key];
+                }
+            }
+            if (a == null)
+            {
+                a = new Action();
+                a.Key = key;
+            }
+            lock (a.Listeners)
+            {
+                a.Listeners.Add(we);
+            }
+            we.ShareAction[key] = a;
+        }
+
         public void AddChange(string content)
         {
             lock (Changes)

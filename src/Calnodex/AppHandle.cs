@@ -518,6 +518,7 @@ namespace Calnodex
                     break;
                 default:
                     ActionKey ak = new ActionKey(key0);
+                    if (ss.Event != null) Action.Join(ss.Event, ak.Key);
                     if (ss.Event != null && ss.Event.ShareAction.ContainsKey(ak.Key))
                     {
                         Action a = ss.Event.ShareAction[ak.Key];
@@ -552,6 +553,7 @@ namespace Calnodex
             string content = ss.Request.Post["content"];
             string key0 = ss.Request.Post["key"];
             ActionKey ak = new ActionKey(key0);
+            Action.Join(ss.Event, ak.Key);
             if (ss.Event.ShareAction.ContainsKey(ak.Key))
             {
                 Action a = ss.Event.ShareAction[ak.Key];

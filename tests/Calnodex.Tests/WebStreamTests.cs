@@ -276,7 +276,7 @@ namespace Calnodex.Tests
         }
 
         // Job 3: the AppHandle layer through template tags: a login into the Session pool, a fire
-        // and the event log read from track -1, a chat session, and the jsrun page.
+        // and the event log read from track -1, a chat session, Listen and Chat, and the jsrun page.
         [Fact]
         public void AppHandleLoginFireEventChat()
         {
@@ -299,16 +299,18 @@ namespace Calnodex.Tests
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
                 Assert.StartsWith(":1\u001Eping\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
-                // Listen and Chat go to a shared Action that the session follows.
-                Action act = new Action();
-                act.Listeners.Add(Session.SessionPool[k]);
-                Session.SessionPool[k].ShareAction["room"] = act;
+                // Issue 19 case 3: Listen and Chat join the key's shared Action, made by the first
+                // (a guest) and found by dan, so dan's update and chat reach both.
+                string g = WebTests.Call(web, "POST", "app/HandleLogin.html", "guest=1&username=eve", null).Body;
+                g = g.Substring(g.IndexOf("session','") + 10);
+                g = g.Substring(0, g.IndexOf('\''));
+                WebTests.Call(web, "POST", "app/Listen.html", "key=room", g);
                 WebTests.Call(web, "POST", "app/Listen.html", "key=room^2&content=s1", k);
                 WebTests.Call(web, "POST", "app/Chat.html", "key=room&content=hello", k);
-                Assert.Equal("s1", act.Content);
                 string ev = WebTests.Call(web, "GET", "app/HandleEvent.html?t=1", null, k).Body;
                 Assert.Contains("listen:{\"name\":\"chat.dan\"", ev);
                 Assert.Contains("\u001Eupdate:s1\u001Echat:{\"from\":\"dan\", \"content\":\"hello\"}\u001E", ev);
+                Assert.Contains("\u001Eupdate:s1\u001Echat:{\"from\":\"dan\", \"content\":\"hello\"}\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, g).Body);
             }
             finally
             {
