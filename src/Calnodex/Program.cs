@@ -17,8 +17,13 @@ namespace Calnodex
             F.UserIO = Cache.GetFile("user.sellanex");
             if (args.Length > 1 && args[0] == "-web")
             {
-                // "-web PORT": the web server on CF.Path.
-                new WebBase(int.Parse(args[1]));
+                // "-web PORT": the web server on CF.Path; "SSLPORT CERT.pfx [PASSWORD]" after it add
+                // the HTTPS server, sharing its root and sessions.
+                WebBase web = new WebBase(int.Parse(args[1]));
+                if (args.Length > 3)
+                {
+                    new WebBase(int.Parse(args[2]), web).SetupCertificate(new System.Security.Cryptography.X509Certificates.X509Certificate2(args[3], args.Length > 4 ? args[4] : ""));
+                }
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
             Application.EnableVisualStyles();

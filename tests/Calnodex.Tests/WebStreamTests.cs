@@ -379,18 +379,7 @@ namespace Calnodex.Tests
         [Fact]
         public void HttpsServerSharesRootAndSessions()
         {
-            string pfx = Path.Combine(web.Root, "c.pfx");
-            string mk = "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 1 -keyout k.pem -out c.pem && openssl pkcs12 -export -in c.pem -inkey k.pem -out c.pfx -passout pass:p -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
-            System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo("sh", "-c \"openssl " + mk + "\"");
-            si.WorkingDirectory = web.Root;
-            si.UseShellExecute = false;
-            si.RedirectStandardError = true;
-            using (System.Diagnostics.Process pr = System.Diagnostics.Process.Start(si))
-            {
-                pr.StandardError.ReadToEnd();
-                pr.WaitForExit(20000);
-            }
-            X509Certificate2 cert = new X509Certificate2(pfx, "p");
+            X509Certificate2 cert = new X509Certificate2(Pfx(), "p");
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -410,6 +399,63 @@ namespace Calnodex.Tests
             {
                 s.Stop();
             }
+        }
+
+        // Issue 19 case 4: "Calnodex.exe -web PORT SSLPORT CERT.pfx PASSWORD" starts the HTTPS server
+        // beside the plain one; it answers from the program's folder, the root they share.
+        [Fact]
+        public void WebStartTakesHttpsServer()
+        {
+            TcpListener a = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener b = new TcpListener(IPAddress.Loopback, 0);
+            a.Start();
+            b.Start();
+            int port = ((IPEndPoint)a.LocalEndpoint).Port;
+            int sport = ((IPEndPoint)b.LocalEndpoint).Port;
+            a.Stop();
+            b.Stop();
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "Calnodex.exe -web " + port + " " + sport + " \"" + Pfx() + "\" p") { WorkingDirectory = dir, UseShellExecute = false }))
+            {
+                try
+                {
+                    string js = "";
+                    for (int i = 0; i < 50 && js.Length == 0; i++)
+                    {
+                        Thread.Sleep(200);
+                        try
+                        {
+                            js = Https(sport, "user.js", null);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    Assert.Contains("portSSL : " + sport + ", port : " + port, js);
+                    Assert.Contains(File.ReadAllText(Path.Combine(dir, "Resource", "theme.txt")), Https(sport, "Resource/theme.txt", null));
+                }
+                finally
+                {
+                    p.Kill();
+                }
+            }
+        }
+
+        // A self-signed certificate c.pfx (password p) in the root, in the PKCS#12 ciphers Mono reads.
+        string Pfx()
+        {
+            string pfx = Path.Combine(web.Root, "c.pfx");
+            string mk = "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 1 -keyout k.pem -out c.pem && openssl pkcs12 -export -in c.pem -inkey k.pem -out c.pfx -passout pass:p -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
+            System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo("sh", "-c \"openssl " + mk + "\"");
+            si.WorkingDirectory = web.Root;
+            si.UseShellExecute = false;
+            si.RedirectStandardError = true;
+            using (System.Diagnostics.Process pr = System.Diagnostics.Process.Start(si))
+            {
+                pr.StandardError.ReadToEnd();
+                pr.WaitForExit(20000);
+            }
+            return pfx;
         }
 
         static string Https(int port, string url, string key, byte[] request = null)
