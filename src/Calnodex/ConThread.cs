@@ -137,6 +137,7 @@ namespace Calnodex
 
         byte[] WebSocketReader(byte[] data)
         {
+            if (data.Length < 6) return new byte[0];
             byte opcode = (byte)(data[0]);
             bool fin = ((data[1] & 0x80) != 0);
             int mode = (byte)(data[0] & 0xF);
@@ -158,10 +159,11 @@ namespace Calnodex
             if (msglen == 0)
             {
                 Console.WriteLine("msglen == 0");
+                Cut(mem, offset + 4);
             }
             else if (fin)
             {
-                if (data.Length < msglen && Mode != 8)
+                if (data.Length < offset + 4 + msglen && Mode != 8)
                 {
                     if (sslStream != null)
                     {
@@ -170,7 +172,7 @@ namespace Calnodex
                         {
                             n = sslStream.Read(buffer, 0, buffer.Length);
                             mem.Write(buffer, 0, n);
-                        } while (mem.Length <= msglen && n != 0);
+                        } while (mem.Length < offset + 4 + msglen && n != 0);
                         data = mem.ToArray();
                     }
                     else
@@ -184,8 +186,7 @@ namespace Calnodex
 
                 for (int i = 0; i < msglen; ++i)
                     decoded[i] = (byte)(data[offset + i] ^ masks[i % 4]);
-                mem.Position = 0;
-                mem.SetLength(0);
+                Cut(mem, offset + msglen);
                 return decoded;                
             }
             else
@@ -359,6 +360,7 @@ namespace Calnodex
                         long len = mem.Length;
                         string fn = "";
                         bool nea = false;
+                        int keep = 0;
                         long fin = ContentIndex + ContentLength;
                         if (fin == len)
                             nea = true;
@@ -373,16 +375,20 @@ namespace Calnodex
                             else
                             {
                                 m = 0;
-                                readbyte = sslStream.Read(buffer, 0, buffer.Length);
-                                len += readbyte;
+                                // The tail not handled yet (a boundary may begin in it) leads the next read.
+                                Array.Copy(buffer, readbyte - keep, buffer, 0, keep);
+                                readbyte = keep + sslStream.Read(buffer, keep, buffer.Length - keep);
+                                len += readbyte - keep;
+                                keep = 0;
                             }
+                            Array.Clear(buffer, readbyte, buffer.Length - readbyte);
 
                             nea = false;
                             m = Bytes.IndexOf(buffer, boubyte, m);
                             if (m >= 0)
                             {                                
                                 Console.WriteLine("koi");
-                                while (m + boubyte.Length < readbyte)
+                                while (m + boubyte.Length <= readbyte)
                                 {
                                     int nm = Bytes.IndexOf(buffer, NetData.WebHeaderBreak, m + boubyte.Length);
 
@@ -392,15 +398,9 @@ namespace Calnodex
                                         {
                                             if (isf)
                                             {
-                                                if (fin == len)
-                                                {                                                    
-                                                    Parent.RecieveStream(this, buffer, 0, m - 2, 2);                                                    
-                                                }
-                                                else
-                                                {
-                                                    Parent.RecieveStream(this, buffer, 0, m, 2);                                                    
-                                                }
+                                                Parent.RecieveStream(this, buffer, 0, m - 2, 2);
                                             }
+                                            keep = readbyte - m;
                                         }
                                         m = readbyte;
                                         break;
@@ -420,7 +420,7 @@ namespace Calnodex
                                                 {
                                                     if (isf)
                                                     {
-                                                        Parent.RecieveStream(this, buffer, 0, m, 2);                                                        
+                                                        Parent.RecieveStream(this, buffer, 0, m - 2, 2);                                                        
                                                     }
                                                 }
                                                 isf = false;
@@ -437,7 +437,8 @@ namespace Calnodex
                                             }
                                             else
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4, 1);                                                
+                                                keep = Math.Min(boubyte.Length + 2, readbyte - nm - 4);
+                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4 - keep, 1);
                                                 isf = true;
                                                 m = readbyte;
                                             }
@@ -465,9 +466,10 @@ namespace Calnodex
                             }
                             else
                             {
+                                keep = Math.Min(boubyte.Length + 2, readbyte);
                                 if (isf)
                                 {                                    
-                                    Parent.RecieveStream(this, buffer, 0, readbyte, 2);                                    
+                                    Parent.RecieveStream(this, buffer, 0, readbyte - keep, 2);
                                 }
                             }
 
@@ -507,6 +509,7 @@ namespace Calnodex
                         long len = mem.Length;
                         string fn = "";
                         bool nea = false;
+                        int keep = 0;
                         long fin = ContentIndex + ContentLength;
                         if (fin == len)
                             nea = true;
@@ -521,15 +524,19 @@ namespace Calnodex
                             else
                             {
                                 m = 0;
-                                readbyte = Handler.Receive(buffer);
-                                len += readbyte;
+                                // The tail not handled yet (a boundary may begin in it) leads the next read.
+                                Array.Copy(buffer, readbyte - keep, buffer, 0, keep);
+                                readbyte = keep + Handler.Receive(buffer, keep, buffer.Length - keep, SocketFlags.None);
+                                len += readbyte - keep;
+                                keep = 0;
                             }
+                            Array.Clear(buffer, readbyte, buffer.Length - readbyte);
 
                             nea = false;
                             m = Bytes.IndexOf1(buffer, boubyte, m);
                             if (m >= 0)
                             {
-                                while (m + boubyte.Length < readbyte)
+                                while (m + boubyte.Length <= readbyte)
                                 {
                                     int nm = Bytes.IndexOf(buffer, NetData.WebHeaderBreak, m + boubyte.Length);
 
@@ -539,15 +546,9 @@ namespace Calnodex
                                         {
                                             if (isf)
                                             {
-                                                if (fin == len)
-                                                {
-                                                    Parent.RecieveStream(this, buffer, 0, m - 2, 2);
-                                                }
-                                                else
-                                                {
-                                                    Parent.RecieveStream(this, buffer, 0, m, 2);
-                                                }
+                                                Parent.RecieveStream(this, buffer, 0, m - 2, 2);
                                             }
+                                            keep = readbyte - m;
                                         }
                                         m = readbyte;
                                         break;
@@ -566,7 +567,7 @@ namespace Calnodex
                                                 {
                                                     if (isf)
                                                     {
-                                                        Parent.RecieveStream(this, buffer, 0, m, 2);                                                        
+                                                        Parent.RecieveStream(this, buffer, 0, m - 2, 2);                                                        
                                                     }
                                                 }
                                                 isf = false;
@@ -582,7 +583,8 @@ namespace Calnodex
                                             }
                                             else
                                             {
-                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4, 1);                                                
+                                                keep = Math.Min(boubyte.Length + 2, readbyte - nm - 4);
+                                                Parent.RecieveStream(this, buffer, nm + 4, readbyte - nm - 4 - keep, 1);
                                                 isf = true;
                                                 m = readbyte;
                                             }
@@ -610,9 +612,10 @@ namespace Calnodex
                             }
                             else
                             {
+                                keep = Math.Min(boubyte.Length + 2, readbyte);
                                 if (isf)
                                 {                                    
-                                    Parent.RecieveStream(this, buffer, 0, readbyte, 2);                                    
+                                    Parent.RecieveStream(this, buffer, 0, readbyte - keep, 2);
                                 }
                             }
 
@@ -793,8 +796,11 @@ namespace Calnodex
 
         bool CheckWebSocket()
         {
-            if (mem.Length > 0)
+            // Each whole frame in mem in turn; a partial one stays for the next read.
+            long left = 0;
+            while (mem.Length > 0 && mem.Length != left)
             {
+                left = mem.Length;
                 receiveData = mem.ToArray();
                 receiveData = WebSocketReader(receiveData);
                 if (receiveData.Length > 0)
@@ -856,7 +862,6 @@ namespace Calnodex
                     {
                         Parent.Recieve(this, receiveData);
                     }
-                    return true;
                 }
             }
             return true;

@@ -96,6 +96,30 @@ namespace Calnodex.Tests
             Assert.Equal("whole", File.ReadAllText(Path.Combine(web.Root, "sub", "w.txt")));
         }
 
+        // Issue 19 case 1: a file whose closing boundary straddles the first 4096-byte read, or whose
+        // CRLF before it ends that read or is split by it, arrives byte for byte, by mode=upload and
+        // by WebFunc.Upload.
+        [Fact]
+        public void UploadAcrossReadsArrivesIntact()
+        {
+            foreach (string url in new string[] { "sub", "sub?mode=upload" })
+            {
+                string fields = url == "sub" ? "mode=upload" : "a=b";
+                // The file's bytes begin 11 bytes ("\r\n--XyZ--\r\n") before the end of an empty one.
+                int start = Multipart(url, fields, "n.bin", "").Length - 11;
+                foreach (int end in new int[] { 4091, 4094, 4095 })
+                {
+                    StringBuilder c = new StringBuilder();
+                    for (int i = start; i < end; i++)
+                    {
+                        c.Append((char)(i * 7 % 256));
+                    }
+                    Raw(Multipart(url, fields, "n.bin", c.ToString()));
+                    Assert.Equal(Encoding.GetEncoding(28591).GetBytes(c.ToString()), File.ReadAllBytes(Path.Combine(web.Root, "sub", "n.bin")));
+                }
+            }
+        }
+
         // Job 1: WebFunc's SaveFile and AppendFile on an existing file, PostImage from a data URL.
         [Fact]
         public void SaveAppendAndPostImage()
@@ -129,7 +153,7 @@ namespace Calnodex.Tests
             return s;
         }
 
-        static void WsSend(NetworkStream s, int opcode, string text)
+        static void WsSend(Stream s, int opcode, string text)
         {
             byte[] p = Encoding.UTF8.GetBytes(text);
             byte[] mask = new byte[] { 1, 2, 3, 4 };
@@ -211,6 +235,27 @@ namespace Calnodex.Tests
             }
         }
 
+        // Issue 19 case 2: frames that arrive in one read are each handled (echoed); a partial one
+        // waits for the rest in the next read.
+        [Fact]
+        public void WebSocketFramesInOneRead()
+        {
+            using (TcpClient c = new TcpClient("127.0.0.1", Port))
+            {
+                NetworkStream s = WsOpen(c);
+                MemoryStream f = new MemoryStream();
+                WsSend(f, 1, "one");
+                WsSend(f, 1, "two");
+                WsSend(f, 1, "three");
+                s.Write(f.ToArray(), 0, (int)f.Length - 3);
+                Thread.Sleep(150);
+                s.Write(f.ToArray(), (int)f.Length - 3, 3);
+                Assert.Equal("1:one", WsRead(s));
+                Assert.Equal("1:two", WsRead(s));
+                Assert.Equal("1:three", WsRead(s));
+            }
+        }
+
         // Job 3: /handle/HandleEvent: a POST fire reaches a waiting long-poll and the queue;
         // url=chat appends to the chat file; no session gets "logout".
         [Fact]
@@ -231,7 +276,7 @@ namespace Calnodex.Tests
         }
 
         // Job 3: the AppHandle layer through template tags: a login into the Session pool, a fire
-        // and the event log read from track -1, a chat session, and the jsrun page.
+        // and the event log read from track -1, a chat session, Listen and Chat, and the jsrun page.
         [Fact]
         public void AppHandleLoginFireEventChat()
         {
@@ -254,16 +299,18 @@ namespace Calnodex.Tests
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
                 Assert.StartsWith(":1\u001Eping\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
-                // Listen and Chat go to a shared Action that the session follows.
-                Action act = new Action();
-                act.Listeners.Add(Session.SessionPool[k]);
-                Session.SessionPool[k].ShareAction["room"] = act;
+                // Issue 19 case 3: Listen and Chat join the key's shared Action, made by the first
+                // (a guest) and found by dan, so dan's update and chat reach both.
+                string g = WebTests.Call(web, "POST", "app/HandleLogin.html", "guest=1&username=eve", null).Body;
+                g = g.Substring(g.IndexOf("session','") + 10);
+                g = g.Substring(0, g.IndexOf('\''));
+                WebTests.Call(web, "POST", "app/Listen.html", "key=room", g);
                 WebTests.Call(web, "POST", "app/Listen.html", "key=room^2&content=s1", k);
                 WebTests.Call(web, "POST", "app/Chat.html", "key=room&content=hello", k);
-                Assert.Equal("s1", act.Content);
                 string ev = WebTests.Call(web, "GET", "app/HandleEvent.html?t=1", null, k).Body;
                 Assert.Contains("listen:{\"name\":\"chat.dan\"", ev);
                 Assert.Contains("\u001Eupdate:s1\u001Echat:{\"from\":\"dan\", \"content\":\"hello\"}\u001E", ev);
+                Assert.Contains("\u001Eupdate:s1\u001Echat:{\"from\":\"dan\", \"content\":\"hello\"}\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, g).Body);
             }
             finally
             {
@@ -332,18 +379,7 @@ namespace Calnodex.Tests
         [Fact]
         public void HttpsServerSharesRootAndSessions()
         {
-            string pfx = Path.Combine(web.Root, "c.pfx");
-            string mk = "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 1 -keyout k.pem -out c.pem && openssl pkcs12 -export -in c.pem -inkey k.pem -out c.pfx -passout pass:p -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
-            System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo("sh", "-c \"openssl " + mk + "\"");
-            si.WorkingDirectory = web.Root;
-            si.UseShellExecute = false;
-            si.RedirectStandardError = true;
-            using (System.Diagnostics.Process pr = System.Diagnostics.Process.Start(si))
-            {
-                pr.StandardError.ReadToEnd();
-                pr.WaitForExit(20000);
-            }
-            X509Certificate2 cert = new X509Certificate2(pfx, "p");
+            X509Certificate2 cert = new X509Certificate2(Pfx(), "p");
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -363,6 +399,63 @@ namespace Calnodex.Tests
             {
                 s.Stop();
             }
+        }
+
+        // Issue 19 case 4: "Calnodex.exe -web PORT SSLPORT CERT.pfx PASSWORD" starts the HTTPS server
+        // beside the plain one; it answers from the program's folder, the root they share.
+        [Fact]
+        public void WebStartTakesHttpsServer()
+        {
+            TcpListener a = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener b = new TcpListener(IPAddress.Loopback, 0);
+            a.Start();
+            b.Start();
+            int port = ((IPEndPoint)a.LocalEndpoint).Port;
+            int sport = ((IPEndPoint)b.LocalEndpoint).Port;
+            a.Stop();
+            b.Stop();
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "Calnodex.exe -web " + port + " " + sport + " \"" + Pfx() + "\" p") { WorkingDirectory = dir, UseShellExecute = false }))
+            {
+                try
+                {
+                    string js = "";
+                    for (int i = 0; i < 50 && js.Length == 0; i++)
+                    {
+                        Thread.Sleep(200);
+                        try
+                        {
+                            js = Https(sport, "user.js", null);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    Assert.Contains("portSSL : " + sport + ", port : " + port, js);
+                    Assert.Contains(File.ReadAllText(Path.Combine(dir, "Resource", "theme.txt")), Https(sport, "Resource/theme.txt", null));
+                }
+                finally
+                {
+                    p.Kill();
+                }
+            }
+        }
+
+        // A self-signed certificate c.pfx (password p) in the root, in the PKCS#12 ciphers Mono reads.
+        string Pfx()
+        {
+            string pfx = Path.Combine(web.Root, "c.pfx");
+            string mk = "req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 1 -keyout k.pem -out c.pem && openssl pkcs12 -export -in c.pem -inkey k.pem -out c.pfx -passout pass:p -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
+            System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo("sh", "-c \"openssl " + mk + "\"");
+            si.WorkingDirectory = web.Root;
+            si.UseShellExecute = false;
+            si.RedirectStandardError = true;
+            using (System.Diagnostics.Process pr = System.Diagnostics.Process.Start(si))
+            {
+                pr.StandardError.ReadToEnd();
+                pr.WaitForExit(20000);
+            }
+            return pfx;
         }
 
         static string Https(int port, string url, string key, byte[] request = null)
