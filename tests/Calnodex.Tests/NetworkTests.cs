@@ -76,7 +76,7 @@ namespace Calnodex.Tests
             return sb.ToString();
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

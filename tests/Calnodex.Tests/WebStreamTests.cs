@@ -406,16 +406,10 @@ namespace Calnodex.Tests
         [Fact]
         public void WebStartTakesHttpsServer()
         {
-            TcpListener a = new TcpListener(IPAddress.Loopback, 0);
-            TcpListener b = new TcpListener(IPAddress.Loopback, 0);
-            a.Start();
-            b.Start();
-            int port = ((IPEndPoint)a.LocalEndpoint).Port;
-            int sport = ((IPEndPoint)b.LocalEndpoint).Port;
-            a.Stop();
-            b.Stop();
+            int port = NetworkTests.FreePort();
+            int sport = NetworkTests.FreePort();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "Calnodex.exe -web " + port + " " + sport + " \"" + Pfx() + "\" p") { WorkingDirectory = dir, UseShellExecute = false }))
+            using (System.Diagnostics.Process p = WebTests.StartWeb(port, " " + sport + " \"" + Pfx() + "\" p", web.Root))
             {
                 try
                 {

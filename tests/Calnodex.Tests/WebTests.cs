@@ -407,32 +407,13 @@ namespace Calnodex.Tests
         [Fact]
         public void WebStartDoesNotServeUserTable()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            System.Diagnostics.ProcessStartInfo p = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Calnodex.exe") + "\" -web " + port);
-            p.UseShellExecute = false;
-            p.EnvironmentVariables["XDG_CONFIG_HOME"] = web.Root;
+            int port = NetworkTests.FreePort();
             string old = web.Url;
             web.Url = "http://127.0.0.1:" + port + "/";
-            using (System.Diagnostics.Process proc = System.Diagnostics.Process.Start(p))
+            using (System.Diagnostics.Process proc = StartWeb(port, "", web.Root))
             {
                 try
                 {
-                    bool up = false;
-                    for (int i = 0; i < 100 && !up; i++)
-                    {
-                        try
-                        {
-                            new TcpClient("127.0.0.1", port).Close();
-                            up = true;
-                        }
-                        catch (SocketException)
-                        {
-                            System.Threading.Thread.Sleep(100);
-                        }
-                    }
                     Call(web, "POST", "func/Register", "username=zed&password=z1", null);
                     Assert.True(File.Exists(Path.Combine(web.Root, "Calnodex", "user.sellanex")));
                     Assert.Equal(404, Get("user.sellanex?mode=json").Status);
@@ -443,6 +424,30 @@ namespace Calnodex.Tests
                     proc.Kill();
                 }
             }
+        }
+
+        // The program's own start, "Calnodex.exe -web PORT MORE", with its user table under configHome;
+        // returns once PORT takes connections.
+        internal static System.Diagnostics.Process StartWeb(int port, string more, string configHome)
+        {
+            System.Diagnostics.ProcessStartInfo p = new System.Diagnostics.ProcessStartInfo("mono", "Calnodex.exe -web " + port + more);
+            p.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            p.UseShellExecute = false;
+            p.EnvironmentVariables["XDG_CONFIG_HOME"] = configHome;
+            System.Diagnostics.Process proc = System.Diagnostics.Process.Start(p);
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    break;
+                }
+                catch (SocketException)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+            return proc;
         }
     }
 }
