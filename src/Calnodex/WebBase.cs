@@ -1152,7 +1152,7 @@ namespace Calnodex
                             if (WP.ComparePassword(v.ToString(), p))
                             {
                                 key = user.GetValue("session").ToString();
-                                string script = "document.cookie=\"session=" + key + "; expires=" + GMT(DateTime.Today.AddDays(365))+"; path=/\"; document.location.href=\"/\";";
+                                string script = "document.cookie=\"session=" + key + "; expires=" + GMT(DateTime.Today.AddDays(365))+"; path=/\"; document.location.href=\"/" + r + "\";";
                                 request.RunScript = script;
                                 FireEvent(user.ID, "-", "", "#notify " + username + " login");
                                 FireEvent(user.ID, "*", "", "#onlines ");

@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Calnodex;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace Calnodex.Tests
@@ -95,7 +97,12 @@ namespace Calnodex.Tests
 
         public static Reply Call(WebServerFixture web, string method, string url, string body, string key, int[] range = null)
         {
-            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(web.Url + url);
+            return Call(web.Url, method, url, body, key, range);
+        }
+
+        public static Reply Call(string baseUrl, string method, string url, string body, string key, int[] range = null)
+        {
+            HttpWebRequest r = (HttpWebRequest)WebRequest.Create(baseUrl + url);
             r.Method = method;
             r.KeepAlive = false;
             r.AllowAutoRedirect = false;
@@ -448,6 +455,132 @@ namespace Calnodex.Tests
                 }
             }
             return proc;
+        }
+    }
+
+    // The program's own start, "Calnodex.exe -web PORT", serving its folder with the pages it ships;
+    // Dir is a folder of files in it and Key the session of a registered user.
+    public class WebStartFixture : IDisposable
+    {
+        public System.Diagnostics.Process Proc;
+        public string Url, Name, Dir, Home, Key;
+
+        public WebStartFixture()
+        {
+            Name = "pages-" + Guid.NewGuid().ToString("N");
+            Dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Name);
+            Home = Path.Combine(Path.GetTempPath(), Name);
+            Directory.CreateDirectory(Path.Combine(Dir, "inner"));
+            File.WriteAllText(Path.Combine(Dir, "staff.csv"), "id,name,pay\n1,ann,900\n2,bob,1500\n");
+            File.WriteAllText(Path.Combine(Dir, "notes.txt"), "a <b> & c");
+            int port = NetworkTests.FreePort();
+            Proc = WebTests.StartWeb(port, "", Home);
+            Url = "http://127.0.0.1:" + port + "/";
+            Key = WebTests.Call(Url, "POST", "func/Register", "username=ann&password=pw1", null).Body;
+        }
+
+        public void Dispose()
+        {
+            Proc.Kill();
+            Directory.Delete(Dir, true);
+            Directory.Delete(Home, true);
+        }
+    }
+
+    // Issue 22: the pages the server builds from the templates it ships, through the running program.
+    public class WebPageTests : IClassFixture<WebStartFixture>
+    {
+        WebStartFixture web;
+
+        public WebPageTests(WebStartFixture fixture)
+        {
+            web = fixture;
+        }
+
+        WebTests.Reply Get(string url, string key = null)
+        {
+            return WebTests.Call(web.Url, "GET", url, null, key);
+        }
+
+        [Fact]
+        public void FolderPageListsFoldersAndFiles()
+        {
+            Assert.Contains("<a href=\"" + web.Name + "\">", Get("").Body);
+            string page = Get(web.Name).Body;
+            Assert.Contains("<a href=\"/" + web.Name + "/inner\">inner</a>", page);
+            Assert.Contains("notes.txt", page);
+            Assert.Contains("staff.csv", page);
+        }
+
+        [Fact]
+        public void DataFilePagesShowTheFile()
+        {
+            Assert.Contains("mode=table", Get(web.Name + "/staff.csv?mode=html").Body);
+            Assert.Contains("mode=chartdata", Get(web.Name + "/staff.csv?mode=chart").Body);
+            Assert.Contains("mode=pivotdata", Get(web.Name + "/staff.csv?mode=pivot").Body);
+            string edit = Get(web.Name + "/staff.csv?mode=ehtml", web.Key).Body;
+            Assert.Contains("<td>bob</td><td>1500</td>", edit);
+            Assert.Contains("/restful", edit);
+        }
+
+        [Fact]
+        public void TextFilePagesShowAndSaveTheText()
+        {
+            foreach (string mode in new string[] { "edit", "editor", "ide", "board" })
+            {
+                Assert.Contains(">a &lt;b&gt; &amp; c</textarea>", Get(web.Name + "/notes.txt?mode=" + mode).Body);
+            }
+            WebTests.Call(web.Url, "POST", web.Name + "/notes.txt?mode=update", "content=saved", web.Key);
+            Assert.Equal("saved", File.ReadAllText(Path.Combine(web.Dir, "notes.txt")));
+        }
+
+        [Fact]
+        public void MailMergeFormMergesTheDocument()
+        {
+            string docx = Path.Combine(web.Dir, "letter.docx");
+            using (WordprocessingDocument doc = WordprocessingDocument.Create(docx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                doc.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.SimpleField(new W.Run(new W.Text("Name"))) { Instruction = " MERGEFIELD Name " })));
+            }
+            string form = Get(web.Name + "/letter.docx?mode=mailmerger").Body;
+            Assert.Contains("<base href=\"/\">", form);
+            Assert.Contains("action=\"" + web.Name + "/letter.docx\"", form);
+            Assert.Contains("name=\"Name\"", form);
+            WebTests.Call(web.Url, "POST", web.Name + "/letter.docx", "Name=Zed&mode=mailmerger", null);
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(Path.Combine(web.Dir, "mergered", "merger.docx"), false))
+            {
+                Assert.Equal("Zed", doc.MainDocumentPart.Document.Body.InnerText);
+            }
+        }
+
+        [Fact]
+        public void QueryPagePostsToQuery()
+        {
+            Assert.Contains("fetch(\"/func/Query\"", Get("func/Query").Body);
+        }
+
+        [Fact]
+        public void LoginPageLogsInAndReturns()
+        {
+            WebTests.Reply r = Get(web.Name + "/staff.csv?mode=ehtml");
+            Assert.Equal(302, r.Status);
+            Assert.EndsWith("/login?r=" + web.Name + "/staff.csv", r.Headers["Location"]);
+            Assert.Contains("name=\"password\"", Get("login?r=x").Body);
+            string done = WebTests.Call(web.Url, "POST", "login?r=" + web.Name + "/staff.csv", "username=ann&password=pw1", null).Body;
+            Assert.Contains("session=" + web.Key, done);
+            Assert.Contains("href=\"/" + web.Name + "/staff.csv\"", done);
+        }
+
+        [Fact]
+        public void MyInfoLinksOpenTheirPages()
+        {
+            string info = Get("func/MyInfo", web.Key).Body;
+            Assert.Contains("/profile", info);
+            Assert.Equal(302, Get("profile").Status);
+            Assert.Contains("name=\"email\"", Get("profile", web.Key).Body);
+            Assert.Contains("name=\"oldpassword\"", Get("password", web.Key).Body);
+            Assert.Contains("notify('Change password successful')", WebTests.Call(web.Url, "POST", "password", "oldpassword=pw1&password=pw1&password1=pw1", web.Key).Body);
+            Assert.Contains("'/login'", Get("logout", web.Key).Body);
         }
     }
 }
