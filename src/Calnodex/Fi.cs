@@ -2805,6 +2805,13 @@ namespace Calnodex
                             return list[i];
                         }
                     }
+                    for(int i=0;i<list.Count;i++)
+                    {
+                        if(list[i].GetParameters()[0].ParameterType==typeof(object))
+                        {
+                            return list[i];
+                        }
+                    }
                 }
             }
             return null;

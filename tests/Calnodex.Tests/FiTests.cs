@@ -215,6 +215,15 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void FindWithLambdaReachesObjsFind()
+        {
+            Obj o = new Obj("ctx");
+            Run("[a: pay=900]\n[b: pay=1500]\nd=this.Childs", o);
+            Objs found = (Objs)Run("d.Find(x=>x.pay<1000)", o);
+            Assert.Equal("b", found[1].ID);
+        }
+
+        [Fact]
         public void FormulaFieldIsComputedByGetValue()
         {
             Obj o = new Obj("ctx");
