@@ -3753,12 +3753,12 @@ namespace Calnodex
                     string parent = "/";
                     if (request.Url.Length > 0)
                     {
-                        parent = "/" + request.Url + "/";
+                        parent = "/" + request.Url.TrimEnd('/') + "/";
                     }
                     DirectoryInfo[] ds = d1.GetDirectories();
                     foreach (DirectoryInfo d2 in ds)
                     {
-                        xml += ResponseInfoFolder(request.Url + "/" + d2.Name, d2.LastWriteTime, d2.CreationTime, d2.Name) + "\r\n";
+                        xml += ResponseInfoFolder(parent.Substring(1) + d2.Name, d2.LastWriteTime, d2.CreationTime, d2.Name) + "\r\n";
                     }
                     FileInfo[] ds1 = d1.GetFiles();
                     foreach (FileInfo d2 in ds1)
@@ -3801,11 +3801,11 @@ namespace Calnodex
                 }
                 if (fullpath.EndsWith(".ini"))
                 {
-                    string xml = ResponseInfoFile404(parent + d2.Name) + "\r\n";
+                    string xml = ResponseInfoFile404("/" + request.Url) + "\r\n";
                     bf = c + xml + d;
                 } else
                 {
-                    string xml = ResponseInfoFile405(parent + d2.Name) + "\r\n";
+                    string xml = ResponseInfoFile405("/" + request.Url) + "\r\n";
                     bf = c + xml + d;
                 }
             }

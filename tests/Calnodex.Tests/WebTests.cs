@@ -396,6 +396,15 @@ namespace Calnodex.Tests
             }
         }
 
+        // Issue 23.2: Depth 1 hrefs join the request path and the name with one slash.
+        [Fact]
+        public void PropfindDepthOneHrefsHaveSingleSlashes()
+        {
+            Assert.Contains("<d:href>/sub</d:href>", Call(web, "PROPFIND", "", null, null).Body);
+            Assert.Contains("<d:href>/sub/y.txt</d:href>", Call(web, "PROPFIND", "sub/", null, null).Body);
+            Assert.Contains("<d:href>/sub/none.txt</d:href>", Call(web, "PROPFIND", "sub/none.txt", null, null).Body);
+        }
+
         // Issue 18.6: an SVG with a colour keeps the SVG type.
         [Fact]
         public void SvgWithColorIsSvg()
