@@ -458,6 +458,7 @@ namespace Calnodex
                                             }
                                             else
                                             {
+                                                keep = m > 0 ? readbyte - m : 0;
                                                 m = readbyte;
                                             }
                                         }
@@ -604,6 +605,7 @@ namespace Calnodex
                                             }
                                             else
                                             {
+                                                keep = m > 0 ? readbyte - m : 0;
                                                 m = readbyte;
                                             }
                                         }

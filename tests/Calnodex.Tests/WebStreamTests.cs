@@ -120,6 +120,20 @@ namespace Calnodex.Tests
             }
         }
 
+        // Issue 24: a field whose value or closing boundary the first 4096-byte read ends inside
+        // arrives whole, and the parse goes on to the mode and path fields after it.
+        [Fact]
+        public void FieldAcrossReadsArrivesWhole()
+        {
+            string s = Encoding.GetEncoding(28591).GetString(Multipart("", "t=&mode=upload&path=sub", "f.txt", "x"));
+            int start = s.IndexOf("\"t\"\r\n\r\n") + 7;
+            foreach (int end in new int[] { 4090, 4095, 4200 })
+            {
+                Raw(Multipart("", "t=" + new string('x', end - start) + "&mode=upload&path=sub", "f" + end + ".txt", "x"));
+                Assert.Equal("x", File.ReadAllText(Path.Combine(web.Root, "sub", "f" + end + ".txt")));
+            }
+        }
+
         // Job 1: WebFunc's SaveFile and AppendFile on an existing file, PostImage from a data URL.
         [Fact]
         public void SaveAppendAndPostImage()
