@@ -3793,12 +3793,6 @@ namespace Calnodex
             }
             else
             {
-                FileInfo d2 = new FileInfo(fullpath);
-                string parent = "/";
-                if (request.Url.Length > 0)
-                {
-                    parent = "/" + request.Url + "/";
-                }
                 if (fullpath.EndsWith(".ini"))
                 {
                     string xml = ResponseInfoFile404("/" + request.Url) + "\r\n";
