@@ -19,7 +19,8 @@ namespace Calnodex
             if (args.Length > 1 && args[0] == "-web")
             {
                 // "-web PORT": the web server on CF.Path; "SSLPORT CERT.pfx [PASSWORD]" after it add
-                // the HTTPS server, sharing its root and sessions.
+                // the HTTPS server, sharing its root and sessions. Queries run on a target as a window's document has.
+                F.Current = new Obj();
                 WebBase web = new WebBase(int.Parse(args[1]));
                 if (args.Length > 3)
                 {

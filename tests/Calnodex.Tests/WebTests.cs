@@ -566,6 +566,8 @@ namespace Calnodex.Tests
         public void QueryPagePostsToQuery()
         {
             Assert.Contains("fetch(\"/func/Query\"", Get("func/Query").Body);
+            string q = Uri.EscapeDataString("\\\"" + web.Name + "/staff.csv\".Data.Filter(\"pay>1000\")");
+            Assert.Equal("[{\"name\":\"bob\",\"pay\":1500}]", WebTests.Call(web.Url, "POST", "func/Query", "q=" + q, null).Body);
         }
 
         [Fact]
