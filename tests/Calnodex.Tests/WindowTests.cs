@@ -149,8 +149,7 @@ namespace Calnodex.Tests
                 form.Doc._OnMouseDown(form, At(Id("m")));
                 Assert.Equal("down", Id("m").GetValue("text"));
                 form.Doc._OnMouseUp(form, At(Id("m")));
-                form.Doc._OnMouseDown(form, At(Id("m"), MouseButtons.Right));
-                form.Doc._OnMouseUp(form, At(Id("m"), MouseButtons.Right));
+                Click(form, Id("m").Draw, MouseButtons.Right);
                 Paint(form);
                 DrObj two = Find(form, "Two");
                 Assert.NotNull(two);
@@ -355,8 +354,7 @@ namespace Calnodex.Tests
                 Assert.True(bob.Y < ann.Y);
                 Assert.True(HasInk(bmp, bob));
                 DrObj header = Find(form, "name");
-                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
-                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Click(form, header, MouseButtons.Right);
                 Paint(form);
                 Click(form, Find(form, "DES"));
                 Paint(form);
@@ -396,8 +394,7 @@ namespace Calnodex.Tests
             using (F21 form = Grid())
             {
                 DrObj header = Find(form, "No");
-                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
-                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Click(form, header, MouseButtons.Right);
                 Paint(form);
                 Click(form, Find(form, "Query"));
                 Paint(form);
@@ -413,8 +410,7 @@ namespace Calnodex.Tests
             using (F21 form = Grid())
             {
                 DrObj header = Find(form, "name");
-                form.Doc._OnMouseDown(form, At(header, MouseButtons.Right));
-                form.Doc._OnMouseUp(form, At(header, MouseButtons.Right));
+                Click(form, header, MouseButtons.Right);
                 Paint(form);
                 Click(form, Find(form, "Filter"));
                 Paint(form);
