@@ -183,7 +183,7 @@ namespace Calnodex
                 char c = text[i];
                 if (!MeasureCache.ContainsKey(c))
                 {
-                    MeasureCache.Add(c, AM.MeasureChar(c.ToString(), font));
+                    MeasureCache.Add(c, AM.MeasureChar(c.ToString(), _Font));
                 }
                 RectangleF rect = MeasureCache[c];
                 if (x1 >= 0)
@@ -217,7 +217,10 @@ namespace Calnodex
                         f = map[i];
                         if (f >= brush.Length || f < 0)
                         {
-                            g.DrawString(c.ToString(), _Font, new SolidBrush(Color.FromArgb(f)), x1 - rect.X, y - rect.Y);
+                            using (SolidBrush colorBrush = new SolidBrush(Color.FromArgb(f)))
+                            {
+                                g.DrawString(c.ToString(), _Font, colorBrush, x1 - rect.X, y - rect.Y);
+                            }
 
                         }
                         else
