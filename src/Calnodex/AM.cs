@@ -21,7 +21,12 @@ namespace Calnodex
             try
             {
                 Region[] regions = g.MeasureCharacterRanges(text, font, rect, format);
-                return regions[0].GetBounds(g);
+                RectangleF bounds = regions[0].GetBounds(g);
+                foreach (Region region in regions)
+                {
+                    region.Dispose();
+                }
+                return bounds;
             }
             catch
             {
@@ -180,7 +185,9 @@ namespace Calnodex
         {
             for (int i = 1; i < 300; i++)
             {
-                RectangleF rect = AM.MeasureChar("A", new Font(font.FontFamily, i));              
+                Font f = new Font(font.FontFamily, i);
+                RectangleF rect = AM.MeasureChar("A", f);
+                f.Dispose();
                 if (rect.Height - rect.Y > height)
                 {
                     return i - 1;
