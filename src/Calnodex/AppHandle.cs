@@ -116,6 +116,7 @@ namespace Calnodex
             string name = ss.Request.Post["name"];
             string value = ss.Request.Post["value"];
             string key = ss.Request.Post["key"];
+            lock (AppHandle.StreamWebm)
             switch (key) {
                 case "stream":
                     if (!AppHandle.StreamWebm.Contains(ss.Event.UserName))
@@ -545,7 +546,7 @@ namespace Calnodex
             string content = ss.Request.Post["content"];
             string key = ss.Request.Post["key"];
             string cmd = ss.Request.Post["cmd"];
-            return "notify:{" + "\"content\":\"" + content + "\"}";
+            return "notify:{" + "\"content\":" + JSONString.Quote(content) + "}";
         }
 
         public static object Chat(ConThread sender, MySession ss)
