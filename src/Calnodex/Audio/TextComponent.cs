@@ -59,9 +59,9 @@ namespace Calnodex.Audio
         /// <param name="soundFileName">声音文件名.</param>
         public static void PlaySoundFile(string soundFileName)
         {
-            // The suffix test matches lowercase .mp3 only, so a name ending in .MP3 goes to
-            // PlaySound instead.
-            if (soundFileName.EndsWith(".mp3"))
+            // The suffix test ignores case, so a name ending in .MP3 also goes to
+            // F.PlayMp3File.
+            if (soundFileName.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
             {
                 F.PlayMp3File(soundFileName);
                 return;
