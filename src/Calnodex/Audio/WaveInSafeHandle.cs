@@ -27,7 +27,7 @@ namespace Calnodex.Audio
 
         protected override bool ReleaseHandle()
         {
-            if (!IsClosed)
+            if (!IsInvalid)
             {
                 NativeMethods.MMSYSERROR res = NativeMethods.waveInClose(this);
                  // Returns true only when waveInClose reports MMSYSERR_NOERROR; false tells the
