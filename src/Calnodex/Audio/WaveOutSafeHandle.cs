@@ -21,7 +21,7 @@ namespace Calnodex.Audio {
 
         protected override bool ReleaseHandle()
         {
-            if (!this.IsClosed)
+            if (!this.IsInvalid)
             {
 				var result = NativeMethods.waveOutClose(this);
                 return result == NativeMethods.MMSYSERROR.MMSYSERR_NOERROR;
