@@ -30,7 +30,7 @@ namespace Calnodex
             int j = start;
             int run = content.Length - sp.Length;
             int i = 0;
-            while (j < run)
+            while (j <= run)
             {
                 if (content[j] == sp[0])
                 {
@@ -112,6 +112,8 @@ namespace Calnodex
         public static byte[] SubLeftBytes(byte[] data, byte[] sp)
         {
             int index = IndexOf(data, sp, 0);
+            if (index == -1)
+                return new byte[0];
             return SubBytes(data, index + sp.Length);
         }
         public static string GetString(byte[] data)
@@ -136,7 +138,7 @@ namespace Calnodex
         }
         public static byte[] ZipByte(byte[] bytes)
         {
-            byte[] data = new byte[bytes.Length];
+            byte[] data = new byte[bytes.Length * 2];
             byte pre = (byte)(bytes[0] + 1);
             byte bc;
             int index = 0;
@@ -154,6 +156,7 @@ namespace Calnodex
                         i++;
                         bc++;
                     }
+                    i--;
                     index++;
                     data[index] = bc;
                 }
@@ -164,6 +167,7 @@ namespace Calnodex
                 pre = b;
                 index++;
             }
+            Array.Resize(ref data, Math.Max(bytes.Length, index));
             return data;
         }
         public static int[] Frequency(byte[] buffer)
