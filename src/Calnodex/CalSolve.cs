@@ -207,9 +207,9 @@ namespace Calnodex
 
         /// <summary>
         /// Handles '='. The value on top is resolved first, and the target beneath it is popped raw
-        /// so its name survives. A FieldName is stored on F.Current when that is an Obj. A name
-        /// starting with '#', '$' or '@' is also routed through SetPartValue, and each branch that
-        /// runs pushes its own result. Expressions go through SetPartValue and PartA stores
+        /// so its name survives. A FieldName starting with '#', '$' or '@' is routed through
+        /// SetPartValue; any other FieldName is stored on F.Current when that is an Obj. Either
+        /// way one result is pushed. Expressions go through SetPartValue and PartA stores
         /// directly. Any other target kind stores nothing and pushes nothing.
         /// </summary>
         private static void Set(Stack<object> oo, F0.MathSymbol ms)
@@ -219,14 +219,17 @@ namespace Calnodex
             if (mt is FieldName)
             {
 				var fn = (FieldName)mt;
-				if (F.Current is Obj)
-				{
-					((Obj)(F.Current)).SetValue(mt.ToString(), value);
-					oo.Push(value);
-				}
 				if (fn.Value[0] == '#' || fn.Value[0] == '$' || fn.Value[0] == '@')
 				{
 					oo.Push(SetPartValue(mt.ToString(), F.Current, value));
+				}
+				else
+				{
+					if (F.Current is Obj)
+					{
+						((Obj)(F.Current)).SetValue(mt.ToString(), value);
+					}
+					oo.Push(value);
 				}
 
 			}
@@ -282,12 +285,12 @@ namespace Calnodex
                         fd1 = fd1.Substring(level + 1);                        
                         if(F.CurrentObj != null)
                         {
-                            // When level - 1 is below the current Obj's _Level, the context first
-                            // climbs two Parent links. Example: level 2 against _Level 2 climbs (1
+                            // While level - 1 is below the current Obj's _Level, the context
+                            // climbs one Parent link. Example: level 2 against _Level 2 climbs (1
                             // < 2), while level 3 does not (2 < 2 is false).
-                            if(level-1 < F.CurrentObj._Level)
+                            while(level-1 < F.CurrentObj._Level && F.CurrentObj.Parent != null)
                             {
-                                F.CurrentObj = F.CurrentObj.Parent.Parent;
+                                F.CurrentObj = F.CurrentObj.Parent;
                             }
                             var ctx = F.CurrentObj;
                             // Childs is created on demand so the first nested entry under an Obj
@@ -670,8 +673,8 @@ namespace Calnodex
         /// <summary>
         /// The right side is resolved and the target popped raw. An Expression target is read,
         /// combined with FS.Add and written back through SetPartValue. A PartA is read and written
-        /// in place. Any other target gets the right value itself, not a sum, through a reflected
-        /// property on F.Current, and nothing is pushed in that case.
+        /// in place. Any other target is read and written through a reflected property on
+        /// F.Current, and the sum is pushed.
         /// </summary>
         private static void AddEqual(Stack<object> oo, F0.MathSymbol ms)
         {
@@ -693,7 +696,9 @@ namespace Calnodex
             }
             else
             {
-                SetPropertyValue(F.Current, obj.ToString(), mt1);
+                var mt4 = FS.Add(GetPropertyValue(F.Current, obj.ToString()), mt1);
+                SetPropertyValue(F.Current, obj.ToString(), mt4);
+                oo.Push(mt4);
             }
         }
 
@@ -719,7 +724,9 @@ namespace Calnodex
             }
             else
             {
-                SetPropertyValue(F.Current, obj.ToString(), mt1);
+                var mt4 = FS.Subtract(GetPropertyValue(F.Current, obj.ToString()), mt1);
+                SetPropertyValue(F.Current, obj.ToString(), mt4);
+                oo.Push(mt4);
             }
         }
 
@@ -746,7 +753,9 @@ namespace Calnodex
             }
             else
             {
-                SetPropertyValue(F.Current, obj.ToString(), mt1);
+                var mt4 = FS.Multify(GetPropertyValue(F.Current, obj.ToString()), mt1);
+                SetPropertyValue(F.Current, obj.ToString(), mt4);
+                oo.Push(mt4);
             }
         }
 
@@ -773,7 +782,9 @@ namespace Calnodex
             }
             else
             {
-                SetPropertyValue(F.Current, obj.ToString(), mt1);
+                var mt4 = FS.Division(GetPropertyValue(F.Current, obj.ToString()), mt1);
+                SetPropertyValue(F.Current, obj.ToString(), mt4);
+                oo.Push(mt4);
             }
         }
 
@@ -799,7 +810,9 @@ namespace Calnodex
             }
             else
             {
-                SetPropertyValue(F.Current, obj.ToString(), mt1);
+                var mt4 = FS.Module(GetPropertyValue(F.Current, obj.ToString()), mt1);
+                SetPropertyValue(F.Current, obj.ToString(), mt4);
+                oo.Push(mt4);
             }
         }
 
@@ -826,7 +839,9 @@ namespace Calnodex
             }
             else
             {
-                SetPropertyValue(F.Current, obj.ToString(), mt1);
+                var mt4 = FS.Power(GetPropertyValue(F.Current, obj.ToString()), mt1);
+                SetPropertyValue(F.Current, obj.ToString(), mt4);
+                oo.Push(mt4);
             }
         }
 
