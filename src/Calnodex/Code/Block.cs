@@ -271,7 +271,7 @@ namespace Calnodex.Code
                     }
                     else
                     {
-                        s++;
+                        s = i;
                     }
                 }
                 i++;
@@ -300,7 +300,8 @@ namespace Calnodex.Code
                             string sn=b.ToString();
                             // The type depends on the text: with a '.' the result comes from
                             // F.StringToDecimal; above 19 characters it becomes BigInteger in base
-                            // 10; 10 to 19 characters become long through TryParse; up to 9
+                            // 10; 10 to 19 characters become long through TryParse, or BigInteger
+                            // when it fails; up to 9
                             // characters become int. Nine digits always fit an int, e.g. "42"
                             // gives int and "12345678901" gives long.
                             if (sn.IndexOf('.') > -1)
@@ -323,7 +324,11 @@ namespace Calnodex.Code
                             if (sn.Length > 9)
                             {
                                 long s = 0;
-                                long.TryParse(sn, out s);
+                                if (!long.TryParse(sn, out s))
+                                {
+                                    l.Add(new BigInteger(sn, 10));
+                                    break;
+                                }
                                 l.Add(s);
                                 break;
                             }
@@ -435,7 +440,7 @@ namespace Calnodex.Code
                     }
                     else
                     {
-                        s++;
+                        s = i;
                     }
                 }
                 i++;
