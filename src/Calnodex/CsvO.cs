@@ -56,7 +56,7 @@ namespace Calnodex
 			}
 			Data.Add(obj);
 			ii++;
-			return null;
+			return Array.ConvertAll<string, object>(tks, t => t);
 		}
 		
 		private string[] Split(string content, char Sep) {
@@ -402,8 +402,8 @@ namespace Calnodex
 		
 		public int IndexOfColumn(string columnName) {
 			int ix = Head.IndexOf(columnName);
-			if(ix == -1)
-				int.TryParse(columnName, out ix);
+			if(ix == -1 && !int.TryParse(columnName, out ix))
+				ix = -1;
 			return ix;
 		}
 		
@@ -464,6 +464,7 @@ namespace Calnodex
 					if(o is long)
 						ll += (long)o;
 				}
+				return ll;
 			}
 			// non managed
 			return 0;
@@ -482,6 +483,7 @@ namespace Calnodex
 		public void Export(string filename) {
 			ObjIO f = Cache.GetFile(filename);
 			f.OpenCreate();
+			try {
 			string s = "";
 			foreach(string ss in Head) {
 				s += ss + Sep;
@@ -500,6 +502,7 @@ namespace Calnodex
 				b = Encoding.UTF8.GetBytes(s);
 				f.AppendByte(b,0, b.Length);
 			}
+			if(iLast >= 0) {
 			object[] sLast = Rows[iLast];
 			s = "";
 			foreach(object sss in sLast) {
@@ -508,7 +511,10 @@ namespace Calnodex
 			s = s.TrimEnd(Sep);
 			b = Encoding.UTF8.GetBytes(s);
 			f.AppendByte(b,0, b.Length);
+			}
+			} finally {
 			f.Close();
+			}
 		}
 	}
 }
