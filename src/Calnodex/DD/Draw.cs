@@ -126,7 +126,7 @@ namespace Calnodex.DD
                     if (this.X >= Rect.X && this.X <= Rect.X + Rect.Width)
                     {
                         g.DrawString(charText, DFont, TextBrush, this.X - this.TextX, this.Y - this.TextY);
-                        if (MouseTextIndex == -1 && R.Contains(MouseX, MouseY))
+                        if (MouseTextIndex == -1 && new RectangleF(this.X, this.Y, R.Width, R.Height).Contains(MouseX, MouseY))
                         {
                             MouseTextIndex = i;
                         }
@@ -166,7 +166,7 @@ namespace Calnodex.DD
             StringBuilder sb = new StringBuilder();
             float sum = 0;
             char charItem = ' ';
-            int whitespace = 0;
+            int whitespace = -1;
             int lastindex = -1;
             for (int i = 0; i < text.Length; i++)
             {
@@ -206,7 +206,7 @@ namespace Calnodex.DD
             List<int> lines = new List<int>();
             float sum = 0;
             char charItem = ' ';
-            int whitespace = 0;
+            int whitespace = -1;
             int lastindex = -1;
             for (int i = 0; i < text.Length; i++)
             {
@@ -318,7 +318,7 @@ namespace Calnodex.DD
                                         this.X - this.TextX,
                                         this.Y - this.TextY + FontHeight - TextHeight);
                                 }
-                                if (MouseTextIndex == -1 && R.Contains(MouseX, MouseY))
+                                if (MouseTextIndex == -1 && new RectangleF(this.X, this.Y + FontHeight - TextHeight, R.Width, R.Height).Contains(MouseX, MouseY))
                                 {
                                     MouseTextIndex = i + j - Line.Length;
                                 }
@@ -365,7 +365,7 @@ namespace Calnodex.DD
                             this.X - this.TextX,
                             this.Y - this.TextY + FontHeight - TextHeight);
                         if (MouseTextIndex == -1 &&
-                            R.Contains(MouseX, MouseY))
+                            new RectangleF(this.X, this.Y + FontHeight - TextHeight, R.Width, R.Height).Contains(MouseX, MouseY))
                         {
                             MouseTextIndex = text.Length + j - Line.Length;
                         }
@@ -636,6 +636,7 @@ namespace Calnodex.DD
                     mt.Translate(obj.X, obj.Y);
                     GraphicsPath c = (GraphicsPath)obj.GPath.Clone();
                     c.Transform(mt);
+                    mt.Dispose();
                     obj.CPath = c;
                     g.SetClip(obj.CPath, CombineMode.Intersect);
 
@@ -657,6 +658,7 @@ namespace Calnodex.DD
                     mt.Translate(obj.X, obj.Y);
                     GraphicsPath c = (GraphicsPath)obj.GPath.Clone();
                     c.Transform(mt);
+                    mt.Dispose();
                     obj.CPath = c;
                 }
             }
@@ -736,7 +738,10 @@ namespace Calnodex.DD
                     }
                     else
                     {
-                        g.DrawLine(new Pen(Color.Black), obj.X, obj.Y + obj.Height / 2f, obj.X + obj.Width, obj.Y + obj.Height / 2f);
+                        using (Pen p = new Pen(Color.Black))
+                        {
+                            g.DrawLine(p, obj.X, obj.Y + obj.Height / 2f, obj.X + obj.Width, obj.Y + obj.Height / 2f);
+                        }
                     }
                     obj.IsPath = false;
                     break;
@@ -891,7 +896,9 @@ namespace Calnodex.DD
             {
                 if (style.Length > 0)
                 {
-                    b = new SolidBrush(F.ToColor(style[0]));
+                    Color sc = F.ToColor(style[0]);
+                    b.Dispose();
+                    b = new SolidBrush(sc);
                 }
                 if (style.Length == 2)
                 {
@@ -914,6 +921,8 @@ namespace Calnodex.DD
                 GraphicsPath c = (GraphicsPath)obj.GPath.Clone();
                 c.Transform(mt);
                 g.FillPath(b, c);
+                c.Dispose();
+                mt.Dispose();
             }
             else
             {
@@ -921,7 +930,9 @@ namespace Calnodex.DD
                 RectangleF r = obj.Loc.RectF();
                 c.AddRectangle(new RectangleF(r.X + dx, r.Y + dy, r.Width, r.Height));
                 g.FillPath(b, c);
+                c.Dispose();
             }
+            b.Dispose();
         }
 
         private void UpdateHAlign(float w)
