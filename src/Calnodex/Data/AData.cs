@@ -186,14 +186,14 @@ namespace Calnodex.Data
                 int at = StartAt[index];
 
                 br.BaseStream.Seek(at, SeekOrigin.Begin);
-                char c = br.ReadChar();
+                char c = at < fileLength ? br.ReadChar() : '\n';
                 string s = "";
                 // Reads up to the first CR or LF and returns the stored text still escaped; Get
                 // decodes it.
                 while (at < fileLength && c != '\r' && c != '\n')
                 {
                     s = s + c;
-                    c = br.ReadChar();
+                    c = ++at < fileLength ? br.ReadChar() : '\n';
                 }
                 return s;
             }
@@ -253,6 +253,8 @@ namespace Calnodex.Data
         // update
         public bool Update(int index, string content)
         {
+            if (index < 0) index += Count();
+            if (index < 0 || index >= StartAt.Count) return false;
             string ss = GetBase(index);
             content = Encode(content);
             // Only an encoded value no longer than the stored one fits in place; padding with
@@ -276,6 +278,8 @@ namespace Calnodex.Data
         // Clear
         public bool ClearAt(int index)
         {
+            if (index < 0) index += Count();
+            if (index < 0 || index >= StartAt.Count) return false;
             string ss = GetBase(index);
             // Blanks the record with spaces of the same length instead of removing it, so Count
             // and later indexes are unchanged.
@@ -334,7 +338,7 @@ namespace Calnodex.Data
                         else
                         {
                             // Escape unicode
-                            if (content[i] > 128 || content[i] < 0x0E)
+                            if (content[i] > 127 || content[i] < 0x0E)
                             {
                                 s.Append("\\u" + ((int)content[i]).ToString("X").PadLeft(4, '0'));
                             }
