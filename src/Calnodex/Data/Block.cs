@@ -23,7 +23,7 @@ namespace Calnodex.Data
                 int t=0;
                 foreach (Block item in Childs)
                 {
-                    t += item.LengthChilds;
+                    t += item.Length + item.LengthChilds;
                 }
                 return t;
             }
