@@ -148,7 +148,13 @@ namespace Calnodex.Data
         {
             byte[] data;
             data = new byte[length];
-            s.Read(data,  0,length);
+            int offset = 0;
+            while (offset < length)
+            {
+                int n = s.Read(data, offset, length - offset);
+                if (n <= 0) throw new EndOfStreamException();
+                offset += n;
+            }
             return data;
         }
 
