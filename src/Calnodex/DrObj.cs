@@ -627,6 +627,7 @@ namespace Calnodex
 					mx.Scale(Width / PathWidth, Height / PathHeight);
 				}
 				Path.Transform(mx);
+				mx.Dispose();
 			}
 		}
 
@@ -812,6 +813,7 @@ namespace Calnodex
 
 					Region r = new Region(Path);
 					g.SetClip(r, CombineMode.Intersect);
+					r.Dispose();
 
 				}
 			}
@@ -820,6 +822,8 @@ namespace Calnodex
 			{
 				if (IsFillModColor)
 				{
+					if (FillColor != null)
+						FillColor.Dispose();
 					if (IsPath)
 					{
 						FillColor = BrushMake(dom.GetValue("fill").ToString(), RectF, Path);
@@ -923,8 +927,8 @@ namespace Calnodex
 						{
 							method.Invoke(sender, new object[] { value });
 						}
-						catch
-						{ }
+						catch (Exception ex)
+						{ System.Console.WriteLine("Event " + evt + ": " + ex); }
 					}
 				}
 			}
@@ -1295,7 +1299,7 @@ namespace Calnodex
 						InialBind();
 						break;
 					case DName.lookup:
-						if (value.ToString() == null)
+						if (value == null || value.ToString() == null)
 						{
 							Lookup = null;
 							if (sedit != null)
@@ -1745,8 +1749,9 @@ namespace Calnodex
 						break;
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
+				System.Console.WriteLine("Update " + key + ": " + ex.Message);
 			}
 		}
 
@@ -2469,7 +2474,7 @@ namespace Calnodex
 					{
 						if (drchild.IsFreeH)
 						{
-							drchild.Left += h22;
+							drchild.AnchorX = drchild.Left += h22;
 						}
 					}
 				}
@@ -2540,10 +2545,10 @@ namespace Calnodex
 				}
 				foreach (var drchild in line)
 				{
-					drchild.Top = y;
+					drchild.AnchorY = drchild.Top = y;
 					if (drchild.IsFreeH)
 					{
-						drchild.Left = x + drchild.MarginLeft;
+						drchild.AnchorX = drchild.Left = x + drchild.MarginLeft;
 						x += drchild.Width + drchild.MarginLeft + drchild.MarginRight + Space;
 						w2 += drchild.Width + drchild.MarginLeft + drchild.MarginRight + Space;
 					}
@@ -2555,7 +2560,7 @@ namespace Calnodex
 					{
 						if (drchild.IsFreeH)
 						{
-							drchild.Left += h22;
+							drchild.AnchorX = drchild.Left += h22;
 						}
 					}
 				}
@@ -2566,7 +2571,7 @@ namespace Calnodex
 					{
 						if (drchild.IsFreeH)
 						{
-							drchild.Left += h22;
+							drchild.AnchorX = drchild.Left += h22;
 						}
 					}
 				}
