@@ -576,6 +576,7 @@ namespace Calnodex
                             else
                             {
                                 Table=(Objs)value;
+                                Childs.Remove(Con);
                                 Loaded();
                             }
                         }
@@ -586,7 +587,10 @@ namespace Calnodex
                     break;
                 }
             }
-            catch{}
+            catch(Exception ex)
+            {
+                F.Message(ex.Message);
+            }
         }
         public override void Loaded()
         {
@@ -787,6 +791,7 @@ namespace Calnodex
         {
             ScrollH=Con.Body.ScrollH;
             Con.XX=ScrollH;
+            if(table==null) return;
             bool changeCells=false;
             Content.VitualHeight=table.Count*LineHeight;
             ArrangeColumnHead();
