@@ -108,12 +108,12 @@ namespace Calnodex.Draw
                     float hw = ( ScrollH.Width - Weith * 2) - this.Thick;
                     // Most negative allowed Body.X; the extra Weith lets the content scroll clear
                     // of the vertical bar.
-                    float maxHeight = -Body.Width + Width + Weith;
+                    float maxHeight = -Body.Width + Width - Weith;
                     if (Body.X < maxHeight)
                     {
                         Body.X = maxHeight;
                     }
-                    // Guards the division when Body is wider than the container by exactly Weith.
+                    // Guards the division when the scroll limit is zero.
                     if (maxHeight == 0)
                     {
                         ScrollH0.X = Weith;
@@ -155,13 +155,17 @@ namespace Calnodex.Draw
                 ScrollV1.Width = ScrollV2.Width = ScrollV1.Height = ScrollV2.Height = ScrollV.Width = ScrollV0.Width = Weith;
                 ScrollV1.X = 0;
                 ScrollV0.Height = Thick;
+                if (Body.Y > 0)
+                {
+                    Body.Y = 0;
+                }
                 if (both)
                 {
                     ScrollV.Height = Height - Weith;
                     ScrollV2.Y = ScrollV.Height - ScrollV2.Height;
                     float hw = (ScrollV.Height - Weith * 2) - this.Thick;
                     // The extra Weith keeps the last content rows clear of the horizontal bar.
-                    float maxHeight = -Body.Height + Height + Weith;
+                    float maxHeight = -Body.Height + Height - Weith;
                     if (Body.Y < maxHeight)
                     {
                         Body.Y = maxHeight;
