@@ -27,6 +27,7 @@ namespace Calnodex.Draw
             set
             {
                 _Front = value;
+                if (this.BFront != null) this.BFront.Dispose();
                 this.BFront = new SolidBrush(_Front);
             }
         }
@@ -38,6 +39,7 @@ namespace Calnodex.Draw
             set
             {
                 _Back = value;
+                if (this.BBack != null) this.BBack.Dispose();
                 this.BBack = new SolidBrush(_Back);
             }
         }
@@ -163,7 +165,6 @@ namespace Calnodex.Draw
                             float value = this.Width - old;
                             float oldWidth = o.Width;
                             o.Width += value;
-                            o.ValidateAnchor(oldWidth, type);
                         }
                     }
                     break;
@@ -215,7 +216,6 @@ namespace Calnodex.Draw
                             float value = this.Height - old;
                             float oldHeight = o.Height;
                             o.Height += value;
-                            o.ValidateAnchor(oldHeight, type);
                         }
                     }
                     break;
