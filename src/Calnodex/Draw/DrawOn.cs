@@ -81,7 +81,8 @@ namespace Calnodex.Draw
         else
           g.TranslateTransform(obj.X, obj.Y);
         // Path is in local coordinates, so it is clipped after the translation.
-        g.IntersectClip(new Region(obj.Path));
+        using(Region rg = new Region(obj.Path))
+          g.IntersectClip(rg);
         if(obj.BBack != null)
           g.FillPath(obj.BBack, obj.Path);
         obj.Draw(g);
@@ -89,20 +90,24 @@ namespace Calnodex.Draw
           Draw(g, o);
         if(obj.BFront != null)//外围颜色
         {
-          Pen p = new Pen(obj.BFront);
-          p.Width = obj.Thick;
-          
-          g.DrawPath(p, obj.Path);
+          using(Pen p = new Pen(obj.BFront))
+          {
+            p.Width = obj.Thick;
+            
+            g.DrawPath(p, obj.Path);
+          }
         }
       }
       
       if(obj.Equals(hover1))
       {
-        Pen p = new Pen(Color.Violet);
-        p.Width = 1;
-        // Inset by half the pen width so the 1-pixel outline stays inside the object's local
-        // bounds.
-        g.DrawRectangle(p, p.Width / 2, p.Width / 2, obj.Width - p.Width, obj.Height - p.Width);
+        using(Pen p = new Pen(Color.Violet))
+        {
+          p.Width = 1;
+          // Inset by half the pen width so the 1-pixel outline stays inside the object's local
+          // bounds.
+          g.DrawRectangle(p, p.Width / 2, p.Width / 2, obj.Width - p.Width, obj.Height - p.Width);
+        }
       }
       g.Restore(gs);
     }
