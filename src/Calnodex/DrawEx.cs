@@ -26,7 +26,9 @@ namespace Calnodex
             try
             {
                 Region[] stringRegions = gt.MeasureCharacterRanges(text, font, rect, format);
-                return stringRegions[0].GetBounds(gt);
+                RectangleF bounds = stringRegions[0].GetBounds(gt);
+                stringRegions[0].Dispose();
+                return bounds;
             }
             catch
             {
@@ -121,7 +123,9 @@ namespace Calnodex
             try
             {
                 Region[] stringRegions = gt.MeasureCharacterRanges(text, font, rect, format);
-                return stringRegions[0].GetBounds(gt);
+                RectangleF bounds = stringRegions[0].GetBounds(gt);
+                stringRegions[0].Dispose();
+                return bounds;
             }
             catch
             {
@@ -132,24 +136,37 @@ namespace Calnodex
         public static int MeasureChars(string text, Font font, float x)
         {
 
-            CharacterRange[] characterRanges = new CharacterRange[ text.Length];
-            for (int i = 0; i < text.Length; i++)
-            {
-                characterRanges[i] = new CharacterRange(i, 1);
-            }
-            format.SetMeasurableCharacterRanges(characterRanges);
             Region[] stringRegions;
             PointF p;
             try
             {
-                stringRegions = gt.MeasureCharacterRanges(text, font, rect, format);
-
                 p = new PointF(x,1);
-                for (int i = 0; i < text.Length; i++)
+                for (int start = 0; start < text.Length; start += 32)
                 {
-                    if (stringRegions[i].GetBounds(gt).Contains(p))
+                    int n = Math.Min(32, text.Length - start);
+                    CharacterRange[] characterRanges = new CharacterRange[n];
+                    for (int i = 0; i < n; i++)
                     {
-                        return i;
+                        characterRanges[i] = new CharacterRange(start + i, 1);
+                    }
+                    format.SetMeasurableCharacterRanges(characterRanges);
+                    stringRegions = gt.MeasureCharacterRanges(text, font, rect, format);
+                    try
+                    {
+                        for (int i = 0; i < n; i++)
+                        {
+                            if (stringRegions[i].GetBounds(gt).Contains(p))
+                            {
+                                return start + i;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        foreach (Region r in stringRegions)
+                        {
+                            r.Dispose();
+                        }
                     }
                 }
             }
@@ -269,7 +286,11 @@ namespace Calnodex
             int size = (int)Math.Round(maxHeight / 2);//开始字号
             for (; size < 100; size++)
             {
-                float ss = Height(new Font(f.Name, size));
+                float ss;
+                using (Font ft = new Font(f.Name, size))
+                {
+                    ss = Height(ft);
+                }
                 if (ss > maxHeight)
                 {
                     return size - 1;
@@ -298,6 +319,7 @@ namespace Calnodex
                 {
                     width11 = Math.Max(width11, MeasureStringLine(name[i].Trim(), f2).Width);
                 }
+                f2.Dispose();
                 if (width11 > maxWidth)
                 {
                     return (int)Math.Floor((size2 * maxWidth / width11));
@@ -314,6 +336,7 @@ namespace Calnodex
                 Font f2 = new Font(f.Name, size2);
 
                 float width11 = MeasureStringLine(text.Trim(), f2).Width;
+                f2.Dispose();
                 if (width11 > maxWidth)
                 {
                     return (int)Math.Floor((size2 * maxWidth / width11));
@@ -716,7 +739,7 @@ namespace Calnodex
                 t7 = index;
                 t6 = index + length;
             }
-            p1 = text.IndexOf('\n', t1 + 1);
+            p1 = text.IndexOf('\n', Math.Min(t1 + 1, text.Length));
             if (p1 > 0)
             {
                 string name1 = text.Substring(t1, p1 - t1);
@@ -823,7 +846,7 @@ namespace Calnodex
                 t7 = index;
                 t6 = index + length;
             }
-            p1 = text.IndexOf('\n', t1 + 1);
+            p1 = text.IndexOf('\n', Math.Min(t1 + 1, text.Length));
             if (p1 > 0)
             {
                 string name1 = text.Substring(t1, p1 - t1);
@@ -930,7 +953,7 @@ namespace Calnodex
                 t7 = index;
                 t6 = index + length;
             }
-            p1 = text.IndexOf('\n', t1 + 1);
+            p1 = text.IndexOf('\n', Math.Min(t1 + 1, text.Length));
             if (p1 > 0)
             {
                 string name1 = text.Substring(t1, p1 - t1);
@@ -1036,7 +1059,7 @@ namespace Calnodex
                 t7 = index;
                 t6 = index + length;
             }
-            p1 = text.IndexOf('\n', t1 + 1);
+            p1 = text.IndexOf('\n', Math.Min(t1 + 1, text.Length));
             if (p1 > 0)
             {
                 string name1 = text.Substring(t1, p1 - t1);
@@ -1401,10 +1424,7 @@ namespace Calnodex
                     {
                         RectangleF rectF = MeasureChar(ss, f);
 
-                        if (i % 3 == 0)
-                        {
-                            g.FillRectangle(b1, x1, y1, rectF.Width, rectF.Height);
-                        }
+                        g.FillRectangle(b1, x1, y1, rectF.Width, rectF.Height);
                         g.DrawString(ss, f, b, x1 - rectF.X, y1);
                         x1 += rectF.Width;
                     }
@@ -1444,11 +1464,11 @@ namespace Calnodex
                 return text.Length;
             }
 
-            int t1 = text.IndexOf('\n', t + 1);
+            int t1 = text.IndexOf('\n', t);
 
-            if (t1 > 0)
+            if (t1 >= 0)
             {
-                string s = text.Substring(t, t1 - t - 1);
+                string s = text.Substring(t, t1 - t);
                 return t + GetCharIndex(s, f, x);
             }
             else
@@ -1491,9 +1511,9 @@ namespace Calnodex
 
             int t1 = text.IndexOf('\n', t);
             float s3 = 0;
-            if (t1 > 0)
+            if (t1 >= 0)
             {
-                string s = text.Substring(t, t1 - t - 1);
+                string s = text.Substring(t, t1 - t);
                 s3 = MeasureStringLine(s, f).Width;
                 return t + GetCharIndex(s, f, x + s3);
             }
@@ -1536,9 +1556,9 @@ namespace Calnodex
 
             int t1 = text.IndexOf('\n', t);
             float s3 = 0;
-            if (t1 > 0)
+            if (t1 >= 0)
             {
-                string s = text.Substring(t, t1 - t - 1);
+                string s = text.Substring(t, t1 - t);
                 s3 = MeasureStringLine(s, f).Width / 2;
                 return t + GetCharIndex(s, f, x + s3);
             }
@@ -1612,14 +1632,24 @@ namespace Calnodex
             {
                 Bitmap bmp = new Bitmap(image.Width, image.Height);
 
-                using (Graphics g = Graphics.FromImage(bmp))
+                try
                 {
-                    ColorMatrix cmatrix = new ColorMatrix();
-                    cmatrix.Matrix33 = opacity;
-                    ImageAttributes imgAttributes = new ImageAttributes();
-                    imgAttributes.SetColorMatrix(cmatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-                    g.DrawImage(image, new Rectangle(0, 0, bmp.Width, bmp.Height), 0, 0, image.Width,
-                    image.Height, GraphicsUnit.Pixel, imgAttributes);
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    {
+                        ColorMatrix cmatrix = new ColorMatrix();
+                        cmatrix.Matrix33 = opacity;
+                        using (ImageAttributes imgAttributes = new ImageAttributes())
+                        {
+                            imgAttributes.SetColorMatrix(cmatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
+                            g.DrawImage(image, new Rectangle(0, 0, bmp.Width, bmp.Height), 0, 0, image.Width,
+                            image.Height, GraphicsUnit.Pixel, imgAttributes);
+                        }
+                    }
+                }
+                catch
+                {
+                    bmp.Dispose();
+                    throw;
                 }
 
                 return bmp;
