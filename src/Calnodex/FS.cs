@@ -45,6 +45,7 @@ namespace Calnodex
             if (number1 is decimal)
             {
                 if (number2 is decimal) return (decimal)number1 + (decimal)number2;
+                if (number2 == null) return number1;
                 // A non-decimal right value goes through its text, so decimal 1.5 + int 2 gives
                 // 3.5m and the result stays decimal.
                 return ((decimal)number1) + decimal.Parse(number2.ToString());
@@ -125,6 +126,7 @@ namespace Calnodex
             if (number1 is decimal)
             {
                 if (number2 is decimal) return (decimal)number1 - (decimal)number2;
+                if (number2 == null) return number1;
                 return ((decimal)number1) - (decimal.Parse(number2.ToString()));
             }            
             // An int minus an int stays int. Any other right value makes the result decimal, e.g.
@@ -372,6 +374,7 @@ namespace Calnodex
                 if (Math.Abs(val) < int.MaxValue) return (int)val;
                 number1 = new BigInteger(number1.ToString(),10);
             }
+            if (number1 is int && (number2 is double || number2 is decimal)) number1 = Convert.ToDouble((int)number1);
             // A long base follows the same overflow test and BigInteger fallback as the int case.
             if (number1 is long)
             {
@@ -432,12 +435,14 @@ namespace Calnodex
             if (value1 is decimal)
             {
                 // A decimal left parses the right text, so 2m equals both 2 and "2".
-                return ((decimal)value1) == (decimal.Parse(value2.ToString())); 
+                decimal d2;
+                return decimal.TryParse(value2.ToString(), out d2) && ((decimal)value1) == d2; 
             }
             if (value1 is long)
             {
                 if (value2 is long) return ((long)value1) == ((long)value2);
-                return ((decimal.Parse( value1.ToString()))) == ((decimal.Parse( value2.ToString()) ));
+                decimal l2;
+                return decimal.TryParse(value2.ToString(), out l2) && ((decimal.Parse( value1.ToString()))) == l2;
             }
             // A date matches a DateRange when it lies within From and To, both ends inclusive.
             if (value1 is DateTime && value2 is DateRange)
