@@ -225,7 +225,7 @@ namespace Calnodex
                 if (iend == -1)
                 {
                     linetext = Text.Substring(istart);
-
+                    CurrentWidth = Math.Max(AM.MeasureWidth(linetext, F), CurrentWidth);
                     CurrentStartIndex = istart;
                     FillBack(linetext, x, y, istart, start, end);
                     DrawLine(linetext, x, y);
@@ -318,6 +318,7 @@ namespace Calnodex
                     DrawLine(linetext, x - width, y);
                     if (Start >= istart && Start <= Text.Length)
                     {
+                        CurrentLine = i;
                         if (linetext.Length > 0)
                         {
                             string subt = linetext.Substring(0, Math.Min(linetext.Length, Start - istart));
@@ -340,6 +341,7 @@ namespace Calnodex
                     DrawLine(linetext, x - width, y);
                     if (Start >= istart && Start <= iend)
                     {
+                        CurrentLine = i;
                         if (linetext.Length > 0)
                         {
                             string subt = linetext.Substring(0, Math.Min(linetext.Length, Start - istart));
@@ -399,6 +401,7 @@ namespace Calnodex
                     DrawLine(linetext, x - width, y);
                     if (Start >= istart && Start <= Text.Length)
                     {
+                        CurrentLine = i;
                         if (linetext.Length > 0)
                         {
                             string subt = linetext.Substring(0, Math.Min(linetext.Length, Start - istart));
@@ -420,6 +423,7 @@ namespace Calnodex
                     DrawLine(linetext, x - width, y);
                     if (Start >= istart && Start <= iend)
                     {
+                        CurrentLine = i;
                         if (linetext.Length > 0)
                         {
                             string subt = linetext.Substring(0, Math.Min(linetext.Length, Start - istart));
