@@ -25,9 +25,10 @@ namespace Calnodex {
   public MyJob Job;
   public HttpClient() {
 // Accept self-signed certificates
+      ServicePointManager.ServerCertificateValidationCallback -=  ValidateRemoteCertificate;
       ServicePointManager.ServerCertificateValidationCallback +=  ValidateRemoteCertificate;
 // SSL/ TLS protocols
-      ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls |    SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+      ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
   }
   public void GetData(String url , HttpClientHandle onCompleted) {
    Url = url;
@@ -87,6 +88,7 @@ namespace Calnodex {
   public byte[] GetBytes(String url) {
    Url = url;
    Uri uri = new Uri(url);
+   ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificate;
    ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
    Path = uri.Segments[uri.Segments.Length -1];
    webClient = new WebClient();
@@ -112,8 +114,8 @@ namespace Calnodex {
     if (isgzip) data = F.DeCompress(data);
     String s = webClient.Encoding.GetString(data);
     return s;
-   } catch ( Exception e) {
-    return e.Message;
+   } catch {
+    return null;
    }
   }
   public Image GetImage(String url) {
@@ -134,7 +136,7 @@ namespace Calnodex {
     }
     if (File.Exists(p)) {
      Cache.Images.Remove(Path);
-     Cache.Images.Add(Path, Image.FromFile(p));
+     Cache.Images.Add(Path, Image.FromStream(new MemoryStream(data)));
     }
    } catch {
    }
@@ -241,10 +243,12 @@ namespace Calnodex {
    catch ( Exception ex) {
     F.DialogLock = false;
     F.Notify("Download Error "+FileName+" "+(ex.InnerException ?? ex).Message);
+    if (Job != null) { Job.Status = 4; Job.UnRegister(); }
+    if ((e.Error != null || e.Cancelled) && CallBack != null) CallBack(this, null);
    }
   }
   void webClient_DownloadDataCompleted(Object sender, DownloadDataCompletedEventArgs e) {
-   if (CallBack != null) CallBack(this, e.Result);
+   if (CallBack != null) CallBack(this, (e.Error == null && !e.Cancelled) ? e.Result : null);
   }
   static bool ValidateRemoteCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error) {
    if (error == SslPolicyErrors.None) return true;
