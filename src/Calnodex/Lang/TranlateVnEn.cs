@@ -33,9 +33,9 @@ namespace Calnodex.Lang
                     // last line wins.
                     if (dic.ContainsKey(key))
                         dic.Remove(key);
+                    else
+                        Add(key);
                     dic.Add(key, value);
-
-                    Add(key);
                 }
             }
         }
@@ -50,8 +50,9 @@ namespace Calnodex.Lang
             key = F.EatSameSpace(key);
             if (dic.ContainsKey(key))
                 dic.Remove(key);
+            else
+                Add(key);
             dic.Add(key, content);
-            Add(key);
         }
 
         private void Add(string a)
