@@ -64,17 +64,19 @@ namespace Calnodex
             int first1 = FirstBit(f);
             switch (first1)
             {
-                case 1:d[p + 1] = (byte)n;
+                case 0:d[p] = (byte)(0x80 | (n & 0x7F));
                     break;
-                case 2:d[p + 1] = (byte)(n >> 8);d[p + 2] = (byte)n;
+                case 1:d[p] = (byte)(0x40 | ((n >> 8) & 0x3F)); d[p + 1] = (byte)n;
                     break;
-                case 3:d[p + 1] = (byte)(n >> 16); d[p + 2] = (byte)(n >> 8); d[p + 3] = (byte)n;
+                case 2:d[p] = (byte)(0x20 | ((n >> 16) & 0x1F)); d[p + 1] = (byte)(n >> 8);d[p + 2] = (byte)n;
                     break;
-                case 4:d[p + 1] = (byte)(n >> 24); d[p + 2] = (byte)(n >> 16); d[p + 3] = (byte)(n >> 8); d[p + 4] = (byte)n;
+                case 3:d[p] = (byte)(0x10 | ((n >> 24) & 0x0F)); d[p + 1] = (byte)(n >> 16); d[p + 2] = (byte)(n >> 8); d[p + 3] = (byte)n;
                     break;
-                case 5:d[p + 1] = 0; d[p + 2] = (byte)(n >> 24); d[p + 3] = (byte)(n >> 16); d[p + 4] = (byte)(n >> 8); d[p + 5] = (byte)n;
+                case 4:d[p] = 0x08; d[p + 1] = (byte)(n >> 24); d[p + 2] = (byte)(n >> 16); d[p + 3] = (byte)(n >> 8); d[p + 4] = (byte)n;
                     break;
-                case 6:d[p + 1] = 0; d[p + 2] = 0; d[p + 3] = (byte)(n >> 24); d[p + 4] = (byte)(n >> 16); d[p + 5] = (byte)(n >> 8); d[p + 6] = (byte)n;
+                case 5:d[p] = 0x04; d[p + 1] = 0; d[p + 2] = (byte)(n >> 24); d[p + 3] = (byte)(n >> 16); d[p + 4] = (byte)(n >> 8); d[p + 5] = (byte)n;
+                    break;
+                case 6:d[p] = 0x02; d[p + 1] = 0; d[p + 2] = 0; d[p + 3] = (byte)(n >> 24); d[p + 4] = (byte)(n >> 16); d[p + 5] = (byte)(n >> 8); d[p + 6] = (byte)n;
                     break;
                 case 7:d[p + 1] = 0; d[p + 2] = 0; d[p + 3] = 0; d[p + 4] = (byte)(n >> 24); d[p + 5] = (byte)(n >> 16); d[p + 6] = (byte)(n >> 8); d[p + 7] = (byte)n;
                     break;
@@ -423,7 +425,8 @@ namespace Calnodex
         }
         public static int NextBreak(byte[] d, int p)
         {
-            if (p == -1)
+            if (p == -1) p = 0;
+            if (d[p] == (byte)0xA3)
             {
                 int Length = d.Length;
 
