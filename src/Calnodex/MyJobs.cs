@@ -90,6 +90,7 @@ namespace Calnodex
         public void ClearDone()
         {
             bool re = false;
+            lock (Jobs)
             for (int i = 0; i < Jobs.Count; i++)
             {
                 MyJob item = Jobs[i];
@@ -119,6 +120,7 @@ namespace Calnodex
         public void ClearTimeOut()
         {
             bool re = false;
+            lock (Jobs)
             for (int i = 0; i < Jobs.Count; i++)
             {
                 MyJob item = Jobs[i];
@@ -175,6 +177,7 @@ namespace Calnodex
         public override void Stop()
         {
             IsRun = false;
+            lock (Jobs)
             for (int i = 0; i < Jobs.Count; i++)
             {
                 MyJob item = Jobs[i];
