@@ -25,11 +25,11 @@ namespace Calnodex.Net
         {
             add
             {
-                hb += new NetEvent(value);
+                hb += value;
             }
             remove
             {
-                hb -= new NetEvent(value);
+                hb -= value;
             }
         }
 
