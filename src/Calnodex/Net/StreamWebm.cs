@@ -36,6 +36,7 @@ namespace Calnodex.Net
 
         public virtual void Push(ConThread sender, Webmo request, System.Byte[] data)
         {
+            lock (_Buffer)
             if (request.GetUserAgent() == "Chrome")
             {
                 PushChrome(data);
@@ -210,22 +211,36 @@ namespace Calnodex.Net
             {
                 Console.WriteLine("Get Stream Full" + _Buffer.Count);
                 dumpMode = 1;
-                var db = Dump();
+                byte[] db;
+                lock (_Buffer)
+                    db = Dump();
                 sender.Send(NetData.DataOnWebWithTypeSize(db, "stream.webm", db.Length));
             }
             else
             {
                 Console.WriteLine("Get Stream at " + _Buffer.Count);
-                var i = ki;
+                int i, kt;
+                byte[] b0, bi;
+                lock (_Buffer)
+                {
+                    if (_Buffer.Count == 0)
+                    {
+                        sender.Handler.Disconnect(false);
+                        return;
+                    }
+                    i = ki;
+                    kt = kc;
+                    b0 = _Buffer[0];
+                    bi = _Buffer[i];
+                }
                 var dt = t0;
-                var kt = kc;
-                sender.Send(NetData.DataOnWebWithTypeSize(_Buffer[0], "stream.webm", 100000000));
-                byte[] c = new byte[_Buffer[i].Length];
+                sender.Send(NetData.DataOnWebWithTypeSize(b0, "stream.webm", 100000000));
+                byte[] c = new byte[bi.Length];
                 bool sendNow = false;
 
                 if (isChrome)
                 {
-                    _Buffer[i].CopyTo(c, 0);
+                    bi.CopyTo(c, 0);
                     var list = Matroska.Info(c);
 
                     if (list.Count > 3)
@@ -254,8 +269,7 @@ namespace Calnodex.Net
                         }
                         if (kt != kc)
                         {
-                            kt = kc;
-                            i = ki;
+                            lock (_Buffer) { kt = kc; i = ki; }
                             break;
                         }
                         
@@ -266,8 +280,8 @@ namespace Calnodex.Net
                 }
                 else
                 {
-                    c = new byte[_Buffer[i].Length];
-                    _Buffer[i].CopyTo(c, 0);
+                    c = new byte[bi.Length];
+                    bi.CopyTo(c, 0);
                     ModClusterTimeStamp(c, 0, kt);
                     sender.Send(c);
                     Console.WriteLine("fifox buffer i:" + i + "k:" + GetClusterTimeStamp(c,0) +  "  t:" + dt + "buffer len:" + _Buffer.Count);
@@ -290,15 +304,24 @@ namespace Calnodex.Net
                     while (i < _Buffer.Count)
                     {
 
-                        if (_TimeCode[i] > 0)
+                        byte[] b;
+                        int tc;
+                        lock (_Buffer)
                         {
-                            c = new byte[_Buffer[i].Length];
-                            _Buffer[i].CopyTo(c, 0);
+                            if (i >= _Buffer.Count)
+                                break;
+                            b = _Buffer[i];
+                            tc = _TimeCode[i];
+                        }
+                        if (tc > 0)
+                        {
+                            c = new byte[b.Length];
+                            b.CopyTo(c, 0);
                             ModClusterTimeStamp(c, 0, kt);
                             sender.Send(c);
                         }
                         else
-                            sender.Send(_Buffer[i]);
+                            sender.Send(b);
 
                         i++;
                     }
@@ -322,7 +345,7 @@ namespace Calnodex.Net
                     {
                         k = dd[p];
                         k -= t;
-                        dd[p] = (byte)t0;
+                        dd[p] = (byte)k;
                         break;
                     }
                     case 2:
@@ -363,7 +386,8 @@ namespace Calnodex.Net
         public byte[] DumpCheck()
         {
             dumpMode = 1;
-            return Dump();
+            lock (_Buffer)
+                return Dump();
         }
         public byte[] Dump()
         {
