@@ -176,6 +176,7 @@ namespace Calnodex
 			}
 			catch (System.Exception ex)
 			{
+				if (waitinger != null) waitinger.Close();
 				Console.WriteLine(ex.Message);
 				F.Notify(ex.Message);
 				return;
@@ -271,6 +272,7 @@ namespace Calnodex
 			}
 			catch (System.Exception ex)
 			{
+				if (waitinger != null) waitinger.Close();
 				F.Notify(ex.Message);
 				return;
 			}
@@ -320,7 +322,15 @@ namespace Calnodex
 		private string Connect(IPEndPoint RemotePoint)
 		{
 			Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			client.Connect(RemotePoint);
+			try
+			{
+				client.Connect(RemotePoint);
+			}
+			catch
+			{
+				client.Close();
+				throw;
+			}
 			string key = RemotePoint.ToString();
 			if (Connection.ContainsKey(key))
 			{
@@ -333,7 +343,15 @@ namespace Calnodex
 		private string ConnectAndSend(IPEndPoint RemotePoint, byte[] data)
 		{
 			Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			client.Connect(RemotePoint);
+			try
+			{
+				client.Connect(RemotePoint);
+			}
+			catch
+			{
+				client.Close();
+				throw;
+			}
 			string key = RemotePoint.ToString();
 			if (Connection.ContainsKey(key))
 			{
@@ -363,9 +381,15 @@ namespace Calnodex
 			if (!IsTcp)
 			{
 				UdpClient clien = new UdpClient();
-				IPEndPoint iep = new IPEndPoint(IPAddress.Broadcast, port);
-				clien.Send(data, data.Length, iep);
-				clien.Close();
+				try
+				{
+					IPEndPoint iep = new IPEndPoint(IPAddress.Broadcast, port);
+					clien.Send(data, data.Length, iep);
+				}
+				finally
+				{
+					clien.Close();
+				}
 			}
 		}
 		/// <summary>
@@ -398,6 +422,8 @@ namespace Calnodex
 
 		public string ConnectAndSendSSL(string url, byte[] data)
 		{
+			int sch = url.IndexOf("://");
+			if (sch >= 0) url = url.Substring(sch + 3);
 			string host = url;
 			int s=url.IndexOf('/');
 			if (s > 0)
@@ -415,7 +441,15 @@ namespace Calnodex
 			ip = F.HostNameToIp(host);
 			Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			IPEndPoint remotePoint = NetFuntion.GetEndPoint(ip + ":" + port);
-			client.Connect(remotePoint);
+			try
+			{
+				client.Connect(remotePoint);
+			}
+			catch
+			{
+				client.Close();
+				throw;
+			}
 			string key = remotePoint.ToString();
 			if (Connection.ContainsKey(key))
 			{
