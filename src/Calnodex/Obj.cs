@@ -86,6 +86,7 @@ namespace Calnodex
         public Obj(string id)
         {
             _ID = id;
+            if (id != null) ID = id;
         }
         #endregion
 
@@ -165,10 +166,11 @@ namespace Calnodex
                 switch (name.ToLower())
                 {
                     case "id":
-                        string sv = value.ToString();
+                        string sv = value == null ? null : value.ToString();
                         if (sv != _ID)
                         {
-                            _ID = sv;
+                            if (sv != null) ID = sv;
+                            else _ID = sv;
                         }
                         if (SetIDField) Field.SetValue(name, value);
                         break;
