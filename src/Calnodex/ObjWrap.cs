@@ -57,9 +57,9 @@ namespace Calnodex
                     }
                     catch (System.Exception e)
                     {
-                        // When a getter throws, its message is cached, so later reads return the
-                        // message without calling the getter again.
-                        Field.SetValue(at.Name, e.Message); 
+                        // When a getter throws, its message is returned and only the placeholder is
+                        // kept, so later reads call the getter again.
+                        Field.SetValue(at.Name, 0); 
                         return e.Message;
                     }
                 }
@@ -190,10 +190,10 @@ namespace Calnodex
                         if (View == null)
                             View = new List<string>();
                         // View and Edit append rather than replace, so repeated sets accumulate.
-                        // Splitting on semicolon, comma and space turns "a, b" into "a", an empty
-                        // entry and "b". An empty value resets the list to null.
+                        // Splitting on semicolon, comma and space turns "a, b" into "a" and "b",
+                        // dropping empty entries. An empty value resets the list to null.
                         View.AddRange(
-                                value.ToString().Split(new char[] { ';', ',', ' ' })
+                                value.ToString().Split(new char[] { ';', ',', ' ' }, System.StringSplitOptions.RemoveEmptyEntries)
                             );
                     }
                     else
@@ -205,7 +205,7 @@ namespace Calnodex
                         if (Edit == null)
                             Edit = new List<string>();
                         Edit.AddRange(
-                                value.ToString().Split(new char[] { ';', ',', ' ' })
+                                value.ToString().Split(new char[] { ';', ',', ' ' }, System.StringSplitOptions.RemoveEmptyEntries)
                             );
                     }
                     else
