@@ -140,7 +140,14 @@ namespace Calnodex
                     Mib_TcpRow_Owner_Pid tcpRow = (Mib_TcpRow_Owner_Pid)Marshal.PtrToStructure(rowPtr, 
                         typeof(Mib_TcpRow_Owner_Pid));
 
-                    obj.SetValue("App",Process.GetProcessById((int)tcpRow.OwningPid).ProcessName);
+                    string app = "";
+                    try
+                    {
+                        app = Process.GetProcessById((int)tcpRow.OwningPid).ProcessName;
+                    }
+                    catch (ArgumentException) { }
+                    catch (InvalidOperationException) { }
+                    obj.SetValue("App",app);
 
                     obj.SetValue("Local",new IPAddress(tcpRow.LocalAddr).ToString());
                     // Port1 is the local port and Port2 the remote one.
@@ -197,7 +204,14 @@ namespace Calnodex
                 Obj obj = new Obj(F.Unique()) ;
                 Mib_UdpRow_Owner_Pid tcpRow = (Mib_UdpRow_Owner_Pid)Marshal.PtrToStructure(rowPtr, 
                     typeof(Mib_UdpRow_Owner_Pid));
-                obj.SetValue("App",Process.GetProcessById((int)tcpRow.OwningPid).ProcessName);
+                string app = "";
+                try
+                {
+                    app = Process.GetProcessById((int)tcpRow.OwningPid).ProcessName;
+                }
+                catch (ArgumentException) { }
+                catch (InvalidOperationException) { }
+                obj.SetValue("App",app);
                 obj.SetValue("Local",new IPAddress(tcpRow.LocalAddr).ToString());
                 obj.SetValue("Port",Revert(Convert.ToInt32(tcpRow.LocalPort)));
                 obj.SetValue("PID", tcpRow.OwningPid);
