@@ -131,19 +131,19 @@ namespace Calnodex
                 {
                     string s2 = s.Substring(1);
 
-                    if (s2.EndsWith("\""))
+                    if (s2.Length > 1 && s2.EndsWith("\""))
                     {//Fixหา/พิม เวลาที่มีการ filter จะพิมพ์ \"แฟ้มย่อย"\ แต่การคำนวนต้องการ Decode แบบ\"แฟ้มย่อย"
                         if (s2.StartsWith("\""))
                         {
                             s2 = F.Decode(s2.Substring(1, s2.Length - 2));//_\"PathX"
                         }
-                        else if (s2[1] == '"')
+                        else if (s2.Length > 2 && s2[1] == '"')
                         {
                             if (s2[0] == '_')
                             {
                                 s2 = F.Decode(s2.Substring(2, s2.Length - 3));
                             }
-                            if (s2[0] == '@')
+                            else if (s2[0] == '@')
                             {
                                 s2 = s2.Substring(2, s2.Length - 3);
                             }
