@@ -14,6 +14,7 @@ namespace Calnodex
         {
             var pingSender = new System.Net.NetworkInformation.Ping();
             System.Net.NetworkInformation.PingReply reply = pingSender.Send(Host);
+            pingSender.Dispose();
 
             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
             {   
@@ -39,6 +40,7 @@ namespace Calnodex
         {
             var pingSender = new System.Net.NetworkInformation.Ping();
             System.Net.NetworkInformation.PingReply reply = pingSender.Send(Host);
+            pingSender.Dispose();
 
             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
             {
