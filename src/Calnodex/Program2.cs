@@ -418,17 +418,23 @@ namespace Calnodex
 		            if (!Cache.Res.ContainsKey(fn))
 		            {
 
-		                Icon ico = Icon.ExtractAssociatedIcon(fi.FullName);
-		                byte[] bytes = (byte[])(new ImageConverter()).ConvertTo(ico.ToBitmap(), typeof(byte[]));
-		                Cache.Res.Add(fn, bytes);
+		                using (Icon ico = Icon.ExtractAssociatedIcon(fi.FullName))
+		                using (Bitmap bmp = ico.ToBitmap())
+		                {
+		                    byte[] bytes = (byte[])(new ImageConverter()).ConvertTo(bmp, typeof(byte[]));
+		                    Cache.Res.Add(fn, bytes);
+		                }
 		            }		            
 		        }else{
 		            string fn=fi.Extension+".png";
 		            if (!Cache.Res.ContainsKey(fn))
 		            {
-		                Icon ico = Icon.ExtractAssociatedIcon(fi.FullName);
-		                byte[] bytes = (byte[])(new ImageConverter()).ConvertTo(ico.ToBitmap(), typeof(byte[]));		            	
-		                Cache.Res.Add(fn, bytes);
+		                using (Icon ico = Icon.ExtractAssociatedIcon(fi.FullName))
+		                using (Bitmap bmp = ico.ToBitmap())
+		                {
+		                    byte[] bytes = (byte[])(new ImageConverter()).ConvertTo(bmp, typeof(byte[]));
+		                    Cache.Res.Add(fn, bytes);
+		                }
 		            }
 		        }
 		    }catch(Exception ex){
