@@ -52,7 +52,14 @@ namespace Calnodex
                 try
                 {
                     Socket handle = waitinger.Accept();
-                    ReadHeader(handle);
+                    try
+                    {
+                        ReadHeader(handle);
+                    }
+                    catch
+                    {
+                        handle.Close();
+                    }
                 }
                 catch
                 {
@@ -64,7 +71,10 @@ namespace Calnodex
         {
             byte[] data = ReadByte(handler);
             if (data.Length == 0)
+            {
+                handler.Close();
                 return;
+            }
             String str = System.Text.Encoding.ASCII.GetString(data);
             String[] header = str.Split('\n');
             String lin = header[0].TrimEnd();
@@ -97,11 +107,19 @@ namespace Calnodex
             {
                 case "CONNECT":
                     Socket sockB = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    IPEndPoint ep = NetFuntion.GetEndPoint(hostName + ":" + Port);
-                    sockB.Connect(ep);
+                    try
+                    {
+                        IPEndPoint ep = NetFuntion.GetEndPoint(hostName + ":" + Port);
+                        sockB.Connect(ep);
 
-                    Thread.Sleep(20);
-                    handler.Send(NetData.Message200OK(""));
+                        Thread.Sleep(20);
+                        handler.Send(NetData.Message200OK(""));
+                    }
+                    catch
+                    {
+                        sockB.Close();
+                        throw;
+                    }
                     SocketAB newsock = new SocketAB();
                     newsock.A = handler;
                     newsock.B = sockB;
@@ -111,6 +129,9 @@ namespace Calnodex
                     newsock.Start();
                     this.Connect.Add(newsock);
 
+                    break;
+                default:
+                    handler.Close();
                     break;
             }
         }
