@@ -80,8 +80,8 @@ namespace Calnodex
                 }
                 catch
                 {
+                    throw;
                 }
-                return null;
             }
         }
 
