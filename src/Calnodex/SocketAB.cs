@@ -46,8 +46,8 @@ namespace Calnodex
             catch (Exception e)
             {
                 IsRun = false;
-                if (A.Connected) A.Disconnect(false);
-                if (B.Connected) B.Disconnect(false);
+                try { if (A.Connected) A.Disconnect(false); } catch (Exception) { }
+                try { if (B.Connected) B.Disconnect(false); } catch (Exception) { }
                 
                 Console.WriteLine("A loi " + e.Message+A.Connected+B.Connected);
             }
@@ -83,8 +83,8 @@ namespace Calnodex
             catch (Exception e)
             {
                 IsRun = false;
-                if (A.Connected) A.Disconnect(false);
-                if (B.Connected) B.Disconnect(false);
+                try { if (A.Connected) A.Disconnect(false); } catch (Exception) { }
+                try { if (B.Connected) B.Disconnect(false); } catch (Exception) { }
                 
                 Console.WriteLine("B loi "+e.Message + A.Connected + B.Connected);
             }
