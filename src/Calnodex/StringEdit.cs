@@ -154,8 +154,8 @@ namespace Calnodex {
             case Keys.Z:
                if (!Draw.ReadOnly && e.Control) {
                   if (UndoPool.Count > 0) {
+                     if (UndoCurrent == UndoPool.Count - 1 && UndoPool[UndoCurrent] != Text) { UndoPool.Add(Text); } else if (UndoCurrent > 0) { UndoCurrent--; }
                      Text = UndoPool[UndoCurrent];
-                     if (UndoCurrent > 0) { UndoCurrent--; }
                      isChange = true;
                      if (Start >= Text.Length) {
                         Start = Text.Length;
@@ -606,7 +606,7 @@ namespace Calnodex {
          }
       }
       public string Copy() {
-         Clipboard.SetText(GetSelectedText());
+         if (GetSelectedText().Length > 0) { Clipboard.SetText(GetSelectedText()); }
          return GetSelectedText();
       }
       public void Paste() {
@@ -694,7 +694,7 @@ namespace Calnodex {
                int nT = Text.LastIndexOf('<', Start - 1);
                if (nT > 0) {
                   Start = nT - 1;
-               }
+               } else { break; }
             }
          }
          if (Text.Length > 0) {
@@ -716,7 +716,7 @@ namespace Calnodex {
          } else {
             if (Start < 0) { Start = 0; } else if (Start > Text.Length) { Start = Text.Length; }
             if (MaxLength == -1
-                || Text.Length + 1 < MaxLength) {
+                || Text.Length + 1 <= MaxLength) {
                Text = Text.Insert(Start, c.ToString());
                Start++;
             }
