@@ -63,6 +63,13 @@ namespace Calnodex
                     Color.Insert(index, c);
                 }
             }
+            else
+            {
+                for (int i = 0; i < content.Length; i++)
+                {
+                    Color.Insert(0, 0);
+                }
+            }
             return true;
         }
 
@@ -182,7 +189,7 @@ namespace Calnodex
 
         public void FormatColorComment(byte color)
         {
-            System.Text.RegularExpressions.Regex regx = new System.Text.RegularExpressions.Regex("//[^\\n\\r/]*");
+            System.Text.RegularExpressions.Regex regx = new System.Text.RegularExpressions.Regex("(?<!:)//[^\\n\\r]*");
             System.Text.RegularExpressions.MatchCollection ms = regx.Matches(Text);
             foreach (System.Text.RegularExpressions.Match m in ms)
             {
