@@ -585,9 +585,10 @@ namespace Calnodex
 
                     foreach (SvgObj s in Childs)
                     {
-                        if (s.GetByXY(x, y) != null)
+                        SvgObj hit = s.GetByXY(x, y);
+                        if (hit != null)
                         {
-                            ret = s;
+                            ret = hit;
                         }
                     }
                     if (ret != null)
@@ -700,7 +701,10 @@ namespace Calnodex
             set
             {
                 _Stroke = value;
+                if (BorderColor != null) BorderColor.Dispose();
                 BorderColor = new Pen(F.ToColor(value, _StrokeOptical), _StrokeWidth);
+                BorderColor.StartCap = LineCap.Round;
+                BorderColor.EndCap = LineCap.Round;
             }
         }
         public float StrokeWidth
@@ -712,6 +716,7 @@ namespace Calnodex
             set
             {
                 _StrokeWidth = value;
+                if (BorderColor != null) BorderColor.Dispose();
                 BorderColor = new Pen(F.ToColor(_Stroke, _StrokeOptical), _StrokeWidth);
                 BorderColor.StartCap = LineCap.Round;
                 BorderColor.EndCap = LineCap.Round;
@@ -728,7 +733,10 @@ namespace Calnodex
                 _StrokeOptical = value;
                 if (_Stroke.Length > 0)
                 {
+                    if (BorderColor != null) BorderColor.Dispose();
                     BorderColor = new Pen(F.ToColor(_Stroke, _StrokeOptical), _StrokeWidth);
+                    BorderColor.StartCap = LineCap.Round;
+                    BorderColor.EndCap = LineCap.Round;
                 }
 
             }
