@@ -62,7 +62,7 @@ namespace Calnodex {
                 F.UserIO.ReLoad();
             }
             Objs os = F.UserIO.Data;
-            if (!os.ContainValue("username", x)) {
+            if (!os.ContainValue("username", x) && !os.Key.ContainsKey(x)) {
                 F.UserIO.OpenAndWrite();
                 o.ID = x;
                 o.SetValue("username", username);
@@ -83,7 +83,14 @@ namespace Calnodex {
             string hashPassword = PasswordHash(username, oldpassword, "");
 
             Objs os = F.UserIO.Data;
-            Obj o = os.Key[username];
+            string x = username;
+            if (x.IndexOf('@') > 0) {
+                x = x.Substring(0, x.IndexOf('@')).Replace(' ', '_');
+            }
+            if (!os.Key.ContainsKey(x)) {
+                return "ERROR:User " + username + " not exits";
+            }
+            Obj o = os.Key[x];
             string passdb = (string)F.IfNull(o.GetValue("password"), "");
             if (!ComparePassword(passdb, hashPassword)) {
                 return "ERROR:Old Password incorrect";
