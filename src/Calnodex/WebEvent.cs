@@ -198,6 +198,7 @@ namespace Calnodex {
             this.StatusFlag.Clear();
             this.Dead1.Clear();
             this.Dead2.Clear();
+            this.One.Clear();
             this.Track = 0;
         }
     }
