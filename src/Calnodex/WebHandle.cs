@@ -70,7 +70,7 @@ namespace Calnodex
                 foreach (KeyValuePair<String, 
                     ConThread> pi in  Service.Connection)
                 {
-                    if (pi.Value.Last.AddMilliseconds(seconds) < System.DateTime.Now)
+                    if (pi.Value.Last.AddSeconds(seconds) < System.DateTime.Now)
                     {
                         Console.WriteLine("CloseTimeOut:" + pi.Value.Handler.RemoteEndPoint);
                         pi.Value.Handler.Close();
@@ -122,10 +122,6 @@ namespace Calnodex
 
             Webmo mm = new Webmo();
             mm.Method = method;
-            if (url.Contains("%"))
-            {
-                url = Uri.UnescapeDataString(url);
-            }
             mm.Url = url;
             mm.Headers = ls;
             if (method == "POST")
@@ -150,6 +146,10 @@ namespace Calnodex
                     mm.Url = url.Substring(0, strt);
                 }
                 mm.Data = data;
+            }
+            if (mm.Url.Contains("%"))
+            {
+                mm.Url = Uri.UnescapeDataString(mm.Url);
             }
             if (_onReceive != null)
             {
@@ -200,7 +200,7 @@ namespace Calnodex
                         {
                             key = key.Substring(1, key.Length - 2);
                         }
-                        mm.Post.Add(key , Encoding.ASCII.GetString(ldata));
+                        mm.Post.Add(key , Encoding.UTF8.GetString(ldata));
                     }
                 }
                 // Multipart/form-data
