@@ -193,9 +193,9 @@ namespace Calnodex
                 {
                     if (item.IndexOf(" name=") > 0)
                     {
-                        name = item.Substring(item.IndexOf(" name=") + 5).Trim();
+                        name = item.Substring(item.IndexOf(" name=") + 6).Trim();
                         name = name.Substring(1, name.Length - 2);
-                        F.HtmlDecode(name);
+                        return F.HtmlDecode(name);
                     }
                 }
             }
@@ -210,9 +210,9 @@ namespace Calnodex
                 {
                     if (item.IndexOf(" " + name + "=") > 0)
                     {
-                        val = item.Substring(item.IndexOf(" name=") + name.Length + 1).Trim();
+                        val = item.Substring(item.IndexOf(" " + name + "=") + name.Length + 2).Trim();
                         val = val.Substring(1, val.Length - 2);
-                        F.HtmlDecode(val);
+                        return F.HtmlDecode(val);
                     }
                 }
             }
