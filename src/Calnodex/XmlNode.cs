@@ -114,7 +114,8 @@ namespace Calnodex
             if (StartClose == -1)
             {
                 IsParser = true;
-                return StartClose;
+                End = StartClose = EndClose = EndOpen;
+                return -1;
             }
             // Adds the length of "</", the name and ">", e.g. 6 for "div".
             EndClose = StartClose + Tag.Length + 3;
