@@ -2087,7 +2087,7 @@ namespace Calnodex
                         }else if (content.Length > 9)
                         {
                             long c = 0;
-                            long.TryParse(content,out c);
+                            if (!long.TryParse(content,out c)) return new BigInteger(content,10);
                             return c;
                         }
                         return int.Parse(content);
@@ -2166,7 +2166,7 @@ namespace Calnodex
                 }else if (content.Length > 9)
                 {
                     long c = 0;
-                    long.TryParse(content,out c);
+                    if (!long.TryParse(content,out c)) return new BigInteger(content,10);
                     return c;
                 }
                 return int.Parse(content);
@@ -2312,7 +2312,7 @@ namespace Calnodex
                         }else if (content.Length > 9)
                         {
                             long c = 0;
-                            long.TryParse(content,out c);
+                            if (!long.TryParse(content,out c)) return new BigInteger(content,10);
                             return c;
                         }
                         return int.Parse(content);

@@ -1290,7 +1290,7 @@ namespace Calnodex.Code
                     else if (s.Length > 9)
                     {
                         long l = 0;
-                        long.TryParse(s, out l);
+                        if (!long.TryParse(s, out l)) return new BigInteger(s, 10);
                         return l;
                     }
 
