@@ -348,8 +348,8 @@ namespace Calnodex
 		
 		public int IndexOfColumn(string columnName) {
 			int ix = Head.IndexOf(columnName);
-			if(ix == -1)
-				int.TryParse(columnName, out ix);
+			if(ix == -1 && !int.TryParse(columnName, out ix))
+				ix = -1;
 			return ix;
 		}
 		
@@ -410,6 +410,7 @@ namespace Calnodex
 					if(o is long)
 						ll += (long)o;
 				}
+				return ll;
 			}
 			// non managed
 			return 0;
@@ -424,6 +425,7 @@ namespace Calnodex
 		public void Export(string filename) {
 			ObjIO f = Cache.GetFile(filename);
 			f.OpenCreate();
+			try {
 			string s = "";
 			foreach(string ss in Head) {
 				s += ss + Sep;
@@ -442,6 +444,7 @@ namespace Calnodex
 				b = Encoding.UTF8.GetBytes(s);
 				f.AppendByte(b,0, b.Length);
 			}
+			if(iLast >= 0) {
 			object[] sLast = Rows[iLast];
 			s = "";
 			foreach(object sss in sLast) {
@@ -450,7 +453,10 @@ namespace Calnodex
 			s = s.TrimEnd(Sep);
 			b = Encoding.UTF8.GetBytes(s);
 			f.AppendByte(b,0, b.Length);
+			}
+			} finally {
 			f.Close();
+			}
 		}
 	}
 }
