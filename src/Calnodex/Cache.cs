@@ -873,11 +873,11 @@ namespace Calnodex
                 int start = StartAt[index];
                 br.BaseStream.Seek(start, System.IO.SeekOrigin.Begin);
                 string content = "";
-                char ch = br.ReadChar();
+                char ch = start < fileLength ? br.ReadChar() : '\n';
                 while (start < fileLength&&ch!='\r'&&ch!='\n') 
                 {
                     content +=ch;
-                    ch = br.ReadChar();
+                    ch = ++start < fileLength ? br.ReadChar() : '\n';
                 }
                 return content;
             }
@@ -1069,7 +1069,7 @@ namespace Calnodex
                         sb.Append("\\\\");
                         break;
                     default:
-                        if (content[i] > 128 || content[i] < 14)
+                        if (content[i] > 127 || content[i] < 14)
                         {
                             sb.Append("\\u" + ((int)content[i]).ToString("X").PadLeft(4, '0'));
                         }
