@@ -14,6 +14,7 @@ namespace Calnodex.Tests
             Assert.Equal(18, Cal.Run("(2 + 3) * 4 - 10 / 4", o));
             Assert.Equal(3.5m, Cal.Run("7 / 2.0", o));
             Assert.Equal(1024, Cal.Run("2 ^ 10", o));
+            Assert.Equal(3.0, Convert.ToDouble(Cal.Run("9 ^ 0.5", o)));
             Assert.Equal("1099511627776", Cal.Run("2 ^ 40", o).ToString());
             Assert.Equal("24691357802469135780246", Cal.Run("12345678901234567890123 * 2", o).ToString());
             Assert.IsType<BigInteger>(Cal.Run("12345678901234567890123 * 2", o));
@@ -137,6 +138,11 @@ namespace Calnodex.Tests
                 Assert.Equal(1, p.GetValue("x"));
                 Assert.Equal(2, p.GetValue("y"));
                 Assert.Null(o.GetValue("x"));
+                // Siblings at one depth share their parent.
+                Cal.Run("top:\n| a: x = 1\n| b: y = 2\n|| c: z = 3\n|| d: w = 4", o);
+                Obj b = F.CurrentIO.Data.Key["top"].Childs.Key["b"];
+                Assert.Equal(2, b.GetValue("y"));
+                Assert.Equal(4, b.Childs.Key["d"].GetValue("w"));
                 Cal.Run("q = this\nq::", o);
                 Assert.Same(o, F.CurrentParent);
                 Assert.Same(o, F.CurrentObj);

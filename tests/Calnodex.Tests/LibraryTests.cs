@@ -153,6 +153,7 @@ namespace Calnodex.Tests
             Assert.Equal("third", a.Get(-1));
             Assert.True(a.Update(1, "hi"));
             Assert.False(a.Update(2, "much longer text"));
+            Assert.True(a.Update(-1, "t"));
             Assert.True(a.ClearAt(2));
 
             AData b = new AData("notes.dat");
@@ -163,6 +164,7 @@ namespace Calnodex.Tests
             Assert.StartsWith("Hà Nội\nline2\r\nhi ", b.GetAll());
             b.ClearAll();
             Assert.Equal("", b.GetAll());
+            Assert.Equal("", b.Get(0));
         }
 
         // Job 3: BlockMeta reads fields of a binary file in the order its description lists them.

@@ -36,6 +36,8 @@ namespace Calnodex.Tests
                 Assert.Equal(15, root.GetValue("c"));
                 Assert.Equal(10, root.GetValue("d"));
                 Assert.Equal(8, root.GetValue("e"));
+                Do("a=(1)<2", root);
+                Assert.Equal(true, root.GetValue("a"));
             }
             finally
             {

@@ -351,11 +351,34 @@ namespace Calnodex.Tests
                 string live = ReadQuiet(s, 1000);
                 Assert.Contains("video/webm", live);
                 Assert.Contains(Encoding.GetEncoding(28591).GetString(webm, 0, 12), live);
+                // The cluster's one-byte timecode goes out as the viewer's own, 0.
+                Assert.Contains(Encoding.GetEncoding(28591).GetString(webm, 24, 8), live, StringComparison.Ordinal);
             }
             string saved = WebTests.Call(web, "POST", "func/SaveStream", "save=yes", web.Key).Body;
             byte[] file = File.ReadAllBytes(Path.Combine(web.Root, saved.Substring(5)));
             Assert.Equal(0x1A, file[0]);
             Assert.Equal("", WebTests.Call(web, "GET", "func/Webms", null, null).Body);
+        }
+
+        // Chunks from Chrome after the first start with a block; one that holds a new cluster is
+        // split there.
+        [Fact]
+        public void LiveWebmChromeChunksSplitAtClusters()
+        {
+            byte[] head = { 0x1A, 0x45, 0xDF, 0xA3, 0x87, 0x42, 0x82, 0x84, 0x77, 0x65, 0x62, 0x6D,
+                0x18, 0x53, 0x80, 0x67, 0x01, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+            byte[] cluster = { 0x1F, 0x43, 0xB6, 0x75, 0x01, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xE7, 0x81, 0x00 };
+            byte[] block = new byte[42];
+            new byte[] { 0xA3, 0xA8, 0x81, 0x00, 0x00, 0x80 }.CopyTo(block, 0);
+            byte[] end = { 13, 10 };
+            Calnodex.Net.StreamWebm s = new Calnodex.Net.StreamWebm();
+            Webmo r = new Webmo { Headers = new[] { "User-Agent: Mozilla/5.0 Chrome/120" } };
+            s.Push(null, r, Bytes.AddBytes(Bytes.AddBytes(head, cluster), Bytes.AddBytes(block, end)));
+            Assert.Equal(2, s.Count);
+            s.Push(null, r, Bytes.AddBytes(Bytes.AddBytes(block, block), end));
+            Assert.Equal(3, s.Count);
+            s.Push(null, r, Bytes.AddBytes(Bytes.AddBytes(block, cluster), Bytes.AddBytes(block, end)));
+            Assert.Equal(5, s.Count);
         }
 
         // Job 4: a chunked push from ffmpeg (User-Agent Lavf) goes to <key>.avi and to readers of
