@@ -265,7 +265,7 @@ namespace Calnodex
                 F.UserIO.ReLoad();
             }
             Objs Datas = F.UserIO.Data;
-            if (!Datas.ContainValue("username", key))
+            if (!Datas.ContainValue("username", key) && !Datas.Key.ContainsKey(key))
             {
                 F.UserIO.OpenAndWrite();
                 F.UserIO.AutoSave=true;
