@@ -19,11 +19,11 @@ namespace Calnodex
         {
             add
             {
-                hc += new SenderHandle(value);
+                hc += value;
             }
             remove
             {
-                hc -= new SenderHandle(value);
+                hc -= value;
             }
         }
 
