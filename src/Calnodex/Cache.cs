@@ -625,6 +625,7 @@ namespace Calnodex
             Url = url;
             Uri uri = new Uri(url);
             this.Path = path;
+            ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificate;
             ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             webClient = new WebClient();
@@ -657,7 +658,7 @@ namespace Calnodex
                 if (File.Exists(file))
                 {
                     Cache.Images.Remove(Path);
-                    Cache.Images.Add(Path, Image.FromFile(file));
+                    Cache.Images.Add(Path, Image.FromStream(new MemoryStream(e.Result)));
                     if(CalBack!=null)
                     CalBack(this, null);
                     F.F11.Refresh();
