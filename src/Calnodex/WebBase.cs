@@ -276,10 +276,6 @@ namespace Calnodex
             }
             Webmo wm = new Webmo();
             wm.Method=method;
-            if (url.Contains("%"))
-            {
-                url = System.Uri.UnescapeDataString(url);
-            }
             wm.Url=url;
             wm.Headers = headers;
             if (method == "POST" || method == "PUT" || method == "INSERT")
@@ -312,6 +308,10 @@ namespace Calnodex
                     wm.Url = url.Substring(0,i);
                 }
                 wm.Data = data;
+            }
+            if (wm.Url.Contains("%"))
+            {
+                wm.Url = System.Uri.UnescapeDataString(wm.Url);
             }
             if (!sender.IsWebSocket)
             {
@@ -706,7 +706,7 @@ namespace Calnodex
                         {
                             name = name.Substring(1, name.Length - 2);
                         }
-                        mm.Post.Add(name, System.Text.Encoding.ASCII.GetString(content));
+                        mm.Post.Add(name, System.Text.Encoding.UTF8.GetString(content));
                     }
                 }
                 return;
@@ -3539,7 +3539,7 @@ namespace Calnodex
         }
         public void FireWebSocket(ConThread sender, string from, string to, string action, string content)
         {
-            FireWebSocket(sender, from,to, "{\"action\":\"" + action + "\",\"content\":\"" + content + "\"}");
+            FireWebSocket(sender, from,to, "{\"action\":\"" + action + "\",\"content\":" + Calnodex.Data.JSONString.Quote(content) + "}");
         }
         public void FireWebSocket(ConThread sender, string from, string to, string content)
         {
@@ -3714,7 +3714,7 @@ namespace Calnodex
             io.AppendByte(cs, 0, cs.Length);
             io.Close();
             io.ReadAllByte();
-            FireWebSocket(null,from, to, "{\"action\":\"chat\",\"content\":\"" + content + "\",\"from\":\"" + from + "\"}");
+            FireWebSocket(null,from, to, "{\"action\":\"chat\",\"content\":" + Calnodex.Data.JSONString.Quote(content) + ",\"from\":\"" + from + "\"}");
         }
         private void HandleOPTIONS(ConThread sender, Webmo request)
         {
