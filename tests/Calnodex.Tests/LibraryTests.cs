@@ -63,6 +63,8 @@ namespace Calnodex.Tests
             t.AddValue("bàn  phím", "keyboard");
             Assert.Equal("bàn phím : keyboard", t.Tran("ban phim"));
             Assert.Equal("404", t.Tran("khong co"));
+            t.AddValue("bàn", "desk");
+            Assert.Equal("bạn : friend\r\nbàn : desk", t.Tran("ban"));
         }
 
         // Job 2: between two known keys the answer mixes both by distance, in the last interval

@@ -304,6 +304,9 @@ namespace Calnodex.Tests
                     File.WriteAllText(Path.Combine(web.Root, "Resource", n + ".html"), "{void#" + n + "}");
                 }
                 WebTests.Call(web, "POST", "app/HandleRegister.html", "username=dan&password=d1", null);
+                // A second address with the same name before '@' would take the same ID.
+                WebTests.Call(web, "POST", "app/HandleRegister.html", "username=fay%40x.com&password=f1", null);
+                Assert.Contains("'/register'", WebTests.Call(web, "POST", "app/HandleRegister.html", "username=fay%40y.com&password=f2", null).Body);
                 string page = WebTests.Call(web, "POST", "app/HandleLogin.html", "username=dan&password=d1", null).Body;
                 Assert.Contains("<script>setCookie('session','", page);
                 string k = page.Substring(page.IndexOf("session','") + 10);
@@ -533,6 +536,7 @@ namespace Calnodex.Tests
                 using (WebClient w = new WebClient())
                 {
                     Assert.Equal("GET x/y.txt 1", w.DownloadString("http://127.0.0.1:" + port + "/x/y.txt?q=1"));
+                    Assert.Equal("GET a b.txt x&y", w.DownloadString("http://127.0.0.1:" + port + "/a%20b.txt?q=x%26y"));
                     w.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                     Assert.Equal("POST f 2", w.UploadString("http://127.0.0.1:" + port + "/f?q=", "a=2"));
                 }
