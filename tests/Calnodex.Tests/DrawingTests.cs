@@ -54,6 +54,9 @@ namespace Calnodex.Tests
             corner.Anchor = "right,bottom";
             DrawObj bar = new DrawObj(10, 80, 100, 10, Color.Green);
             bar.Anchor = "width";
+            DrawObj grand = new DrawObj(0, 0, 20, 10, Color.Green);
+            grand.Anchor = "width";
+            bar.Add(grand);
             DrawObj round = new DrawObj(10, 10, 60, 60, Color.Blue);
             round.SetRound(20);
             DrawTextObj text = new DrawTextObj(80, 10, "Hi", Color.Black, 14);
@@ -71,6 +74,7 @@ namespace Calnodex.Tests
             Assert.Equal(250, corner.X);
             Assert.Equal(110, corner.Y);
             Assert.Equal(200, bar.Width);
+            Assert.Equal(120, grand.Width);
 
             Bitmap bmp = new Bitmap(300, 150);
             using (Graphics g = Graphics.FromImage(bmp))
@@ -116,6 +120,14 @@ namespace Calnodex.Tests
             Assert.Same(ca, track.Parent);
             DrawImageObj arrow = (DrawImageObj)DrawOn.HitObj(ca, 3, 74);
             Assert.Equal(12, arrow.img.Width);
+            // With both bars the body scrolls clear of them.
+            ca = new DrawContainerObj(0, 0, 100, 80, Color.Yellow);
+            ca.Body.Add(new DrawObj(0, 0, 300, 200, Color.Green));
+            ca.Body.X = -1000;
+            ca.Body.Y = -1000;
+            ca.Validate();
+            Assert.Equal(-212, ca.Body.X);
+            Assert.Equal(-132, ca.Body.Y);
         }
 
         // Job 1: DrawDemo's scene with its web images at an address where nothing answers: the
@@ -206,6 +218,11 @@ namespace Calnodex.Tests
             root.UpdateLoc();
             Assert.Equal(30, box.X);
             Assert.Equal(110, tri.X);
+            // A word wider than the line and without a space is kept whole.
+            DD.Draw d = new DD.Draw();
+            d.Rect = new RectangleF(0, 0, 20, 100);
+            Assert.Equal("abcdefgh", d.WrapText("abcdefgh"));
+            Assert.Empty(d.WrapTextIndex("abcdefgh"));
 
             Bitmap bmp = new Bitmap(220, 110);
             using (Graphics g = Graphics.FromImage(bmp))
