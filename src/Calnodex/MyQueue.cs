@@ -38,19 +38,19 @@ namespace Calnodex
             Object o1 = F.Current;
             for (int x = 0; x < mm.Length; x++)
             {
-                char 首ch = mm[x];
-                switch (首ch)
+                char ch = mm[x];
+                switch (ch)
                 {
                     case '\n':
                     case '\r':
                         if (buf.Length > 0)
                         {
                             String rr = buf.ToString();
-                            int 首xi = rr.IndexOf(':');
-                            if (首xi > 0)
+                            int colon = rr.IndexOf(':');
+                            if (colon > 0)
                             {
-                                String name = rr.Substring(0, 首xi);
-                                String value = rr.Substring(首xi + 1);
+                                String name = rr.Substring(0, colon);
+                                String value = rr.Substring(colon + 1);
                                 Obj op = new Obj(name);
                                 F.Current = op;
                                 Cal.Run(value);
@@ -60,7 +60,7 @@ namespace Calnodex
                         }
                         break;
                     default:
-                        buf.Append(首ch);
+                        buf.Append(ch);
                         break;
 
                 }

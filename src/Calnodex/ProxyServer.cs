@@ -81,24 +81,24 @@ namespace Calnodex
             String[] lin1 = lin.Split(' ');
             String cmd = lin1[0];
             String url = lin1[1];
-            int 端xi = url.IndexOf("://");
-            if (端xi > 0)
-                url = url.Substring(端xi + 3);
+            int index = url.IndexOf("://");
+            if (index > 0)
+                url = url.Substring(index + 3);
             if (url.StartsWith("/"))
                 url = url.Substring(1);
             String url1 = url;
 
-            端xi = url.IndexOf('/');
-            if (端xi > 0)
+            index = url.IndexOf('/');
+            if (index > 0)
                 url1 = url.Substring(0, url.IndexOf('/'));
 
             string hostName = "";
             int Port = 80;
-            端xi = url1.IndexOf(':');
-            if (端xi > 0)
+            index = url1.IndexOf(':');
+            if (index > 0)
             {
-                Port = int.Parse(url1.Substring(端xi + 1));
-                url1 = url1.Substring(0, 端xi);
+                Port = int.Parse(url1.Substring(index + 1));
+                url1 = url1.Substring(0, index);
             }
 
             hostName = F.HostNameToIp(url1);
