@@ -96,7 +96,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 1: a system alias and a WAV file go to the sound device (here a file) and stop; a
+        // A system alias and a WAV file go to the sound device (here a file) and stop; a
         // missing file is an error.
         [Fact]
         public void PlaySoundPlaysAliasAndFileAndFailsOnMissingFile()
@@ -174,7 +174,7 @@ namespace Calnodex.Tests
             return AudioRecord.Content;
         }
 
-        // Job 2: speech from the microphone becomes a WAV with the right header and samples, a
+        // Speech from the microphone becomes a WAV with the right header and samples, a
         // FLAC of the same samples goes to the recognizer, and OnText gets its transcript.
         [Fact]
         public void RecordWritesWavAndFlacAndRaisesOnText()
@@ -222,7 +222,7 @@ namespace Calnodex.Tests
             Assert.Equal(BitConverter.ToString(wav, 44), BitConverter.ToString(back, back.Length - dataBytes));
         }
 
-        // Job 2, without an OnText handler: the transcript goes to the window as a "voice" event,
+        // Without an OnText handler, the transcript goes to the window as a "voice" event,
         // which runs the current control's onvoice script.
         [Fact]
         public void RecordWithoutHandlerSendsVoiceEventToWindow()
@@ -252,7 +252,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 3: a stored question answers by its record (with a script piece run), arithmetic by
+        // A stored question answers by its record (with a script piece run), arithmetic by
         // Cal, and "hỏi"/"trả lời" store a new record; each answer is spoken into Cache.Res.
         [Fact]
         public void VoiceCommandAnswersFromRecordsAndCalAndSpeaks()
@@ -299,7 +299,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 4: TestVoice uploads the file chunked to the recognizer setting and prints the
+        // TestVoice uploads the file chunked to the recognizer setting and prints the
         // gzip reply.
         [Fact]
         public void TestVoiceUploadsFileAndPrintsReply()
@@ -337,7 +337,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 5: the camera's frames, as YUY2, a raw DIB or a JPEG, come out as the image it shows,
+        // The camera's frames, as YUY2, a raw DIB or a JPEG, come out as the image it shows,
         // through RecievedFrame and Cache.Images["webcam"], until Stop.
         [Theory]
         [InlineData("yuy2", 3)]
@@ -392,7 +392,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 6: the screen recorder writes the screen's changes, and Open, Scan, Next and Play
+        // The screen recorder writes the screen's changes, and Open, Scan, Next and Play
         // give them back in order.
         [Fact]
         public void ScreenRecoderRecordsChangesAndPlaysThemBack()
@@ -450,7 +450,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 7: the MP3 pieces: the frame CRC (x^16+x^15+x^2+1, start 0xFFFF, MSB first) of
+        // The MP3 pieces: the frame CRC (x^16+x^15+x^2+1, start 0xFFFF, MSB first) of
         // "123456789" is 0xAEE7, and the decoder error codes follow the decoder base.
         [Fact]
         public void Mp3CrcAndErrorCodes()

@@ -44,7 +44,7 @@ namespace Calnodex.Tests
             return false;
         }
 
-        // Job 1: a shape tree follows its parent's size through anchors, is drawn by DrawOn with
+        // A shape tree follows its parent's size through anchors, is drawn by DrawOn with
         // each child offset by its parent, clipped to rounded paths, and hit tested deepest first.
         [Fact]
         public void ShapeTreeAnchorsDrawsAndHitTests()
@@ -95,7 +95,7 @@ namespace Calnodex.Tests
             Assert.Null(DrawOn.HitObj(root, 400, 5));
         }
 
-        // Job 1: the scrolling container grows its body over the children, clamps the scroll
+        // The scrolling container grows its body over the children, clamps the scroll
         // offset, shows the bar with its arrow images only on the axis that overflows.
         [Fact]
         public void ContainerClampsScrollAndShowsOneBar()
@@ -130,7 +130,7 @@ namespace Calnodex.Tests
             Assert.Equal(-132, ca.Body.Y);
         }
 
-        // Job 1: DrawDemo's scene with its web images at an address where nothing answers: the
+        // DrawDemo's scene with its web images at an address where nothing answers: the
         // images stay blank, the rest is drawn, and the pointer finds the object under it.
         [Fact]
         public void DrawDemoDrawsSceneWithBlankImages()
@@ -161,7 +161,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 1: an image shape with a web address gets a blank image at once; Cache fetches the
+        // An image shape with a web address gets a blank image at once; Cache fetches the
         // image from this machine into its Temp folder, and the next shape of that address shows it.
         [Fact]
         public void WebImageComesThroughCacheForLaterShapes()
@@ -199,7 +199,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 2: SvgObj elements set up by script through F1.Block1/F1.Solve1, laid out by
+        // SvgObj elements set up by script through F1.Block1/F1.Solve1, laid out by
         // Location relative to the parent, drawn by DD.Draw and found by id, name and point.
         [Fact]
         public void SvgObjParsedLaidOutDrawnAndFound()
@@ -245,7 +245,7 @@ namespace Calnodex.Tests
             Assert.Same(root, root.GetByXY(15, 90));
         }
 
-        // Job 3: GDraw keeps line starts, draws the visible lines with the selection behind them,
+        // GDraw keeps line starts, draws the visible lines with the selection behind them,
         // puts the caret after the Start character and maps a point back to that index; a
         // GDrawHandle takes over the drawing of each line.
         [Fact]
@@ -289,7 +289,7 @@ namespace Calnodex.Tests
             Assert.Equal("aaa bbb \nccc", gd.BreakWrap("aaa bbb ccc", wrap, "\n"));
         }
 
-        // Job 4: the document's text metrics and the code colours of a text box.
+        // The document's text metrics and the code colours of a text box.
         [Fact]
         public void DrawExMeasuresAndColoursCode()
         {
@@ -316,7 +316,7 @@ namespace Calnodex.Tests
             Assert.Equal(5, colours[code.IndexOf("note")]);
         }
 
-        // Job 5: a colour code becomes a t×t bitmap; gradients keep every row aligned whatever
+        // A colour code becomes a t×t bitmap; gradients keep every row aligned whatever
         // the stride of the bitmap.
         [Fact]
         public void BlockColorDecodesCodesIntoBitmaps()
@@ -344,7 +344,7 @@ namespace Calnodex.Tests
             Assert.False(a.IsSame(new ColorElement(100, 100, 105), 4));
         }
 
-        // Job 6: chart figures grouped by key, scaled, sorted, summed per month and labelled.
+        // Chart figures grouped by key, scaled, sorted, summed per month and labelled.
         [Fact]
         public void ChartsGroupScaleSortAndFormat()
         {
@@ -410,7 +410,7 @@ namespace Calnodex.Tests
             Assert.Equal(new List<string> { "d", "c", "b", "a" }, s.Revert().Point);
         }
 
-        // Job 7: gray and skin filters, and the colour masks with their set operations and
+        // Gray and skin filters, and the colour masks with their set operations and
         // rectangles, over a 24-bit bitmap whose rows are padded.
         [Fact]
         public void ImageFiltersAndMasks()
@@ -464,7 +464,7 @@ namespace Calnodex.Tests
             Assert.Equal(new[] { false, false, false, false, true, false }, blue.Mark);
         }
 
-        // Job 7: YUY2 camera data to a 32-bit bitmap and to PNG bytes.
+        // YUY2 camera data to a 32-bit bitmap and to PNG bytes.
         [Fact]
         public void YuvDecodesToBitmapAndPng()
         {
@@ -482,7 +482,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 8: Paragraph cuts text at tabs and line ends into spans; the text run of the
+        // Paragraph cuts text at tabs and line ends into spans; the text run of the
         // document keeps its lines as DrText records with the same Start and Length.
         [Fact]
         public void ParagraphAndDrTextSpans()

@@ -36,7 +36,7 @@ namespace Calnodex.Tests
             try { Directory.Delete(dir, true); } catch { }
         }
 
-        // Job 1: the shipped envn.txt answers exact (spaces and case ignored), prefix and
+        // The shipped envn.txt answers exact (spaces and case ignored), prefix and
         // substring lookups; a miss is "404".
         [Fact]
         public void TranlateLooksUpShippedEnglishWordList()
@@ -50,7 +50,7 @@ namespace Calnodex.Tests
             Assert.Equal("404", t.TranStar("zz"));
         }
 
-        // Job 1: vnen.txt; input without accents lists every accented entry it can stand for, an
+        // Vnen.txt; input without accents lists every accented entry it can stand for, an
         // accented input gives its own meaning, and AddValue joins both tables.
         [Fact]
         public void TranlateVnEnFindsAccentedWordsFromPlainInput()
@@ -67,7 +67,7 @@ namespace Calnodex.Tests
             Assert.Equal("bạn : friend\r\nbàn : desk", t.Tran("ban"));
         }
 
-        // Job 2: between two known keys the answer mixes both by distance, in the last interval
+        // Between two known keys the answer mixes both by distance, in the last interval
         // too; outside the keys the nearest key answers alone.
         [Fact]
         public void DecisionLinearInterpolatesBetweenKeys()
@@ -85,7 +85,7 @@ namespace Calnodex.Tests
             Assert.Equal("cold 100%;", d.Detect(-5m));
         }
 
-        // Job 2: exact key, unknown key (the last key answers) and keys containing the text,
+        // Exact key, unknown key (the last key answers) and keys containing the text,
         // weighted by how often each occurred.
         [Fact]
         public void DecisionSampleCountsOutcomes()
@@ -108,7 +108,7 @@ namespace Calnodex.Tests
             return file;
         }
 
-        // Job 3: Csv reads a small file once (not twice) with a BOM-free first column, filters
+        // Csv reads a small file once (not twice) with a BOM-free first column, filters
         // rows, sums a column and exports what it holds.
         [Fact]
         public void CsvLoadsQueriesSumsAndExports()
@@ -140,7 +140,7 @@ namespace Calnodex.Tests
             Assert.Equal("name,city,amount\napple,Hue,1.5\nplum,Hue,4", File.ReadAllText(Path.Combine(dir, "hue.csv")));
         }
 
-        // Job 3: AData keeps one escaped line per record: add, read back (accents and line breaks
+        // AData keeps one escaped line per record: add, read back (accents and line breaks
         // survive), update in place only when it fits, blank a record, and reopen.
         [Fact]
         public void ADataAddsUpdatesClearsAndReopens()
@@ -169,7 +169,7 @@ namespace Calnodex.Tests
             Assert.Equal("", b.Get(0));
         }
 
-        // Job 3: BlockMeta reads fields of a binary file in the order its description lists them.
+        // BlockMeta reads fields of a binary file in the order its description lists them.
         [Fact]
         public void BlockMetaReadsFieldsFromAStream()
         {
@@ -184,7 +184,7 @@ namespace Calnodex.Tests
             "<div class='menu' id='m'><span>Home</span><span>News</span></div>" +
             "<div class='body' id='b'><span>Story <b>one</b></span></div>";
 
-        // Job 4: HtmlA queries elements whose attributes pass a condition run through Cal, and
+        // HtmlA queries elements whose attributes pass a condition run through Cal, and
         // descends with "," into the kept elements.
         [Fact]
         public void HtmlAQueriesElementsWithConditions()
@@ -199,7 +199,7 @@ namespace Calnodex.Tests
             Assert.Equal(new List<string> { "<div class='menu' id='m'><span>Home</span><span>News</span></div>" }, HtmlA.Query(Page, "div", "id=='m'"));
         }
 
-        // Job 4: table text: a th header spread over two rows by rowspan/colspan, then the data
+        // Table text: a th header spread over two rows by rowspan/colspan, then the data
         // rows under those names.
         [Fact]
         public void HtmlAReadsTableRowsUnderTheirHeaders()
@@ -232,7 +232,7 @@ namespace Calnodex.Tests
             return n;
         }
 
-        // Job 4: a parsed table tree (TagNode): rows found under tbody, a two-row header, right
+        // A parsed table tree (TagNode): rows found under tbody, a two-row header, right
         // aligned cells as numbers and a picture cell giving its src.
         [Fact]
         public void HtmlAReadsParsedTableTree()
@@ -256,7 +256,7 @@ namespace Calnodex.Tests
             Assert.Equal("x", rows[1].GetValue("Price VND"));
         }
 
-        // Job 4: XmlNode parses markup into a tree of offsets: children in order, an empty
+        // XmlNode parses markup into a tree of offsets: children in order, an empty
         // element, a self-closing tag, and text after the last child (not a child itself).
         [Fact]
         public void XmlNodeParsesMarkupIntoATree()
@@ -282,7 +282,7 @@ namespace Calnodex.Tests
             public string Code { get { return "P1"; } }
         }
 
-        // Job 5: binds read and commit values to an Obj field, a .NET property, a list item and
+        // Binds read and commit values to an Obj field, a .NET property, a list item and
         // a field of a list item; Commit types the text like the last value.
         [Fact]
         public void BindsReadAndCommitValues()
@@ -319,7 +319,7 @@ namespace Calnodex.Tests
             Assert.Equal("b", ((List<object>)list.Target)[0]);
         }
 
-        // Job 5: MouseAreaEvents hands on the wrapped mouse event.
+        // MouseAreaEvents hands on the wrapped mouse event.
         [Fact]
         public void MouseAreaEventsWrapsMouseEvent()
         {
@@ -330,7 +330,7 @@ namespace Calnodex.Tests
             Assert.Equal(120, e.Delta);
         }
 
-        // Job 6: ListDicCube sorts the fields of a record set into text, number and date fields
+        // ListDicCube sorts the fields of a record set into text, number and date fields
         // and keeps each field's distinct values.
         [Fact]
         public void ListDicCubeTypesFields()
@@ -355,7 +355,7 @@ namespace Calnodex.Tests
             Assert.Equal("number", cube.Types["qty"]);
         }
 
-        // Job 6: ObjTrack: a Changing subscriber can veto a write; Changed hears stored writes.
+        // ObjTrack: a Changing subscriber can veto a write; Changed hears stored writes.
         [Fact]
         public void ObjTrackVetoesAndReportsChanges()
         {
@@ -371,7 +371,7 @@ namespace Calnodex.Tests
             Assert.Equal(new List<string> { "a=1", "b=3" }, changed);
         }
 
-        // Job 6: ObjTrackCount counts uses per value in a data file that survives reopening.
+        // ObjTrackCount counts uses per value in a data file that survives reopening.
         [Fact]
         public void ObjTrackCountKeepsUseCountsInDataFile()
         {
@@ -399,7 +399,7 @@ namespace Calnodex.Tests
             Cache.CloseFile(file);
         }
 
-        // Job 6: F3 reads display properties with defaults; FCurrent.Load fills its lists and
+        // F3 reads display properties with defaults; FCurrent.Load fills its lists and
         // finds the shipped word lists.
         [Fact]
         public void F3AndFCurrentReadSettings()
@@ -431,7 +431,7 @@ namespace Calnodex.Tests
             Small
         }
 
-        // Job 6: EnumUtil gives and parses an enum's description, falling back to its name.
+        // EnumUtil gives and parses an enum's description, falling back to its name.
         [Fact]
         public void EnumUtilUsesDescriptions()
         {
@@ -444,7 +444,7 @@ namespace Calnodex.Tests
             Assert.Equal(Size.Small, parse.Invoke(null, new object[] { typeof(Size), "Small", false }));
         }
 
-        // Job 6: Mane walks a cursor over Objs, string[] and object[], and duplicates and deletes
+        // Mane walks a cursor over Objs, string[] and object[], and duplicates and deletes
         // records of an Objs.
         [Fact]
         public void ManeMovesOverLists()
@@ -479,7 +479,7 @@ namespace Calnodex.Tests
             Assert.Null(k.ID("1"));
         }
 
-        // Job 7: validators accept their kinds (and null where named so).
+        // Validators accept their kinds (and null where named so).
         [Fact]
         public void ValidatorsCheckValueKinds()
         {
@@ -491,7 +491,7 @@ namespace Calnodex.Tests
             Assert.Equal("is not Number or Null", v[3].ToString());
         }
 
-        // Job 7: ChangePercent shows a change with its percent, or nothing when unchanged.
+        // ChangePercent shows a change with its percent, or nothing when unchanged.
         [Fact]
         public void ChangePercentShowsChange()
         {
@@ -503,7 +503,7 @@ namespace Calnodex.Tests
             Assert.Equal((-3.5m).ToString() + "(" + (12.35m).ToString("#.00") + "%)", c.ToString());
         }
 
-        // Job 7: the checksums give their standard check values.
+        // The checksums give their standard check values.
         [Fact]
         public void ChecksumsGiveStandardValues()
         {
@@ -533,7 +533,7 @@ namespace Calnodex.Tests
             return (b << 16) | a;
         }
 
-        // Job 7: the QR exceptions are argument errors carrying their message.
+        // The QR exceptions are argument errors carrying their message.
         [Fact]
         public void QRExceptionsCarryMessage()
         {

@@ -87,7 +87,7 @@ namespace Calnodex.Tests
             return ids;
         }
 
-        // Job 1: the setters write the keys the server reads; the Connection setter parses them back.
+        // The setters write the keys the server reads; the Connection setter parses them back.
         [Fact]
         public void SettersBuildConnectionStringThatLogsIn()
         {
@@ -111,7 +111,7 @@ namespace Calnodex.Tests
             Assert.Equal("Server=x;User=u;Password=p=q;Trusted_Connection=Yes;", back.ToString());
         }
 
-        // Job 1: Setup runs CF.Path\sqlserver.conf as a script on the client; without it, the default.
+        // Setup runs CF.Path\sqlserver.conf as a script on the client; without it, the default.
         [Fact]
         public void SetupReadsSqlserverConfOrFallsBack()
         {
@@ -140,7 +140,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 2: tables, views, row counts and the client-side contains filter.
+        // Tables, views, row counts and the client-side contains filter.
         [Fact]
         public void BrowseTablesViewsAndRows()
         {
@@ -162,7 +162,7 @@ namespace Calnodex.Tests
             Assert.Null(all[2].GetValue("City"));
         }
 
-        // Job 2: column details through the OUTER APPLY query, and AllPK's PK% constraint match.
+        // Column details through the OUTER APPLY query, and AllPK's PK% constraint match.
         [Fact]
         public void ColumnsAndPrimaryKeys()
         {
@@ -182,7 +182,7 @@ namespace Calnodex.Tests
             Assert.Equal(new List<string> { "OrderNo", "Line" }, pk.ConvertAll(o => (string)o.GetValue("Name")));
         }
 
-        // Job 3: AutoData's tree: databases, their base tables (not views), rows named by their keys.
+        // AutoData's tree: databases, their base tables (not views), rows named by their keys.
         [Fact]
         public void AutoDataBuildsDatabaseTableRowTree()
         {
@@ -202,7 +202,7 @@ namespace Calnodex.Tests
             Assert.Same(shop.Childs[1], lines[0].Parent);
         }
 
-        // Job 4: each @name in a caller's query takes the script value of that name as a parameter.
+        // Each @name in a caller's query takes the script value of that name as a parameter.
         [Fact]
         public void QueryBindsScriptValuesAsParameters()
         {

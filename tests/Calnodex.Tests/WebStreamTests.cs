@@ -78,7 +78,7 @@ namespace Calnodex.Tests
             return all;
         }
 
-        // Job 1: a multipart upload lands in the url's folder under the server's root; mode=stream
+        // A multipart upload lands in the url's folder under the server's root; mode=stream
         // prefixes the user's name.
         [Fact]
         public void MultipartUploadAndStream()
@@ -96,7 +96,7 @@ namespace Calnodex.Tests
             Assert.Equal("whole", File.ReadAllText(Path.Combine(web.Root, "sub", "w.txt")));
         }
 
-        // Issue 19 case 1: a file whose closing boundary straddles the first 4096-byte read, or whose
+        // A file whose closing boundary straddles the first 4096-byte read, or whose
         // CRLF before it ends that read or is split by it, arrives byte for byte, by mode=upload and
         // by WebFunc.Upload.
         [Fact]
@@ -120,7 +120,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Issue 24: a field whose value or closing boundary the first 4096-byte read ends inside
+        // A field whose value or closing boundary the first 4096-byte read ends inside
         // arrives whole, and the parse goes on to the mode and path fields after it.
         [Fact]
         public void FieldAcrossReadsArrivesWhole()
@@ -134,7 +134,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 1: WebFunc's SaveFile and AppendFile on an existing file, PostImage from a data URL.
+        // WebFunc's SaveFile and AppendFile on an existing file, PostImage from a data URL.
         [Fact]
         public void SaveAppendAndPostImage()
         {
@@ -213,7 +213,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 2: the handshake, #session=, echo, relay to a user, a room and the channel, ping and
+        // The handshake, #session=, echo, relay to a user, a room and the channel, ping and
         // close; the login made by #session= holds over the frames after it.
         [Fact]
         public void WebSocketSessionRelayPingClose()
@@ -249,7 +249,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Issue 19 case 2: frames that arrive in one read are each handled (echoed); a partial one
+        // Frames that arrive in one read are each handled (echoed); a partial one
         // waits for the rest in the next read.
         [Fact]
         public void WebSocketFramesInOneRead()
@@ -270,7 +270,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 3: /handle/HandleEvent: a POST fire reaches a waiting long-poll and the queue;
+        // /handle/HandleEvent: a POST fire reaches a waiting long-poll and the queue;
         // url=chat appends to the chat file; no session gets "logout".
         [Fact]
         public void EventLongPollFireAndChat()
@@ -289,7 +289,7 @@ namespace Calnodex.Tests
             Assert.EndsWith("ann:yo\r\n", File.ReadAllText(Path.Combine(web.Root, "Chat", "ann-bob.txt")));
         }
 
-        // Job 3: the AppHandle layer through template tags: a login into the Session pool, a fire
+        // The AppHandle layer through template tags: a login into the Session pool, a fire
         // and the event log read from track -1, a chat session, Listen and Chat, and the jsrun page.
         [Fact]
         public void AppHandleLoginFireEventChat()
@@ -316,7 +316,7 @@ namespace Calnodex.Tests
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/HandleFire.html", "content=ping", k).Body);
                 Assert.StartsWith(":1\u001Eping\u001E", WebTests.Call(web, "GET", "app/HandleEvent.html?t=-1", null, k).Body);
                 Assert.StartsWith("OK", WebTests.Call(web, "POST", "app/SendChat.html", "username=dan&content=hey", k).Body);
-                // Issue 19 case 3: Listen and Chat join the key's shared Action, made by the first
+                // Listen and Chat join the key's shared Action, made by the first
                 // (a guest) and found by dan, so dan's update and chat reach both.
                 string g = WebTests.Call(web, "POST", "app/HandleLogin.html", "guest=1&username=eve", null).Body;
                 g = g.Substring(g.IndexOf("session','") + 10);
@@ -335,7 +335,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 4: a webm pushed in a multipart post is listed, served live as <user>.webm with the
+        // A webm pushed in a multipart post is listed, served live as <user>.webm with the
         // EBML header first, and saved into the root.
         [Fact]
         public void LiveWebmPushGetSave()
@@ -384,7 +384,7 @@ namespace Calnodex.Tests
             Assert.Equal(5, s.Count);
         }
 
-        // Job 4: a chunked push from ffmpeg (User-Agent Lavf) goes to <key>.avi and to readers of
+        // A chunked push from ffmpeg (User-Agent Lavf) goes to <key>.avi and to readers of
         // *.obs.avi as chunked data.
         [Fact]
         public void ObsChunkedPushAndRead()
@@ -414,7 +414,7 @@ namespace Calnodex.Tests
             Cache.ResPool.Clear();
         }
 
-        // Job 5: a second WebBase with a self-signed certificate shares the first's root and
+        // A second WebBase with a self-signed certificate shares the first's root and
         // sessions; its user.js names both ports.
         [Fact]
         public void HttpsServerSharesRootAndSessions()
@@ -441,7 +441,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Issue 19 case 4: "Calnodex.exe -web PORT SSLPORT CERT.pfx PASSWORD" starts the HTTPS server
+        // "Calnodex.exe -web PORT SSLPORT CERT.pfx PASSWORD" starts the HTTPS server
         // beside the plain one; it answers from the program's folder, the root they share.
         [Fact]
         public void WebStartTakesHttpsServer()
@@ -517,7 +517,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 6: the bare front end parses each request into a Webmo and raises OnReceive.
+        // The bare front end parses each request into a Webmo and raises OnReceive.
         [Fact]
         public void WebHandleRaisesOnReceive()
         {
@@ -547,7 +547,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 6: WebRoom keeps each user once, logs chat one line a message and holds the status.
+        // WebRoom keeps each user once, logs chat one line a message and holds the status.
         [Fact]
         public void WebRoomUsersChatStatus()
         {
@@ -566,7 +566,7 @@ namespace Calnodex.Tests
             Assert.Equal("away", room.Status);
         }
 
-        // Job 7: the client side: ConnectAndSend's reply through OnReceive, a UDP service's
+        // The client side: ConnectAndSend's reply through OnReceive, a UDP service's
         // datagram, HttpClient's POST, and the /http://... route fetching through HttpClient.
         [Fact]
         public void ClientSideConnectUdpHttpClientAndProxyRoute()

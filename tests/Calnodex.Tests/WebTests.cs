@@ -151,7 +151,7 @@ namespace Calnodex.Tests
             return Call(web, "GET", url, null, key);
         }
 
-        // Job 1: a file with its type, a byte range, raw and download; a routed name.
+        // A file with its type, a byte range, raw and download; a routed name.
         [Fact]
         public void FileRepliesWithTypeRangeRawAndDownload()
         {
@@ -184,7 +184,7 @@ namespace Calnodex.Tests
             Assert.Equal(416, Call(web, "GET", "a.txt", null, null, new int[] { 50, 60 }).Status);
         }
 
-        // Job 1: thumbnails, image filters on a png query, svg with a colour.
+        // Thumbnails, image filters on a png query, svg with a colour.
         [Fact]
         public void ImagesThumbFilterAndSvgColor()
         {
@@ -199,7 +199,7 @@ namespace Calnodex.Tests
             Assert.Contains("color=\"blue\"", Get("i.svg?color=blue").Body);
         }
 
-        // Job 2: index.html, listings, /func/Files and /func/Folders, and AppJSON's root check.
+        // Index.html, listings, /func/Files and /func/Folders, and AppJSON's root check.
         [Fact]
         public void FolderIndexListingsAndInsideRootCheck()
         {
@@ -215,7 +215,7 @@ namespace Calnodex.Tests
             Assert.True(File.Exists(Path.Combine(web.Root, "sub", "Note.txt")));
         }
 
-        // Job 3: functions by name, user.js, OPTIONS and PROPFIND; Handle and unknown names.
+        // Functions by name, user.js, OPTIONS and PROPFIND; Handle and unknown names.
         [Fact]
         public void FunctionsUserJsOptionsPropfind()
         {
@@ -236,7 +236,7 @@ namespace Calnodex.Tests
             Assert.Equal(404, Get("handle/Nope").Status);
         }
 
-        // Job 4: a template with an expression, view= on a data file, data-file modes, directives.
+        // A template with an expression, view= on a data file, data-file modes, directives.
         [Fact]
         public void TemplatesViewsModesAndDirectives()
         {
@@ -258,7 +258,7 @@ namespace Calnodex.Tests
             Assert.Equal("a.txt", Get("?ct=hello-content").Body);
         }
 
-        // Job 4: MyApp runs its own template pieces for a MySession; a role the session holds
+        // MyApp runs its own template pieces for a MySession; a role the session holds
         // lets the page through.
         [Fact]
         public void MyAppRunsPiecesWithRole()
@@ -283,7 +283,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Job 5: REST over a data file behind login: list, paging, one id, POST, PUT, DELETE.
+        // REST over a data file behind login: list, paging, one id, POST, PUT, DELETE.
         [Fact]
         public void RestOverDataFile()
         {
@@ -302,7 +302,7 @@ namespace Calnodex.Tests
             Assert.DoesNotContain("apple", all);
         }
 
-        // Job 6: accounts: a wrong password is refused, a changed password logs in.
+        // Accounts: a wrong password is refused, a changed password logs in.
         [Fact]
         public void AccountsLoginChangePasswordGuestLogout()
         {
@@ -324,7 +324,7 @@ namespace Calnodex.Tests
             Assert.Contains("/login", Get("handle/Logout", key).Body);
         }
 
-        // Job 7: file commands, refused for guests.
+        // File commands, refused for guests.
         [Fact]
         public void FileCommands()
         {
@@ -344,7 +344,7 @@ namespace Calnodex.Tests
             Assert.Contains("ann:do [DOING]", File.ReadAllText(Path.Combine(web.Root, "Task.txt")));
         }
 
-        // Issue 18.1: a user named by an e-mail address logs in without an exception in the page.
+        // A user named by an e-mail address logs in without an exception in the page.
         [Fact]
         public void EmailUserLogsInCleanly()
         {
@@ -354,7 +354,7 @@ namespace Calnodex.Tests
             Assert.StartsWith("<script>document.cookie=", page);
         }
 
-        // Issue 18.2: a note written with ?mode=note shows in the folder view's {get#Note}.
+        // A note written with ?mode=note shows in the folder view's {get#Note}.
         [Fact]
         public void FolderNoteIsReadBack()
         {
@@ -363,7 +363,7 @@ namespace Calnodex.Tests
             Assert.Contains("ann:buy milk", Get("sub?v=1").Body);
         }
 
-        // Issue 18.3: ?mode=m3u lists nothing beside the root.
+        // ?mode=m3u lists nothing beside the root.
         [Fact]
         public void M3uKeepsInsideRoot()
         {
@@ -375,7 +375,7 @@ namespace Calnodex.Tests
             Assert.DoesNotContain("o.mp3", list);
         }
 
-        // Issue 18.4: imagelist and soundlist give the files' addresses, also for a folder asked
+        // Imagelist and soundlist give the files' addresses, also for a folder asked
         // with its trailing slash.
         [Fact]
         public void ImageAndSoundListAddressesFetchTheFiles()
@@ -387,7 +387,7 @@ namespace Calnodex.Tests
             Assert.Equal("gal/s.mp3", Get("gal/?mode=soundlist").Body);
         }
 
-        // Issue 18.5: PROPFIND with Depth 0 names the folder or file itself.
+        // PROPFIND with Depth 0 names the folder or file itself.
         [Fact]
         public void PropfindDepthZeroHrefs()
         {
@@ -403,7 +403,7 @@ namespace Calnodex.Tests
             }
         }
 
-        // Issue 23.2: Depth 1 hrefs join the request path and the name with one slash.
+        // Depth 1 hrefs join the request path and the name with one slash.
         [Fact]
         public void PropfindDepthOneHrefsHaveSingleSlashes()
         {
@@ -412,14 +412,14 @@ namespace Calnodex.Tests
             Assert.Contains("<d:href>/sub/none.txt</d:href>", Call(web, "PROPFIND", "sub/none.txt", null, null).Body);
         }
 
-        // Issue 18.6: an SVG with a colour keeps the SVG type.
+        // An SVG with a colour keeps the SVG type.
         [Fact]
         public void SvgWithColorIsSvg()
         {
             Assert.Equal("image/svg+xml", Get("i.svg?color=green").Headers["Content-Type"]);
         }
 
-        // Issue 18.7: the -web start keeps its user table out of the folder it serves.
+        // The -web start keeps its user table out of the folder it serves.
         [Fact]
         public void WebStartDoesNotServeUserTable()
         {
@@ -496,7 +496,7 @@ namespace Calnodex.Tests
         }
     }
 
-    // Issue 22: the pages the server builds from the templates it ships, through the running program.
+    // The pages the server builds from the templates it ships, through the running program.
     public class WebPageTests : IClassFixture<WebStartFixture>
     {
         WebStartFixture web;
