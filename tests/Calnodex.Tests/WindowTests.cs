@@ -268,9 +268,14 @@ namespace Calnodex.Tests
                 Assert.Equal("hello worldworld", Id("t").GetValue("text"));
                 Key(form, Keys.Z | Keys.Control);
                 Assert.Equal("hello world", Id("t").GetValue("text"));
+                Key(form, Keys.Y | Keys.Control);
+                Assert.Equal("hello worldworld", Id("t").GetValue("text"));
                 Key(form, Keys.A | Keys.Control);
                 Key(form, Keys.Back);
                 Assert.Equal("", Id("t").GetValue("text"));
+                // Copying with nothing selected leaves the clipboard as it was.
+                Key(form, Keys.C | Keys.Control);
+                Assert.Equal("world", Clipboard.GetText());
             }
         }
 
@@ -362,6 +367,20 @@ namespace Calnodex.Tests
                 bob = Find(form, "Bob");
                 ann = Find(form, "Ann");
                 Assert.True(cid.Y < bob.Y && bob.Y < ann.Y);
+                // New rows replace the old ones on screen.
+                Objs rows = new Objs();
+                rows.Add(Row("Dan", 3));
+                Id("g").SetValue("table", rows);
+                Paint(form);
+                Paint(form);
+                Assert.NotNull(Find(form, "Dan"));
+                Assert.Null(Find(form, "Bob"));
+            }
+            // A table with no rows yet leaves the rest of the page drawn.
+            using (F21 form = Open("<table id='g' left=0 top=0 width=600 height=300/><label id='l' left=10 top=400>after</label>"))
+            {
+                Paint(form);
+                Assert.Equal(400f, Id("l").Draw.Y);
             }
         }
 
