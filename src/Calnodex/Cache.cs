@@ -625,6 +625,7 @@ namespace Calnodex
             Url = url;
             Uri uri = new Uri(url);
             this.Path = path;
+            ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificate;
             ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             webClient = new WebClient();
@@ -657,7 +658,7 @@ namespace Calnodex
                 if (File.Exists(file))
                 {
                     Cache.Images.Remove(Path);
-                    Cache.Images.Add(Path, Image.FromFile(file));
+                    Cache.Images.Add(Path, Image.FromStream(new MemoryStream(e.Result)));
                     if(CalBack!=null)
                     CalBack(this, null);
                     F.F11.Refresh();
@@ -873,11 +874,11 @@ namespace Calnodex
                 int start = StartAt[index];
                 br.BaseStream.Seek(start, System.IO.SeekOrigin.Begin);
                 string content = "";
-                char ch = br.ReadChar();
+                char ch = start < fileLength ? br.ReadChar() : '\n';
                 while (start < fileLength&&ch!='\r'&&ch!='\n') 
                 {
                     content +=ch;
-                    ch = br.ReadChar();
+                    ch = ++start < fileLength ? br.ReadChar() : '\n';
                 }
                 return content;
             }
@@ -1069,7 +1070,7 @@ namespace Calnodex
                         sb.Append("\\\\");
                         break;
                     default:
-                        if (content[i] > 128 || content[i] < 14)
+                        if (content[i] > 127 || content[i] < 14)
                         {
                             sb.Append("\\u" + ((int)content[i]).ToString("X").PadLeft(4, '0'));
                         }

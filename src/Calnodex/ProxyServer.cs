@@ -52,7 +52,14 @@ namespace Calnodex
                 try
                 {
                     Socket handle = waitinger.Accept();
-                    ReadHeader(handle);
+                    try
+                    {
+                        ReadHeader(handle);
+                    }
+                    catch
+                    {
+                        handle.Close();
+                    }
                 }
                 catch
                 {
@@ -64,31 +71,34 @@ namespace Calnodex
         {
             byte[] data = ReadByte(handler);
             if (data.Length == 0)
+            {
+                handler.Close();
                 return;
+            }
             String str = System.Text.Encoding.ASCII.GetString(data);
             String[] header = str.Split('\n');
             String lin = header[0].TrimEnd();
             String[] lin1 = lin.Split(' ');
             String cmd = lin1[0];
             String url = lin1[1];
-            int 端xi = url.IndexOf("://");
-            if (端xi > 0)
-                url = url.Substring(端xi + 3);
+            int index = url.IndexOf("://");
+            if (index > 0)
+                url = url.Substring(index + 3);
             if (url.StartsWith("/"))
                 url = url.Substring(1);
             String url1 = url;
 
-            端xi = url.IndexOf('/');
-            if (端xi > 0)
+            index = url.IndexOf('/');
+            if (index > 0)
                 url1 = url.Substring(0, url.IndexOf('/'));
 
             string hostName = "";
             int Port = 80;
-            端xi = url1.IndexOf(':');
-            if (端xi > 0)
+            index = url1.IndexOf(':');
+            if (index > 0)
             {
-                Port = int.Parse(url1.Substring(端xi + 1));
-                url1 = url1.Substring(0, 端xi);
+                Port = int.Parse(url1.Substring(index + 1));
+                url1 = url1.Substring(0, index);
             }
 
             hostName = F.HostNameToIp(url1);
@@ -97,11 +107,19 @@ namespace Calnodex
             {
                 case "CONNECT":
                     Socket sockB = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    IPEndPoint ep = NetFuntion.GetEndPoint(hostName + ":" + Port);
-                    sockB.Connect(ep);
+                    try
+                    {
+                        IPEndPoint ep = NetFuntion.GetEndPoint(hostName + ":" + Port);
+                        sockB.Connect(ep);
 
-                    Thread.Sleep(20);
-                    handler.Send(NetData.Message200OK(""));
+                        Thread.Sleep(20);
+                        handler.Send(NetData.Message200OK(""));
+                    }
+                    catch
+                    {
+                        sockB.Close();
+                        throw;
+                    }
                     SocketAB newsock = new SocketAB();
                     newsock.A = handler;
                     newsock.B = sockB;
@@ -111,6 +129,9 @@ namespace Calnodex
                     newsock.Start();
                     this.Connect.Add(newsock);
 
+                    break;
+                default:
+                    handler.Close();
                     break;
             }
         }
