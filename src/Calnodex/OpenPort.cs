@@ -140,14 +140,7 @@ namespace Calnodex
                     Mib_TcpRow_Owner_Pid tcpRow = (Mib_TcpRow_Owner_Pid)Marshal.PtrToStructure(rowPtr, 
                         typeof(Mib_TcpRow_Owner_Pid));
 
-                    string app = "";
-                    try
-                    {
-                        app = Process.GetProcessById((int)tcpRow.OwningPid).ProcessName;
-                    }
-                    catch (ArgumentException) { }
-                    catch (InvalidOperationException) { }
-                    obj.SetValue("App",app);
+                    obj.SetValue("App",ProcessName(tcpRow.OwningPid));
 
                     obj.SetValue("Local",new IPAddress(tcpRow.LocalAddr).ToString());
                     // Port1 is the local port and Port2 the remote one.
@@ -204,14 +197,7 @@ namespace Calnodex
                 Obj obj = new Obj(F.Unique()) ;
                 Mib_UdpRow_Owner_Pid tcpRow = (Mib_UdpRow_Owner_Pid)Marshal.PtrToStructure(rowPtr, 
                     typeof(Mib_UdpRow_Owner_Pid));
-                string app = "";
-                try
-                {
-                    app = Process.GetProcessById((int)tcpRow.OwningPid).ProcessName;
-                }
-                catch (ArgumentException) { }
-                catch (InvalidOperationException) { }
-                obj.SetValue("App",app);
+                obj.SetValue("App",ProcessName(tcpRow.OwningPid));
                 obj.SetValue("Local",new IPAddress(tcpRow.LocalAddr).ToString());
                 obj.SetValue("Port",Revert(Convert.ToInt32(tcpRow.LocalPort)));
                 obj.SetValue("PID", tcpRow.OwningPid);
@@ -232,6 +218,18 @@ namespace Calnodex
             // Swaps the two low bytes. Port 80 is stored as bytes 0x00,0x50 and read as 20480;
             // 20480/256 = 80 and 20480%256 = 0, so the result is 80.
             return n / 256 + (n % 256) * 256;
+        }
+
+        // A process that has exited since the table was read has no name: "".
+        static string ProcessName(uint pid)
+        {
+            try
+            {
+                return Process.GetProcessById((int)pid).ProcessName;
+            }
+            catch (ArgumentException) { }
+            catch (InvalidOperationException) { }
+            return "";
         }
 
     }
