@@ -73,15 +73,8 @@ namespace Calnodex
 
             protected override WebResponse GetWebResponse(WebRequest request)
             {
-                try
-                {
-                    this.Response = base.GetWebResponse(request);
-                    return this.Response;
-                }
-                catch
-                {
-                    throw;
-                }
+                this.Response = base.GetWebResponse(request);
+                return this.Response;
             }
         }
 

@@ -606,8 +606,9 @@ namespace Calnodex {
          }
       }
       public string Copy() {
-         if (GetSelectedText().Length > 0) { Clipboard.SetText(GetSelectedText()); }
-         return GetSelectedText();
+         string selected = GetSelectedText();
+         if (selected.Length > 0) { Clipboard.SetText(selected); }
+         return selected;
       }
       public void Paste() {
          Insert(System.Windows.Forms.Clipboard.GetText());

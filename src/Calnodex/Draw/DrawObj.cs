@@ -163,7 +163,6 @@ namespace Calnodex.Draw
                             // The child grows by the parent's change: a parent going from 100 to
                             // 150 turns a 40-wide child into 90.
                             float value = this.Width - old;
-                            float oldWidth = o.Width;
                             o.Width += value;
                         }
                     }
@@ -214,7 +213,6 @@ namespace Calnodex.Draw
                         if (o.Anchor.IndexOf(type) >= 0)
                         {
                             float value = this.Height - old;
-                            float oldHeight = o.Height;
                             o.Height += value;
                         }
                     }
