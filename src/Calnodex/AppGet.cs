@@ -739,7 +739,7 @@ namespace Calnodex
 				if(obj != null){
 					sb.Append("<div class=\"item\">");
 					sb.Append("<span class=\"label\">Key</span>");
-					sb.Append("<input type=\"text\" class=\"value\" value=\"" + obj.ID + "\"/>");
+					sb.Append("<input type=\"text\" class=\"value\" value=\"" + F.HtmlEncode(obj.ID) + "\"/>");
 					sb.Append("</div>");
 					
 					for(int j = 0; j < obj.Field.Keys.Count; j++ ){
@@ -749,8 +749,8 @@ namespace Calnodex
 							var va = obj.GetValue(fkey);
 							if(va != null){
 								sb.Append("<div class=\"item\">");
-								sb.Append("<span class=\"label\">" + fkey+ "</span>");
-								sb.Append("<input type=\"text\" class=\"value\""+ " value=\""+va+"\"/>");
+								sb.Append("<span class=\"label\">" + F.HtmlEncode(fkey)+ "</span>");
+								sb.Append("<input type=\"text\" class=\"value\""+ " value=\""+F.HtmlEncode(va.ToString())+"\"/>");
 								sb.Append("</div>");
 							}
 						}
@@ -768,7 +768,7 @@ namespace Calnodex
 			Webmo r = ss.Request;
 			string path = ss.Root.Path + "\\" + r.Get["path"];
 			
-			if(F.IsTataExtention(path)){
+			if(F.IsTataExtention(path) && AppJSON.IsInsideFolder(ss.Root.Path, path)){
 				var ft = r.Get["filter"];
 				var tp = r.Get["top"];
 				

@@ -1279,7 +1279,7 @@ namespace Calnodex
                 }
                 catch (System.IO.IOException e) { Console.WriteLine(e.Message); sslStream.Close(); }
             }
-            else
+            else if (certificate == null)
             {
                 if (!SocketIsDisposed(this.Handler)) Handler.Send(data);
             }

@@ -252,13 +252,6 @@ namespace Calnodex {
   }
   static bool ValidateRemoteCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error) {
    if (error == SslPolicyErrors.None) return true;
-   if (chain.ChainStatus.Length == 1 || chain.ChainStatus.Length == 2) {
-    if (error == SslPolicyErrors.RemoteCertificateChainErrors || cert.Subject == cert.Issuer) {
-     if (chain.ChainStatus[0].Status == X509ChainStatusFlags.UntrustedRoot) {
-      return true;
-     }
-    }
-   }
    Console.WriteLine("X509Certificate [{0}] Policy Error: '{1}'",
    cert.Subject,
    error.ToString());

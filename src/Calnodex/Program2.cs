@@ -379,7 +379,7 @@ namespace Calnodex
 		/// case-insensitive prefix test. Requiring a separator after the root stops C:\share from
 		/// accepting C:\shared. An empty root means the current directory.
 		/// </summary>
-		private static bool IsInsideFolder(string folder, string path)
+		internal static bool IsInsideFolder(string folder, string path)
 		{
 			char[] seps = new char[]{Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar};
 			string root = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder).TrimEnd(seps);

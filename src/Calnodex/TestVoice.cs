@@ -89,8 +89,8 @@ namespace Calnodex
 
         /// <summary>
         /// Accepts a certificate only when there are no policy errors; otherwise it logs the
-        /// subject and the error and rejects the connection. The += in Test adds this handler again
-        /// on each call.
+        /// subject and the error and rejects the connection. Test removes it before adding it, so
+        /// it is registered once.
         /// </summary>
         private static bool ValidateRemoteCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {

@@ -867,7 +867,7 @@ namespace Calnodex
                         return;
                     case "thump":
                         string urlthumb = Path + "\\" + url.Substring(i + 1);
-                        if (File.Exists(urlthumb))
+                        if (File.Exists(urlthumb) && AppJSON.IsInsideFolder(Path, urlthumb))
                         {
                             NetData.SendThumpFileOnWeb(urlthumb, sender);
                         }
@@ -905,7 +905,7 @@ namespace Calnodex
                 }
 
             }
-            if (Directory.Exists(respondePath))
+            if (Directory.Exists(respondePath) && AppJSON.IsInsideFolder(Path, respondePath))
             {
                 if (File.Exists(respondePath + "\\index.html") && request.Get.Count == 0 && request.Method=="GET")
                 {
@@ -1471,7 +1471,7 @@ namespace Calnodex
             string respondePath = Path + "\\" + url;
             respondePath = respondePath.Replace('/', '\\');
             string webPath;
-            if (File.Exists(respondePath))
+            if (File.Exists(respondePath) && AppJSON.IsInsideFolder(Path, respondePath))
             {
                 if (request.Session != null)
                 {
@@ -2247,7 +2247,7 @@ namespace Calnodex
             string script = "";
             if (request.Get["session"]!=null)
             {
-                script += "setCookie('session','" + request.Get["session"] + "',365);";
+                script += "setCookie('session'," + Calnodex.Data.JSONString.Quote(request.Get["session"]) + ",365);";
             }
             return ToScript(sender, request, script);
         }
@@ -3704,6 +3704,10 @@ namespace Calnodex
                 Directory.CreateDirectory(path);
             }
             string spath = path + "\\" + key + ".txt";
+            if (!AppJSON.IsInsideFolder(path, spath))
+            {
+                return;
+            }
             string s = from + ":" + content + "\r\n";
             ObjIO io = Cache.GetFile(spath);
             if (io.Length == 0)
@@ -3744,7 +3748,7 @@ namespace Calnodex
             string c = "<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"no\"?><d:multistatus xmlns:d=\"DAV:\">";
             string d = "</d:multistatus>";
             string fullpath = System.IO.Path.Combine(Path, request.Url);
-            if (Directory.Exists(fullpath))
+            if (Directory.Exists(fullpath) && AppJSON.IsInsideFolder(Path, fullpath))
             {
                 if (depth == "1")
                 {
@@ -3780,7 +3784,7 @@ namespace Calnodex
                     bf = c + xml + d;
                 }
             }
-            else if (File.Exists(fullpath))
+            else if (File.Exists(fullpath) && AppJSON.IsInsideFolder(Path, fullpath))
             {
                 FileInfo d2 = new FileInfo(fullpath);
                 string parent = "/";

@@ -20,7 +20,7 @@ namespace Calnodex
                 var content = "";
                 content = request.Post["content"];
                 byte[] data = null;
-                if (content != null)
+                if (content != null && server.CheckSession(sender, request) == "true")
                 {
                     if (F.IsUnicode(content))
                     {
@@ -33,7 +33,6 @@ namespace Calnodex
                         data = Encoding.ASCII.GetBytes(content);
                         F.DumpFileSilent(data, path);
                     }
-                    server.CheckSession(sender, request);
                     if (F.IsSellanexExtention(request.Url))
                     {
                         var file = Cache.GetFile(path);
@@ -72,7 +71,7 @@ namespace Calnodex
 
                 var content = "";
                 content = request.Post["content"];
-                if (content != null)
+                if (content != null && server.CheckSession(sender, request) == "true")
                 {
                     if (F.IsUnicode(content))
                     {
@@ -124,7 +123,7 @@ namespace Calnodex
             server.CheckSession(sender, request);
 
             var folder = request.Url;
-            var userblock = request.User != null && request.User.ID.StartsWith("Guest_"); // Simple check by ID start with Guest
+            var userblock = request.User == null || request.User.ID.StartsWith("Guest_"); // No user, or a guest (ID starts with Guest_)
             if (folder == null || folder.Length == 0)
             {
                 folder = server.Path;
@@ -317,6 +316,11 @@ namespace Calnodex
             if (F.IsSellanexExtention(path) || path.EndsWith(".csv") || path.EndsWith(".json"))
             {
                 path = server.Path + "\\" + path;
+                if (!IsInsideFolder(server.Path, path))
+                {
+                    sender.Send(NetData.MessageOnWeb(F.ToJSON("error", "File not found"), "404", "json"));
+                    return "";
+                }
 
                 var file = Cache.GetFile(path);
                 var data = file.Data;
@@ -616,6 +620,7 @@ namespace Calnodex
                 }
                 return "";
             }
+            sender.Send(NetData.MessageOnWeb(F.ToJSON("error", "File not found"), "404", "json"));
             return "";
 
         }
@@ -737,6 +742,10 @@ namespace Calnodex
                             {
                                 url2 = Uri.UnescapeDataString(li[i]).Replace('/', '\\');
                                 var path0 = Path.Combine(server.Path, url2);
+                                if (!IsInsideFolder(server.Path, path0))
+                                {
+                                    return content;
+                                }
                                 File.Copy(path0, path1);
                                 break;
                             }
@@ -956,7 +965,7 @@ namespace Calnodex
                 var root = Path.GetFullPath((basePath ?? "") + "\\");
                 var full = Path.GetFullPath(path);
                 return full.StartsWith(root, StringComparison.OrdinalIgnoreCase)
-                    || (full + "\\").Equals(root, StringComparison.OrdinalIgnoreCase);
+                    || Path.GetFullPath(full + "\\").Equals(root, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
             {

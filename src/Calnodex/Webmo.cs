@@ -307,8 +307,8 @@ namespace Calnodex
         }
 
         /// <summary>
-        /// Returns the trimmed text after the first colon of the first line containing "Cookie", or
-        /// an empty string when there is none.
+        /// Returns the trimmed text after the first colon of the first line starting with "Cookie",
+        /// in any case, or an empty string when there is none.
         /// </summary>
         private string GetCookie(string[] headers)
         {
@@ -316,7 +316,7 @@ namespace Calnodex
             {
                 foreach (string item in headers)
                 {
-                    if (item.IndexOf("Cookie") >= 0)
+                    if (item.StartsWith("Cookie", StringComparison.OrdinalIgnoreCase))
                     {
                         return item.Substring(item.IndexOf(':') + 1).Trim();
                     }

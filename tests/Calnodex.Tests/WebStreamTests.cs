@@ -94,6 +94,8 @@ namespace Calnodex.Tests
             // Without an upload mode the file parts reach WebFunc.Upload as the request's Childs.
             Assert.Contains("Upload w.txt;", Raw(Multipart("sub?mode=upload", "a=b", "w.txt", "whole")));
             Assert.Equal("whole", File.ReadAllText(Path.Combine(web.Root, "sub", "w.txt")));
+            Assert.Contains("Upload r.txt;", Raw(Multipart("?mode=upload", "a=b", "r.txt", "root")));
+            Assert.Equal("root", File.ReadAllText(Path.Combine(web.Root, "r.txt")));
         }
 
         // A file whose closing boundary straddles the first 4096-byte read, or whose
@@ -141,6 +143,10 @@ namespace Calnodex.Tests
             File.WriteAllText(Path.Combine(web.Root, "e.txt"), "old");
             Assert.Equal("Save e.txt OK", WebTests.Call(web, "POST", "e.txt?mode=update", "content=new", web.Key).Body);
             WebTests.Call(web, "POST", "e.txt?mode=append", "content=more", web.Key);
+            Assert.StartsWith("new\r\nmore", File.ReadAllText(Path.Combine(web.Root, "e.txt")));
+            // Without a login neither writes.
+            Assert.Equal("", WebTests.Call(web, "POST", "e.txt?mode=update", "content=x", null).Body);
+            WebTests.Call(web, "POST", "e.txt?mode=append", "content=y", null);
             Assert.StartsWith("new\r\nmore", File.ReadAllText(Path.Combine(web.Root, "e.txt")));
             // Header names are matched whatever their case.
             Assert.EndsWith("Save e.txt OK", Raw(Encoding.ASCII.GetBytes("POST /e.txt?mode=update HTTP/1.1\r\nhost: x\r\ncookie: session=" + web.Key + "\r\ncontent-length: 9\r\n\r\ncontent=l")));

@@ -254,6 +254,9 @@ namespace Calnodex.Tests
             string d = Call(web, "POST", "app/d.html", "content=xx", web.Key).Body;
             Assert.Equal("<b>3</b>|2|<a href=\"/\">Home</a>&nbsp;/&nbsp;<a href=\"/app\" >app</a>&nbsp;/&nbsp;<a href=\"/app/d.html\" >d.html</a>|notify:{\"content\":\"xx\"}|in", d);
             Assert.Equal(302, Get("app/d.html").Status);
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "i.html"), "{get#Item}");
+            Call(web, "POST", "d.sellanex?mode=form&cmd=insert", "name=5\" <b>&key=8", web.Key);
+            Assert.Contains("value=\"5&quot; &lt;b&gt;\"", Get("app/i.html?path=d.sellanex&key=8").Body);
             File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "{get#Files}");
             Assert.Equal("a.txt", Get("?ct=hello-content").Body);
         }
@@ -293,6 +296,7 @@ namespace Calnodex.Tests
             Assert.DoesNotContain("apple", Get("restful/items.csv?_bottom=1", web.Key).Body);
             Assert.Contains("\"pear\"", Get("restful/items.csv/2", web.Key).Body);
             Assert.Equal(404, Get("restful/items.csv/99", web.Key).Status);
+            Assert.Equal(404, Get("restful/a.txt", web.Key).Status);
             Reply post = Call(web, "POST", "restful/items.csv", "{\"name\":\"fig\",\"price\":9}", web.Key);
             Assert.Equal(201, post.Status);
             Assert.Contains("\"price\":6", Call(web, "PUT", "restful/items.csv/2", "{\"price\":6}", web.Key).Body);
