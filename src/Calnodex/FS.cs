@@ -62,11 +62,13 @@ namespace Calnodex
                 else if (number2 == null) return number1;
                 else
                 {
-                    // When the text is not an int, such as "2.5", TryParse leaves t at 0 and the
-                    // sum equals number1.
+                    // Right text that is not an int, such as "2.5" or a long, is added as a
+                    // decimal, as Subtract does; text that is no number adds 0.
                     int t = 0;
-                    int.TryParse(number2.ToString(), out t);
-                    return (int)number1 + t;
+                    if (int.TryParse(number2.ToString(), out t)) return (int)number1 + t;
+                    decimal d = 0;
+                    if (decimal.TryParse(number2.ToString(), out d)) return (int)number1 + d;
+                    return number1;
                 }                
             }
             // A long left operand always yields long; right text that fails to parse adds 0.

@@ -1980,7 +1980,6 @@ namespace Calnodex
                         list.Remove(ww);
                         ki.Value = val;
                         list.Insert(i - 1, ki);
-                        SetValue(curr, w, val);
                         break;
                     case "&&":
                         object a2 = GetValue(curr, w);
@@ -1997,7 +1996,6 @@ namespace Calnodex
                         list.Remove(ww);
                         ki.Value = val;
                         list.Insert(i - 1, ki);
-                        SetValue(curr, w, val);
                         break;
                     case "=>":
                         //Is function => var add

@@ -429,8 +429,6 @@ namespace Calnodex
             int head = HeaderRow;
 
             List<string> matches = GetContents(content, tr_pattern);
-            string gpattern = td_pattern;
-            string cpattern = ">(.*?)</td>";
             int r1 = 1;
             try
             {
@@ -438,15 +436,17 @@ namespace Calnodex
                 for (int i = head; i < matches.Count; i++)
                 {
                     string item = matches[i];
+                    string gpattern = td_pattern;
+                    string cpattern = ">(.*?)</td>";
                     // Cells written as "<th " with attributes are renamed so td_pattern picks them
-                    // up as data cells.
+                    // up as data cells; a row of bare <th> cells is read from the row as written.
                     item = item.Replace("<th ", "<td ").Replace("</th>", "</td>");
                     List<string> ths = GetContents(item, gpattern);
-                    if (td_pattern.Length == 0)
+                    if (ths.Count == 0)
                     {
                         gpattern = th_pattern;
                         cpattern = ">(.*?)</th>";
-                        ths = GetContents(item, gpattern);
+                        ths = GetContents(matches[i], gpattern);
                     }
                     // Records are named by a running count padded to six digits, e.g. the twelfth
                     // data row becomes "I000012".

@@ -203,6 +203,8 @@ namespace Calnodex.Tests
             Assert.Equal(3.5m, FS.Add(1.5m, 2));
             Assert.Equal("ab", FS.Add("a", "b"));
             Assert.Equal(5L, FS.Add(2L, 3));
+            Assert.Equal(3.5m, FS.Add(1, 2.5));
+            Assert.Equal(3000000001m, FS.Add(1, 3000000000L));
             Assert.Equal(2.5f, FS.Add(1f, 1.5f));
             Assert.Equal(1, FS.Module(7, 2));
             Assert.Equal(true, FS.Equal("a", "a"));

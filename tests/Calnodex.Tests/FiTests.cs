@@ -24,6 +24,9 @@ namespace Calnodex.Tests
             Assert.Equal(10, Run("6&3|8", o));
             Assert.Equal(true, Run("x=false\ny=!x || false\ny", o));
             Assert.Equal(true, Run("2+3 > 4 && 1 == 1", o));
+            // || and && leave the names they read unchanged.
+            Assert.Equal(false, Run("x=false\nz=x || true\nx", o));
+            Assert.Equal(true, Run("y=true\nz=y && false\ny", o));
         }
 
         [Fact]

@@ -214,6 +214,10 @@ namespace Calnodex.Tests
             Assert.Equal("Binh", rows[1].GetValue("Name"));
             Assert.Equal("8", rows[1].GetValue("ScoreMath"));
             Assert.Equal("6", rows[1].GetValue("Art"));
+            // A data row written in bare th cells is read from them.
+            Objs bare = HtmlA.GetTableObjs("<table><tr><th>Name</th><th>Age</th></tr><tr><td>An</td><td>9</td></tr><tr><th>Sum</th><th>9</th></tr></table>");
+            Assert.Equal("Sum", bare[1].GetValue("Name"));
+            Assert.Equal("9", bare[1].GetValue("Age"));
             Objs none = HtmlA.GetTableObjs("<table><tr><td>A</td><td>B</td></tr></table>");
             Assert.Equal("Temp", none[0].ID);
             Assert.Equal(0, none[0].GetValue("B"));

@@ -279,7 +279,7 @@ namespace Calnodex.Audio
                 }
                 object ret = Cal.Run(bien + "= \"=" + kqCmd + "\"", Data);
                
-                return (ret.ToString());
+                return (F.IfNull(ret, "").ToString());
             }
             return "";
         }

@@ -1074,7 +1074,7 @@ namespace Calnodex.Code
             }
 
             string s = b.ToString();
-            if (Output == null && thisObjs == null)
+            if (thisObjs == null)
             {
                 return null;
             }
