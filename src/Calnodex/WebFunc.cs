@@ -313,14 +313,9 @@ namespace Calnodex
                 return "";
             }
 
-            if (F.IsSellanexExtention(path) || path.EndsWith(".csv") || path.EndsWith(".json"))
+            if ((F.IsSellanexExtention(path) || path.EndsWith(".csv") || path.EndsWith(".json")) && IsInsideFolder(server.Path, server.Path + "\\" + path))
             {
                 path = server.Path + "\\" + path;
-                if (!IsInsideFolder(server.Path, path))
-                {
-                    sender.Send(NetData.MessageOnWeb(F.ToJSON("error", "File not found"), "404", "json"));
-                    return "";
-                }
 
                 var file = Cache.GetFile(path);
                 var data = file.Data;
