@@ -402,8 +402,7 @@ namespace Calnodex
                 else Images[key] = bmp;
 
             }
-            catch { }
-            ms.Close();
+            catch { ms.Close(); }
         }
         public static void UpdateImage(string key, Bitmap bmp)
         {

@@ -263,7 +263,8 @@ namespace Calnodex
                 while (Parent.IsRun && Handler.Connected && CountOut > 0)
                 {
                     if (!IsKeepAlive) CountOut--;
-                    if (Handler.Available == 0)
+                    // A read that filled the buffer may have left decrypted data in the SslStream.
+                    if (Handler.Available == 0 && readbyte < buffer.Length)
                     {
                         Thread.Sleep(2);
                         tryCount++;

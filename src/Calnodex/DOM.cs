@@ -710,7 +710,7 @@ namespace Calnodex
                 
                 dr.TextStyle = Draw.TextStyle;
                 ToDr(dr, d);
-                Draw.Childs.Add(dr);
+                Draw.Childs.Insert(0, dr);
             }
 
             SetChanged();

@@ -345,10 +345,10 @@ namespace Calnodex
             // element is ignored.
             while (idx > 0 && tag.Length > 0 && body.Length > 0)
             {
-                // tag.Length + 3 is the length of "</name>", e.g. "<p>a</p><b>c</b>" with idx 4
-                // gives an 8-character slice "<p>a</p>" and leaves "<b>c</b>"; text before the
+                // The slice runs through the close marker, e.g. "<p>a</p><b>c</b>" with idx 4
+                // gives the 8-character slice "<p>a</p>" and leaves "<b>c</b>"; text before the
                 // next '<' stays at the front of the following slice.
-                part = body.Substring(0, idx + tag.Length + 3);
+                part = body.Substring(0, idx + end.Length);
                 body = body.Substring(part.Length);
                 objs.AddRange(GetObjs(part, tag));
                 tag = FirstTag(body);

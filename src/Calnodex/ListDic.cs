@@ -157,7 +157,7 @@ namespace Calnodex
                 var o = Dic[oldKey];
                 Dic.Remove(oldKey);
                 Dic.Add(newKey, o);
-                Keys.Remove(oldKey);
+                Keys.RemoveAll(k => Dic.Comparer.Equals(k, oldKey));
                 Keys.Add(newKey);
             }
 

@@ -73,7 +73,7 @@ namespace Calnodex
         public System.Drawing.Image NextFrame()
         {
             var d = io.ReadAllByte();
-            if (d.Length > 0)
+            if (d.Length > indexCC)
             {
                 GetFrame(d, indexCC);
                 indexCC = indexEnd;

@@ -20,11 +20,11 @@ namespace Calnodex
 		/// <summary>
 		/// key:remote ip 
 		/// </summary>
-		public Dictionary<string, ConThread> Connection = new Dictionary<string, ConThread>();
+		public IDictionary<string, ConThread> Connection = new System.Collections.Concurrent.ConcurrentDictionary<string, ConThread>();
 		/// <summary>
 		/// key:remote ip 
 		/// </summary>
-		public Dictionary<string, ConThread> ConnectionWS = new Dictionary<string, ConThread>();
+		public IDictionary<string, ConThread> ConnectionWS = new System.Collections.Concurrent.ConcurrentDictionary<string, ConThread>();
 		NetReceiveEvent onReceive = null;
 
 		/// <summary>

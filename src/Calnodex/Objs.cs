@@ -731,10 +731,11 @@ namespace Calnodex
                         {
                             Calnodex.Obj o = this[i];
 
-                            Calnodex.Obj t = new Obj(o.ID);
-
-                            Fi.RunFunction2(tw, new object[] { o }, t);
-                            pp.Add(t);
+                            object r = Fi.RunFunction3(tw, new object[] { o });
+                            if (r != null && r.Equals(true))
+                            {
+                                pp.Add(o);
+                            }
                         }
                         return pp;
 
@@ -745,9 +746,11 @@ namespace Calnodex
                         {
 
                             Calnodex.Obj o = this[i];
-                            Calnodex.Obj t = new Obj(o.ID);
-                            Fi.RunFunction2(tw, new object[] { o, i }, t);
-                            pp.Add(t);
+                            object r = Fi.RunFunction3(tw, new object[] { o, i });
+                            if (r != null && r.Equals(true))
+                            {
+                                pp.Add(o);
+                            }
                         }
                         return pp;
                     }
@@ -757,10 +760,11 @@ namespace Calnodex
                         {
                             Calnodex.Obj o = this[i];
 
-                            Calnodex.Obj t = new Obj(o.ID);
-                            Fi.RunFunction2(tw, new object[] { o, i, this }, t);
-
-                            pp.Add(t);
+                            object r = Fi.RunFunction3(tw, new object[] { o, i, this });
+                            if (r != null && r.Equals(true))
+                            {
+                                pp.Add(o);
+                            }
                         }
                         return pp;
                     }
@@ -1182,7 +1186,7 @@ namespace Calnodex
                             {
                                 obj = list[k];
                                 cv = obj.GetValue(name);
-                                if (cv != null && cv is string)
+                                if (cv != null && cv is string && F.IsDateString(cv.ToString()))
                                 {
                                     v = cv.ToString().Trim();
                                     items = v.Split(new char[] { '/', '\\', '-' });

@@ -146,6 +146,9 @@ if ( kv.Key != "content" )
 			}
 			else
 			{
+				// A plain message keeps no decoded body or attachment list of the one read before.
+				qcontent = "";
+				attachment = "";
 				int p = Bytes.IndexOf(rcv,end2line,0);
 				if ( p > 0 )
 				{

@@ -1,7 +1,7 @@
 /*
  * Uploads an audio file to an online speech recognizer and prints the reply to the console. Test
- * streams the file into a chunked POST set up by ConfigureRequest. It then sets the certificate
- * callback and TLS versions, reads the response, decompresses it with GZip and prints it. Any
+ * sets the certificate callback and TLS versions, then streams the file into a chunked POST set up
+ * by ConfigureRequest. It reads the response, decompresses it with GZip and prints it. Any
  * failure while getting or reading the response is printed as its message.
  */
 using System;
@@ -23,6 +23,10 @@ namespace Calnodex
                 string url = CF.RecognizeUrl + "?output=json&lang=en-us&key=YOUR_API_KEY&client=chromium&maxresults=6&pfilter=2";
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(@url);
                 ConfigureRequest(request);
+                // GetRequestStream opens the connection, so the callback and TLS versions are set first.
+                ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
+                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
 
                 // CopyStream pushes the whole file before the response is requested; with
                 // SendChunked the length need not be known in advance.
@@ -32,9 +36,6 @@ namespace Calnodex
                 requestStream.Close();
                 try
                 {
-                    ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
-                    ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
                     using (WebResponse response = request.GetResponse())
                     {
 

@@ -283,6 +283,9 @@ namespace Calnodex.Tests
                     Assert.Equal("vi:chào bạn 3", Encoding.UTF8.GetString(Cache.Res[name]));
                     name = vc.Run("hai cộng ba bằng mấy");
                     Assert.Equal("vi:bằng 5", Encoding.UTF8.GetString(Cache.Res[name]));
+                    vc.Run("xe bằng 4");
+                    name = vc.Run("xe nhân 3 bằng mấy");
+                    Assert.Equal("vi:bằng 12", Encoding.UTF8.GetString(Cache.Res[name]));
                     Assert.Equal("", vc.Run("hỏi bạn tên gì"));
                     Assert.Equal("", vc.Run("trả lời tên tôi là máy"));
                     Cache.FileIO.Clear();

@@ -223,7 +223,7 @@ namespace Calnodex.Tests
             Obj o = new Obj("ctx");
             Run("[a: pay=900]\n[b: pay=1500]\nd=this.Childs", o);
             Objs found = (Objs)Run("d.Find(x=>x.pay<1000)", o);
-            Assert.Equal("b", found[1].ID);
+            Assert.Equal("a", Assert.Single(found).ID);
         }
 
         [Fact]

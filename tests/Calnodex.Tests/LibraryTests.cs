@@ -196,6 +196,7 @@ namespace Calnodex.Tests
             Assert.Equal(new List<string> { "<span>Story one" }, HtmlA.QueryInfo(Page, "div id=='b',tagtext"));
             Assert.Equal(new List<string> { "<div class='body' id='b'><span>" }, HtmlA.QueryInfo(Page, "div id=='b'"));
             Assert.Equal(3, HtmlA.Query(Page, "span", "").Count);
+            Assert.Equal(2, HtmlA.Query("<br/><p>x</p>", "*").Count);
             Assert.Equal(new List<string> { "<div class='menu' id='m'><span>Home</span><span>News</span></div>" }, HtmlA.Query(Page, "div", "id=='m'"));
         }
 

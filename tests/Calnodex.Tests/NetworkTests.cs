@@ -391,7 +391,7 @@ namespace Calnodex.Tests
                 "Received: from a; Mon, 1 Jun 2026 10:00:00 -0700 (PDT)\r\nFrom: Ann <ann@example.org>\r\nTo: bob@example.org\r\nSubject: =?utf-8?b?SMOgIE7hu5lp?=\r\n\r\nPlain note\r\n.\r\n");
             File.WriteAllText(Path.Combine(mail, "new", "2.eml"),
                 "From: Cy <cy@example.org>\r\nTo: bob@example.org\r\nSubject: Files\r\nContent-Type: multipart/mixed; boundary=\"XX\"\r\n\r\n"
-                + "--XX\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: 7bit\r\n\r\nSee files\r\n"
+                + "--XX\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\nSee files\r\n"
                 + "--XX\r\nContent-Type: text/plain; name=\"a.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("first")) + "\r\n"
                 + "--XX\r\nContent-Type: text/plain; name=\"b.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("second")) + "\r\n"
                 + "--XX--\r\n");
@@ -423,6 +423,22 @@ namespace Calnodex.Tests
                 pop.GetAllAttachment();
                 Assert.Equal("first", File.ReadAllText(Path.Combine(dir, "a.txt")));
                 Assert.Equal("second", File.ReadAllText(Path.Combine(dir, "b.txt")));
+                // A plain message read next shows its own body and has no attachments.
+                File.Delete(Path.Combine(dir, "a.txt"));
+                StringWriter shown = new StringWriter();
+                TextWriter console = Console.Out;
+                Console.SetOut(shown);
+                try
+                {
+                    pop.ReadMessage(1);
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                pop.GetAllAttachment();
+                Assert.Contains("Plain note", shown.ToString());
+                Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
             }
             finally
             {
@@ -528,6 +544,7 @@ namespace Calnodex.Tests
                 MyStream play = new MyStream(file, 80, 60);
                 Bitmap frame = (Bitmap)play.NextFrame();
                 Assert.Equal(Color.Red.ToArgb(), frame.GetPixel(25, 35).ToArgb());
+                Assert.Same(frame, play.NextFrame());
                 Assert.NotEqual(Color.Red.ToArgb(), frame.GetPixel(15, 25).ToArgb());
             }
             finally

@@ -76,6 +76,10 @@ namespace Calnodex.Tests
             Objs vn = F.TextToObjs("r1: vn=\"1.234,5\"\nr2: vn=\"2.000,25\"");
             vn.Auto();
             Assert.Equal(1234.5m, Convert.ToDecimal(vn[0].GetValue("vn")));
+
+            Objs gap = F.TextToObjs("r1: day=\"01/02/2021\"\nr2: day=\"\"\nr3: day=\"25/12/2020\"");
+            gap.Auto();
+            Assert.Equal(new DateTime(2020, 12, 25), gap[2].GetValue("day"));
         }
 
         [Fact]

@@ -31,7 +31,8 @@ namespace Calnodex.Tests
                 Assert.Equal(7, root.GetValue("a"));
                 Assert.Equal(7, Do("x=2\ny=x*3+1", root));
                 Assert.Equal(7, root.GetValue("y"));
-                Assert.Equal(25, Do("2+3^2", root));
+                Assert.Equal(11, Do("2+3^2", root));
+                Assert.Equal(18, Do("2*3^2", root));
                 Do("c=1\nc+=2\nc*=5\nd=6&3|8\ne=1<<3", root);
                 Assert.Equal(15, root.GetValue("c"));
                 Assert.Equal(10, root.GetValue("d"));

@@ -102,6 +102,7 @@ namespace Calnodex.Tests
                 form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, 15, 25, 0));
                 Bitmap hovered = Paint(form);
                 Assert.True(Same(hovered.GetPixel(15, 25), "#00ff00"));
+                Assert.Same(Id("a").Prepend("<box/>").Draw, Id("a").Draw.Childs[0]);
             }
         }
 
@@ -621,7 +622,7 @@ namespace Calnodex.Tests
         [Fact]
         public void GradientImageAndTextSizes()
         {
-            using (F21 form = Open("<box id='g' left=0 top=0 width=200 height=40 fill='0,#ff0000 0,#0000ff 1'/><box id='i' left=0 top=50 width=40 height=40 img='close.png'/><label id='s' left=0 top=100 fontsize=8>Small</label><label id='b' left=0 top=150 fontsize=24 color='#ff0000'>Big</label>"))
+            using (F21 form = Open("<box id='g' left=0 top=0 width=200 height=40 fill='0,#ff0000 0,#0000ff 1'/><box id='i' left=0 top=50 width=40 height=40 img='close.png'/><label id='s' left=0 top=100 fontsize=8>Small</label><label id='b' left=0 top=150 fontsize=24 color='#ff0000'>Big</label><box left=0 top=200 width=100 height=30 fontstyle='bold'><label id='r' fontstyle='regular'>Plain</label></box>"))
             {
                 Bitmap bmp = Paint(form);
                 Color left = bmp.GetPixel(5, 20), right = bmp.GetPixel(195, 20);
@@ -629,6 +630,7 @@ namespace Calnodex.Tests
                 Assert.True(right.B > 200 && right.R < 60, right.ToString());
                 Assert.True(HasInk(bmp, Id("i").Draw));
                 Assert.True(Id("b").Draw.Height > Id("s").Draw.Height + 10);
+                Assert.False(Id("r").Draw.TextStyle.TextFont.Bold);
                 bool red = false;
                 for (int x = 0; x < 60; x++)
                     for (int y = 150; y < 185; y++)

@@ -108,21 +108,8 @@ namespace Calnodex
                  }
                  if (vs.Length == 3)
                  {
-                     // The style parsed from the third part is combined with the current bold,
-                     // italic and underline flags, so this setter can add those flags but never
-                     // remove them.
+                     // The style parsed from the third part replaces the current one.
                      FontStyle style = DrawEx.GetFontStyle(vs[2]);
-                     if (TextFont.Bold) {
-                         style |= FontStyle.Bold;
-                     }
-                     if (TextFont.Italic)
-                     {
-                         style |= FontStyle.Italic;
-                     }
-                     if (TextFont.Underline)
-                     {
-                         style |= FontStyle.Underline;
-                     }
                      TextFont = new Font(vs[0], F.StringToFloat(vs[1]), style);
                      CalTextSize();
                     
@@ -149,20 +136,8 @@ namespace Calnodex
             }
             set
             {
-                // As in the Font setter, the existing bold, italic and underline flags are kept.
+                // The given style replaces the current one, so "regular" clears bold and italic.
                 FontStyle style = DrawEx.GetFontStyle(value);
-                if (TextFont.Bold)
-                {
-                    style |= FontStyle.Bold;
-                }
-                if (TextFont.Italic)
-                {
-                    style |= FontStyle.Italic;
-                }
-                if (TextFont.Underline)
-                {
-                    style |= FontStyle.Underline;
-                }
                 TextFont = new Font(TextFont.Name, TextFont.Size, style);
                 CalTextSize();
             }

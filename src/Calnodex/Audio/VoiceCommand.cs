@@ -300,7 +300,8 @@ namespace Calnodex.Audio
         public string Symbol(string cmd)
         {
             cmd = cmd.Replace("chia", "/");
-            cmd = cmd.Replace("x", "*");
+            // Only an x standing alone is the times sign; the letter inside a word stays.
+            cmd = System.Text.RegularExpressions.Regex.Replace(cmd, @"(?<!\p{L})x(?!\p{L})", "*");
             cmd = cmd.Replace("nhân", "*");
             cmd = cmd.Replace("lần", "*");
             cmd = cmd.Replace("mũ", "^");

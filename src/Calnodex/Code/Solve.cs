@@ -1188,7 +1188,7 @@ namespace Calnodex.Code
             }
 
             string s = b.ToString();
-            if (Output == null && thisObjs == null)
+            if (thisObjs == null)
             {
                 return null;
             }
@@ -1891,7 +1891,7 @@ namespace Calnodex.Code
                 case "&":
                     return 11;
                 case "^":
-                    return 9;
+                    return 15;
                 case "|":
                     return 9;
 

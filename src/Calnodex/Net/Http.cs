@@ -456,7 +456,8 @@ namespace Calnodex.Net
             {
                 while (IsRun && Handler.Connected && !IsRedirect && !IsError && !IsTimeOut)
                 {
-                    if (Handler.Available == 0)
+                    // A read that filled the buffer may have left decrypted data in the SslStream.
+                    if (Handler.Available == 0 && readbyte < buffer.Length)
                     {
                         Thread.Sleep(2);
                         tryCount++;
