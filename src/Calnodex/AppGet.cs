@@ -619,7 +619,7 @@ namespace Calnodex
 			var up = "";
 			if(di.FullName != dirroot){
 				up = di.FullName.Substring(dirroot.Length);
-				url = up;
+				url = UrlDecode(up.Replace('\\', '/'));
 			}
 			
 			sb.Append("<li><a href=\"" + url + "\">" + di.Name + "</a></li>\r\n");

@@ -232,7 +232,10 @@ namespace Calnodex
                     {
                         using (FileStream fs = new FileStream(fullName, FileMode.Open, FileAccess.Read))
                         {
-                            Image img = Image.FromStream(fs);
+                            // The image keeps reading its stream, so it gets a copy that stays open.
+                            MemoryStream ms = new MemoryStream();
+                            fs.CopyTo(ms);
+                            Image img = Image.FromStream(ms);
                             if (checkSize && img.Height > 1000)
                             {
                                 Images.Add(path, img.GetThumbnailImage(img.Width / 10, img.Height / 10, null, IntPtr.Zero));
@@ -279,7 +282,9 @@ namespace Calnodex
             {
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
-                    Image img = Image.FromStream(fs);
+                    MemoryStream ms = new MemoryStream();
+                    fs.CopyTo(ms);
+                    Image img = Image.FromStream(ms);
                     return img;
                 }
             }
@@ -331,7 +336,9 @@ namespace Calnodex
                 {
                     using (FileStream fs = new FileStream(fullName, FileMode.Open, FileAccess.Read))
                     {
-                        Image img = Image.FromStream(fs);
+                        MemoryStream ms = new MemoryStream();
+                        fs.CopyTo(ms);
+                        Image img = Image.FromStream(ms);
                         return img;
                     }
                 }
@@ -417,9 +424,9 @@ namespace Calnodex
         }
         public static byte[] GetImageBytes(string key)
         {
-            if (!Images.ContainsKey(key))
+            if (!Images.ContainsKey(key) && OpenImage(key) is Image opened)
             {
-                OpenImage(key);
+                Images.Add(key, opened);
             }
             if (Images.ContainsKey(key))
             {

@@ -1685,6 +1685,11 @@ namespace Calnodex
                         p.P.Add(s);
                         p.P.Add(s1);
                         i++;
+                        if (i >= ms.Count)
+                        {
+                            list.Add("Error:" + s);
+                            break;
+                        }
                         m = ms[i];
                         s1 = content.Substring((int)m.Index,m.Length);
                         if (s1[0] == '{' && s1[s1.Length -1] == '}')
@@ -1768,13 +1773,14 @@ namespace Calnodex
                             i++;
                             PointerM m3 = ms[i];
                             s1 = content.Substring((int)m3.Index,m3.Length);
-                            while (i < ms.Count && s1 != "break")
+                            while (i + 1 < ms.Count && s1 != "break")
                             {
                                 i++;
                                 m3 = ms[i];
                                 s1 = content.Substring((int)m3.Index,m3.Length);
                             }
-                            string qq = content.Substring((int)m.Index + 1, (int)m3.Index - (int)m.Index - 2);
+                            // With no break the branch runs to the end of the block.
+                            string qq = s1 == "break" ? content.Substring((int)m.Index + 1, (int)m3.Index - (int)m.Index - 2) : content.Substring((int)m.Index + 1);
                             p.P.Add(qq.Trim());
                             list.Add(p);
                         }
@@ -1801,7 +1807,7 @@ namespace Calnodex
                             i++;
                             PointerM m3 = ms[i];
                             string s3 = content.Substring((int)m3.Index,m3.Length);
-                            while (i < ms.Count && s3 != "break" && s3 != "case")
+                            while (i + 1 < ms.Count && s3 != "break" && s3 != "case")
                             {
                                 i++;
                                 m3 = ms[i];
@@ -1812,7 +1818,7 @@ namespace Calnodex
                                 i--;
                             }else
                             {
-                                string qq = content.Substring((int)m.Index + 1, (int)m3.Index - (int)m.Index - 2);
+                                string qq = s3 == "break" ? content.Substring((int)m.Index + 1, (int)m3.Index - (int)m.Index - 2) : content.Substring((int)m.Index + 1);
                                 p.P.Add(qq.Trim());
                             }
                             list.Add(p);

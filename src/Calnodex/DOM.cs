@@ -284,6 +284,12 @@ namespace Calnodex
                                 }
 
                             }
+                            else
+                            {
+                                // A tag with no closing tag holds no body; the text goes on after it.
+                                prev = end + 1;
+                                index = end;
+                            }
 
 
                         }
@@ -411,6 +417,11 @@ namespace Calnodex
                                         dom.ParserBodyNoRun(dom._Body, 0);
                                     }
 
+                            }
+                            else
+                            {
+                                prev = end + 1;
+                                index = end;
                             }
 
 
@@ -1096,10 +1107,10 @@ namespace Calnodex
 
         public void CopyText()
         {
-            if (Draw != null)
+            if (Draw != null && Draw.sedit != null)
             {
                 string str = Draw.sedit.GetSelectedText();
-                System.Windows.Forms.Clipboard.SetText(str);
+                if (str.Length > 0) System.Windows.Forms.Clipboard.SetText(str);
             }
         }
         public void PasteText()
@@ -1301,19 +1312,15 @@ namespace Calnodex
 
                 Objs ol = F.F11.Doc.dom.GetByTag("winbar");
                 
-                if (ol.Count > 0)
+                DOM frame = ol.Count > 0 ? (DOM)ol[0] : null;
+                if (frame != null)
                 {
-                    DOM frame = (DOM)F.F11.Doc.dom.GetByTag("winbar")[0];
-                    if (frame != null)
-                    {
-                        dmin=SetClient("<btn text='" + host.Text+"'  borderradius=0 onclick='ctr.Host.Tougle(\"min\")' />", frame);
-                    }
-                    else
-                    {
-                        dmin = SetClient("<btn text='" + host.Text + "' bottom=0 borderradius=0 onclick='ctr.Host.Tougle(\"min\")' />", F.F11.Doc.dom);
+                    dmin=SetClient("<btn text='" + host.Text+"'  borderradius=0 onclick='ctr.Host.Tougle(\"min\")' />", frame);
+                }
+                else
+                {
+                    dmin = SetClient("<btn text='" + host.Text + "' bottom=0 borderradius=0 onclick='ctr.Host.Tougle(\"min\")' />", F.F11.Doc.dom);
                 
-                    }
-
                 }
                 break;
             }

@@ -627,9 +627,9 @@ namespace Calnodex
                     return;
                 }
 
-                if (drHover != null && dr != null && !dr.Equals(drHover))
+                if (dr != null && !dr.Equals(drHover))
                 {
-                    HandleEvent(drHover, "onmoveout", e);
+                    if (drHover != null) HandleEvent(drHover, "onmoveout", e);
                     drHover = dr;
                     HandleEvent(drHover, "onhover", e);
                 }

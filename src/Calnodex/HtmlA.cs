@@ -459,8 +459,8 @@ namespace Calnodex
                         // position.
                         Match c = Regex.Match(item1, cpattern);
                         string d1 = Utf8ToUnicode(innerText(c.Groups[1].Value)).Trim();
-                        // A row with more cells than header columns throws here; the outer catch
-                        // then ends the whole loop, keeping only rows already added.
+                        // Cells past the last header column are left out.
+                        if (row == columns.Length) break;
                         ob.SetValue(columns[row], d1);
 
                         row++;

@@ -135,6 +135,7 @@ namespace Calnodex
             int a = 0;
             int b = 0;
             int c = 1;
+            if (data.Length == 0) return 0;
             b = GetNextFrameIndex(data, a);
             if (a == b) return 0;
             a = b;

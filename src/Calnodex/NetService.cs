@@ -334,6 +334,7 @@ namespace Calnodex
 			string key = RemotePoint.ToString();
 			if (Connection.ContainsKey(key))
 			{
+				Connection[key].Handler.Close();
 				Connection.Remove(key);
 			}
 			ConThread thread = new ConThread(client, this);
@@ -355,6 +356,7 @@ namespace Calnodex
 			string key = RemotePoint.ToString();
 			if (Connection.ContainsKey(key))
 			{
+				Connection[key].Handler.Close();
 				Connection.Remove(key);
 			}
 			ConThread thread = new ConThread(client, this);
@@ -453,6 +455,7 @@ namespace Calnodex
 			string key = remotePoint.ToString();
 			if (Connection.ContainsKey(key))
 			{
+				Connection[key].Handler.Close();
 				Connection.Remove(key);
 			}
 			ConThread thread = new ConThread(client, this);

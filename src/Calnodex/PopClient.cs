@@ -464,7 +464,8 @@ if ( p > 0 )
 			List<byte> bytes = new List<byte>();
 			while (i < input.Length)
 			{
-				if (input[i] == '=' && input[i + 1] == '\r' && input[i + 2] == '\n')
+				// A soft break, or an '=' too near the end to hold two hex digits, is dropped.
+				if (input[i] == '=' && (i + 2 >= input.Length || input[i + 1] == '\r' && input[i + 2] == '\n'))
 				{
 					i += 3;
 				}

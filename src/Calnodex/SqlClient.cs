@@ -43,11 +43,11 @@ namespace Calnodex
             get {
                 return _Connection;
             }
-            // The backing fields are refreshed from the new string, but con is not rebuilt here;
-            // it is created by Setup while still null or by the other property setters.
+            // The backing fields are refreshed from the new string, and con is rebuilt from it.
             set {
                 _Connection = value;
                 PaserConnection(value);
+                con = new SqlConnection(_Connection);
             }
         }
         private string _Connection = "";

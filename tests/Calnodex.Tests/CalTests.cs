@@ -70,6 +70,11 @@ namespace Calnodex.Tests
             Assert.Equal("two", o.GetValue("r"));
             Cal.Run("x = 9\n" + sw, o);
             Assert.Equal("many", o.GetValue("r"));
+            // The last branch may end the block without a break.
+            Cal.Run("x = 2\nswitch (x) { case 1: r = \"one\" break case 2: r = \"last\" }", o);
+            Assert.Equal("last", o.GetValue("r"));
+            Cal.Run("x = 9\nswitch (x) { case 1: r = \"one\" break default: r = \"other\" }", o);
+            Assert.Equal("other", o.GetValue("r"));
         }
 
         [Fact]
@@ -224,6 +229,7 @@ namespace Calnodex.Tests
             Assert.Null(Cal.Run("nosuch", o));
             Assert.Equal(1, Cal.Run("nosuch + 1", o));
             Assert.Equal("Error:if", Cal.Run("if (x", o));
+            Assert.Equal("Error:if", Cal.Run("if (x > 1)", o));
             foreach (string bad in new string[] { "a = (1 +", "if (", "x = [1, 2", "f = { p0", "\"abc" })
             {
                 System.Threading.Tasks.Task<object> t = System.Threading.Tasks.Task.Run(() => Cal.Run(bad, o));

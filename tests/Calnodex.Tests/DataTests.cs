@@ -188,6 +188,10 @@ namespace Calnodex.Tests
             {
                 new Bitmap(2, 3).Save(png, System.Drawing.Imaging.ImageFormat.Png);
                 Assert.Equal(new Size(2, 3), Cache.GetImage("data:image/png;base64," + Convert.ToBase64String(png.ToArray())).Size);
+                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+                File.WriteAllBytes(file, png.ToArray());
+                Assert.Equal(new Size(2, 3), Image.FromStream(new MemoryStream(Cache.GetImageBytes(file))).Size);
+                File.Delete(file);
             }
 
             io.Open();

@@ -219,6 +219,10 @@ namespace Calnodex.Tests
             Objs bare = HtmlA.GetTableObjs("<table><tr><th>Name</th><th>Age</th></tr><tr><td>An</td><td>9</td></tr><tr><th>Sum</th><th>9</th></tr></table>");
             Assert.Equal("Sum", bare[1].GetValue("Name"));
             Assert.Equal("9", bare[1].GetValue("Age"));
+            // A cell past the header columns is left out and the rows after it are kept.
+            Objs wide = HtmlA.GetTableObjs("<table><tr><th>Name</th></tr><tr><td>An</td><td>9</td></tr><tr><td>Binh</td></tr></table>");
+            Assert.Equal(2, wide.Count);
+            Assert.Equal("Binh", wide[1].GetValue("Name"));
             Objs none = HtmlA.GetTableObjs("<table><tr><td>A</td><td>B</td></tr></table>");
             Assert.Equal("Temp", none[0].ID);
             Assert.Equal(0, none[0].GetValue("B"));

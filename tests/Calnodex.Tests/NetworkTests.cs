@@ -176,6 +176,30 @@ namespace Calnodex.Tests
         }
 
         [Fact]
+        public void HttpGetDataReturnsABodyKeptInAFileAndEndsWhenTheServerClosesEarly()
+        {
+            using (OneShotServer server = new OneShotServer("HTTP/1.1 200 OK\r\nContent-Length: 1100000\r\n\r\n", new string('x', 1100000)))
+            {
+                Http http = new Http();
+                byte[] data = http.GetData("http://127.0.0.1:" + server.Port + "/big", "");
+                File.Delete(http.FileName);
+                Assert.Equal(1100000, data == null ? 0 : data.Length);
+            }
+            // Fewer bytes than the declared length, kept in memory and kept in a file.
+            foreach (int length in new int[] { 100, 1100000 })
+            {
+                using (OneShotServer server = new OneShotServer("HTTP/1.1 200 OK\r\nContent-Length: " + length + "\r\n\r\nabc"))
+                {
+                    Http http = new Http();
+                    System.Threading.Tasks.Task t = System.Threading.Tasks.Task.Run(() => http.GetData("http://127.0.0.1:" + server.Port + "/", ""));
+                    Assert.True(t.Wait(10000));
+                    Assert.Equal(MyJob.TimeOut, http.Status);
+                    if (http.FileName.Length > 0) File.Delete(http.FileName);
+                }
+            }
+        }
+
+        [Fact]
         public void HttpGetJoinsChunksThatArriveTogetherAndSplitSizeLines()
         {
             // Two chunks in one piece, then a size line cut in the middle.
@@ -391,7 +415,7 @@ namespace Calnodex.Tests
                 "Received: from a; Mon, 1 Jun 2026 10:00:00 -0700 (PDT)\r\nFrom: Ann <ann@example.org>\r\nTo: bob@example.org\r\nSubject: =?utf-8?b?SMOgIE7hu5lp?=\r\n\r\nPlain note\r\n.\r\n");
             File.WriteAllText(Path.Combine(mail, "new", "2.eml"),
                 "From: Cy <cy@example.org>\r\nTo: bob@example.org\r\nSubject: Files\r\nContent-Type: multipart/mixed; boundary=\"XX\"\r\n\r\n"
-                + "--XX\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\nSee files\r\n"
+                + "--XX\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\nSee files=\r\n"
                 + "--XX\r\nContent-Type: text/plain; name=\"a.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("first")) + "\r\n"
                 + "--XX\r\nContent-Type: text/plain; name=\"b.txt\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes("second")) + "\r\n"
                 + "--XX--\r\n");
@@ -546,6 +570,9 @@ namespace Calnodex.Tests
                 Assert.Equal(Color.Red.ToArgb(), frame.GetPixel(25, 35).ToArgb());
                 Assert.Same(frame, play.NextFrame());
                 Assert.NotEqual(Color.Red.ToArgb(), frame.GetPixel(15, 25).ToArgb());
+                // A stream emptied by DeleleAll opens again.
+                play.DeleleAll();
+                new MyStream(file, 80, 60);
             }
             finally
             {

@@ -100,6 +100,9 @@ namespace Calnodex.Tests
             Assert.Equal("Server=" + db.Server + ";User=sa;Password=Secret1;Database=shop;", c.ToString());
             Assert.Equal(3, c.CountRow("Customer"));
             Assert.Equal("Count=1", c.Status);
+            // A new connection string reaches the next query.
+            c.Connection = db.Login + "Database=hr;";
+            Assert.Equal(1, c.CountRow("Staff"));
 
             SqlClient back = new SqlClient();
             back.Connection = "Server=x;User=u;Password=p=q;Database=d;Trusted_Connection=Yes";

@@ -254,11 +254,16 @@ namespace Calnodex.Tests
             string d = Call(web, "POST", "app/d.html", "content=xx", web.Key).Body;
             Assert.Equal("<b>3</b>|2|<a href=\"/\">Home</a>&nbsp;/&nbsp;<a href=\"/app\" >app</a>&nbsp;/&nbsp;<a href=\"/app/d.html\" >d.html</a>|notify:{\"content\":\"xx\"}|in", d);
             Assert.Equal(302, Get("app/d.html").Status);
+            // Http follows a Location that is a path alone on the same server.
+            Assert.NotNull(new Calnodex.Net.Http().GetData(web.Url + "app/d.html", ""));
             File.WriteAllText(Path.Combine(web.Root, "Resource", "i.html"), "{get#Item}");
             Call(web, "POST", "d.sellanex?mode=form&cmd=insert", "name=5\" <b>&key=8", web.Key);
             Assert.Contains("value=\"5&quot; &lt;b&gt;\"", Get("app/i.html?path=d.sellanex&key=8").Body);
             File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "{get#Files}");
             Assert.Equal("a.txt", Get("?ct=hello-content").Body);
+            Directory.CreateDirectory(Path.Combine(web.Root, "my dir", "in"));
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "{get#FolderTree}");
+            Assert.Contains("<a href=\"/my%20dir/in\">in</a>", Get("").Body);
         }
 
         // MyApp runs its own template pieces for a MySession; a role the session holds

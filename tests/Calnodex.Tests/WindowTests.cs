@@ -98,6 +98,9 @@ namespace Calnodex.Tests
                 Assert.True(Same(Pixel(bmp, Id("c")), "#0000ff"));
                 // theme.txt gives btn its fill
                 Assert.True(Same(bmp.GetPixel((int)Id("b").Draw.X + 5, (int)(Id("b").Draw.Y + Id("b").Draw.Height / 2)), "#e1e1e1"));
+                // The first move of the mouse lands straight on the box.
+                form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, 15, 25, 0));
+                Assert.True(Same(Paint(form).GetPixel(15, 25), "#00ff00"));
                 form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, 500, 500, 0));
                 form.Doc._OnMouseMove(form, new MouseEventArgs(MouseButtons.None, 0, 15, 25, 0));
                 Bitmap hovered = Paint(form);
@@ -276,6 +279,8 @@ namespace Calnodex.Tests
                 Assert.Equal("", Id("t").GetValue("text"));
                 // Copying with nothing selected leaves the clipboard as it was.
                 Key(form, Keys.C | Keys.Control);
+                Id("t").CopyText();
+                Id("l").CopyText();
                 Assert.Equal("world", Clipboard.GetText());
             }
         }
@@ -469,6 +474,13 @@ namespace Calnodex.Tests
                 Click(form, (DOM)win.GetByTag("full")[0]);
                 Paint(form);
                 Assert.Equal(500f, win.Draw.Width);
+                // Minimised with no winbar, it leaves a button that brings it back.
+                win.Tougle("min");
+                Paint(form);
+                Assert.False(win.Draw.IsVisible);
+                Click(form, (DOM)form.Doc.dom.GetByTag("btn")[0]);
+                Paint(form);
+                Assert.True(win.Draw.IsVisible);
                 Click(form, (DOM)win.GetByTag("close")[0]);
                 Paint(form);
                 Assert.Equal(0, form.Doc.dom.GetByTag("win1").Count);
@@ -571,6 +583,13 @@ namespace Calnodex.Tests
                 Assert.Equal("box", copy.Tag);
                 Assert.Equal("label", ((DOM)copy.Childs[0]).Tag);
                 Assert.Contains(">two</label>", ((DOM)copy.Childs[0]).Html);
+                // A tag with no closing tag holds no body; the text after it is read once.
+                DOM line = new DOM();
+                line.Html = "<box>a<br>b</box>";
+                line.ParserNoRun();
+                Assert.Equal("b", ((DOM)line.Childs[line.Childs.Count - 1]).Html);
+                Id("p").Append("<box id='br'>a<br>b</box>");
+                Assert.Equal("b", ((DOM)Id("br").Childs[Id("br").Childs.Count - 1]).Html);
             }
         }
 

@@ -76,6 +76,7 @@ namespace Calnodex.Net
         private MemoryStream memchun = null;//分块传输
         public string Method = "";//请求方法
         public string FileName = "";
+        private string HostPort = "";// host:port asked, for a redirect to a path alone
 
         private int HeadLength = -1, ContentIndex = -1;
         private long ContentLength = -1;
@@ -112,6 +113,7 @@ namespace Calnodex.Net
             }
             p = F.HostNameToIp(host);
             IsSSL = false;
+            HostPort = host + ":" + port;
             IsRun = true;
             Header = null;
             IPEndPoint iep = new IPEndPoint(IPAddress.Parse(p), port);
@@ -121,6 +123,11 @@ namespace Calnodex.Net
             byte[] msgbyte = NetData.GetOnWeb(resource, host, cookie);
             Handler.Send(msgbyte);
             Handling();
+            if (FileName.Length > 0 && !IsOutputRam)
+            {
+                ObjIO oio = Cache.GetFile(FileName);
+                return oio.ReadAllByte();
+            }
             return receiveData;
         }
         private byte[] GetSSLData(string url, string cookie)
@@ -150,6 +157,7 @@ namespace Calnodex.Net
             }
             p = F.HostNameToIp(host);
             IsSSL = true;
+            HostPort = host + ":" + port;
             IsRun = true;
             Header = null;
             Status = Running;
@@ -219,6 +227,7 @@ namespace Calnodex.Net
             }
             p = F.HostNameToIp(host);
             IsSSL = false;
+            HostPort = host + ":" + port;
             IsRun = true;
             Header = null;
             IPEndPoint iep = new IPEndPoint(IPAddress.Parse(p), port);
@@ -255,6 +264,7 @@ namespace Calnodex.Net
             }
             p = F.HostNameToIp(host);
             IsSSL = true;
+            HostPort = host + ":" + port;
             IsRun = true;
             Header = null;
             IPEndPoint iep = new IPEndPoint(IPAddress.Parse(p), port);
@@ -322,6 +332,7 @@ namespace Calnodex.Net
             }
             p = F.HostNameToIp(host);
             IsSSL = false;
+            HostPort = host + ":" + port;
             IsRun = true;
             IPEndPoint iep = new IPEndPoint(IPAddress.Parse(p), port);
             Handler = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -363,6 +374,7 @@ namespace Calnodex.Net
             }
             p = F.HostNameToIp(host);
             IsSSL = true;
+            HostPort = host + ":" + port;
             IsRun = true;
             IPEndPoint iep = new IPEndPoint(IPAddress.Parse(p), port);
             Handler = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -529,6 +541,7 @@ namespace Calnodex.Net
                         if (s.Trim().ToLower().StartsWith("location:"))
                         {
                             nurl = s.Trim().Substring(10).Trim();
+                            if (nurl.StartsWith("/")) nurl = (IsSSL ? "https://" : "http://") + HostPort + nurl;
                             Console.WriteLine("redirect:" + nurl);
                             if (bite > 0)
                             {
@@ -653,7 +666,7 @@ namespace Calnodex.Net
                         mem.Position = 0;
                         mem.SetLength(0);
                         fio.AppendByte(bs, ContentIndex, bs.Length - ContentIndex);
-                        while (endindex > len && IsRun && Handler.Connected)
+                        while (endindex > len && IsRun && Handler.Connected && readbyte > 0)
                         {
                             readbyte = sslStream.Read(buffer, 0, buffer.Length);
                             fio.AppendByte(buffer, 0, readbyte);
@@ -666,13 +679,15 @@ namespace Calnodex.Net
                             }
                         }
                         fio.Close();
+                        // Closed before the whole body came: the idle count ends it as a time-out.
+                        if (len < endindex) return;
                         IsDone = true;
                         IsRun = false;
                         if (hw != null) hw(this,receiveData);
 						Status=Done;
                         return;
                     }
-                    while (endindex > mem.Length && IsRun && Handler.Connected)
+                    while (endindex > mem.Length && IsRun && Handler.Connected && readbyte > 0)
                     {
                         readbyte = sslStream.Read(buffer, 0, buffer.Length);
                         mem.Write(buffer, 0, readbyte);
@@ -699,7 +714,7 @@ namespace Calnodex.Net
                         mem.Position = 0;
                         mem.SetLength(0);
                         fio.AppendByte(bs, ContentIndex, bs.Length - ContentIndex);
-                        while (endindex > len && IsRun && Handler.Connected)
+                        while (endindex > len && IsRun && Handler.Connected && readbyte > 0)
                         {
                             readbyte = Handler.Receive(buffer);
                             fio.AppendByte(buffer, 0, readbyte);
@@ -711,13 +726,14 @@ namespace Calnodex.Net
                             }
                         }
                         fio.Close();
+                        if (len < endindex) return;
 						IsDone = true;
 						IsRun = false;
 						if (hw != null) hw(this,receiveData);
 						Status=Done;
                         return;
                     }
-                    while (endindex > mem.Length && IsRun && Handler.Connected)
+                    while (endindex > mem.Length && IsRun && Handler.Connected && readbyte > 0)
                     {
                         readbyte = Handler.Receive(buffer);
                         mem.Write(buffer, 0, readbyte);
