@@ -230,20 +230,13 @@ namespace Calnodex
                 {
                     if (File.Exists(fullName))
                     {
-                        using (FileStream fs = new FileStream(fullName, FileMode.Open, FileAccess.Read))
+                        Image img = OpenImage(fullName);
+                        if (checkSize && img.Height > 1000)
                         {
-                            // The image keeps reading its stream, so it gets a copy that stays open.
-                            MemoryStream ms = new MemoryStream();
-                            fs.CopyTo(ms);
-                            Image img = Image.FromStream(ms);
-                            if (checkSize && img.Height > 1000)
-                            {
-                                Images.Add(path, img.GetThumbnailImage(img.Width / 10, img.Height / 10, null, IntPtr.Zero));
-                            }
-                            else
-                                Images.Add(path, img);
-
+                            Images.Add(path, img.GetThumbnailImage(img.Width / 10, img.Height / 10, null, IntPtr.Zero));
                         }
+                        else
+                            Images.Add(path, img);
                     }
                     else if (Res.ContainsKey(path))
                     {
@@ -282,6 +275,7 @@ namespace Calnodex
             {
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
+                    // The image keeps reading its stream, so it gets a copy that stays open.
                     MemoryStream ms = new MemoryStream();
                     fs.CopyTo(ms);
                     Image img = Image.FromStream(ms);
@@ -334,13 +328,7 @@ namespace Calnodex
             {
                 if (File.Exists(fullName))
                 {
-                    using (FileStream fs = new FileStream(fullName, FileMode.Open, FileAccess.Read))
-                    {
-                        MemoryStream ms = new MemoryStream();
-                        fs.CopyTo(ms);
-                        Image img = Image.FromStream(ms);
-                        return img;
-                    }
+                    return OpenImage(fullName);
                 }
                 else
                 {
