@@ -370,7 +370,7 @@ namespace Calnodex
 		public static string ImageList(ConThread sender, MySession ss)
 		{
 			
-			var url = ss.Request.Url;
+			var url = ss.Request.Url.TrimEnd('/');
 			
 			var path = url;
 			path = Path.Combine(ss.Root.Path, path);
@@ -395,7 +395,7 @@ namespace Calnodex
 				foreach(FileInfo fr in fs){
 					if(F.IsImageExtention(fr.Name)){
 						
-						var right = u + Uri.EscapeDataString(fr.Name);
+						var right = u + (url.Length > 0 ? "/" : "") + Uri.EscapeDataString(fr.Name);
 						
 						var pu = "";
 						
@@ -423,7 +423,7 @@ namespace Calnodex
 		public static string SoundList(ConThread sender, MySession ss)
 		{
 			
-			var url = ss.Request.Url;
+			var url = ss.Request.Url.TrimEnd('/');
 			
 			var path = url;
 			path = Path.Combine(ss.Root.Path, path);
@@ -448,7 +448,7 @@ namespace Calnodex
 				foreach(FileInfo fr in fs){
 					if( (fr.Name.EndsWith(".mp3") || fr.Name.EndsWith(".wav"))){
 						
-						var right = u + Uri.EscapeDataString(fr.Name);
+						var right = u + (url.Length > 0 ? "/" : "") + Uri.EscapeDataString(fr.Name);
 						
 						var pu = "";
 						

@@ -547,7 +547,7 @@ namespace Calnodex
             // Get the first,frame delay in the image: 
             PropertyItem frameDelay = gifImage.GetPropertyItem(0x5100);
             // Convert the frame delay from byte[] to int
-            delay = frameDelay.Value[0] + frameDelay.Value[1] * 256;
+            delay = Math.Max(1, frameDelay.Value[0] + frameDelay.Value[1] * 256);
         }
         public bool ReverseAtEnd
         {

@@ -1373,6 +1373,7 @@ namespace Calnodex
         }
         public static object[] ToPhaseM1(string content)
         {
+            Error = "";
             if (content.Length == 0) return new object[0];
             List<PointerM> ms = ToBreakPhase(content);
             List<object> os = MTest1(ms,content);

@@ -482,6 +482,8 @@ namespace Calnodex
                             isf = false;
                             Parent.RecieveStream(this, null, 0, 0, 3);
                         }
+                        // Closed before the whole body came: no reply of a finished upload.
+                        if (fin > len) return;
 
                         IsDone = true;
                         IsRun = false;
@@ -515,7 +517,7 @@ namespace Calnodex
                         long fin = ContentIndex + ContentLength;
                         if (fin == len)
                             nea = true;
-                        while ((fin > len || nea) && Parent.IsRun && Handler.Connected)
+                        while ((fin > len || nea) && Parent.IsRun && IsConnected())
                         {
                             if (mem.Length > 0)
                             {
@@ -629,6 +631,8 @@ namespace Calnodex
                             isf = false;
                             Parent.RecieveStream(this, null, 0, 0, 3);
                         }
+                        // Closed before the whole body came: no reply of a finished upload.
+                        if (fin > len) return;
 
                         IsDone = true;
                         IsRun = false;
@@ -654,7 +658,7 @@ namespace Calnodex
             {
                 if (sslStream != null)
                 {
-                    while (ContentIndex + ContentLength > mem.Length && Parent.IsRun && Handler.Connected)
+                    while (ContentIndex + ContentLength > mem.Length && Parent.IsRun && Handler.Connected && readbyte > 0)
                     {
                         readbyte = sslStream.Read(buffer, 0, buffer.Length);
                         mem.Write(buffer, 0, readbyte);                        
@@ -662,7 +666,7 @@ namespace Calnodex
                 }
                 else
                 {
-                    while (ContentIndex + ContentLength > mem.Length && Parent.IsRun && Handler.Connected)
+                    while (ContentIndex + ContentLength > mem.Length && Parent.IsRun && Handler.Connected && readbyte > 0)
                     {
                         readbyte = Handler.Receive(buffer);
                         mem.Write(buffer, 0, readbyte);                        
@@ -1072,6 +1076,7 @@ namespace Calnodex
                             Parent.Connection.Remove(Key);
                             return;
                         }
+                        if (n == 0) return;
                         byte[] c = new byte[n];
                         System.Buffer.BlockCopy(buffer, 0, c, 0, n);
                         data = Bytes.AddBytes(data, c);
@@ -1101,6 +1106,7 @@ namespace Calnodex
                             while (Parent.IsRun && Handler.Connected && tn < this.TotalLength)
                             {
                                 n = sslStream.Read(buffer, 0, buffer.Length);
+                                if (n == 0) return;
                                 System.Buffer.BlockCopy(buffer, 0, bdata, tn, n);
                                 tn += n;
                                 Last = DateTime.Now;
@@ -1111,6 +1117,7 @@ namespace Calnodex
                             while (Parent.IsRun && Handler.Connected && tn < this.TotalLength)
                             {
                                 n = sslStream.Read(buffer, 0, buffer.Length);
+                                if (n == 0) return;
                                 System.Buffer.BlockCopy(buffer, 0, bdata, tn, n);
                                 tn += n;
                                 Last = DateTime.Now;
@@ -1162,6 +1169,7 @@ namespace Calnodex
                             while (Handler.Connected && tn < this.TotalLength)
                             {
                                 n = Handler.Receive(buffer);
+                                if (n == 0) return;
                                 System.Buffer.BlockCopy(buffer, 0, bdata, tn, n);
                                 tn += n;
                             }
@@ -1171,6 +1179,7 @@ namespace Calnodex
                             while (Handler.Connected && tn < this.TotalLength)
                             {
                                 n = Handler.Receive(buffer);
+                                if (n == 0) return;
                                 System.Buffer.BlockCopy(buffer, 0, bdata, tn, n);
                                 tn += n;
                             }
@@ -1230,6 +1239,7 @@ namespace Calnodex
                             while (Handler.Connected && tn < this.TotalLength)
                             {
                                 n = sslStream.Read(buffer, 0, buffer.Length);
+                                if (n == 0) return;
                                 System.Buffer.BlockCopy(buffer, 0, bdata, tn, n);
                                 tn += n;
                             }
@@ -1239,6 +1249,7 @@ namespace Calnodex
                             while (Handler.Connected && tn < this.TotalLength)
                             {
                                 n = sslStream.Read(buffer, 0, buffer.Length);
+                                if (n == 0) return;
                                 System.Buffer.BlockCopy(buffer, 0, bdata, tn, n);
                                 tn += n;
                             }

@@ -1262,7 +1262,7 @@ namespace Calnodex
             {
                 foreach (string name in text.Split(new char[] { '\n' }))
                 {
-                    if (y1 > 0)
+                    if (y1 >= 0)
                     {
                         RectangleF rect1 = MeasureStringLine(name, f);
                         px = rect1.Width;
@@ -1319,7 +1319,7 @@ namespace Calnodex
             {
                 foreach (string name in text.Split(new char[] { '\n' }))
                 {
-                    if (y1 > 0)
+                    if (y1 >= 0)
                     {
                         RectangleF rect1 = MeasureStringLine(name, f);
                         px = rect1.Width;

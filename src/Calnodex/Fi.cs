@@ -1420,6 +1420,7 @@ namespace Calnodex
                 Tiken li=ti.Childs[ti.Childs.Count - 1];
                 ti.Childs.Remove(li);
                 object o= GetValue(obj, ti);
+                ti.Childs.Add(li);
                 if(o!=null)
                 {
                     return SetValue1(o,li, v);

@@ -2974,7 +2974,7 @@ namespace Calnodex
                     ObjIO io = Cache.GetFile(path);
                     if (io.CheckChanged())
                     {
-                        io.ReadAllByte();
+                        Cache.WebContent[url] = F1.ToBstring(F.Bytes2Text(io.ReadAllByte()));
                     }
                 }
                 else
@@ -3592,7 +3592,7 @@ namespace Calnodex
                 if (request.Session != null)
                 {
                     RequestObj reso = new RequestObj(sender, request);
-                    EventPool.Add(reso);
+                    lock (EventPool) EventPool.Add(reso);
                     string evt = PopEvent(request.Session);
                     if (evt=="")
                     {
@@ -3602,6 +3602,7 @@ namespace Calnodex
                             evt = PopEvent(request.Session);
                             if (evt.Length > 0)
                             {
+                                lock (EventPool)
                                 for (int k = EventPool.Count - 1; k >= 0; k--)
                                 {
                                     RequestObj xreq = (RequestObj)EventPool[k];
@@ -3622,6 +3623,7 @@ namespace Calnodex
                     }
                     else
                     {
+                        lock (EventPool)
                         for (int i = EventPool.Count - 1; i >= 0; i--)
                         {
                             RequestObj req = (RequestObj)EventPool[i];

@@ -314,6 +314,17 @@ namespace Calnodex.Tests
             Assert.Equal(3, colours[code.IndexOf('-')]);
             Assert.Equal(2, colours[code.IndexOf("12")]);
             Assert.Equal(5, colours[code.IndexOf("note")]);
+
+            // Centred text with a character handler draws its first line at the top, y 0.
+            int chars = 0;
+            DrawCharHandle count = delegate (Graphics g1, string ch, ref int i, ref float x, ref float y, ref Brush b, ref Font f1, RectangleF r, int line) { chars++; };
+            using (Bitmap bmp = new Bitmap(60, 60))
+            using (Graphics g = Graphics.FromImage(bmp))
+            {
+                DrawEx.TextCenter(g, count, "ab\ncd", 30, 0, Brushes.Black, f, 20);
+                DrawEx.TextCenter(g, count, "ab\ncd", 30, 0, Brushes.Black, f, 20, count);
+            }
+            Assert.Equal(4 + 8, chars);
         }
 
         // A colour code becomes a t×t bitmap; gradients keep every row aligned whatever

@@ -101,6 +101,8 @@ namespace Calnodex.Tests
             Assert.Equal(10, Run("i=0\ns=0\nwhile(i<5){s+=i\ni+=1}\ns", o));
             Assert.Equal(5, o.GetValue("i"));
             Assert.Equal(3, Run("j=0\nwhile(j<9){j+=1\nif(j==3){break}}\nj", o));
+            // A member assignment in the body sets the member on each pass.
+            Assert.Equal(2, Run("p={}\nk=0\nwhile(k<3){p.n=k\nk+=1}\np.n", o));
         }
 
         [Fact]

@@ -185,6 +185,16 @@ namespace Calnodex.Tests
                 File.Delete(http.FileName);
                 Assert.Equal(1100000, data == null ? 0 : data.Length);
             }
+            // A download saved under its quoted Content-Disposition name.
+            using (OneShotServer server = new OneShotServer("HTTP/1.1 200 OK\r\nContent-Length: 3\r\nContent-Disposition: attachment; filename=\"n_1.txt\"; filename*=UTF-8''n%C3%A91.txt\r\n\r\nabc"))
+            {
+                Http http = new Http();
+                http.IsOutputFile = true;
+                byte[] data = http.GetData("http://127.0.0.1:" + server.Port + "/d", "");
+                File.Delete(http.FileName);
+                Assert.Equal("n_1.txt", http.FileName.Substring(http.FileName.LastIndexOfAny(new char[] { '/', '\\' }) + 1));
+                Assert.Equal("abc", data == null ? null : Encoding.ASCII.GetString(data));
+            }
             // Fewer bytes than the declared length, kept in memory and kept in a file.
             foreach (int length in new int[] { 100, 1100000 })
             {

@@ -96,6 +96,16 @@ namespace Calnodex.Tests
             Assert.Equal("whole", File.ReadAllText(Path.Combine(web.Root, "sub", "w.txt")));
             Assert.Contains("Upload r.txt;", Raw(Multipart("?mode=upload", "a=b", "r.txt", "root")));
             Assert.Equal("root", File.ReadAllText(Path.Combine(web.Root, "r.txt")));
+            // A client that closes before the whole body is sent gets no reply, and the server lets go.
+            byte[] cut = Multipart("sub", "mode=upload", "cut.txt", "partial");
+            using (TcpClient c = new TcpClient("127.0.0.1", Port))
+            {
+                NetworkStream s = c.GetStream();
+                s.Write(cut, 0, cut.Length - 15);
+                c.Client.Shutdown(SocketShutdown.Send);
+                s.ReadTimeout = 8000;
+                Assert.Equal(0, s.Read(new byte[100], 0, 100));
+            }
         }
 
         // A file whose closing boundary straddles the first 4096-byte read, or whose

@@ -248,6 +248,9 @@ namespace Calnodex.Tests
             Assert.Equal("application/vnd.ms-excel", Get("c.csv?mode=excel", web.Key).Headers["Content-Type"]);
             Assert.Contains("{\"name\":\"pear\",\"3\":null,\"5\":5,\"7\":null}", Get("c.csv?mode=pivotdata&row=name&col=price&value=price", web.Key).Body);
             Assert.Contains("\"datasets\":[{\"label\":\"price\",\"data\":[3,5,7]}]", Get("c.csv?mode=chartdata&label=name&value=price", web.Key).Body);
+            // A column typed with an open quote does not stop the next suggestions.
+            Get("c.csv?mode=val&col=%22na", web.Key);
+            Assert.Contains("plum", Get("c.csv?mode=val&col=name", web.Key).Body);
             Assert.Equal("Inserted 7", Call(web, "POST", "d.sellanex?mode=form&cmd=insert", "name=z&key=7", web.Key).Body);
             Assert.Contains("\"createby\":\"ann\"", Get("d.sellanex?mode=form&key=7", web.Key).Body);
             File.WriteAllText(Path.Combine(web.Root, "Resource", "d.html"), "{include#t.html}|{run#1+1}|{get#FolderLink}|{handle#BuildContent}|{authen#}in");
@@ -264,6 +267,13 @@ namespace Calnodex.Tests
             Directory.CreateDirectory(Path.Combine(web.Root, "my dir", "in"));
             File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "{get#FolderTree}");
             Assert.Contains("<a href=\"/my%20dir/in\">in</a>", Get("").Body);
+            // An included template edited on disk is served as it now reads.
+            Directory.CreateDirectory(Path.Combine(web.Root, "Resource", "parts"));
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "parts", "p.html"), "P1");
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "[{include#parts/p.html}]");
+            Assert.Equal("[P1]", Get("").Body);
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "parts", "p.html"), "P22");
+            Assert.Equal("[P22]", Get("").Body);
         }
 
         // MyApp runs its own template pieces for a MySession; a role the session holds
@@ -385,7 +395,7 @@ namespace Calnodex.Tests
         }
 
         // Imagelist and soundlist give the files' addresses, also for a folder asked
-        // with its trailing slash.
+        // with its trailing slash, as do the folder page's {get#ImageList} and {get#SoundList}.
         [Fact]
         public void ImageAndSoundListAddressesFetchTheFiles()
         {
@@ -394,6 +404,9 @@ namespace Calnodex.Tests
             File.WriteAllText(Path.Combine(web.Root, "gal", "s.mp3"), "s");
             Assert.Equal("gal/q.png", Get("gal/?mode=imagelist").Body);
             Assert.Equal("gal/s.mp3", Get("gal/?mode=soundlist").Body);
+            File.WriteAllText(Path.Combine(web.Root, "Resource", "explorer.html"), "{get#ImageList}|{get#SoundList}");
+            Assert.Equal("gal/q.png|gal/s.mp3", Get("gal").Body);
+            Assert.Equal("gal/q.png|gal/s.mp3", Get("gal/").Body);
         }
 
         // PROPFIND with Depth 0 names the folder or file itself.

@@ -801,7 +801,10 @@ namespace Calnodex.Net
                 {
                     if (s.IndexOf("filename=", StringComparison.InvariantCultureIgnoreCase) > 0)
                     {
-						FileName = LeafName(s.Substring(s.IndexOf("filename=", StringComparison.InvariantCultureIgnoreCase) + 9).Trim());
+						string v = s.Substring(s.IndexOf("filename=", StringComparison.InvariantCultureIgnoreCase) + 9).Trim();
+						// A quoted name ends at its closing quote, a plain one at the next parameter.
+						v = v.StartsWith("\"") && v.IndexOf('"', 1) > 0 ? v.Substring(1, v.IndexOf('"', 1) - 1) : v.Split(';')[0].Trim();
+						FileName = LeafName(v);
                         Info = FileName;
                     }
                 }
